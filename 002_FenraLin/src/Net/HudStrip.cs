@@ -1,0 +1,4 @@
+using System.Collections.Generic;
+using LibreMetaverse;
+using LibreMetaverse.StructuredData;
+namespace FenraLin.Net{public sealed record HudPart(UUID Id,uint LocalId,bool Root,string Name,string Description,string HoverText,double Across,double Down,double Width,double Height,bool Touchable,string Hidden,bool Clear,Vector3 Offset){public string Where=>Hidden??ResolveWhere(Across,Down);static string ResolveWhere(double across,double down){string band=down<0.34?"top":down>0.66?"bottom":"middle";string side=across<0.34?"left":across>0.66?"right":"";string where=side.Length==0?band=="middle"?"middle":band+" middle":band=="middle"?"middle "+side:band+" "+side;return $"{where} ({across*100:0}% across, {down*100:0}% down)";}}public sealed record HudOf(UUID Root,UUID Item,string Name,int Point,List<HudPart> Parts);}
