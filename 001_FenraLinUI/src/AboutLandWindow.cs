@@ -473,7 +473,7 @@ internal sealed class AboutLandWindow : Window
                     return;
                 // The return is sent without waiting for an answer, so the counts on this page
                 // stay stale until F5.
-                _s.ReturnLandObjects(p.LocalId, type);
+                _s.ReturnLandObjects(p.LocalId, (LibreMetaverse.ObjectReturnType)type);
                 Say($"Returned {whose} objects; F5 shows the counts after.");
             };
             buttons.Children.Add(b);
@@ -512,7 +512,7 @@ internal sealed class AboutLandWindow : Window
                     $"Return {name}'s objects on {p.Name} ({o.Count:N0} prims) to them?")) return;
             // The return-by-list type names exactly the selected owner, so only that owner's
             // objects are taken.
-            _s.ReturnLandObjects(p.LocalId, ReturnTypeList, new[] { o.Id });
+            _s.ReturnLandObjects(p.LocalId, (LibreMetaverse.ObjectReturnType)ReturnTypeList, new[] { o.Id });
             Say($"Returned {name}'s objects; List owners again to see what's left.");
         };
         page.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { listOwners, back } });
@@ -954,7 +954,7 @@ internal sealed class AboutLandWindow : Window
         return panel;
     }
 
-    private async Task ChangeList(uint which, IEnumerable<LandEntry> add, IEnumerable<LibreMetaverse.UUID> remove,
+    private async Task ChangeList(uint which, IReadOnlyList<LandEntry> add, IReadOnlyList<LibreMetaverse.UUID> remove,
                                   string done)
     {
         // A change started while another request runs is dropped without a message, leaving the

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Avalonia.Controls;
 
 namespace FenraLin.UI;
@@ -9,6 +10,21 @@ internal sealed class AddToSetDialog : NcDialog
     readonly TextBox _new = new() { UseFloatingWatermark = false };
 
     public string SetName { get; private set; } = "";
+
+    public AddToSetDialog(string who, IReadOnlyList<string> setNames) : base("Add " + who + " to a set", 480)
+    {
+        AddLabel("Add " + who + " to:");
+        foreach (var name in setNames) _sets.Items.Add(new ListBoxItem { Content = name });
+        // The first set is picked, so OK at once adds to it; with no sets only a new name will do.
+        if (setNames.Count > 0) _sets.SelectedIndex = 0;
+        else _sets.IsVisible = false;
+        Add(_sets);
+        AddLabel(setNames.Count > 0 ? "Or a new set, by its name:" : "A new set, by its name:");
+        Add(_new);
+        Ok.Content = "Add";
+        AddButtons();
+        Opened += (_, _) => { if (setNames.Count > 0) _sets.Focus(); else _new.Focus(); };
+    }
 
     protected override void OnOk()
     {

@@ -50,7 +50,7 @@ internal sealed class AnimationWindow : ScriptPromptWindow
         _state = new TextBlock { Foreground = Nc.DialogNote };
 
         Title = "Animation: " + pendingName;
-        Line(pendingName + toWhom, null, intro: true);
+        Line(pendingName + toWhom, null, bold: true);
 
         var editable = item.CanModify;
         Body.Children.Add(new TextBlock { Text = "Name", Foreground = Nc.DialogNote, Margin = new Thickness(0, 4, 0, 0) });

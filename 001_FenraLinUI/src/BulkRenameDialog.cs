@@ -154,9 +154,7 @@ internal sealed class BulkRenameDialog : NcDialog
             try { raw = apply(c.Name, i++, created); }
             catch (RegexMatchTimeoutException) { error = "the pattern takes too long"; return null; }
 
-            // `changed` is passed by ref and never reset inside the loop, so once one name is
-            // altered by Valid every later note also reports a change.
-            string name = RenameRule.Valid(raw, ref changed);
+            string name = RenameRule.Valid(raw, out changed);
             string note = name.Length == 0 ? "the new name would be empty"
                         : changed          ? (raw.Length > 63 ? $"cut to {63} characters" : "\"|\" isn't allowed")
                         : "";

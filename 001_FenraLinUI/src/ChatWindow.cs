@@ -268,7 +268,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
         {
             // On the Nearby tab the menu opens even with no person selected, so the borders toggle
             // can still be reached.
-            var nearby = Showing is { Kind: ConversationKind.Nearby };
+            var nearby = Showing is { Kind: ConversationKind.Local };
             var who = MemberUnderPointer();
             if (who == null && !nearby)
             {
@@ -332,7 +332,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
                         var toBlocked = Showing;
                         // Slash commands go through without asking, because they are not IMs to
                         // the blocked person.
-                        if (toBlocked is { Kind: ConversationKind.Person } && _hub.Session.IsBlocked(toBlocked.Id) && !text.StartsWith('/'))
+                        if (toBlocked is { Kind: ConversationKind.Im } && _hub.Session.IsBlocked(toBlocked.Id) && !text.StartsWith('/'))
                         {
                             var ask = await MessageDialog.Show(this, "Blocked",
                                 "You have blocked " + toBlocked.Title + ". If you send them an IM, you will not see any replies.",
@@ -490,8 +490,8 @@ public sealed class ChatWindow : Window, Hosting.IChatView
         .Where(c => c.Open || ReferenceEquals(c, Showing))
         .OrderBy(c => c.Kind switch
         {
-            ConversationKind.Nearby => 0,
-            ConversationKind.Person => 1,
+            ConversationKind.Local => 0,
+            ConversationKind.Im => 1,
             ConversationKind.Conference => 2,
             ConversationKind.Group => 3,
             _ => 4,
@@ -533,10 +533,10 @@ public sealed class ChatWindow : Window, Hosting.IChatView
             {
                 var kind = c.Kind switch
                 {
-                    ConversationKind.Person => "IM  ",
+                    ConversationKind.Im => "IM  ",
                     ConversationKind.Group => "Grp ",
                     ConversationKind.Conference => "Conf ",
-                    ConversationKind.Object => "Obj ",
+                    ConversationKind.Objects => "Obj ",
                     _ => "",
                 };
 
@@ -559,7 +559,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
                     Content = row,
                     Tag = c,
                     Foreground = _hub.IsSilenced(c) ? Nc.Dim : c.Unread > 0 ? Nc.Header : Nc.Text,
-                    FontWeight = c.Unread > 0 && c.Kind is (ConversationKind.Person or ConversationKind.Conference) ? FontWeight.Bold : FontWeight.Normal,
+                    FontWeight = c.Unread > 0 && c.Kind is (ConversationKind.Im or ConversationKind.Conference) ? FontWeight.Bold : FontWeight.Normal,
                 };
                 item.ContextRequested += (_, e) =>
                 {
@@ -597,7 +597,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
             Note(await _hub.RunCommandAsync(c, command));
         }
 
-        if (c.Kind == ConversationKind.Person)
+        if (c.Kind == ConversationKind.Im)
         {
             // Block or Unblock, whichever applies.
             var blocked = _hub.Session.IsBlocked(c.Id);
@@ -630,7 +630,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
 
             return Task.CompletedTask;
         });
-        if (c.Kind != ConversationKind.Nearby)
+        if (c.Kind != ConversationKind.Local)
         {
             Command("_Close tab (Ctrl+W)", () => { CloseTab(c); return Task.CompletedTask; });
         }
@@ -746,7 +746,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
         {
             _title.Text = c.Kind switch
             {
-                ConversationKind.Person => "IM with " + TitleOf(c),
+                ConversationKind.Im => "IM with " + TitleOf(c),
                 ConversationKind.Group => "Group chat: " + c.Title,
                 ConversationKind.Conference => "Conference: " + c.Title,
                 _ => c.Title,
@@ -754,15 +754,15 @@ public sealed class ChatWindow : Window, Hosting.IChatView
             _notify.IsChecked = c.Notify;
             _groupMode.IsVisible = c.Kind == ConversationKind.Group;
             ShowGroupMode(c);
-            _lure.IsVisible = c.Kind == ConversationKind.Person;
-            _profile.IsVisible = c.Kind == ConversationKind.Person;
-            _requestTp.IsVisible = c.Kind == ConversationKind.Person;
-            _pay.IsVisible = c.Kind == ConversationKind.Person;
-            _give.IsVisible = c.Kind == ConversationKind.Person;
-            _close.IsVisible = c.Kind != ConversationKind.Nearby;
+            _lure.IsVisible = c.Kind == ConversationKind.Im;
+            _profile.IsVisible = c.Kind == ConversationKind.Im;
+            _requestTp.IsVisible = c.Kind == ConversationKind.Im;
+            _pay.IsVisible = c.Kind == ConversationKind.Im;
+            _give.IsVisible = c.Kind == ConversationKind.Im;
+            _close.IsVisible = c.Kind != ConversationKind.Local;
             // The input stays off once the session has ended, and for objects and websites, which
             // have no reply channel here.
-            _input.IsEnabled = !_ended && c.Kind is not (ConversationKind.Object or ConversationKind.Website);
+            _input.IsEnabled = !_ended && c.Kind is not (ConversationKind.Objects or ConversationKind.Rlv);
         }
         finally
         {
@@ -815,7 +815,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
     // The People list on the Nearby tab follows the radar, the RLV restrictions, blocks and friends.
     void OnNearby() => Dispatcher.UIThread.Post(() =>
     {
-        if (Showing is { Kind: ConversationKind.Nearby })
+        if (Showing is { Kind: ConversationKind.Local })
         {
             ShowNearby();
         }
@@ -825,7 +825,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
     static string ReachMark(ChatReach r) => r switch
     {
         ChatReach.Whisper => "█",
-        ChatReach.Say => "▆",
+        ChatReach.Talk => "▆",
         ChatReach.Shout => "▄",
         _ => "▂",
     };
@@ -833,7 +833,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
     static string ReachWords(ChatReach r) => r switch
     {
         ChatReach.Whisper => "hears you whisper (10 m)",
-        ChatReach.Say => "hears you talk (20 m)",
+        ChatReach.Talk => "hears you talk (20 m)",
         ChatReach.Shout => "hears you shout (100 m)",
         _ => "out of earshot (over 100 m)",
     };
@@ -904,7 +904,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
             var bar = new TextBlock
             {
                 Text = ReachMark(a.Reach) + " ",
-                Foreground = a.Reach == ChatReach.Out ? Nc.Dim : Nc.Text,
+                Foreground = a.Reach == ChatReach.Region ? Nc.Dim : Nc.Text,
             };
             DockPanel.SetDock(bar, Dock.Left);
             // A "+" after the distance marks an unknown height, so the real distance may be
@@ -955,7 +955,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
                     Dispatcher.UIThread.Post(() =>
                     {
                         _memberNames[a.Id] = who;
-                        if (Showing is { Kind: ConversationKind.Nearby })
+                        if (Showing is { Kind: ConversationKind.Local })
                         {
                             ShowNearby();
                         }
@@ -975,7 +975,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
 
     void ShowMembers()
     {
-        if (Showing is { Kind: ConversationKind.Nearby })
+        if (Showing is { Kind: ConversationKind.Local })
         {
             _blockedBanner.IsVisible = false;
             _members.IsVisible = true;
@@ -1127,7 +1127,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
     }
 
     /// <summary>A tab's title: for an IM, the person's name as shown.</summary>
-    string TitleOf(Conversation c) => c.Kind == ConversationKind.Person
+    string TitleOf(Conversation c) => c.Kind == ConversationKind.Im
         ? _hub.Session.Shown(c.Id, c.Title) : c.Title;
 
     /// <summary>A directory name has just become known: coalesced, because one resolve can bring a screenful at once.</summary>
@@ -1312,7 +1312,7 @@ public sealed class ChatWindow : Window, Hosting.IChatView
             return;
         }
 
-        if (c.Kind == ConversationKind.Nearby)
+        if (c.Kind == ConversationKind.Local)
         {
             return;
         }

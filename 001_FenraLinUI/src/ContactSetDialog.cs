@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
+using FenraLin.Data;
 
 namespace FenraLin.UI;
 
@@ -24,6 +25,37 @@ internal sealed class ContactSetDialog : NcDialog
     public string SetName { get; private set; } = "";
     public string Colour { get; private set; } = "";
     public string Notices { get; private set; } = "";
+
+    /// <summary>Edits a set, or makes one when set is null; otherNames are the names already taken.</summary>
+    public ContactSetDialog(ContactSet? set, IReadOnlyCollection<string> otherNames) : base(set == null ? "New contact set" : "Set " + set.Name, 520)
+    {
+        _taken = otherNames;
+        AddLabel("Name:");
+        _name.Text = set?.Name ?? "";
+        Add(_name);
+
+        AddLabel("Tag colour (a name's colour wherever a member is listed):");
+        foreach (var (name, hex) in Colours)
+            _colour.Items.Add(new ComboBoxItem { Content = name, Tag = hex });
+        // A colour of the list is picked there; any other stays typed in the box beside it.
+        var listed = Array.FindIndex(Colours, c => c.Hex.Equals(set?.Color ?? "", StringComparison.OrdinalIgnoreCase));
+        _colour.SelectedIndex = Math.Max(0, listed);
+        if (listed < 0) _hex.Text = set?.Color ?? "";
+        var colourRow = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        colourRow.Children.Add(_colour);
+        colourRow.Children.Add(new TextBlock { Text = "or #", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
+        colourRow.Children.Add(_hex);
+        Add(colourRow);
+
+        AddLabel("Notices (toasts and sounds) for the members' messages:");
+        _default = Add(new RadioButton { GroupName = "notices", Content = "As the preferences say", IsChecked = set?.Notices is null or "default" });
+        _on = Add(new RadioButton { GroupName = "notices", Content = "Always", IsChecked = set?.Notices == "on" });
+        _off = Add(new RadioButton { GroupName = "notices", Content = "Never", IsChecked = set?.Notices == "off" });
+
+        Ok.Content = "Save";
+        AddButtons();
+        Opened += FocusName;
+    }
 
     protected override void OnOk()
     {

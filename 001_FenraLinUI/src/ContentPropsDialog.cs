@@ -23,6 +23,77 @@ internal sealed class ContentPropsDialog : NcDialog
     readonly TextBox _name, _desc;
     readonly CheckBox _copy, _mod, _trans, _running;
 
+    public ContentPropsDialog(SlSession s, ContentsOf o, List<ContentItem> items)
+        : base(items.Count == 1 ? items[0].Item.Name + " inside " + o.Name : $"{items.Count} things inside {o.Name}", 560)
+    {
+        _s = s;
+        _o = o;
+        _all = items;
+        _next = items.Where(c => s.WhyNoNextOwner(o, c) is null).ToList();
+
+        if (o.YouOwn)
+        {
+            // With several items the name starts blank, and a blank name is never sent, so only a
+            // typed one renames them all.
+            AddLabel(items.Count == 1 ? "Name:" : "Name (for all of them; empty keeps each one's):");
+            _name = Add(new TextBox { Text = items.Count == 1 ? items[0].Item.Name : "" });
+            // A description is offered only where there is one to start from: a single item, or
+            // several that share it.
+            if (items.Select(c => c.Item.Desc).Distinct().Count() == 1)
+            {
+                AddLabel("Description:");
+                _desc = Add(new TextBox { Text = items[0].Item.Desc });
+            }
+            else _desc = null!;
+        }
+        else
+        {
+            _name = null!;
+            _desc = null!;
+            AddLabel("Names and descriptions can only be changed in an object of your own.", Note);
+        }
+
+        AddLabel("The next owner may:");
+        _copy = Add(new CheckBox { Content = "Copy" });
+        _mod = Add(new CheckBox { Content = "Modify" });
+        _trans = Add(new CheckBox { Content = "Transfer" });
+        if (_next.Count > 0)
+        {
+            Init(_copy, _next, PermCopy);
+            Init(_mod, _next, PermModify);
+            Init(_trans, _next, PermTransfer);
+        }
+        else
+        {
+            // Shown as they are, but none of them may change.
+            Init(_copy, items, PermCopy);
+            Init(_mod, items, PermModify);
+            Init(_trans, items, PermTransfer);
+            _copy.IsEnabled = _mod.IsEnabled = _trans.IsEnabled = false;
+            AddLabel("Can't change the next owner's permissions: " + s.WhyNoNextOwner(o, items[0]) + ".", Note);
+        }
+        if (_next.Count > 0 && _next.Count < items.Count)
+            AddLabel($"The next owner's permissions change for {_next.Count} of the {items.Count}.", Note);
+
+        // Only scripts whose running state is known get the box; a mix gives the third state.
+        var scripts = items.Where(c => c.Running is not null).ToList();
+        if (scripts.Count > 0)
+        {
+            var were = scripts.Select(c => c.Running!.Value).Distinct().ToList();
+            _running = Add(new CheckBox
+            {
+                Content = scripts.Count == 1 ? "The script runs" : "The scripts run",
+                IsThreeState = were.Count > 1,
+                IsChecked = were.Count == 1 ? were[0] : null,
+                IsEnabled = o.CanModify,
+            });
+        }
+        else _running = null!;
+
+        Ok.Content = "Save";
+        AddButtons();
+    }
+
     /// <summary>
     /// One checkbox's state and whether it can be clicked.
     /// </summary>
@@ -147,7 +218,7 @@ internal sealed class ContentsSpace
         // On failure the error shows in the folder name and Items keeps its previous list.
         if (items is null) { f.Name = $"Contents of {box.Object.Name} ({error})"; return; }
         box.Items = items;
-        // Carried by ref across items, so WhyNoCopyOut can set it for one and later items see it.
+        // Set by WhyNoCopyOut for each item: true when copying it out moves it.
         var nocopy = false;
         foreach (var c in items)
         {
@@ -155,7 +226,7 @@ internal sealed class ContentsSpace
             var tags = new List<string>();
             if (c.Running is { } running) tags.Add(running ? "running" : "not running");
             // Why it can't be copied out, or that copying it out moves it.
-            if (s.WhyNoCopyOut(box.Object, c, ref nocopy) is { } no) tags.Add("can't be copied out: " + no);
+            if (s.WhyNoCopyOut(box.Object, c, out nocopy) is { } no) tags.Add("can't be copied out: " + no);
             else if (nocopy) tags.Add("no copy: F5 moves it out of the object");
             f.Items.Add(new Model.InvItem
             {

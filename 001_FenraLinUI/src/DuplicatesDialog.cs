@@ -21,11 +21,11 @@ internal sealed class DuplicatesDialog : NcDialog
     {
         ("Identical folders (same product twice)", DupMode.Folders,
          "Whole folders whose contents match all the way down. The safest to clean up."),
-        ("Identical items (true copies)", DupMode.Items,
+        ("Identical items (true copies)", DupMode.Asset,
          "Same content. Bundled extras (alphas, landmarks, notecards) show up here a lot. Objects and no-mod items can't be compared this way."),
-        ("Similar name, same creator", DupMode.Similar,
+        ("Similar name, same creator", DupMode.SimilarName,
          "Ignores case and endings like \" (copy)\", \" 2\", \"#3\". Catches redeliveries, and some near-misses: look before you delete."),
-        ("Same name in the same folder", DupMode.SameName,
+        ("Same name in the same folder", DupMode.SameFolder,
          "Same name and type side by side in one folder."),
     };
 
@@ -100,9 +100,9 @@ internal sealed class DuplicatesDialog : NcDialog
         // Folder hunts compare whole folders, so a type filter has no meaning there; TypeName
         // returns null for that mode.
         _type.IsEnabled = m.Mode != DupMode.Folders;
-        // Changing mode resets the mark box: on for Items and Folders, off for Similar and
-        // SameName, whose matches need a look before deleting.
-        _mark.IsChecked = m.Mode is DupMode.Items or DupMode.Folders;
+        // Changing mode resets the mark box: on for Asset and Folders, off for SimilarName and
+        // SameFolder, whose matches need a look before deleting.
+        _mark.IsChecked = m.Mode is DupMode.Asset or DupMode.Folders;
     }
 
     public DupMode Mode => Modes[Math.Max(0, _mode.SelectedIndex)].Mode;

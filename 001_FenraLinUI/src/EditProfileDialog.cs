@@ -98,6 +98,38 @@ sealed class EditProfileDialog : NcDialog
 
     public ProfileEdit Result { get; private set; } = null!;
 
+    public EditProfileDialog(ProfileInfo current, IReadOnlyList<(string Name, string Folder, UUID Asset)> textures)
+        : base("My profile", 720)
+    {
+        AddLabel("About me (Second Life):");
+        _about = Add(Big());
+        _about.Text = current.About;
+        AddLabel("Picture:");
+        _image = Add(new PicturePicker(current.Image, textures));
+
+        AddLabel("First life:");
+        _firstLife = Add(Big());
+        _firstLife.Text = current.FirstLife;
+        AddLabel("First-life picture:");
+        _firstImage = Add(new PicturePicker(current.FirstLifeImage, textures));
+
+        AddLabel("I want to:");
+        _wantTo = new();
+        Add(Boxes(ProfileInterests.WantToNames, current.Interests.WantTo, _wantTo));
+        _wantToText = Add(new TextBox { Text = current.Interests.WantToText, PlaceholderText = "and also…" });
+        AddLabel("Skills:");
+        _skills = new();
+        Add(Boxes(ProfileInterests.SkillNames, current.Interests.Skills, _skills));
+        _skillsText = Add(new TextBox { Text = current.Interests.SkillsText, PlaceholderText = "and also…" });
+        AddLabel("Languages:");
+        _languages = Add(new TextBox { Text = current.Interests.Languages });
+
+        _inSearch = Add(new CheckBox { Content = "Show me in search", IsChecked = current.InSearch, Margin = new Thickness(0, 8, 0, 0) });
+        Ok.Content = "Save";
+        AddButtons();
+        Opened += FocusAbout;
+    }
+
     static TextBox Big() => new() { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 120 };
 
     /// <summary>

@@ -155,3 +155,98 @@ sealed class FilingRulesDialog : NcDialog
         Refresh(i);
     }
 }
+
+/// <summary>One rule: what it takes, from where, and where it puts it. OK writes the rule.</summary>
+sealed class FilingRuleDialog : NcDialog
+{
+    readonly FilingRule _rule;
+    readonly TextBox _name, _pattern, _creator, _desc, _sub;
+    readonly ComboBox _source, _dest, _applies, _type;
+    readonly CheckBox _below;
+    readonly List<(string Id, string Path)> _places;
+    readonly IReadOnlyList<(string Name, string Description)> _types;
+
+    /// <summary>panels are the folders the rule can be pointed at; types are the item types there
+    /// are (a label, and the type it stands for).</summary>
+    public FilingRuleDialog(FilingRule rule, IReadOnlyList<PanelFolder> panels,
+                            IReadOnlyList<(string Name, string Description)> types)
+        : base("Filing rule", 720)
+    {
+        _rule = rule;
+        _types = types;
+        // The folders the rule has now come first, then those the panels show.
+        _places = new();
+        if (rule.Source.Length > 0) _places.Add((rule.Source, rule.SourcePath));
+        if (rule.Dest.Length > 0 && rule.Dest != rule.Source) _places.Add((rule.Dest, rule.DestPath));
+        foreach (var p in panels)
+            if (!_places.Any(x => x.Id == p.Folder.Id.ToString())) _places.Add((p.Folder.Id.ToString(), p.Path));
+        var placeLabels = _places.Select(p => p.Path).ToList();
+
+        AddLabel("Name:");
+        _name = Add(new TextBox { Text = rule.Name });
+        AddLabel("Take from (open the folder in a panel to offer it here):");
+        _source = Add(new ComboBox { ItemsSource = placeLabels, HorizontalAlignment = HorizontalAlignment.Stretch });
+        _source.SelectedIndex = _places.FindIndex(p => p.Id == rule.Source);
+        _below = Add(new CheckBox { Content = "and the folders below it", IsChecked = rule.IncludeSubfolders });
+        _applies = Add(new ComboBox { ItemsSource = new[] { "Items", "Folders", "Items and folders" }, SelectedIndex = (int)rule.Applies });
+
+        AddLabel("Whose name has (empty: any; * and ? as wildcards, /…/ a regular expression):");
+        _pattern = Add(new TextBox { Text = rule.NamePattern });
+        AddLabel("Made by (part of the creator's name; empty: anyone):");
+        _creator = Add(new TextBox { Text = rule.Creator });
+        AddLabel("Of the type:");
+        _type = Add(new ComboBox { ItemsSource = new[] { "Any" }.Concat(types.Select(t => t.Name)).ToList() });
+        _type.SelectedIndex = 1 + types.ToList().FindIndex(t => t.Description == rule.Type);
+        AddLabel("Whose description has (empty: any):");
+        _desc = Add(new TextBox { Text = rule.DescContains });
+
+        AddLabel("Put into:");
+        _dest = Add(new ComboBox { ItemsSource = placeLabels, HorizontalAlignment = HorizontalAlignment.Stretch });
+        _dest.SelectedIndex = _places.FindIndex(p => p.Id == rule.Dest);
+        AddLabel("In a folder there called (empty: straight in; [creator], [type], [year] and [month] fill in):");
+        _sub = Add(new TextBox { Text = rule.Subfolder });
+
+        AddButtons();
+        Opened += (_, _) => _name.Focus();
+    }
+
+    protected override void OnOk()
+    {
+        var name = (_name.Text ?? "").Trim();
+        if (name.Length > 0) _rule.Name = name;
+        if (_source.SelectedIndex >= 0) (_rule.Source, _rule.SourcePath) = _places[_source.SelectedIndex];
+        if (_dest.SelectedIndex >= 0) (_rule.Dest, _rule.DestPath) = _places[_dest.SelectedIndex];
+        _rule.IncludeSubfolders = _below.IsChecked == true;
+        _rule.Applies = (FileWhat)Math.Max(0, _applies.SelectedIndex);
+        _rule.NamePattern = (_pattern.Text ?? "").Trim();
+        _rule.Creator = (_creator.Text ?? "").Trim();
+        // Index 0 is "Any", stored as an empty type.
+        _rule.Type = _type.SelectedIndex <= 0 ? "" : _types[_type.SelectedIndex - 1].Description;
+        _rule.DescContains = (_desc.Text ?? "").Trim();
+        _rule.Subfolder = (_sub.Text ?? "").Trim();
+    }
+}
+
+/// <summary>What the rules would move, where to, and what they leave and why, before anything moves.</summary>
+sealed class FilingPreviewDialog : NcDialog
+{
+    public FilingPreviewDialog(InventoryModel model, List<FilingMove> moves, Dictionary<string, int> skipped, List<string> broken)
+        : base("Filing: what would move", 980)
+    {
+        AddLabel(moves.Count == 0 ? "Nothing to move." : $"{moves.Count:N0} to move:");
+        if (moves.Count > 0)
+        {
+            var lines = new List<string>();
+            lock (model)
+                foreach (var m in moves)
+                    lines.Add($"{m.Entry.Name}{(m.Entry.IsFolder ? "/" : "")}  →  {model.PathOf(m.Dest)}{(m.Subfolder is { } s ? "/" + s : "")}   ({m.Rule.Name})");
+            Add(new ListBox { ItemsSource = lines, Height = 360, FontFamily = Nc.MonoFamily });
+        }
+        if (skipped.Count > 0)
+            AddLabel("Left where they are: " + string.Join(", ", skipped.Select(kv => $"{kv.Value:N0} {kv.Key}")) + ".", Note);
+        foreach (var b in broken) AddLabel("Not run: " + b + ".", Warning);
+        Ok.Content = "Move them";
+        Ok.IsEnabled = moves.Count > 0;
+        AddButtons();
+    }
+}

@@ -7,7 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using LibreMetaverse;
-using FenraLin.Core;
 
 namespace FenraLin.UI;
 
@@ -28,10 +27,9 @@ internal sealed class GroupRolesDialog : NcDialog
         : base("Roles in " + groupName, 680)
     {
         _save = save; _delete = delete; _reload = reload; _ownerRole = ownerRole;
-        // FullAccess grants each of the three role powers on its own.
-        _mayEdit   = you.HasFlag(GroupPowers.RoleProperties) || you.HasFlag(GroupPowers.FullAccess);
-        _mayCreate = you.HasFlag(GroupPowers.CreateRole)     || you.HasFlag(GroupPowers.FullAccess);
-        _mayDelete = you.HasFlag(GroupPowers.DeleteRole)     || you.HasFlag(GroupPowers.FullAccess);
+        _mayEdit   = you.HasFlag(GroupPowers.RoleProperties);
+        _mayCreate = you.HasFlag(GroupPowers.CreateRole);
+        _mayDelete = you.HasFlag(GroupPowers.DeleteRole);
         _group = roles.FirstOrDefault().GroupID;
 
         _list = Add(new ListBox { Height = 240 });
@@ -186,3 +184,7 @@ public sealed record GroupPart(
     UUID            GroupId,
     string          GroupName,
     object?         Data = null);
+
+/// <summary>Which line of a group's folder a <see cref="GroupPart"/> stands for: the group itself, its
+/// Info, Chat and tag lines, the Members, Roles and Notices folders, and one member, role or notice in them.</summary>
+public enum GroupPartKind { Group, Info, Chat, Activate, Members, Member, Roles, Role, Notices, Notice }

@@ -168,8 +168,8 @@ internal sealed class GroupsSpace
                 Name = g.Name,
                 PreferredType = "virtual",
                 IsVirtual = true,
-                // The group's own folder is tagged as its Info part.
-                Tag = new GroupPart(GroupPartKind.Info, g.ID, g.Name, g)
+                // The group's own folder is tagged as the group itself (F8 leaves it).
+                Tag = new GroupPart(GroupPartKind.Group, g.ID, g.Name, g)
             };
             f.Items.Add(One(GroupPartKind.Info, "Info", "Info",
                 "charter, founder, enrollment, your title (F3)", 33));

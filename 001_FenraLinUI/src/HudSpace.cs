@@ -144,6 +144,51 @@ internal sealed class HudSpotDialog : NcDialog {
     public float T { get; private set; }
     public string Label { get; private set; }
     public bool TouchNow { get; private set; }
+    /// <summary>pick shows a face's picture to click on, and gives the spot clicked, or null.</summary>
+    public HudSpotDialog(string label, HudSpot? spot, List<int> faces, Func<int, System.Threading.Tasks.Task<Vector2?>> pick)
+        : base("Touch a spot: " + label, 560) {
+        _faces = faces;
+        Label = label;
+        AddLabel("Face (the side of the part with a picture of its own):");
+        _face = Add(new ComboBox { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch });
+        _face.Items.Add(new ComboBoxItem { Content = "none in particular: touch the whole part" });
+        foreach (var f in faces) _face.Items.Add(new ComboBoxItem { Content = "face " + f });
+        // A saved spot's face is picked again when the part still has it.
+        var at = spot is { Face: >= 0 } ? faces.IndexOf(spot.Face) : -1;
+        _face.SelectedIndex = at + 1;
+
+        AddLabel("Where on the face, in percent (0 is the left and the bottom edge):");
+        _across = new TextBox { Width = 80, Text = spot is { S: >= 0 } ? Pct(spot.S) : "50" };
+        _up = new TextBox { Width = 80, Text = spot is { T: >= 0 } ? Pct(spot.T) : "50" };
+        var pickButton = new Button { Content = "Pick on its picture…" };
+        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 8 };
+        row.Children.Add(new TextBlock { Text = "across", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
+        row.Children.Add(_across);
+        row.Children.Add(new TextBlock { Text = "up", VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
+        row.Children.Add(_up);
+        row.Children.Add(pickButton);
+        Add(row);
+        _error = AddLabel("", Warning);
+        // The spot fields only mean something on a face.
+        void Enable() => _across.IsEnabled = _up.IsEnabled = pickButton.IsEnabled = _face.SelectedIndex > 0;
+        _face.SelectionChanged += (_, _) => Enable();
+        Enable();
+        pickButton.Click += async (_, _) => {
+            _error.Text = "";
+            var picked = await pick(_faces[_face.SelectedIndex - 1]);
+            if (picked is not { } v) { _error.Text = "Nothing picked: the face has no picture, or the click missed it."; return; }
+            _across.Text = Pct(v.X);
+            _up.Text = Pct(v.Y);
+        };
+
+        AddLabel("Label (the HUD lists labeled spots first; empty: none):");
+        _label = Add(new TextBox { Text = spot?.Label ?? "" });
+        _labelOnly = Add(new CheckBox { Content = "Only save the label, don't touch now" });
+        Ok.Content = "Touch";
+        _labelOnly.IsCheckedChanged += (_, _) => Ok.Content = _labelOnly.IsChecked == true ? "Save" : "Touch";
+        AddButtons();
+    }
+
     private static string Pct(float v) =>
         (v * 100).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
     private static float? Read(TextBox b) {
@@ -195,9 +240,9 @@ internal sealed class Inbox {
         var item = new InvItem {
             Id = new UUID(o.Id), ParentId = Folder.Id, Name = o.Title,
             Type = o.Kind switch { OfferKind.Teleport => "TP offer", OfferKind.Inventory => "Offer",
-                                   OfferKind.Object => "Obj offer",
-                                   OfferKind.AttachObject => "Notice att",
-                                   OfferKind.Group => "Group inv", OfferKind.TeleportRequest => "TP request",
+                                   OfferKind.ObjectInventory => "Obj offer",
+                                   OfferKind.NoticeAttachment => "Notice att",
+                                   OfferKind.GroupInvite => "Group inv", OfferKind.TeleportRequest => "TP request",
                                    _ => "Friend" },
             Desc = o.Message, CreatedAt = (int)new DateTimeOffset(o.Received).ToUnixTimeSeconds(),
             IsVirtual = true, Tag = o,
@@ -281,6 +326,24 @@ internal sealed class LayerOrderDialog : NcDialog {
     private readonly IReadOnlyList<string> _names;
 
     public IReadOnlyList<int> Order => _order;
+
+    /// <summary>names are the layers, top first; current is the one to move.</summary>
+    public LayerOrderDialog(string where, IReadOnlyList<string> names, int current) : base(where + " layers", 520) {
+        _names = names;
+        _order = Enumerable.Range(0, names.Count).ToList();
+        AddLabel("Move " + names[Math.Max(0, current)] + " with Ctrl+Up and Ctrl+Down, or the buttons:");
+        _list = Add(new ListBox { MaxHeight = 300 });
+        // Ahead of the list, which would take Ctrl+Up and Ctrl+Down as its own moves.
+        _list.AddHandler(KeyDownEvent, Keys, RoutingStrategies.Tunnel);
+        var up = new Button { Content = "Up" };
+        var down = new Button { Content = "Down" };
+        up.Click += Up;
+        down.Click += Down;
+        Fill(Math.Max(0, current));
+        Ok.Content = "Re-order";
+        AddButtons(up, down);
+        Opened += FocusList;
+    }
 
     private void Fill(int select) {
         _list.Items.Clear();

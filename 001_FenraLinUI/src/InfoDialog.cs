@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Avalonia.Controls;
 using LibreMetaverse;
 using FenraLin.Data;
@@ -7,8 +8,46 @@ using FenraLin.Rlv;
 
 namespace FenraLin.UI;
 
+/// <summary>Ctrl+F3: what an entry is, where, and its ids, in text that can be selected and copied.</summary>
 internal sealed class InfoDialog : NcDialog
 {
+    public InfoDialog(InventoryModel model, InvEntry e) : base(e.Name.Length > 0 ? e.Name : "Details", 640)
+    {
+        var lines = new List<(string, string)>();
+        lock (model)
+        {
+            lines.Add(("Name", e.Name));
+            lines.Add(("Where", model.PathOf(e)));
+            if (e is InvItem it)
+            {
+                lines.Add(("Type", TypeNames.Label(it.Type)));
+                if (it.Desc.Length > 0) lines.Add(("Description", it.Desc));
+                if (!e.IsVirtual)
+                {
+                    lines.Add(("Creator", model.CreatorName(it)));
+                    if (it.CreatedAt > 0) lines.Add(("Made", it.Created.ToString("yyyy-MM-dd HH:mm")));
+                    lines.Add(("You may", Perm.Format(it.OwnerMask)));
+                    lines.Add(("Next owner may", Perm.Format(it.NextOwnerMask)));
+                    lines.Add(("Item id", it.Id.ToString()));
+                    if (it.AssetId != UUID.Zero) lines.Add(("Asset id", it.AssetId.ToString()));
+                }
+            }
+            else if (e is InvFolder f)
+            {
+                lines.Add(("Holds", $"{f.Folders.Count} folders, {f.Items.Count} items" + (e.IsVirtual ? "" : $" ({model.CountItems(f)} items in all)")));
+                if (!e.IsVirtual) lines.Add(("Folder id", f.Id.ToString()));
+            }
+        }
+        // A virtual entry stands for something on the grid; its id is that thing's.
+        var (kind, id) = GridId(e);
+        if (id != UUID.Zero) lines.Add(("Id of " + kind, id.ToString()));
+        foreach (var (label, value) in lines)
+            Add(new SelectableTextBlock { Text = label + ": " + value, TextWrapping = Avalonia.Media.TextWrapping.Wrap });
+        Ok.Content = "Close";
+        Cancel.IsVisible = false;
+        AddButtons();
+    }
+
     /// What the entry's grid id stands for, and the id; ("", UUID.Zero) when it has none.
     private static (string Kind, UUID Id) GridId(InvEntry e)
     {

@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
                 pending = op;   // a second Save doesn't arm two ops for one item
                 // Only the avatar shown in the panel goes through AddOpsAsync; any other avatar's
                 // queue just holds the op until that avatar is shown and its changes run.
-                if (ReferenceEquals(Cur, av)) await AddOpsAsync(op);
+                if (ReferenceEquals(Cur, av)) await AddOpsAsync([op]);
                 else { av.Queue.AddRange([op]); SetStatus("Queued for " + NameOf(av) + ": sent when its changes next run (show it in a panel)."); }
             });
         // At most one window per item id. The entry is dropped on close, so the next Open builds a
@@ -104,12 +104,12 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
         lines.Add(("State", av.Session is not { Online: true } ? "(log in to see if it's active)" : active ? "active: its trigger works in local chat" : "not active (Ctrl+W switches it on)"));
         // Without a session or a known asset the steps can't be fetched, and the dialog says why
         // instead of listing them.
-        var g = av.Session is { Online: true } && asset != UUID.Zero ? await av.Session.GestureAsync(item, asset) : null;
+        var g = av.Session is { Online: true } && asset != UUID.Zero ? await av.Session.GestureAsync(item, asset, default) : null;
         if (g is null) lines.Add(("Steps", av.Session?.Online == true ? "the grid didn't send them" : "log in to read them"));
         else
         {
             int n = 0;
-            foreach (var line in Gestures.Describe(g, id => av.Session?.KnownName(id)))
+            foreach (var line in Gestures.Describe(g, new GestureNames { av = av }.AssetName))
             {
                 // Describe marks the trigger line with this prefix. That line gets its own label
                 // and is left out of the step numbering.
@@ -146,20 +146,15 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
     {
         // The sound follows a fixed priority: nearby arrival, nearby departure, region arrival,
         // region departure. Only the first match plays, so a batch of changes gives one sound.
-        bool Has(RadarRange r, bool arrived) => changes.Any(c => c.Range == r && c.Arrived == arrived);
-        Data.SoundEvent? sound = Has(RadarRange.Chat, true) ? Data.SoundEvent.NearArrive
-            : Has(RadarRange.Chat, false) ? Data.SoundEvent.NearLeave
-            : Has(RadarRange.Radar, true) ? Data.SoundEvent.RadarArrive
-            : Has(RadarRange.Radar, false) ? Data.SoundEvent.RadarLeave : null;
+        var radar = new RadarScope { changes = changes, owner = this, av = av };
+        Data.SoundEvent? sound = radar.HasChange(RadarRange.Chat, true) ? Data.SoundEvent.RadarArrive
+            : radar.HasChange(RadarRange.Chat, false) ? Data.SoundEvent.RadarLeave
+            : radar.HasChange(RadarRange.Region, true) ? Data.SoundEvent.RadarArrive
+            : radar.HasChange(RadarRange.Region, false) ? Data.SoundEvent.RadarLeave : null;
         if (sound is { } e) Sound(av, e);
         // The sound above has already played; "quiet" only holds back the pop-ups.
         if (Prefs.Notifications == "quiet") return;
-        foreach (var (id, text, arrived, _) in RadarWords.Lines(changes, (r, arrived) => r switch
-        {
-            RadarRange.Chat => arrived ? Prefs.NotifyNear.Contains(av.AgentId.ToString()) : Prefs.NotifyNearGone.Contains(av.AgentId.ToString()),
-            RadarRange.Radar => arrived ? Prefs.NotifyInRegion.Contains(av.AgentId.ToString()) : Prefs.NotifyInRegionGone.Contains(av.AgentId.ToString()),
-            _ => true
-        }))
+        foreach (var (id, text, arrived, _) in RadarWords.Lines(changes, radar.popupWanted ??= radar.WantsPopup))
         {
             string legacy = s.KnownName(id);
             // A failed name lookup isn't fatal; the line then falls back to the id's first eight
@@ -171,10 +166,9 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
             string who = legacy is not null ? s.Shown(id, legacy) : id.ToString()[..8];
             if (arrived)
             {
-                // The IM button needs something to open a chat with. It uses the full id when no
-                // name came back.
-                var name = legacy ?? id.ToString();
-                _toasts.Show($"{who} {text}{ToWhom(av)}", "", "IM", () => av.Chat?.Open(name), 8);
+                // The IM button needs something to open a chat with. It uses the shown name when
+                // no name came back.
+                _toasts.Show($"{who} {text}{ToWhom(av)}", "", "IM", new RadarIm { id = id, legacy = legacy, who = who, radar = radar }.OpenIm, 8);
             }
             else _toasts.Show($"{who} {text}{ToWhom(av)}", "", null, null, 8);
         }
@@ -204,7 +198,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
         // can add new targets.
         lock (av.Model) av.Model.Link();
         RefreshAvatar(av);
-        await SaveLocalAsync(av, rememberState: false);
+        await SaveLocalAsync(av);
     }
 
     void OnOffer(Avatar av, SlSession s, Offer o)
@@ -214,9 +208,9 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
         if (!ReferenceEquals(av.Session, s)) return;   // logged out since it arrived
         av.Inbox.Add(o);
         RefreshAvatar(av);
-        Data.SoundEvent? e = o.Kind switch { OfferKind.Card => Data.SoundEvent.CardArrived, OfferKind.Teleport => Data.SoundEvent.TeleportOffer,
-            OfferKind.Deny or OfferKind.Unknown => Data.SoundEvent.OfferArrived, OfferKind.GroupInvite => Data.SoundEvent.InviteArrived,
-            OfferKind.Notice => Data.SoundEvent.NoticeArrived, _ => null };
+        Data.SoundEvent? e = o.Kind switch { OfferKind.Friendship => Data.SoundEvent.InventoryOffer, OfferKind.Teleport => Data.SoundEvent.TeleportOffer,
+            OfferKind.Inventory or OfferKind.ObjectInventory => Data.SoundEvent.InventoryOffer, OfferKind.GroupInvite => Data.SoundEvent.GroupInvite,
+            OfferKind.NoticeAttachment => Data.SoundEvent.GroupNotice, _ => null };
         if (e is { } sound) Sound(av, sound);
         // The avatar's name is prefixed only when more than one account is online, where it would
         // otherwise be unclear whose offer this is.
@@ -225,7 +219,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
         {
             // Only notices carry their message text into the pop-up; other offers show just the
             // title.
-            _toasts.Show(who + o.Title, o.Kind == OfferKind.Notice ? o.Message : "", "Answer…", () => AnswerOfferAsync(av, o), 25);
+            _toasts.Show(who + o.Title, o.Kind == OfferKind.NoticeAttachment ? o.Message : "", "Answer…", () => AnswerOfferAsync(av, o), 25);
             WindowFlash.Flash(this);
         }
         SetStatus(who + o.Title + ". It's in the Inbox (top of the panel); nothing happens until you answer.");
@@ -242,7 +236,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
     /// a gesture runs; a link does what its target does). Everything else views, as F3 is for.
     private async Task OpenAsync(InvEntry e)
     {
-        if (e.IsVirtual) { await OpenVirtualAsync(e, focus: true); return; }
+        if (e.IsVirtual) { await OpenVirtualAsync(e, enter: true); return; }
         var item = e as InvItem;
         // A link's AssetId holds its target's item id. When the target is in the model, it stands
         // in for the link, so a linked landmark or gesture acts like the real one.
@@ -265,9 +259,11 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
     /// Returns false for anything else, or for a group name this avatar isn't in.
     bool RlvForce(Avatar av, SlSession s, string behaviour, string option, string objectName, Rlv.RlvAttachment caller)
     {
+        var rlv = new RlvForceScope { option = option, owner = this, objectName = objectName, av = av };
         if (behaviour == "setgroup")
         {
             string trimmed = option;
+            var tag = new RlvGroupScope { rlv = rlv };
             UUID id = UUID.Zero;
             string name = trimmed;
             // "none" and a parsed id skip the name lookup. "none" leaves the id at UUID.Zero.
@@ -275,28 +271,29 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
             {
                 // A name (or nothing) off @setgroup: match an enrolled group by it.
                 var part = av.Groups.Folder.Folders.Select(GroupsSpace.PartOf).OfType<GroupPart>()
-                    .FirstOrDefault(g => trimmed.Length == 0 ? g.Role == GroupRole.Joined
-                                                             : g.GroupName.Equals(trimmed, StringComparison.OrdinalIgnoreCase));
+                    .FirstOrDefault(g => trimmed.Length == 0 || rlv.IsNamedGroup(g));
                 if (part is null) return false;   // not one of this agent's groups, nothing to do
                 id = part.GroupId; name = part.GroupName;
             }
             else if (id != UUID.Zero)
             {
+                tag.id = id;
                 var part = av.Groups.Folder.Folders.Select(GroupsSpace.PartOf).OfType<GroupPart>()
-                    .FirstOrDefault(g => g.GroupId == id);
+                    .FirstOrDefault(tag.IsGroup);
                 if (part is not null) name = part.GroupName;
             }
             s.ActivateGroup(id);
             // Status updates are posted to the UI thread here and below, since this path can run
             // off it.
-            Dispatcher.UIThread.Post(() => SetStatus($"RLV: {objectName} put this panel in {(name.Length > 0 ? name : "no group")}."));
+            (tag.id, tag.name) = (id, name);
+            Dispatcher.UIThread.Post(tag.SayGroupChanged);
             return true;
         }
         if (Rlv.RlvWear.IsWearingCommand(behaviour))
         {
             if (!Prefs.RlvWearing.Contains(av.AgentId.ToString()))
             {
-                Dispatcher.UIThread.Post(() => SetStatus($"RLV: {objectName} tried @{behaviour}, but this avatar has no RLV wearing or detaching on."));
+                Dispatcher.UIThread.Post(rlv.SayWearingOff);
                 // Returning true marks the command as handled even though it was refused; only the
                 // status line reports it.
                 return true;   // refused
@@ -389,7 +386,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
                 initial = t.Trim();
         }
         catch (Exception) { }   // no clipboard available (not fatal)
-        var answer = await InputDialog.Ask(this, "Go to", "SLURL, map link, or region name (optionally with x y z):", initial, multiline: false);
+        var answer = await InputDialog.Ask(this, "Go to", "SLURL, map link, or region name (optionally with x y z):", initial);
         _active.Focus();
         if (string.IsNullOrWhiteSpace(answer)) return;
         var to = Slurl.TryParse(answer);

@@ -5,9 +5,7 @@ using Avalonia.Layout;
 using Avalonia.Threading;
 using LibreMetaverse;
 using FenraLin.Data;
-using FenraLin.Core;
 using FenraLin.Hosting;
-using FenraLin.Logs;
 using FenraLin.Media;
 using FenraLin.Model;
 using FenraLin.Net;
@@ -37,7 +35,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var open = HudSpace.OpenOf(f);
         if (open != null)
         {
-            await LoadHudAsync(pane, open, force: force);
+            await LoadHudAsync(pane, open);
             return;
         }
 
@@ -480,6 +478,49 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         await ShowProfileAsync(av, s.AgentId, s.AvatarName);
     }
 
+    /// <summary>Someone's profile in a window, with what can be done about them: IM, teleports, pay,
+    /// outfit and friendship; your own with editing and picks.</summary>
+    private async Task ShowProfileAsync(Avatar av, UUID id, string name, List<(string, string)>? extra = null)
+    {
+        if (av.Session is not { Online: true } s)
+        {
+            SetStatus("Profiles need you online.");
+            return;
+        }
+        var scope = new ProfileScope { owner = this, av = av, id = id, name = name, extra = extra, s = s, shown = s.Shown(id, name) };
+        SetStatus("Asking for " + scope.shown + "'s profile…");
+        var p = await s.ProfileAsync(id, CancellationToken.None);
+        if (p == null)
+        {
+            SetStatus("The grid didn't send " + scope.shown + "'s profile.");
+            return;
+        }
+        SetStatus("");
+        bool own = id == s.AgentId;
+        var actions = new List<(string, Action)>();
+        if (own) actions.Add(("Edit profile…", scope.EditOwn));
+        else
+        {
+            actions.Add(("IM", scope.Im));
+            actions.Add(("Offer teleport", scope.OfferTeleport));
+            actions.Add(("Request teleport", scope.RequestTeleport));
+            actions.Add(("Pay…", scope.Pay));
+            // What someone wears can only be asked while they are in this region.
+            if (s.NearbyAvatars().Any(scope.IsHere)) actions.Add(("Outfit", scope.ShowOutfit));
+            actions.Add(s.IsFriend(id) ? ("End friendship", scope.EndFriendship) : ("Offer friendship", scope.OfferFriendship));
+        }
+        scope.w = new ProfileWindow(p, extra ?? new(), PictureAsync, scope.LoadPick, scope.Teleport, scope.OpenLink, actions,
+            own ? scope.EditPickAsync : null, own ? scope.DeletePickAsync : null);
+        scope.w.Closed += scope.OnClosed;
+        scope.w.Show(this);
+
+        // A picture is decoded off the UI thread; one that can't be had stays blank.
+        async Task<Avalonia.Media.Imaging.Bitmap?> PictureAsync(UUID texture) =>
+            await FetchTextureAsync(texture, CancellationToken.None) is { } data
+            && await Task.Run(new TextureDecode { data = data }.Decode) is { } picture
+                ? TextureViewWindow.ToBitmap(picture) : null;
+    }
+
     /// "Edit profile…": your own profile, fetched, edited in a dialog and saved.
     private async Task<bool> EditProfileAsync(Avatar av, Avalonia.Controls.Window? owner = null)
     {
@@ -518,7 +559,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     }
 
     /// Pays somebody, reviewed first in a dialog.
-    private async Task PayAsync(Avatar av, UUID who, string name, int amount, string reason)
+    private async Task PayAsync(Avatar av, UUID who, string name, int amount = 0, string reason = "")
     {
         if (av.Session is not { Online: true } s)
         {
@@ -568,7 +609,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         // it.
         if (t.Amount != 0)
         {
-            Sound(av, t.Amount > 0 ? SoundEvent.MoneyReceived : SoundEvent.MoneySent);
+            Sound(av, t.Amount > 0 ? SoundEvent.MoneyIn : SoundEvent.MoneyOut);
         }
 
         var who = t.OtherName.Length > 0 ? t.OtherName : "someone";

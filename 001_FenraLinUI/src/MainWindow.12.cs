@@ -24,7 +24,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         SetStatus("Starting a conference with " + string.Join(", ", friends.Select(f => f.Name)) + "…");
         // A null result means success; any other string is the grid's error and replaces the
         // success text in the status line.
-        string? error = await hub.StartConferenceAsync(friends.Select(f => (f.Id, f.Name)).ToList(), speakAndHear: true);
+        string? error = await hub.StartConferenceAsync(friends.Select(f => (f.Id, f.Name)).ToList());
         SetStatus(error ?? "Conference started: say hello in the chat window.");
         _active.Marked.Clear();
     }
@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         await Task.Delay(2500);
         // preserveLoadState keeps group contents that were already loaded, so the folders don't go
         // back to an unloaded state.
-        av.Groups.SetGroups(await s.LearnGroupsAsync(), preserveLoadState: true);
+        av.Groups.SetGroups(await s.LearnGroupsAsync(), true);
         RefreshAvatar(av);
         SetStatus("You left " + name + ".");
     }
@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             SetStatus("The grid didn't let you join " + g.Name + " (full of groups, not enough L$, or no longer open).");
             return false;
         }
-        av.Groups.SetGroups(await s.LearnGroupsAsync(), preserveLoadState: true);
+        av.Groups.SetGroups(await s.LearnGroupsAsync(), true);
         RefreshAvatar(av);
         SetStatus("You joined " + g.Name + ". It's in Groups now.");
         return true;
@@ -285,7 +285,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         { _active.Focus(); return; }
         _active.Focus();
         // objects: false makes this a resident block, not an object block.
-        s.Block(blockId, blockName, objects: false);
+        s.Block(blockId, blockName);
         SetStatus(blockName + " is blocked.");
     }
 
@@ -334,6 +334,25 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     }
 
     /// <summary>Saves the resident blocks (UUID, name) to a text file.</summary>
+    /// <summary>Blocks everyone in a file of the export's form: "UUID, name" lines, "#" lines being notes.</summary>
+    private async Task ImportBlockListAsync()
+    {
+        if (Cur is not { Session: { Online: true } s }) { SetStatus("Log in to import a block list (it's kept on the grid)."); return; }
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions { Title = "Import a block list", AllowMultiple = false });
+        string? path = files.FirstOrDefault()?.TryGetLocalPath();
+        if (path == null) return;
+        int added = 0;
+        foreach (var line in File.ReadAllLines(path))
+        {
+            var parts = line.Split(',', 2);
+            // Notes, lines without a key and those already blocked are passed over.
+            if (line.StartsWith('#') || !UUID.TryParse(parts[0].Trim(), out var id) || s.Blocked.Any(m => m.ID == id)) continue;
+            s.Block(id, parts.Length > 1 ? parts[1].Trim() : "");
+            added++;
+        }
+        SetStatus($"Blocked {added} avatar(s) from {path}.");
+    }
+
     private async Task ExportBlockListAsync()
     {
         if (Cur is not { Session: { Online: true } s }) { SetStatus("Log in to export the block list (it's kept on the grid)."); return; }

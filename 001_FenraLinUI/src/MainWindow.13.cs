@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         List<InvItem> topFirst;
         // The model is locked while the layers are copied into a list, so the dialog and the wear
         // call work on a fixed snapshot. Reversing the list puts the topmost layer first.
-        lock (av.Model) topFirst = WornLayers.Of(av.Model, type).Reverse().Select(l => l.Item2).ToList();
+        lock (av.Model) topFirst = Enumerable.Reverse(WornLayers.Of(av.Model, type)).Select(l => l.Item2).ToList();
         // One item on a layer has nothing to swap with, so no dialog is shown.
         if (topFirst.Count < 2)
         {
@@ -168,7 +168,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         {
             "Wear" => WearAction.Wear,
             "Add" => WearAction.Add,
-            "Take off" => WearAction.Remove,
+            "Take off" => WearAction.TakeOff,
             "Replace outfit" => WearAction.ReplaceOutfit,
             _ => null,
         };
@@ -266,7 +266,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var after = new RlvContext(s.Attachments(), null);
         WearPlan off;
         lock (av.Model)
-            off = RlvWear.PlanPicked(av.Model, s.Rlv, after, displaced.Select(d => d.Item2).ToList(), WearAction.Remove, 0);
+            off = RlvWear.PlanPicked(av.Model, s.Rlv, after, displaced.Select(d => d.Item2).ToList(), WearAction.TakeOff, 0);
         var done = off.IsEmpty ? "nothing taken off" : await s.ApplyWearAsync(off, av.Model);
         var refused = off.Refused.Count == 0 ? "" : " Held back: " + string.Join("; ", off.Refused.Take(3)) + ".";
         SetStatus($"{before} Replaced: {done}.{refused}");
@@ -279,15 +279,15 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var name = await s.NameAsync(r.OwnerId, r.OwnerIsGroup) ?? r.OwnerId.ToString();
         var what = $"{r.ObjectName} (owned by {name}) wants to open a web page";
         SetStatus(s.AvatarName + ": " + what + ": " + r.Url);
-        Sound(av, SoundEvent.Notification);
+        Sound(av, SoundEvent.WebLink);
         // The avatar name is added only when more than one avatar is online, so it is clear which
         // one the page is for.
         var lbl = _avatars.Count(a => a.Online) > 1 ? " (to " + NameOf(av) + ")" : "";
         _toasts.Show("Web page" + lbl, what + "." + (r.Message.Length > 0 ? " " + r.Message : ""), "Open…", () =>
         {
-            // The page is opened only if the avatar is still online when Open is clicked. The last
-            // argument keeps the toast for 60s.
-            if (av.Online) Remote.Open(r.Url);
+            // The page is offered (asked about, then opened) only if the avatar is still online
+            // when Open is clicked. The last argument keeps the toast for 60s.
+            if (av.Online) new WebLinkAsk { what = what, r = r, owner = this, av = av }.Ask();
         }, 60);
     }
 }

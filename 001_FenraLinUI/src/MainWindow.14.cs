@@ -60,7 +60,7 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
         var s = av.Session;
         if (s == null || !s.Online) return;
         SetStatus("Asking for " + name + "…");
-        var knownFolder = av.Groups.Folder.Folders.FirstOrDefault(f => f.GroupId == group);
+        var knownFolder = av.Groups.Folder.Folders.FirstOrDefault(f => GroupsSpace.PartOf(f)?.GroupId == group);
         var known = knownFolder == null ? null : GroupsSpace.PartOf(knownFolder);
         // If the grid sends no profile, the locally known group data is used. If neither exists,
         // the default Group has a zero ID, which the next check treats as "no details".
@@ -81,32 +81,15 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
             ? full.Powers : g.Powers;
         SetStatus("");
         var hub = av.Chat;
+        var scope = new GroupScope { group = group, owner = this, av = av, s = s, g = g, knownFolder = knownFolder, known = known, hub = hub, powers = powers };
         await new GroupInfoDialog(g, founder, member, titles,
                 hub?.GroupMode(group) ?? "quiet",
-            _ => s.NoticesAsync(group),
-            id => av.Groups.OpenNotice(group, id),
-            (allow, list) => s.SetGroupPrefs(group, allow, list),
-            email => s.SendGroupNotice(group, null,
-                "Member notice from " + av.Name,
-                "(via the chat notice button, sent to group)\n" + email),
-			() => DeleteGroupNoticesAsync(av, s, knownFolder),
+            scope.OpenLink, scope.WearTitle, scope.SetNotices, scope.SetChatMode, scope.Activate,
             member && (powers & (GroupPowers.Invite | GroupPowers.CreateRole | GroupPowers.DeleteRole
                     | GroupPowers.RoleProperties | GroupPowers.ChangeIdentity)) != 0
-                ? () => ManageGroupAsync(s, g, powers) : null,
-            member ? () => LeaveGroupAsync(av, s, g) : null,
-            member ? null : async () =>
-            {
-                // Tracking, the Notices folder and the model refresh all run only after the grid
-                // confirms the join. A false result keeps the dialog in its non-member state.
-                if (!await s.JoinGroup(group))
-                { SetStatus("Couldn't join " + g.Name + "."); return false; }
-                av.Groups.Track(group);
-                av.PutInNotices(group, g.Name);
-                await av.Groups.Livened(s, group, av.Model);
-                RefreshAvatar(av);
-                SetStatus("Joined " + g.Name + "." + JoinNote(av, group, s));
-                return true;
-            }).ShowAsync(this);
+                ? scope.ManageAsync : null,
+            member ? scope.LeaveAsync : null,
+            member ? null : scope.JoinAsync).ShowAsync(this);
         _active.Focus();
     }
 
@@ -120,7 +103,7 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
 		var names = string.Join(", ", friends.Select(f => f.Name));
 		var msg = await InputDialog.Ask(this, "Offer teleport",
 			$"Offer {names} a teleport to you in {s.RegionName}. Message:",
-			"Join me in " + s.RegionName + "!", multiline: false);
+			"Join me in " + s.RegionName + "!");
 		_active.Focus();
 		// A null result means the dialog was cancelled. An empty message is still sent.
 		if (msg == null)
@@ -138,7 +121,7 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
 		if (Cur is not { Session: { Online: true } s } av)
 			return;
 		// Item offers only; teleports, invitations and friendships are answered one at a time.
-		var items = offers.Where(o => !o.Answered && o.Kind is OfferKind.Task or OfferKind.Object or OfferKind.Scripts).ToList();
+		var items = offers.Where(o => !o.Answered && o.Kind is OfferKind.Inventory or OfferKind.ObjectInventory or OfferKind.NoticeAttachment).ToList();
 		if (items.Count == 0) {
 			SetStatus("F5 accepts inventory offers. Teleports, invitations and friendships are answered one at a time (F3).");
 			return;
@@ -194,7 +177,7 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
 		// A zero GroupId means the notice has no group, so no group name is shown.
 		var head = n.GroupId == UUID.Zero ? "Notice" + who : "Notice in " + n.GroupName + who;
 		_toasts.Show(head + ": " + n.Subject,
-			n.Body.Length > 240 ? n.Body[..240] + "…" : n.Body, hold: 25);
+			n.Body.Length > 240 ? n.Body[..240] + "…" : n.Body, seconds: 25);
 		WindowFlash.Flash(this);
 	}
 
@@ -298,6 +281,7 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
 		var src = RlvSpace.SourceOf(e);
 		if (src != null && av.Session is { } rs)
 		{
+			var names = new AccessListNames { rs = rs };
 			// Rules are split on ':' and '='. The second part is taken as a key when it parses as
 			// a UUID, so for example "sit:<uuid>=force" gives that uuid.
 			var ids = src.Rules
@@ -309,13 +293,12 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
 			if (ids.Count > 0 && rs.Online)
 			{
 				SetStatus($"Looking up {ids.Count} name(s)…");
-				// The names are fetched up front, presumably so the dialog can show them. The
-				// results are not used here.
-				await Task.WhenAll(ids.Select(key => rs.NameAsync(key)));
+				// The names are fetched up front, so the dialog can name the keys in the rules.
+				await Task.WhenAll(ids.Select(names.NameAsync));
 				SetStatus("");
 			}
 			await new LinesDialog("RLV: " + e.Name, src.Rules
-				.SelectMany(rule => new[] { ("Rule", rule) })
+				.SelectMany(names.RuleLines)
 				.Prepend(("Object", $"{e.Name} ({src.Id})"))
 				.Append(("", "F8 lets go of these (as if the object had been detached)."))
 				.ToList()).ShowAsync(this);
@@ -359,7 +342,7 @@ public sealed partial class MainWindow : Window, IMusicDesk, IAvatarHosts
 	/// <summary>Searches the grid's directories: the dialog asks what kind and for
 	/// what (3 letters at least), the results are kept as a search folder the panel
 	/// opens on, and the status line says how many were found and what the keys do.</summary>
-	private async Task GridSearchAsync(DirKind? kind)
+	private async Task GridSearchAsync(DirKind? kind = null)
 	{
 		if (Cur is not { Session: { Online: true } s } av)
 		{ SetStatus("Log in to search the grid (F2)."); return; }

@@ -6,7 +6,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
-using FenraLin.Core;
 using FenraLin.Data;
 using FenraLin.Hosting;
 using FenraLin.Media;
@@ -37,7 +36,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             List<DupGroup> dups = report.Groups;
             // Groups is non-null only for duplicate reports, which get the grouped view instead of
             // the flat list.
-            if (dups != null) _active.ShowDuplicates(report.EntriesTitle, dups);
+            if (dups != null) _active.ShowDuplicates(report.EntriesTitle, dups, []);
             else _active.ShowResults(report.Title, report.Entries.ToList(), "Report");
             SetStatus($"{report.Entries.Count:N0} {report.EntriesTitle}. The usual keys work on them; Esc returns.");
             return;
@@ -115,7 +114,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         string text = await InputDialog.Ask(this, "IM to " + im.ToName, "Sent when you next log in:", im.Text);
         if (text == null) return;
         // Blank text deletes the queued message instead of sending an empty one.
-        if (string.IsNullOrWhiteSpace(text)) av.Outbox.Remove(im);
+        if (string.IsNullOrWhiteSpace(text)) av.Outbox.Remove([im]);
         else av.Outbox.Edit(im, text.Trim());
         RefreshAvatar(av);
     }

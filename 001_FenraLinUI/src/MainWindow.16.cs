@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using LibreMetaverse;
-using FenraLin.Core;
 using FenraLin.Data;
 using FenraLin.Hosting;
 using FenraLin.Media;
@@ -46,7 +45,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 					// counts as handled when that entry is not virtual.
 					var focus = _active.Current;
 					if (focus is { IsVirtual: true })
-						OpenVirtualAsync(focus, anywhere: false);
+						OpenVirtualAsync(focus);
 					return true;
 				}
 
@@ -104,13 +103,13 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 				ContentCopyOutAsync(stampsOwner, stamps);
 				return true;
 
-			// Taking objects: F5 attaches them, F6 takes them without attaching.
+			// Taking objects: F5 takes a copy, F6 takes them.
 			case Vk.F5 when NearPicked() is { Count: > 0 } objects && Cur is { } viewerOwner:
-				ObjectTakeAsync(viewerOwner, objects, attach: true);
+				ObjectTakeAsync(viewerOwner, objects, copy: true);
 				return true;
 
 			case Vk.F6 when NearPicked() is { Count: > 0 } more && Cur is { } moreOwner:
-				ObjectTakeAsync(moreOwner, more, attach: false);
+				ObjectTakeAsync(moreOwner, more, copy: false);
 				return true;
 
 			// Placed after the nearby-object cases so F5/F6 on cleanup entries go back to the
@@ -213,7 +212,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 				return true;
 
 			case Vk.F8 when NearPicked() is { Count: > 0 } objectsToDeRez && Cur is { } loadedOwner:
-				ObjectRemoveAsync(loadedOwner, objectsToDeRez, toInventory: false);
+				ObjectRemoveAsync(loadedOwner, objectsToDeRez, giveBack: false);
 				return true;
 
 			case Vk.F8 when entries.Select(CleanupSpace.TagOf)

@@ -11,10 +11,8 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using LibreMetaverse;
 using FenraLin.Api;
-using FenraLin.Cache;
 using FenraLin.Data;
 using FenraLin.Hosting;
-using FenraLin.Keys;
 using FenraLin.Media;
 using FenraLin.Model;
 using FenraLin.Net;
@@ -81,14 +79,14 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             o.Kind switch
             {
                 OfferKind.Teleport when accept => $"Teleporting to {o.FromName}…",
-                OfferKind.Pay when accept => $"Teleport offer sent to {o.FromName}.",
-                OfferKind.Link when accept => $"Joining {o.FromName}…",
+                OfferKind.TeleportRequest when accept => $"Teleport offer sent to {o.FromName}.",
+                OfferKind.GroupInvite when accept => $"Joining {o.FromName}…",
                 OfferKind.Friendship when accept => $"You and {o.FromName} are friends.",
                 _ => accept ? $"Accepted \"{o.Message}\" into {(target is not null ? model.PathOf(target) : "your inventory")}." : "Declined.",
             }));
 
         // Read back the folder an accepted item landed in.
-        if (accept && target is not null && o.Kind is OfferKind.Inventory or OfferKind.TaskInventory or OfferKind.TaskInventorySilent)
+        if (accept && target is not null && o.Kind is OfferKind.Inventory or OfferKind.ObjectInventory or OfferKind.NoticeAttachment)
             await ReadBackAcceptedAsync(av, s, target.Id);
 
         // An inventory item asked for "here" is moved into the shown folder if the grid put it elsewhere.

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         }
         // Virtual entries are excluded, so /goto only reaches real inventory; a matched item opens
         // its parent folder with the item selected.
-        var (e, _, msg) = InvPick.Named(av.Model!, target, x => !x.IsVirtual, origin: Here);
+        var (e, _, msg) = InvPick.Named(av.Model!, target, x => !x.IsVirtual, here: Here);
         if (e == null) return msg;
         if (e is InvFolder f) _active.Navigate(f);
         else _active.Navigate(av.Model!.FindFolder(e.ParentId), e.Id);
@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             Target = UUID.Random().ToString(), TargetName = name,
             Name = name, Parent = parent.Id.ToString(), ParentName = av.Model!.PathOf(parent),
         };
-        await AddOpsAsync(op);
+        await AddOpsAsync([op]);
         // select the new folder by the id written on the op
         _active.Navigate(av.Model!.FindFolder(parent.Id) ?? parent, op.TargetId);
         return null;
@@ -85,12 +85,12 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 // a folder under one of its own descendants would detach that branch.
                 if (e is InvFolder mf && IsInside(f, mf)) return "A folder can't go inside itself.";
                 if (e.ParentId == f.Id) return $"\"{e.Name}\" is already in {model.PathOf(f)}.";
-                await AddOpsAsync(new MoveOp
+                await AddOpsAsync([new MoveOp
                 {
                     Target = e.Id.ToString(), TargetName = DisplayName(e), IsFolder = e.IsFolder,
                     OldParent = e.ParentId.ToString(), NewParent = f.Id.ToString(), NewParentName = model.PathOf(f),
                     ToTrash = model.Trash?.Id == f.Id,
-                });
+                }]);
                 return null;
             case "/copy":
                 if (InvRules.WhyNotCopyable(model, av.Queue!, e, f) is { } why5)
@@ -104,11 +104,11 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                     _active.Focus();
                     if (!ok) return "Nothing copied.";
                 }
-                await AddOpsAsync(new CopyOp
+                await AddOpsAsync([new CopyOp
                 {
                     Target = e.Id.ToString(), TargetName = DisplayName(e), IsFolder = e.IsFolder,
                     Dest = f.Id.ToString(), DestName = model.PathOf(f),
-                });
+                }]);
                 return null;
             default: // /link
                 // A link is made to the live item that LinkTarget resolves, which may differ from
@@ -116,11 +116,11 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 // carries that item's id and name.
                 var (live, off) = InvRules.LinkTarget(model, av.Queue!, e, f);
                 if (live is not { } t) return $"\"{e.Name}\" can't be linked there: {off}.";
-                await AddOpsAsync(new LinkOp
+                await AddOpsAsync([new LinkOp
                 {
                     Target = t.Id.ToString(), TargetName = DisplayName(t), IsFolder = t.IsFolder,
                     Dest = f.Id.ToString(), DestName = model.PathOf(f),
-                });
+                }]);
                 return null;
         }
     }
@@ -130,9 +130,9 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var why = InventoryNotReady("/delete", out var av);
         if (why != null) return why;
         if (rest.Trim().Length == 0) return "What? /delete <its name> moves it to Trash.";
-        var (e, _, msg) = InvPick.Named(av.Model!, rest, x => !x.IsVirtual, origin: Here);
+        var (e, _, msg) = InvPick.Named(av.Model!, rest, x => !x.IsVirtual, here: Here);
         if (e == null) return msg;
-        await DeleteAsync([e], confirm: true);
+        await DeleteAsync([e], ask: true);
         return null;
     }
 
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var ok = await MessageDialog.Confirm(this, "Undo", "Undo this change?\n\n" + last.Describe());
         _active.Focus();
         if (!ok) return "Nothing undone.";
-        await AddOpsAsync(op);
+        await AddOpsAsync([op]);
         return null;
     }
 

@@ -12,7 +12,6 @@ using FenraLin.Model;
 using FenraLin.Media;
 using FenraLin.Net;
 using FenraLin.Rlv;
-using FenraLin.Views;
 using System.Text.RegularExpressions;
 
 namespace FenraLin.UI;
@@ -67,7 +66,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             {
                 // WhyNoCopyOut reports through moves whether the copy takes the item out of the
                 // box; any refusal clears the key, and Move shows only when every item would move.
-                if (cs.WhyNoCopyOut(box, t.Content, ref moves) != null) copyable = false;
+                if (cs.WhyNoCopyOut(box, t.Content, out moves) != null) copyable = false;
                 else if (moves) moving++;
             }
             k[5] = !copyable ? "" : moving == tags.Count ? "Move" : "Copy";

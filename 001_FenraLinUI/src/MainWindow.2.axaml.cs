@@ -16,28 +16,28 @@ using FenraLin.Net;
 namespace FenraLin.UI;
 
 public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
-    private sealed partial class io {
-        internal void cmy()
+    private sealed partial class AvatarScope {
+        internal void RepaintAnimations()
         {
             // The handler outlives its session: after a relog the avatar holds a new session, and
             // anything raised by the old one must not repaint panes for the new one.
-            if (!object.ReferenceEquals(av.Session, s)) {
+            if (!object.ReferenceEquals(av.Session, session)) {
                 return;
             }
-            foreach (AnimationWindow a in ckg._animationWindows.Values) {
+            foreach (AnimationWindow a in owner._animationWindows.Values) {
                 a.Refresh();
             }
-            PaneControl[] array = new PaneControl[2] { ckg._left, ckg._right };
+            PaneControl[] array = new PaneControl[2] { owner._left, owner._right };
             foreach (PaneControl paneControl in array) {
                 // Only the side panes currently showing this avatar are redrawn; a pane bound to
                 // another avatar keeps its picture.
-                if (object.ReferenceEquals(ckg._paneAvatar.GetValueOrDefault(paneControl), av)) {
+                if (object.ReferenceEquals(owner._paneAvatar.GetValueOrDefault(paneControl), av)) {
                     paneControl.InvalidateVisual();
                 }
             }
         }
 
-        internal void cmz(string reason)
+        internal void OnDisconnected(string reason)
         {
             Dispatcher.UIThread.Post(async delegate
             {
@@ -47,170 +47,170 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
                 // Only an unplanned drop of the still-current session is handled here; sessions
                 // being closed on purpose, or already replaced by a relog, leave the avatar
                 // untouched.
-                if (object.ReferenceEquals(av.Session, s) && !ckg._endingOnPurpose.Contains(s)) {
-                    ckg.Sound(av, SoundEvent.Disconnected);
+                if (object.ReferenceEquals(av.Session, session) && !owner._endingOnPurpose.Contains(session)) {
+                    owner.Sound(av, SoundEvent.Disconnected);
                     // The session is detached before the save is awaited, so events arriving
                     // during the await see a different session and bail out.
                     av.Session = null;
-                    s.Abandon();
+                    session.Abandon();
                     // A failed local save must not stop the session from being ended; the failure
                     // is reported to the user through warnOnFailure and is otherwise ignored here.
                     try {
-                        await ckg.SaveLocalAsync(av, warnOnFailure: true);
+                        await owner.SaveLocalAsync(av, justDisconnected: true);
                     }
                     catch (Exception) {
                     }
-                    ckg.EndSession(av, s, "Offline (disconnected)");
+                    owner.EndSession(av, session, "Offline (disconnected)");
                 }
             });
         }
     }
 
-    private sealed class ip {
+    private sealed class GiveAsk {
         public UUID id;
         public string name;
         public string thing;
-        public io cna;
-        internal Task<string?> cnb()
+        public AvatarScope scope;
+        internal Task<string?> Give()
         {
-            return cna.ckg.GiveCommandAsync(cna.av, id, name, thing);
+            return scope.owner.GiveCommandAsync(scope.av, id, name, thing);
         }
     }
 
-    private sealed class iq {
+    private sealed class GridAlertPost {
         public string text;
-        public io cnc;
-        internal void cnd()
+        public AvatarScope scope;
+        internal void Run()
         {
-            if (object.ReferenceEquals(cnc.av.Session, cnc.s)) {
-                cnc.ckg.SetStatus(cnc.s.AvatarName + ": " + text);
-                cnc.ckg.Sound(cnc.av, SoundEvent.AlertModal);
+            if (object.ReferenceEquals(scope.av.Session, scope.session)) {
+                scope.owner.SetStatus(scope.session.AvatarName + ": " + text);
+                scope.owner.Sound(scope.av, SoundEvent.GridAlert);
                 // The quiet setting suppresses the toast but not the status line or the sound
                 // above.
-                if (!(cnc.ckg.Prefs.Notifications == "quiet")) {
+                if (!(scope.owner.Prefs.Notifications == "quiet")) {
                     // The recipient suffix only appears when more than one avatar is online, since
                     // with one there is no doubt whom the alert was for.
-                    string recipient = ((cnc.ckg._avatars.Count((Avatar a) => a.Online) > 1) ? (" (to " + cnc.ckg.NameOf(cnc.av) + ")") : "");
-                    cnc.ckg._toasts.Show("Second Life" + recipient, text, null, null, 60);
+                    string recipient = ((scope.owner._avatars.Count((Avatar a) => a.Online) > 1) ? (" (to " + scope.owner.NameOf(scope.av) + ")") : "");
+                    scope.owner._toasts.Show("Second Life" + recipient, text, null, null, 60);
                 }
             }
         }
     }
 
-    private sealed class ir {
+    private sealed class WebLinkPost {
         public WebLinkRequest r;
-        public io cne;
-        internal void cnf()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cne.ckg.OnWebLinkAsync(cne.av, cne.s, r);
+            scope.owner.OnWebLinkAsync(scope.av, scope.session, r);
         }
     }
 
-    private sealed class iu {
+    private sealed class MenuAnswer {
         public ScriptMenu m;
-        public io cng;
-        internal void cnh(int i, string label)
+        public AvatarScope scope;
+        internal void Answer(int i, string label)
         {
-            if (object.ReferenceEquals(cng.av.Session, cng.s)) {
-                cng.s.AnswerMenu(m, i, label);
+            if (object.ReferenceEquals(scope.av.Session, scope.session)) {
+                scope.session.AnswerMenu(m, i, label);
             }
         }
     }
 
-    private sealed class iv {
+    private sealed class PermissionAnswer {
         public ScriptPermissionAsk a;
-        public io cni;
-        internal void cnj(ScriptPermission granted)
+        public AvatarScope scope;
+        internal void Answer(ScriptPermission granted)
         {
-            if (object.ReferenceEquals(cni.av.Session, cni.s)) {
-                cni.s.AnswerPermissions(a, granted);
+            if (object.ReferenceEquals(scope.av.Session, scope.session)) {
+                scope.session.AnswerPermissions(a, granted);
             }
             // The status line is written even when the session has been replaced, so the user
             // still sees what was answered for the old session.
-            MainWindow window = cni.ckg;
-            window.SetStatus((string)$"{cni.s.AvatarName}: {a.ObjectName}: permissions {((granted == ScriptPermission.None) ? "refused" : "granted")}");
+            MainWindow window = scope.owner;
+            window.SetStatus((string)$"{scope.session.AvatarName}: {a.ObjectName}: permissions {((granted == ScriptPermission.None) ? "refused" : "granted")}");
         }
     }
 
-    private sealed class iw {
+    private sealed class ObjectTextPost {
         public string text;
-        public io cnk;
-        internal void cnl()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cnk.ckg.SetStatus(cnk.s.AvatarName + ": " + text);
+            scope.owner.SetStatus(scope.session.AvatarName + ": " + text);
         }
     }
 
-    private sealed class ix {
+    private sealed class AttachmentGonePost {
         public UUID item;
-        public io cnm;
-        internal void cnn()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cnm.ckg.DropCurrentOutfitLinkAsync(cnm.av, cnm.s, item);
+            scope.owner.DropCurrentOutfitLinkAsync(scope.av, scope.session, item);
         }
     }
 
-    private sealed class iy {
+    private sealed class SystemTextPost {
         public string text;
-        public io cno;
-        internal void cnp()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cno.ckg.SetStatus(cno.s.AvatarName + ": " + text);
+            scope.owner.SetStatus(scope.session.AvatarName + ": " + text);
         }
     }
 
-    private sealed class iz {
+    private sealed class ArrivalPost {
         public bool arrived;
-        public io cnq;
-        internal void cnr()
+        public AvatarScope scope;
+        internal void Run()
         {
-            if (object.ReferenceEquals(cnq.av.Session, cnq.s)) {
-                cnq.ckg.Sound(cnq.av, arrived ? SoundEvent.RadarArrived : SoundEvent.RadarLeft);
+            if (object.ReferenceEquals(scope.av.Session, scope.session)) {
+                scope.owner.Sound(scope.av, arrived ? SoundEvent.TeleportArrived : SoundEvent.TeleportFailed);
             }
         }
     }
 
-    private sealed class jb {
+    private sealed class AlertPost {
         public string text;
-        public io cnu;
-        internal void cnv()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cnu.ckg.SetStatus(cnu.ckg.NameOf(cnu.av) + ": " + text);
+            scope.owner.SetStatus(scope.owner.NameOf(scope.av) + ": " + text);
         }
     }
 
-    private sealed class jc {
+    private sealed class ChatShow {
         public Conversation conversation;
-        public io cnw;
-        internal void cnx()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cnw.hub.Show(conversation);
+            scope.hub.Show(conversation);
         }
     }
 
-    private sealed class jd {
+    private sealed class FriendPresencePost {
         public bool online;
         public UUID id;
         public string legacy;
-        public io cny;
+        public AvatarScope scope;
 
-        internal async void coa()
+        internal async void Run()
         {
-            if (!object.ReferenceEquals(cny.av.Session, cny.s)) {
+            if (!object.ReferenceEquals(scope.av.Session, scope.session)) {
                 return;
             }
-            cny.ckg.Sound(cny.av, online ? SoundEvent.FriendOnline : SoundEvent.FriendOffline);
+            scope.owner.Sound(scope.av, online ? SoundEvent.FriendOnline : SoundEvent.FriendOffline);
             // The notice mode is looked up per contact under the logged-in agent, falling back to
             // the global friend notice preference; "off" stops before any name lookup or chat
             // line.
-            string mode = ContactBook.For(cny.s.AgentId).NoticeMode(id, cny.ckg.Prefs.FriendNotices);
+            string mode = ContactBook.For(scope.session.AgentId).NoticeMode(id, scope.owner.Prefs.FriendNotices);
             if (mode == "off") {
                 return;
             }
             // An empty legacy name is resolved over the network; if that fails, the first 8
             // characters of the id stand in, so the notice never shows a blank name.
             if (legacy.Length == 0) {
-                string result = await cny.s.NameAsync(id);
+                string result = await scope.session.NameAsync(id);
                 legacy = result ?? id.ToString().Substring(0, 8);
             }
             string emote = (online ? "is online." : "is offline.");
@@ -218,94 +218,94 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
                 // The line is written as an emote from the friend into local chat, marked not from
                 // an agent and not audible, so it reads as a notice rather than something the
                 // friend said.
-                ChatLine ch = new ChatLine(DateTime.Now, "Local chat", UUID.Zero, id, legacy, emote, fromAgent: false, audible: false, ChatVolume.Say, emote: true, default(UUID));
-                ChatLog.Write(cny.s.AvatarName, ch);
-                cny.hub.Post(ch);
+                ChatLine ch = new ChatLine(DateTime.Now, "Local chat", UUID.Zero, id, legacy, emote, false, false, ChatVolume.Normal, true, default(UUID));
+                ChatLog.Write(scope.session.AvatarName, ch);
+                scope.hub.Post(ch);
             }
-            if ((mode == "both" || mode == "popup") && cny.ckg.Prefs.Notifications != "quiet") {
-                string shown = cny.s.Shown(id, legacy);
+            if ((mode == "both" || mode == "popup") && scope.owner.Prefs.Notifications != "quiet") {
+                string shown = scope.session.Shown(id, legacy);
                 // Only an online notice offers an IM button, since an offline friend cannot answer
                 // right away.
                 if (online) {
-                    cny.ckg._toasts.Show(shown + " " + emote + cny.ckg.ToWhom(cny.av), "", "IM", cob, 8);
+                    scope.owner._toasts.Show(shown + " " + emote + scope.owner.ToWhom(scope.av), "", "IM", OpenIm, 8);
                 } else {
-                    cny.ckg._toasts.Show(shown + " " + emote + cny.ckg.ToWhom(cny.av), "", null, null, 8);
+                    scope.owner._toasts.Show(shown + " " + emote + scope.owner.ToWhom(scope.av), "", null, null, 8);
                 }
             }
         }
 
-        internal void cob()
+        internal void OpenIm()
         {
-            cny.hub.OpenIm(id, legacy);
+            scope.hub.OpenIm(id, legacy);
         }
     }
 
-    private sealed class je {
+    private sealed class FriendshipEndedPost {
         public UUID id;
         public string name;
-        public io coc;
-        internal void cod()
+        public AvatarScope scope;
+        internal void Run()
         {
-            if (object.ReferenceEquals(coc.av.Session, coc.s)) {
-                FriendsSpace friends = coc.av.Friends;
+            if (object.ReferenceEquals(scope.av.Session, scope.session)) {
+                FriendsSpace friends = scope.av.Friends;
                 UUID id = this.id;
                 // An empty name falls back to the session's cached name, and then to an empty
                 // string, so the friends list always gets a non-null name.
-                string name = ((this.name.Length > 0) ? this.name : (coc.s.KnownName(this.id) ?? ""));
+                string name = ((this.name.Length > 0) ? this.name : (scope.session.KnownName(this.id) ?? ""));
                 FriendCache.Ended ended = friends.Ended(id, name);
-                coc.ckg.Sound(coc.av, SoundEvent.FriendshipEnded);
-                coc.ckg.FriendsEnded(coc.av, new List<string> { ended.Name }, again: false);
+                scope.owner.Sound(scope.av, SoundEvent.FriendshipEnded);
+                scope.owner.FriendsEnded(scope.av, new List<string> { ended.Name }, atLogin: false);
                 // Refreshing runs last, after the friend has been removed and the ended notice
                 // queued, so the list no longer shows them.
-                coc.clq();
+                scope.Refresh();
             }
         }
     }
 
-    private sealed class jf {
+    private sealed class RebakePost {
         public bool ok;
         public TimeSpan took;
         public string said;
-        public io coe;
-        internal void cof()
+        public AvatarScope scope;
+        internal void Run()
         {
-            if (object.ReferenceEquals(coe.av.Session, coe.s)) {
+            if (object.ReferenceEquals(scope.av.Session, scope.session)) {
                 // Seconds are rounded to whole numbers by the "0" format, so 2.6 s shows as "3s".
-                coe.ckg.SetStatus(ok ? ((string)$"{coe.ckg.NameOf(coe.av)}: rebaked ({took.TotalSeconds:0}s); others see the new look now.") : ((string)($"{coe.ckg.NameOf(coe.av)}: the rebake didn't go through ({took.TotalSeconds:0}s: {said}). Others may still see the old look; " + "wearing or taking anything off asks again.")));
+                scope.owner.SetStatus(ok ? ((string)$"{scope.owner.NameOf(scope.av)}: rebaked ({took.TotalSeconds:0}s); others see the new look now.") : ((string)($"{scope.owner.NameOf(scope.av)}: the rebake didn't go through ({took.TotalSeconds:0}s: {said}). Others may still see the old look; " + "wearing or taking anything off asks again.")));
             }
         }
     }
 
-    private sealed class jg {
+    private sealed class InfoPost {
         public string text;
-        public io cog;
-        internal void coh()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cog.ckg.SetStatus(cog.s.AvatarName + ": " + text);
+            scope.owner.SetStatus(scope.session.AvatarName + ": " + text);
         }
     }
 
-    private sealed class jh {
+    private sealed class MoneyPost {
         public MoneyTransaction t;
-        public io coi;
-        internal void coj()
+        public AvatarScope scope;
+        internal void Run()
         {
-            coi.ckg.OnMoney(coi.av, coi.s, t);
+            scope.owner.OnMoney(scope.av, scope.session, t);
         }
     }
 
-    private sealed class ji {
+    private sealed class GroupNoticePost {
         public GroupNoticeInfo n;
-        public io cok;
-        internal void com()
+        public AvatarScope scope;
+        internal void Run()
         {
-            cok.ckg.OnGroupNotice(cok.av, n);
+            scope.owner.OnGroupNotice(scope.av, n);
         }
     }
 
-    private sealed class jm {
+    private sealed class GestureNames {
         public Avatar av;
-        internal string cow(UUID id)
+        internal string AssetName(UUID id)
         {
             string text = Gestures.BuiltInName(id);
             if (text != null) {
@@ -319,83 +319,83 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
         }
     }
 
-    private sealed class jq {
+    private sealed class RadarScope {
         public IReadOnlyList<RadarChange> changes;
-        public MainWindow cpb;
+        public MainWindow owner;
         public Avatar av;
-        public Func<RadarRange, bool, bool>? cpc;
-        internal bool cpd(RadarRange r, bool arrived)
+        public Func<RadarRange, bool, bool>? popupWanted;
+        internal bool HasChange(RadarRange r, bool arrived)
         {
             // True when any change in this batch matches both the range and the direction, so one
             // popup covers several residents arriving at once.
             return changes.Any((RadarChange c) => c.Range == r && c.Arrived == arrived);
         }
 
-        internal bool cpe(RadarRange r, bool a)
+        internal bool WantsPopup(RadarRange r, bool a)
         {
-            string text = cpb.Prefs.RadarMode(r, a);
+            string text = owner.Prefs.RadarMode(r, a);
             // Radar popups show for "both" and "popup"; other modes, such as chat only, return
             // false.
             return text == "both" || text == "popup";
         }
     }
 
-    private sealed class js {
+    private sealed class RadarIm {
         public UUID id;
         public string legacy;
         public string who;
-        public jq cpg;
-        internal void cph()
+        public RadarScope radar;
+        internal void OpenIm()
         {
             // When no legacy name is known, the displayed name is used as the IM title.
-            cpg.av.Chat?.OpenIm(id, legacy ?? who);
+            radar.av.Chat?.OpenIm(id, legacy ?? who);
         }
     }
 
-    private sealed class jv {
+    private sealed class RlvForceScope {
         public string option;
-        public MainWindow cpm;
+        public MainWindow owner;
         public string objectName;
         public Avatar av;
-        internal bool cpn(GroupPart p)
+        internal bool IsNamedGroup(GroupPart p)
         {
             return p.GroupName.Equals(option, StringComparison.OrdinalIgnoreCase);
         }
 
-        internal void cpo()
+        internal void SayWearingOff()
         {
-            cpm.SetStatus((string)$"RLV: {objectName} asked to change what {cpm.NameOf(av)} wears; wearing is off for this avatar (Preferences → RLV).");
+            owner.SetStatus((string)$"RLV: {objectName} asked to change what {owner.NameOf(av)} wears; wearing is off for this avatar (Preferences → RLV).");
         }
     }
 
-    private sealed class jw {
+    private sealed class RlvGroupScope {
         public UUID id;
         public string name;
-        public jv cpp;
-        internal bool cpq(GroupPart p)
+        public RlvForceScope rlv;
+        internal bool IsGroup(GroupPart p)
         {
             return p.GroupId == id;
         }
 
-        internal void cpr()
+        internal void SayGroupChanged()
         {
-            MainWindow window = cpp.cpm;
-            window.SetStatus((string)$"RLV: {cpp.objectName} changed {cpp.cpm.NameOf(cpp.av)}'s group tag to {((id == LibreMetaverse.UUID.Zero) ? "none" : name)}.");
+            MainWindow window = rlv.owner;
+            window.SetStatus((string)$"RLV: {rlv.objectName} changed {rlv.owner.NameOf(rlv.av)}'s group tag to {((id == LibreMetaverse.UUID.Zero) ? "none" : name)}.");
         }
     }
 
-    private sealed class ka {
-        public MainWindow cpx;
+    private sealed class LinkOpener {
+        public MainWindow owner;
         public Avatar av;
-        internal Task cpy(string url)
+        internal Task OpenLink(string url)
         {
-            return cpx.OpenLinkAsync(av, url);
+            return owner.OpenLinkAsync(av, url);
         }
     }
 
-    private sealed class kb {
+    private sealed class FriendNameCheck {
         public SlSession s;
-        internal bool cpz(FriendInfo f)
+        internal bool IsUnnamed(FriendInfo f)
         {
             if (f.Name.Length == 0) {
                 // A nameless friend counts as still unresolved only when the session has no cached
@@ -406,12 +406,12 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
         }
     }
 
-    private sealed class kd {
+    private sealed class OutfitScope {
         public SlSession s;
         public UUID id;
-        public MainWindow cqc;
+        public MainWindow owner;
 
-        internal async Task cqd(OutfitOf of)
+        internal async Task LoadCreatorNamesAsync(OutfitOf of)
         {
             // The zero id marks a worn thing with no known creator and is skipped; duplicates are
             // dropped so each creator is asked for only once.
@@ -423,29 +423,29 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
             }
         }
 
-        internal string cqe(WornThing w)
+        internal string TouchWorn(WornThing w)
         {
             return s.TouchWorn(id, w);
         }
 
-        internal async Task<(OutfitOf, Func<UUID, string>)> cqf()
+        internal async Task<(OutfitOf, Func<UUID, string>)> RefetchAsync()
         {
             // forceFresh skips any cached outfit, so reopening the window shows what is worn now.
-            OutfitOf outfit = await s.OutfitAsync(id, default(System.Threading.CancellationToken), forceFresh: true);
-            await cqd(outfit);
+            OutfitOf outfit = await s.OutfitAsync(id, default(System.Threading.CancellationToken), again: true);
+            await LoadCreatorNamesAsync(outfit);
             return (outfit, s.CreatorName);
         }
 
-        internal void cqg(object? a, EventArgs b)
+        internal void OnClosed(object? a, EventArgs b)
         {
             // Focus returns to the main window's active input when the outfit window is closed.
-            cqc.Activate();
-            cqc._active.Focus();
+            owner.Activate();
+            owner._active.Focus();
         }
     }
 
-    private sealed partial class ke {
-        public MainWindow cqh;
+    private sealed partial class ProfileScope {
+        public MainWindow owner;
         public Avatar av;
         public ProfileWindow w;
         public UUID id;
@@ -454,34 +454,34 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
         public string shown;
         public SlSession s;
 
-        internal void cqk()
+        internal void Im()
         {
             av.Chat?.OpenIm(id, shown);
         }
 
-        internal void cql()
+        internal void OfferTeleport()
         {
             // The target is marked online without a check, since the offer comes straight from
             // their open profile.
-            cqh.OfferTeleportAsync(new List<FriendTag> { new FriendTag(id, shown, Online: true, Ambiguous: false) });
+            owner.OfferTeleportAsync(new List<FriendTag> { new FriendTag(id, shown, Online: true, Former: false) });
         }
 
-        internal void cqm()
+        internal void RequestTeleport()
         {
-            cqh.RequestTeleportAsync(av, id, shown);
+            owner.RequestTeleportAsync(av, id, shown);
         }
 
-        internal void cqn()
+        internal void Pay()
         {
-            cqh.PayAsync(av, id, shown);
+            owner.PayAsync(av, id, shown);
         }
 
-        internal void cqo()
+        internal void EditOwn()
         {
-            cqj();
+            EditProfile();
         }
 
-        internal bool cqp(NearbyAvatar n)
+        internal bool IsHere(NearbyAvatar n)
         {
             if (n.Id == id) {
                 // Counts only when this resident is in the nearby list and currently here, not
@@ -491,40 +491,40 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
             return false;
         }
 
-        internal void cqq()
+        internal void ShowOutfit()
         {
-            cqh.ShowOutfitAsync(av, id, shown);
+            owner.ShowOutfitAsync(av, id, shown);
         }
 
-        internal void cqr()
+        internal void EndFriendship()
         {
             // Ending a friendship needs no online state, so the tag is marked offline.
-            cqh.EndFriendshipAsync(av, new List<FriendTag> { new FriendTag(id, shown, Online: false, Ambiguous: false) });
+            owner.EndFriendshipAsync(av, new List<FriendTag> { new FriendTag(id, shown, Online: false, Former: false) });
         }
 
-        internal void cqs()
+        internal void OfferFriendship()
         {
-            cqh.OfferFriendshipAsync(av, id, shown);
+            owner.OfferFriendshipAsync(av, id, shown);
         }
 
-        internal void cqu()
+        internal void Reopen()
         {
-            cqh.ShowProfileAsync(av, id, name, extra);
+            owner.ShowProfileAsync(av, id, name, extra);
         }
 
-        internal Task<PickInfo> cqv(UUID who, UUID pick)
+        internal Task<PickInfo> LoadPick(UUID who, UUID pick)
         {
             return s.PickAsync(who, pick);
         }
 
-        internal Task cqw(Slurl to, string label)
+        internal Task Teleport(Slurl to, string label)
         {
-            return cqh.TeleportAsync(av, to, label);
+            return owner.TeleportAsync(av, to, label);
         }
 
-        internal Task cqx(string url)
+        internal Task OpenLink(string url)
         {
-            return cqh.OpenLinkAsync(av, url);
+            return owner.OpenLinkAsync(av, url);
         }
     }
 }

@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         ContentsOf target = null;
         var near = NearbySpace.TagOf(e);
         if (near != null)
-            target = new ContentsOf(near.Object.Id, near.Object.LocalId, near.Object.Name, near.Object.Flags);
+            target = new ContentsOf(near.Object.Id, near.Object.LocalId, near.Object.Name, near.Object.Flags, false);
         else if (WearingSpace.TagOf(e) is WornTag wt && (wt.Kind is "Object" or "HUD" or "Temp")
                && (wt.Item != null || wt.Key != UUID.Zero))
         {
@@ -183,8 +183,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         {
             SetStatus($"Reading \"{it.Name}\" inside {t.Box.Object.Name}…");
             var r = await s.ReadObjectTextAsync(t.Box.Object, t.Content);
-            if (r.text == null) { SetStatus($"Couldn't read \"{it.Name}\": {r.problem}."); return; }
-            text = r.text;
+            if (r.Text == null) { SetStatus($"Couldn't read \"{it.Name}\": {r.Why}."); return; }
+            text = r.Text;
             if (it.Type == "notecard" && it.AssetId != UUID.Zero) TextCache.Put(it.AssetId, text, null);
             source = "read from inside the object";
             SetStatus("Read \"" + it.Name + "\".");
@@ -199,6 +199,21 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var win = new TextViewWindow(it.Name, "inside " + t.Box.Object.Name, text, source, it.Type == "lsltext",
             () => ContentDetailsAsync(av, t), canSave);
         await win.ShowDialog(this);
+        _active.Focus();
+    }
+    /// <summary>Details of one content line: what it is, what it is inside, who made it and what the next owner may do.</summary>
+    private async Task ContentDetailsAsync(Avatar av, ContentTag t)
+    {
+        var it = t.Content.Item;
+        var lines = new List<(string, string)> { ("Name", it.Name), ("Inside", t.Box.Object.Name), ("Type", TypeNames.Label(it.Type)) };
+        if (it.Desc.Length > 0) lines.Add(("Description", it.Desc));
+        // The creator is named only while online; offline the key is all there is.
+        if (it.CreatorId != UUID.Zero)
+            lines.Add(("Creator", av.Session is { Online: true } s ? await s.NameAsync(it.CreatorId) ?? it.CreatorId.ToString() : it.CreatorId.ToString()));
+        if (t.Content.Running is { } running) lines.Add(("Script", (running ? "running" : "not running") + (t.Content.Mono ? ", Mono" : ", LSL2")));
+        lines.Add(("You may", PermsText(it.OwnerMask)));
+        lines.Add(("Next owner", PermsText(it.NextOwnerMask)));
+        await new LinesDialog(it.Name, lines).ShowAsync(this);
         _active.Focus();
     }
     /// <summary>"Properties" on content lines: changes them in a dialog and says what changed.</summary>

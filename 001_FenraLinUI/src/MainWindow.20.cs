@@ -17,7 +17,6 @@ using FenraLin.Media;
 using FenraLin.Model;
 using FenraLin.Net;
 using FenraLin.Ops;
-using FenraLin.ViewModel;
 
 namespace FenraLin.UI
 {
@@ -189,11 +188,15 @@ namespace FenraLin.UI
             _active.Marked.Clear();
             InvFolder trash = av.Model.Trash;
             string why = s.DerezObjects(can,
-                giveBack ? Derez.ReturnToOwner : Derez.ToTrash,
+                giveBack ? Derez.ReturnToOwner : Derez.Trash,
                 giveBack ? LibreMetaverse.UUID.Zero : trash?.Id ?? LibreMetaverse.UUID.Zero);
             SetStatus(why != null ? "Not done: " + why + "."
                 : (giveBack ? "Returning " : "Deleting ") + names + (giveBack ? "; the region says if it may not." : "."));
         }
+
+        /// <summary>A resident named for the details list; while RLV hides names, only that it is hidden.</summary>
+        static async Task<string> Who(SlSession s, LibreMetaverse.UUID id, bool hidden) =>
+            hidden ? "(hidden by RLV)" : await s.NameAsync(id) is { } name ? s.Shown(id, name) : id.ToString();
 
         // Details and actions: who owns it, who made it, its description, its price; the
         // gestures that mean something to it (touch, sit, pay, buy).
@@ -217,13 +220,13 @@ namespace FenraLin.UI
             if (f?.Description is { Length: > 0 } desc) lines.Add(("Description", desc));
             if (f != null)
             {
-                lines.Add(("Owner", f.GroupOwned ? (s.GroupName(f.GroupId) ?? f.GroupId.ToString()) + " (group)" : await Who(s.GridClient, f.OwnerId, namesHidden)));
-                if (f.CreatorId != LibreMetaverse.UUID.Zero) lines.Add(("Creator", await Who(s.GridClient, f.CreatorId, namesHidden)));
+                lines.Add(("Owner", f.GroupOwned ? (s.GroupName(f.GroupId) ?? f.GroupId.ToString()) + " (group)" : await Who(s, f.OwnerId, namesHidden)));
+                if (f.CreatorId != LibreMetaverse.UUID.Zero) lines.Add(("Creator", await Who(s, f.CreatorId, namesHidden)));
                 if (!f.GroupOwned && f.GroupId != LibreMetaverse.UUID.Zero) lines.Add(("Group", s.GroupName(f.GroupId) ?? f.GroupId.ToString()));
                 // Dates within the first year of DateTime are treated as unset and left out.
                 if (f.Created > DateTime.MinValue.AddYears(1)) lines.Add(("Made", f.Created.ToLocalTime().ToString("yyyy-MM-dd")));
                 if (f.ForSale) lines.Add(("For sale", MoneyText.Format(f.SalePrice) + ", " + (f.SaleType == LibreMetaverse.SaleType.Original ? "the original" : f.SaleType == LibreMetaverse.SaleType.Copy ? "a copy" : "its contents")));
-                lines.Add(("Next owner", NextOwnerText(f.NextOwnerMask)));
+                lines.Add(("Next owner", PermsText(f.NextOwnerMask)));
             }
             lines.Add(("Where", $"{NearbySpace.Distance(o.Distance)} away, at {o.Position.X:0}, {o.Position.Y:0}, {o.Position.Z:0}"));
             var things = new List<string>();

@@ -66,29 +66,29 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     void AddWorldCommands(CommandList l)
     {
         void Add(string name, string about, Func<CommandCall, Task<string>> run, string args, params string[] aliases)
-            => l.Add(name, about, run, args, aliases);
+            => l.Add(new Command { Name = name, Aliases = aliases, Usage = args, Subject = "World", Help = about, Run = run });
 
         Add("/touch", "touch a nearby object by its name (the nearest, when several share it)",
-            c => OnObjectAsync(c.Args, "/touch", (a, o, _) => SendTouchAsync(a, o)), "object");
+            c => OnObjectAsync(c.Rest, "/touch", (a, o, _) => { ObjectTouch(o); return Task.CompletedTask; }), "object");
         Add("/sit", "sit on a nearby object by its name",
-            c => OnObjectAsync(c.Args, "/sit", (a, o, _) => ObjectSitAsync(a, o)), "object");
+            c => OnObjectAsync(c.Rest, "/sit", (a, o, _) => ObjectSitAsync(a, o)), "object");
         // Reply() with no text gives a null result, the same as RunSilently, which is what the
         // other commands return once they have acted.
-        Add("/stand", "stand up", _ => { StandUp(Cur); return Reply(); }, "");
+        Add("/stand", "stand up", _ => { StandUp(); return Reply(); }, "");
         Add("/buy", "buy a nearby object that's for sale, by its name (asks first)",
-            c => OnObjectAsync(c.Args, "/buy", ObjectBuyAsync), "object");
+            c => OnObjectAsync(c.Rest, "/buy", ObjectBuyAsync), "object");
         Add("/gesture", "run one of your active gestures by its name (or trigger); alone, lists them",
-            c => GestureCommandAsync(c.Args), "[name]");
+            c => GestureCommandAsync(c.Rest), "[name]");
         Add("/accept", "accept the newest teleport offer (or request), or the one from someone by name (asks first)",
-            c => TeleportOfferAsync(c.Args, true), "[name]");
+            c => TeleportOfferAsync(c.Rest, true), "[name]");
         Add("/decline", "decline the newest teleport offer (or request), or the one from someone by name",
-            c => TeleportOfferAsync(c.Args, false), "[name]");
-        Add("/home", "teleport home (asks first, as Ctrl+H)", _ => RunSilently(HomeAsync), "");
+            c => TeleportOfferAsync(c.Rest, false), "[name]");
+        Add("/home", "teleport home (asks first, as Ctrl+H)", _ => RunSilently(GoHomeAsync), "");
         Add("/sethome", "make where you stand your home (asks first)", _ => RunSilently(SetHomeAsync), "");
         Add("/landmark", "a landmark for where you are, in Landmarks", _ => RunSilently(async () =>
         {
             var w = Cur;
-            if( w?.Session is { Online: true } s ) await s.SaveLandmarkAsync();
+            if( w?.Session is { Online: true } ) await LandmarkHereAsync();
         }), "");
     }
 
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var av = Cur;
         if( av?.Session is not { Online: true } s ) return word + " needs this panel's avatar online (F2 logs in).";
         var waiting = av.Inbox.Offers
-            .Where(o => !o.Answered && o.Kind is OfferKind.TeleportOffer or OfferKind.TeleportRequest)
+            .Where(o => !o.Answered && o.Kind is OfferKind.Teleport or OfferKind.TeleportRequest)
             .ToList();
         if( waiting.Count == 0 ) return "No teleport offers or requests are waiting (the Inbox has any other offers).";
         var who = rest.Trim();
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             return $"Several fit \"{who}\": {string.Join(", ", fits.Select(o => o.FromName).Distinct())}. Type more of the name.";
         // MaxBy takes the newest; fits always holds at least one entry by this point.
         var offer = fits.MaxBy(o => o.Received);
-        bool comeToThem = offer.Kind == OfferKind.TeleportOffer;
+        bool comeToThem = offer.Kind == OfferKind.Teleport;
         if( accept )
         {
             // The tplure restriction only gates going to someone, so answering their request by
@@ -348,7 +348,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         }
     }
 
-    MenuItem Item(string header, string gesture, Action act, Func<bool> enabled = null)
+    MenuItem MenuEntry(string header, string gesture, Action act, Func<bool> enabled = null)
     {
         var mi = new MenuItem
         {
@@ -368,7 +368,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         return mi;
     }
 
-    internal static UUID? ParseId(string s)
+    internal static UUID? ParseAgent(string s)
     {
         // The zero id counts as no id, just like text that doesn't parse.
         if( !UUID.TryParse(s, out var id) || id == UUID.Zero ) return null;
@@ -429,5 +429,4 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         return null;
     }
 
-    private sealed partial record LoginRequest(string Username, string Password, string Start, bool Remember, bool TypedNewPassword);
 }

@@ -32,18 +32,34 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 {
     private sealed partial class DuplicateScan
     {
+        public MainWindow owner;
+
+        public HashSet<UUID> worn;
+
+        public HashSet<UUID> linked;
+
+        public InventoryModel model;
+
+        public DupMode mode;
+
+        public Func<InvEntry, bool> include;
+
+        public string typeName;
+
+        public LeaveOut leaveOut;
+
         internal bool IsPinned(InvEntry e)
         {
             // An entry is pinned when it cannot be moved (WhyNotMovable gives a reason), when it
             // is itself a link target, or when it is a folder holding any linked item anywhere
             // below it. Moving such a folder would carry the linked item along with it.
-            if (cgl.WhyNotMovable(e, worn) == null && !linked.Contains(e.Id))
+            if (owner.WhyNotMovable(e, worn) == null && !linked.Contains(e.Id))
             {
                 if (e is InvFolder a)
                 {
                     // This walks the whole subtree, so the cost grows with folder depth and size.
                     // An empty folder is never pinned by this rule.
-                    return Enumerable.Any(Descendants(a), (InvItem i) => linked.Contains(i.Id));
+                    return Enumerable.Any(InvRules.Descendants(a), (InvItem i) => linked.Contains(i.Id));
                 }
                 return false;
             }
@@ -64,7 +80,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             {
                 // IsPinned is passed in as the predicate, so the duplicate finder never offers a
                 // pinned entry as one that is free to move.
-                return Duplicates.Find(model, mode, cgm, typeName, IsPinned, leaveOut);
+                return Duplicates.Find(model, mode, include, typeName, IsPinned, leaveOut);
             }
         }
 
@@ -139,7 +155,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
         {
         }
 
-        internal void Add(string name, string subject, string help, Func<CommandCall, Task<string>> run, string usage = "", string[] aliases = null)
+        internal void Add(string name, string subject, string help, Func<CommandCall, Task<string>> run, string usage = "", params string[] aliases)
         {
             // Every command added through this helper is marked Offline, so it is available
             // without an avatar signed in.
@@ -160,10 +176,10 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             // Both panels must show an avatar, otherwise the swap is refused with a message.
             if (owner._paneAvatar.GetValueOrDefault(owner._left) == null || owner._paneAvatar.GetValueOrDefault(owner._right) == null)
             {
-                return MainWindow.agk("Swapping needs an avatar in each panel.");
+                return MainWindow.Answer("Swapping needs an avatar in each panel.");
             }
             owner.SwapPanes();
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
 
         internal Task<string> SortCommand(CommandCall x)
@@ -188,10 +204,10 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             }
             else
             {
-                return MainWindow.agk("Sorted by " + owner._active.Sort.ToString().ToLowerInvariant() + ". /sort name, /sort type or /sort date.");
+                return MainWindow.Answer("Sorted by " + owner._active.Sort.ToString().ToLowerInvariant() + ". /sort name, /sort type or /sort date.");
             }
             owner._active.Sort = value;
-            return MainWindow.agk("Sorted by " + value.ToString().ToLowerInvariant() + ".");
+            return MainWindow.Answer("Sorted by " + value.ToString().ToLowerInvariant() + ".");
         }
 
         internal Task<string> ThumbsCommand(CommandCall x)
@@ -210,29 +226,29 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             {
                 owner.ToggleThumbs(owner._active);
             }
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
 
         internal Task<string> HomeCommand(CommandCall a)
         {
             // Navigating to null returns the active panel to its starting folder.
             owner._active.Navigate(null);
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
 
         internal Task<string> CacheCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.OpenCache);
+            return MainWindow.RunQuietly(owner.OpenCache);
         }
 
         internal Task<string> DuplicatesCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.ShowDuplicatesAsync);
+            return MainWindow.RunQuietly(owner.ShowDuplicatesAsync);
         }
 
         internal Task<string> PendingCommand(CommandCall a)
         {
-            return MainWindow.agl(showPending ?? (showPending = ShowPending));
+            return MainWindow.RunQuietly(showPending ?? (showPending = ShowPending));
         }
 
         internal Task ShowPending()
@@ -242,40 +258,40 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> UndoCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.UndoAsync);
+            return MainWindow.RunQuietly(owner.UndoAsync);
         }
 
         internal Task<string> RefreshCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.RefreshAsync);
+            return MainWindow.RunQuietly(owner.RefreshAsync);
         }
 
         internal Task<string> ChatCommand(CommandCall a)
         {
             owner.ShowChat();
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
 
         internal Task<string> MessagesCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.ShowMessagesAsync);
+            return MainWindow.RunQuietly(owner.ShowMessagesAsync);
         }
 
         internal Task<string> RegionCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.ShowRegionAsync);
+            return MainWindow.RunQuietly(owner.ShowRegionAsync);
         }
 
         internal Task<string> LandCommand(CommandCall a)
         {
             owner.AboutLand();
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
 
         internal Task<string> MusicCommand(CommandCall a)
         {
             owner.ShowMusicWindow();
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
 
         internal Task<string> GridCommand(CommandCall x)
@@ -286,7 +302,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             {
                 owner._lastGridText = x.Rest.Trim();
             }
-            return MainWindow.agl(gridSearch ?? (gridSearch = GridSearch));
+            return MainWindow.RunQuietly(gridSearch ?? (gridSearch = GridSearch));
         }
 
         internal Task GridSearch()
@@ -296,12 +312,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> AvatarsCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.AvatarsAsync);
+            return MainWindow.RunQuietly(owner.AvatarsAsync);
         }
 
         internal Task<string> PreferencesCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.PreferencesAsync);
+            return MainWindow.RunQuietly(owner.PreferencesAsync);
         }
 
         internal Task<string> SetCommand(CommandCall x)
@@ -311,7 +327,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> HelpCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.ShowHelp);
+            return MainWindow.RunQuietly(owner.ShowHelp);
         }
 
         internal Task<string> LoginCommand(CommandCall x)
@@ -326,12 +342,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> AboutCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.ShowAboutAsync);
+            return MainWindow.RunQuietly(owner.ShowAboutAsync);
         }
 
         internal Task<string> UpdatesCommand(CommandCall a)
         {
-            return MainWindow.agl(checkUpdates ?? (checkUpdates = CheckUpdates));
+            return MainWindow.RunQuietly(checkUpdates ?? (checkUpdates = CheckUpdates));
         }
 
         internal Task CheckUpdates()
@@ -341,12 +357,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> WebsiteCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.OpenWebsiteAsync);
+            return MainWindow.RunQuietly(owner.OpenWebsiteAsync);
         }
 
         internal Task<string> CommunityCommand(CommandCall a)
         {
-            return MainWindow.agl(openCommunity ?? (openCommunity = OpenCommunity));
+            return MainWindow.RunQuietly(openCommunity ?? (openCommunity = OpenCommunity));
         }
 
         internal Task OpenCommunity()
@@ -356,7 +372,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> ReportCommand(CommandCall a)
         {
-            return MainWindow.agl(owner.ReportProblemAsync);
+            return MainWindow.RunQuietly(owner.ReportProblemAsync);
         }
 
         internal Task<string> QuitCommand(CommandCall a)
@@ -364,7 +380,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             // Close is posted rather than called, so the window closes after this command has
             // returned its result.
             Dispatcher.UIThread.Post(owner.Close);
-            return MainWindow.agk(null);
+            return MainWindow.Answer(null);
         }
     }
 
@@ -599,12 +615,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> AskAsync(UUID id, string name, string thing)
         {
-            ip cl = new ip();
-            cl.cna = this;
+            GiveAsk cl = new GiveAsk();
+            cl.scope = this;
             cl.id = id;
             cl.name = name;
             cl.thing = thing;
-            return Dispatcher.UIThread.InvokeAsync(cl.cnb);
+            return Dispatcher.UIThread.InvokeAsync(cl.Give);
         }
 
         internal Task OpenLink(string url)
@@ -624,10 +640,10 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void PostAlert(string text)
         {
-            jb cl = new jb();
-            cl.cnu = this;
+            AlertPost cl = new AlertPost();
+            cl.scope = this;
             cl.text = text;
-            Dispatcher.UIThread.Post(cl.cnv);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void Notify(string title, string text, Conversation conversation)
@@ -667,12 +683,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void OnFriendOnline(UUID id, string legacy, bool online)
         {
-            jd cl = new jd();
-            cl.cny = this;
+            FriendPresencePost cl = new FriendPresencePost();
+            cl.scope = this;
             cl.online = online;
             cl.id = id;
             cl.legacy = legacy;
-            Dispatcher.UIThread.Post(cl.coa);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnChatLine(ChatLine line)
@@ -704,7 +720,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             // example one that arrives before the server has sent friends, does not use up the
             // flag. This lets the friend cache tell a real first load apart from later changes
             // when it reports ended friendships.
-            bool newSnapshot = !friendsChecked && session.Friends.Count > 0;
+            bool newSnapshot = !friendsChecked && session.Friends.Any();
             if (newSnapshot)
             {
                 friendsChecked = true;
@@ -713,12 +729,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             if (list.Count > 0)
             {
                 // Only the names of friendships that ended are passed on to FriendsEnded.
-                owner.FriendsEnded(av, list.Select((FriendCache.Ended e) => e.Name).ToList());
+                owner.FriendsEnded(av, list.Select((FriendCache.Ended e) => e.Name).ToList(), newSnapshot);
             }
             owner.RefreshAvatar(av);
             // Names are resolved after the refresh, so the list first appears with the names
             // already known and fills in as more arrive.
-            owner.NameFriendsAsync(av, session);
+            owner.RefreshFriendNamesAsync(session, av);
         }
 
         internal void OnFriends()
@@ -728,11 +744,11 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void OnName(UUID id, string name)
         {
-            je cl = new je();
-            cl.coc = this;
+            FriendshipEndedPost cl = new FriendshipEndedPost();
+            cl.scope = this;
             cl.id = id;
             cl.name = name;
-            Dispatcher.UIThread.Post(cl.cod);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal string RlvAnswer(string behaviour, string option, RlvContext ctx)
@@ -785,12 +801,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void OnPing(bool ok, TimeSpan took, string said)
         {
-            jf cl = new jf();
-            cl.coe = this;
+            RebakePost cl = new RebakePost();
+            cl.scope = this;
             cl.ok = ok;
             cl.took = took;
             cl.said = said;
-            Dispatcher.UIThread.Post(cl.cof);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal bool IsGroupChatMuted(UUID g)
@@ -858,12 +874,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void PostInfo(string text)
         {
-            jg cl = new jg();
-            cl.cog = this;
+            InfoPost cl = new InfoPost();
+            cl.scope = this;
             // The text is handed to the UI thread through a captured object; the other Post
             // helpers in this class follow the same pattern.
             cl.text = text;
-            Dispatcher.UIThread.Post(cl.coh);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnBalance(int balance)
@@ -873,37 +889,37 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void OnMoney(MoneyTransaction t)
         {
-            jh cl = new jh();
-            cl.coi = this;
+            MoneyPost cl = new MoneyPost();
+            cl.scope = this;
             cl.t = t;
             // The transaction is logged on the calling thread before the UI work is posted, so the
             // log entry does not wait on the UI queue.
             MoneyLog.Write(session.AvatarName, cl.t);
-            Dispatcher.UIThread.Post(cl.coj);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnGroupNotice(GroupNoticeInfo n)
         {
-            ji cl = new ji();
-            cl.cok = this;
+            GroupNoticePost cl = new GroupNoticePost();
+            cl.scope = this;
             cl.n = n;
-            Dispatcher.UIThread.Post(cl.com);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void PostNotice(string text)
         {
-            iq cl = new iq();
-            cl.cnc = this;
+            GridAlertPost cl = new GridAlertPost();
+            cl.scope = this;
             cl.text = text;
-            Dispatcher.UIThread.Post(cl.cnd);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnWebLink(WebLinkRequest r)
         {
-            ir cl = new ir();
-            cl.cne = this;
+            WebLinkPost cl = new WebLinkPost();
+            cl.scope = this;
             cl.r = r;
-            Dispatcher.UIThread.Post(cl.cnf);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnMenu(ScriptMenu m)
@@ -924,7 +940,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
                 return;
             });
             owner.ShowPromptWindow(m, scriptMenuWindow);
-            owner.Sound(av, SoundEvent.Incoming);
+            owner.Sound(av, SoundEvent.ScriptMenu);
             owner.SetStatus(session.AvatarName + ": a menu from " + m.ObjectName);
         }
 
@@ -947,39 +963,39 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
                 return;
             });
             owner.ShowPromptWindow(ask, scriptPermissionWindow);
-            owner.Sound(av, SoundEvent.Incoming);
+            owner.Sound(av, SoundEvent.ScriptPermission);
         }
 
         internal void PostObjectText(string text)
         {
-            iw cl = new iw();
-            cl.cnk = this;
+            ObjectTextPost cl = new ObjectTextPost();
+            cl.scope = this;
             cl.text = text;
-            Dispatcher.UIThread.Post(cl.cnl);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnItem(UUID item)
         {
-            ix cl = new ix();
-            cl.cnm = this;
+            AttachmentGonePost cl = new AttachmentGonePost();
+            cl.scope = this;
             cl.item = item;
-            Dispatcher.UIThread.Post(cl.cnn);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void PostSystemText(string text)
         {
-            iy cl = new iy();
-            cl.cno = this;
+            SystemTextPost cl = new SystemTextPost();
+            cl.scope = this;
             cl.text = text;
-            Dispatcher.UIThread.Post(cl.cnp);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnArrived(bool arrived)
         {
-            iz cl = new iz();
-            cl.cnq = this;
+            ArrivalPost cl = new ArrivalPost();
+            cl.scope = this;
             cl.arrived = arrived;
-            Dispatcher.UIThread.Post(cl.cnr);
+            Dispatcher.UIThread.Post(cl.Run);
         }
 
         internal void OnRadar(IReadOnlyList<RadarChange> changes)
@@ -1026,7 +1042,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal void PostNext()
         {
-            Dispatcher.UIThread.Post(nextPost ?? (nextPost = cmy));
+            Dispatcher.UIThread.Post(nextPost ?? (nextPost = RepaintAnimations));
         }
     }
 }

@@ -21,13 +21,13 @@ namespace FenraLin.UI
     public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, IMusicDesk
     {
         /// <summary>Closes over one profile window and its picks.</summary>
-        private sealed partial class ke
+        private sealed partial class ProfileScope
         {
             /// <summary>
             /// Returns true only when the dialog was confirmed with a non-empty name and the save
             /// reported no error. A null pick means a new pick at the current parcel and region.
             /// </summary>
-            internal async Task<bool> cqy(PickInfo pick)
+            internal async Task<bool> EditPickAsync(PickInfo pick)
             {
                 Slurl place = pick?.Place;
                 string where;
@@ -56,72 +56,80 @@ namespace FenraLin.UI
                 // with an empty name.
                 if (!await dialog.ShowAsync(w) || dialog.PickName.Length == 0)
                     return false;
-                cqh.SetStatus("Saving the pick…");
+                owner.SetStatus("Saving the pick…");
                 // SavePickAsync gets the original pick (null for new) along with the edited
                 // fields. The dialog's values are used, not the pick's.
-                return await cqt(s.SavePickAsync(pick, dialog.PickName, dialog.Description, dialog.Snapshot),
+                return await SaveAsync(s.SavePickAsync(pick, dialog.PickName, dialog.Description, dialog.Snapshot),
                     "Saved the pick \"" + dialog.PickName + "\".");
             }
 
-            internal async Task<bool> cqz(PickInfo pick)
+            internal async Task<bool> DeletePickAsync(PickInfo pick)
             {
                 if (!await MessageDialog.Confirm(w, "Delete pick", "Delete the pick \"" + pick.Name
                     + "\" from your profile?"))
                     return false;
-                return await cqt(s.DeletePickAsync(pick.Id), "Deleted the pick \"" + pick.Name + "\".");
+                return await SaveAsync(s.DeletePickAsync(pick.Id), "Deleted the pick \"" + pick.Name + "\".");
             }
 
             /// <summary>
             /// The work resolves to an error text, or null on success. The status line shows the
-            /// done text or the error, and cqu is posted to the UI thread only on success.
+            /// done text or the error, and Reopen is posted to the UI thread only on success.
             /// </summary>
-            internal async Task<bool> cqt(Task<string> work, string done)
+            internal async Task<bool> SaveAsync(Task<string> work, string done)
             {
                 string error = await work;
-                cqh.SetStatus(error == null ? done : "Pick: " + error + ".");
+                owner.SetStatus(error == null ? done : "Pick: " + error + ".");
                 if (error != null)
                     return false;
-                // Posted instead of called, so cqu runs after this continuation has finished on
+                // Posted instead of called, so Reopen runs after this continuation has finished on
                 // the UI thread.
-                Dispatcher.UIThread.Post(cqu);
+                Dispatcher.UIThread.Post(Reopen);
                 return true;
             }
 
-            internal void cra(object a, EventArgs b) { cqh.Activate(); cqh._active.Focus(); }
+            internal void OnClosed(object a, EventArgs b) { owner.Activate(); owner._active.Focus(); }
+
+            /// <summary>Your own profile, edited over this window; once saved it is shown afresh.</summary>
+            internal async void EditProfile()
+            {
+                if (!await owner.EditProfileAsync(av, w)) return;
+                w.Close();
+                Reopen();
+            }
         }
 
-    private sealed class kf
+    private sealed class TextureDecode
     {
         public byte[] data;
-        public kf()
+        public TextureDecode()
         {
         }
 
         /// <summary>
         /// Decodes the captured bytes, so data must be set before this runs.
         /// </summary>
-        internal DecodedTexture crb() => TextureDecoder.Decode(data);
+        internal DecodedTexture Decode() => TextureDecoder.Decode(data);
     }
 
     /// <summary>Closes over one link click.</summary>
-    private sealed class kp
+    private sealed class WebLinkAsk
     {
         public string what;
         public WebLinkRequest r;
-        public MainWindow crr;
+        public MainWindow owner;
         public Avatar av;
-        public kp()
+        public WebLinkAsk()
         {
         }
 
         /// <summary>
-        /// Fire-and-forget: the dialog task is not awaited, so any exception in crt is not observed
+        /// Fire-and-forget: the dialog task is not awaited, so any exception in AskAsync is not observed
         /// here.
         /// </summary>
-        internal void crs()
+        internal void Ask()
         {
 #pragma warning disable CS4014
-            crt();
+            AskAsync();
 #pragma warning restore CS4014
         }
 
@@ -129,22 +137,22 @@ namespace FenraLin.UI
         /// The link opens only when the user picks "Open". Focus returns to the active control
         /// either way.
         /// </summary>
-        internal async Task crt()
+        internal async Task AskAsync()
         {
-            string pick = await MessageDialog.Show(crr, "Open a web page?",
+            string pick = await MessageDialog.Show(owner, "Open a web page?",
                 what + ":\n\n" + r.Url + (r.Message.Length > 0 ? "\n\n\"" + r.Message + "\"" : "")
                 + "\n\nOnly open it if you trust it.", "Open", "Don't open");
             if (pick == "Open")
-                await crr.OpenLinkAsync(av, r.Url);
-            crr._active.Focus();
+                await owner.OpenLinkAsync(av, r.Url);
+            owner._active.Focus();
         }
     }
 
     /// <summary>Closes over one group and the actions on it.</summary>
-    private sealed class kq
+    private sealed class GroupScope
     {
         public UUID group;
-        public MainWindow cru;
+        public MainWindow owner;
         public Avatar av;
         public SlSession s;
         public Group g;
@@ -152,28 +160,28 @@ namespace FenraLin.UI
         public GroupPart known;
         public ChatHub hub;
         public GroupPowers powers;
-        public kq()
+        public GroupScope()
         {
         }
 
         /// <summary>
         /// Matches only folders whose group part belongs to this group.
         /// </summary>
-        internal bool crv(InvFolder f) => GroupsSpace.PartOf(f) is GroupPart gp && gp.GroupId == group;
+        internal bool IsOfGroup(InvFolder f) => GroupsSpace.PartOf(f) is GroupPart gp && gp.GroupId == group;
 
-        internal Task crw(string url) => cru.OpenLinkAsync(av, url);
+        internal Task OpenLink(string url) => owner.OpenLinkAsync(av, url);
 
-        internal void crx(UUID role)
+        internal void WearTitle(UUID role)
         {
             s.ActivateTitle(group, role);
-            cru.SetStatus("Now wearing that title in " + g.Name + ".");
+            owner.SetStatus("Now wearing that title in " + g.Name + ".");
         }
 
         /// <summary>
         /// Sends the new settings, then updates the cached Group in the known folder's tag so the
         /// tree shows them without a refetch.
         /// </summary>
-        internal void cry(bool notices, bool profile)
+        internal void SetNotices(bool notices, bool profile)
         {
             s.SetGroupNotices(group, notices, profile);
             if (knownFolder != null)
@@ -187,69 +195,69 @@ namespace FenraLin.UI
                 }
             }
 
-            cru.SetStatus($"{g.Name}: notices {(notices ? "on" : "off")}, {(profile ? "shown" : "hidden")} in your profile.");
+            owner.SetStatus($"{g.Name}: notices {(notices ? "on" : "off")}, {(profile ? "shown" : "hidden")} in your profile.");
         }
 
-        internal void crz(string mode)
+        internal void SetChatMode(string mode)
         {
             // With no chat hub this does nothing and sets no status.
             hub?.SetGroupMode(group, g.Name, mode);
         }
 
-        internal void csa()
+        internal void Activate()
         {
             // An RLV restriction returns a reason and leaves the active group unchanged. Null
             // means the change is allowed.
             string blocked = s.Rlv.CheckSetGroup();
             if (blocked != null)
             {
-                cru.SetStatus("Not changed: " + blocked + " (RLV).");
+                owner.SetStatus("Not changed: " + blocked + " (RLV).");
                 return;
             }
 
             s.ActivateGroup(group);
-            cru.SetStatus(g.Name + " is your active group.");
+            owner.SetStatus(g.Name + " is your active group.");
         }
 
-        internal Task csb() => cru.ManageGroupAsync(s, g, powers);
+        internal Task ManageAsync() => owner.ManageGroupAsync(s, g, powers);
 
-        internal Task csc() => cru.LeaveGroupAsync(av, group, g.Name);
+        internal Task LeaveAsync() => owner.LeaveGroupAsync(av, group, g.Name);
 
-        internal Task<bool> csd() => cru.JoinGroupAsync(av, s, g);
+        internal Task<bool> JoinAsync() => owner.JoinGroupAsync(av, s, g);
     }
 
     /// <summary>Closes over one editor session — the host's save and delete go through it.</summary>
-    private sealed class kr
+    private sealed class GroupRolesScope
     {
         public SlSession s;
         public Group g;
-        public Func<GroupRole, bool, Task> cse;
-        public Func<GroupRole, Task> csf;
-        public kr()
+        public Func<GroupRole, bool, Task> save;
+        public Func<GroupRole, Task> delete;
+        public GroupRolesScope()
         {
         }
 
         /// <summary>
         /// Returns an empty list when the roles cannot be fetched, so callers never get null.
         /// </summary>
-        internal async Task<List<GroupRole>> csg() =>
+        internal async Task<List<GroupRole>> LoadRolesAsync() =>
             (await s.GroupRolesAsync(g.ID))?.Values.ToList() ?? new List<GroupRole>();
 
         /// <summary>
         /// The save is sent without a reply to await. The fixed delay of 1.5 seconds gives the
         /// change time to take effect before the caller reloads the roles.
         /// </summary>
-        internal async Task csh(GroupRole r, bool isNew)
+        internal async Task SaveRoleAsync(GroupRole r, bool isNew)
         {
             s.SaveGroupRole(r, isNew);
             await Task.Delay(1500);
         }
 
         /// <summary>
-        /// Same as csh: the fixed delay gives the deletion time to take effect before roles are
+        /// Same as SaveRoleAsync: the fixed delay gives the deletion time to take effect before roles are
         /// reloaded.
         /// </summary>
-        internal async Task csi(GroupRole r)
+        internal async Task DeleteRoleAsync(GroupRole r)
         {
             s.DeleteGroupRole(r);
             await Task.Delay(1500);
@@ -257,27 +265,27 @@ namespace FenraLin.UI
     }
 
     /// <summary>Closes over an invite dialogue.</summary>
-    private sealed class ks
+    private sealed class InviteScope
     {
-        public GroupInviteDialog id2;
-        public ks()
+        public GroupInviteDialog dialog;
+        public InviteScope()
         {
         }
 
-        internal bool csj(GroupRole r) => r.ID == id2.Role;
+        internal bool IsChosenRole(GroupRole r) => r.ID == dialog.Role;
     }
 
         /// <summary>Closes over the session that names the keys of an access list.</summary>
-        private sealed class kw { public SlSession rs;
-            public kw()
+        private sealed class AccessListNames { public SlSession rs;
+            public AccessListNames()
             {
             }
 
-            internal Task<string> cso(UUID u) =>
+            internal Task<string> NameAsync(UUID u) =>
                 rs.NameAsync(u);
 
             /// <summary>Names the key in an access-list rule, when its name is known.</summary>
-            internal string csp(string rule)
+            internal string NameKey(string rule)
             {
                 // Splits at the first colon only, so "kind:key" keeps any later colons in the key
                 // part. A rule with no colon, an invalid UUID or an unknown name comes back
@@ -289,73 +297,73 @@ namespace FenraLin.UI
             }
 
             /// <summary>
-            /// Yields two lines per rule: the rule with its key named where known, then ajw's text
+            /// Yields two lines per rule: the rule with its key named where known, then RlvRuleNote's text
             /// indented by four spaces.
             /// </summary>
-            internal IEnumerable<(string, string)> csq(string r) =>
-                [ ("", csp(r)), ("", "    " + ajw(r)) ];
+            internal IEnumerable<(string, string)> RuleLines(string r) =>
+                [ ("", NameKey(r)), ("", "    " + RlvRuleNote(r)) ];
         }
 
         /// <summary>Registers the inventory commands of the command line.</summary>
-        private sealed partial class lg
+        private sealed partial class InventoryCommandScope
         {
             public CommandList l;
-            public MainWindow ctd;
-            public lg()
+            public MainWindow owner;
+            public InventoryCommandScope()
             {
             }
 
-            internal void cte(string name, string help, Func<CommandCall, Task<string>> run,
-                [Optional] [DefaultParameterValue("")] string usage, string[] aliases) =>
+            internal void Add(string name, string help, Func<CommandCall, Task<string>> run,
+                [Optional] [DefaultParameterValue("")] string usage, params string[] aliases) =>
                 l.Add(new Command { Name = name, Aliases = aliases, Usage = usage, Subject = "Inventory", Help = help, Run = run });
 
             /// <summary>
-            /// Same as cte, but marks the command Offline.
+            /// Same as Add, but marks the command Offline.
             /// </summary>
-            internal void ctf(string name, string help, Func<CommandCall, Task<string>> run,
-                [Optional] [DefaultParameterValue("")] string usage, string[] aliases) =>
+            internal void AddOffline(string name, string help, Func<CommandCall, Task<string>> run,
+                [Optional] [DefaultParameterValue("")] string usage, params string[] aliases) =>
                 l.Add(new Command { Name = name, Aliases = aliases, Usage = usage, Subject = "Inventory", Help = help, Offline = true, Run = run });
 
-            internal Task<string> ctg(CommandCall x) => ctd.FindCommandAsync(x.Rest);
+            internal Task<string> FindCommand(CommandCall x) => owner.FindCommandAsync(x.Rest);
 
-            internal Task<string> cth(CommandCall x) => ctd.GotoCommandAsync(x.Rest);
+            internal Task<string> GotoCommand(CommandCall x) => owner.GotoCommandAsync(x.Rest);
 
-            internal Task<string> cti(CommandCall x) => ctd.MkdirCommandAsync(x.Rest);
+            internal Task<string> MkdirCommand(CommandCall x) => owner.MkdirCommandAsync(x.Rest);
 
-            internal Task<string> ctj(CommandCall x) => ctd.RenameCommandAsync(x.Rest);
+            internal Task<string> RenameCommand(CommandCall x) => owner.RenameCommandAsync(x.Rest);
 
             /// <summary>
             /// Move, copy and link share one handler and differ only in the mode string they pass.
             /// </summary>
-            internal Task<string> ctk(CommandCall x) => ctd.ToFolderCommandAsync(x.Rest, "/move");
+            internal Task<string> MoveCommand(CommandCall x) => owner.ToFolderCommandAsync(x.Rest, "/move");
 
-            internal Task<string> ctl(CommandCall x) => ctd.ToFolderCommandAsync(x.Rest, "/copy");
+            internal Task<string> CopyCommand(CommandCall x) => owner.ToFolderCommandAsync(x.Rest, "/copy");
 
-            internal Task<string> ctm(CommandCall x) => ctd.ToFolderCommandAsync(x.Rest, "/link");
+            internal Task<string> LinkCommand(CommandCall x) => owner.ToFolderCommandAsync(x.Rest, "/link");
 
-            internal Task<string> ctn(CommandCall x) => ctd.DeleteCommandAsync(x.Rest);
+            internal Task<string> DeleteCommand(CommandCall x) => owner.DeleteCommandAsync(x.Rest);
 
-            internal Task<string> cto(CommandCall a) => ctd.UndoCommandAsync();
+            internal Task<string> UndoCommand(CommandCall a) => owner.UndoCommandAsync();
 
-            internal Task<string> ctp(CommandCall x) => ctd.CleanupCommandAsync(x.Rest);
+            internal Task<string> CleanupCommand(CommandCall x) => owner.CleanupCommandAsync(x.Rest);
 
-            internal Task<string> ctr(CommandCall x) => ctd.FileCommandAsync(x.Rest);
+            internal Task<string> FileCommand(CommandCall x) => owner.FileCommandAsync(x.Rest);
 
-            internal Task<string> cts(CommandCall x) => ctd.SearchesCommandAsync(x.Rest);
+            internal Task<string> SearchesCommand(CommandCall x) => owner.SearchesCommandAsync(x.Rest);
 
-            internal Task<string> ctt(CommandCall x) => ctd.SaveSearchCommandAsync(x.Rest);
+            internal Task<string> SaveSearchCommand(CommandCall x) => owner.SaveSearchCommandAsync(x.Rest);
 
-            internal Task<string> ctu(CommandCall x) => ctd.WearCommandAsync(x.Rest, WearAction.Wear);
+            internal Task<string> WearCommand(CommandCall x) => owner.WearCommandAsync(x.Rest, WearAction.Wear);
 
-            internal Task<string> ctv(CommandCall x) => ctd.WearCommandAsync(x.Rest, WearAction.Add);
+            internal Task<string> AddCommand(CommandCall x) => owner.WearCommandAsync(x.Rest, WearAction.Add);
 
-            internal Task<string> ctw(CommandCall x) => ctd.WearCommandAsync(x.Rest, WearAction.Replace);
+            internal Task<string> ReplaceCommand(CommandCall x) => owner.WearCommandAsync(x.Rest, WearAction.ReplaceOutfit);
 
-            internal Task<string> cty(CommandCall x) => ctd.WearCommandAsync(x.Rest, WearAction.Remove);
+            internal Task<string> RemoveCommand(CommandCall x) => owner.WearCommandAsync(x.Rest, WearAction.TakeOff);
 
-            internal Task<string> ctz(CommandCall x) => ctd.AttachCommandAsync(x.Rest);
+            internal Task<string> AttachCommand(CommandCall x) => owner.AttachCommandAsync(x.Rest);
 
-            internal Task<string> cua(CommandCall a) => ctd.WearingCommand();
+            internal Task<string> WearingListCommand(CommandCall a) => owner.WearingCommand();
         }
 }
 }

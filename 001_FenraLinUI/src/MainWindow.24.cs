@@ -16,12 +16,12 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     /// ---- F2: the logged-in avatars, all shown at once (21.1) ----
 
     /// <summary>Lists the logged-in avatars; the chosen one's chat is shown, it is put into the active pane, or it is logged out.</summary>
-    public async Task AvatarListAsync()
+    public async Task AvatarsAsync()
     {
         List<Avatar> logged = _avatars.Where(a => a.Online).ToList();
         if (logged.Count == 0) { SetStatus("No avatar is logged in. F2 logs one in."); return; }   // F2 is about the logged-in ones
 
-        List<string> names = logged.Select(AvatarWho).ToList();
+        List<string> names = logged.Select(AvatarLine).ToList();
         // IndexOf gives -1 when the current avatar is not among the logged-in ones.
         int at = Cur != null ? logged.IndexOf(Cur) : 0;
         var picker = new AvatarsDialog(names, at);
@@ -49,7 +49,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
     /// <summary>Copies the marked contents of an object into the inventory folder the other pane shows. No-copy contents are moved
     /// out instead, which is always asked first; copies are asked only when the preferences say so.</summary>
-    private async Task CopyOutAsync(Avatar av, List<ContentTag> tags)
+    private async Task ContentCopyOutAsync(Avatar av, List<ContentTag> tags)
     {
         if (!NearOnline(av, out SlSession s)) return;
         InvFolder dest = Other.CurrentFolder;
@@ -67,8 +67,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         bool noCopy = false;
         foreach (ContentTag t in tags)
         {
-            // noCopy is passed by ref; an item counts as moved when it is true after the call.
-            string? no = s.WhyNoCopyOut(t.Box.Object, t.Content, ref noCopy);
+            // noCopy is filled as an out; an item counts as moved when it is true after the call.
+            string? no = s.WhyNoCopyOut(t.Box.Object, t.Content, out noCopy);
             // Only the last reason is kept, and it is shown for all refused items.
             if (no != null) why = no;
             else

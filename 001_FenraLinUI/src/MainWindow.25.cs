@@ -50,14 +50,15 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                     }
                     break;
                 case "Roles…":
-                    var roles = await LoadGroupRolesAsync(s, g);
+                    var editing = new GroupRolesScope { s = s, g = g };
+                    var roles = await editing.LoadRolesAsync();
                     // An empty role list is treated as the grid not answering, since a group
                     // always has at least its Everyone role.
                     if (roles.Count == 0) { SetStatus("The grid didn't send " + g.Name + "'s roles."); break; }
-                    await new GroupRolesDialog(g.Name, g.ID, g.OwnerRole, roles, powers,
-                        (role, isNew) => SaveGroupRoleAsync(s, g, role, isNew),
-                        role => DeleteGroupRoleAsync(s, g, role),
-                        () => LoadGroupRolesAsync(s, g)).ShowAsync(owner);
+                    await new GroupRolesDialog(g.Name, roles, g.OwnerRole, powers,
+                        editing.save ??= editing.SaveRoleAsync,
+                        editing.delete ??= editing.DeleteRoleAsync,
+                        editing.LoadRolesAsync).ShowAsync(owner);
                     break;
                 case "Invite…":
                     var inviteRoles = await s.GroupRolesAsync(g.ID);
@@ -71,7 +72,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                     var found = await s.FindAvatarAsync(inv.Who);
                     if (found == null) { SetStatus("No avatar called \"" + inv.Who + "\" found."); break; }
                     s.InviteToGroup(g.ID, found.Value, inv.Role);
-                    var roleName = inv.Role == UUID.Zero ? "Everyone" : roleList.FirstOrDefault(r => r.ID == inv.Role).Name;
+                    var roleName = inv.Role == UUID.Zero ? "Everyone" : roleList.FirstOrDefault(new InviteScope { dialog = inv }.IsChosenRole).Name;
                     SetStatus($"Invited {inv.Who} to {g.Name} ({roleName}).");
                     break;
                 default: return;
@@ -85,7 +86,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     {
         // Only friends without a known name are looked up; if none are missing, no request is
         // made.
-        var ids = s.Friends.Where(f => s.KnownName(f.UUID) == null).Select(f => f.UUID).ToList();
+        var ids = s.Friends.Where(new FriendNameCheck { s = s }.IsUnnamed).Select(f => f.UUID).ToList();
         if (ids.Count == 0) return;
         await s.NamesAsync(ids);
         // The session may have changed while the name lookup was awaited; only refresh the avatar

@@ -20,16 +20,16 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 {
     /// <summary>
     /// Takes or copies the marked nearby objects into one inventory folder after the user confirms.
-    /// Only objects the avatar may take (Owned) or copy (YouCanCopy) are sent; the rest stay and
+    /// Only objects the avatar may take (CanTake) or copy (CanCopy) are sent; the rest stay and
     /// are counted in the prompt.
     /// </summary>
-    async Task TakeObjectsAsync(Avatar av, bool copy, List<NearTag> tags)
+    async Task ObjectTakeAsync(Avatar av, List<NearTag> tags, bool copy)
     {
         if (!NearOnline(av, out SlSession s)) return;
-        var objects = tags.Select(t => t.Near).OfType<NearObject>().ToList();
+        var objects = tags.Select(t => t.Object).OfType<NearObject>().ToList();
         // Tags that aren't objects are dropped here, so "shares" below counts only objects that
         // fail the permission test.
-        List<NearObject> takeable = objects.Where(o => copy ? o.YouCanCopy : o.Owned).ToList();
+        List<NearObject> takeable = objects.Where(o => copy ? o.CanCopy : o.CanTake).ToList();
         if (takeable.Count == 0)
         {
             SetStatus(copy ? "Nothing there you may copy (it takes copy permission for you)."
@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
     /// <summary>Opens a group line: offline, what is kept about it; online, the line's action
     /// (on Enter a member gets an IM, otherwise their profile).</summary>
-    async Task ActivateGroupPartAtAsync(Avatar av, GroupPart part, bool enter)
+    async Task OpenGroupPartAsync(Avatar av, GroupPart part, bool enter)
     {
         // Offline, only what is kept locally can be shown; every other kind just asks the user to
         // log in.
@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             switch (part.Kind)
             {
                 case GroupPartKind.Info when part.Data is Group info:
-                    await new LinesDialog(info.Name, new()
+                    await new LinesDialog(info.Name, new List<(string Key, string Value)>
                     {
                         ("Your title", info.MemberTitle), ("Notices", info.AcceptNotices ? "you receive them" : "off"),
                         ("", "Log in for the charter and your settings."),
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 // Member lines carry a two-item tuple of the member and their display name.
                 case GroupPartKind.Member when part.Data is ITuple { Length: 2 } row
                     && row[0] is GroupMember member && row[1] is string name:
-                    await new LinesDialog(name, new()
+                    await new LinesDialog(name, new List<(string Key, string Value)>
                     {
                         ("Group", part.GroupName),
                         ("Title", member.Title),
@@ -117,7 +117,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                     }).ShowAsync(this);
                     break;
                 case GroupPartKind.Role when part.Data is GroupRole role:
-                    await new LinesDialog($"{part.GroupName}: {role.Name}", new()
+                    await new LinesDialog($"{part.GroupName}: {role.Name}", new List<(string Key, string Value)>
                     {
                         ("Title", role.Title), ("Members", role.Members.ToString()),
                         ("Description", role.Description), ("Abilities", string.Join("\n", GroupAbilities.Names(role.Powers))),
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 });
                 break;
             case GroupPartKind.Role when part.Data is GroupRole role:
-                await new LinesDialog($"{part.GroupName}: {role.Name}", new()
+                await new LinesDialog($"{part.GroupName}: {role.Name}", new List<(string Key, string Value)>
                 {
                     ("Role", role.Name.Length > 0 ? role.Name : "Everyone"),
                     ("Title", role.Title),
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 InvFolder? default_ = DefaultFolderFor(av.Model, notice.AttachmentType);
                 NoticeDialog dialog = new(notice,
                     default_ is not null ? av.Model.PathOf(default_) : "your inventory",
-                    sel => NoticesOpAsync(av, sel));
+                    new LinkOpener { owner = this, av = av }.OpenLink);
                 await dialog.ShowAsync(this);
                 // The attachment can be accepted only when a default folder exists for its type.
                 if (dialog.TakeAttachment && default_ is not null)

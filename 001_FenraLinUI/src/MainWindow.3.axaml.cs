@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     /// Builds rename and move operations for the picked entries from one dialog. The rename is
     /// offered only when exactly one entry is picked.
     /// </summary>
-    private async Task RenameMoveAsync()
+    private async Task RenMovAsync()
     {
         if (CurModel == null || CurQueue == null) return;
         // This is read before the dialog. Cleanup-list entries are dropped afterwards only if
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
                     : new UpdateItemOp { Target = single.Id.ToString(), TargetName = single.Name, OldName = single.Name, NewName = newName });
         }
         if (dialog.Move && dest != null)
-            ops.AddRange(movable.Select(e => MoveOpFor(e, dest)));
+            ops.AddRange(movable.Select(new MoveScope { owner = this, dest = dest }.MakeMove));
         _active.Focus();
         if (ops.Count == 0)
         {
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
     /// avatar, or null with a reason. Non-interactive callers never see a dialog and get a reason
     /// string instead.
     /// </summary>
-    private async Task<(Avatar?, string?)> LoginAsync(LoginRequest req, bool interactive)
+    private async Task<(Avatar?, string?)> RunLoginAsync(LoginRequest req, bool interactive = false)
     {
         if (interactive)
         {
@@ -129,8 +129,9 @@ public sealed partial class MainWindow : Window
         bool acceptTos = false;
         _busy = true;
         var session = new SlSession { SendAppearance = Prefs.ShowDressed };
-        session.Status += msg => OnSessionStatus(session, msg);
-        session.Disconnected += reason => OnSessionDisconnected(session, reason);
+        var said = new SessionScope { owner = this, session = session };
+        session.Status += said.OnStatus;
+        session.Disconnected += said.OnLoggedOut;
         Avatar? avatar = null;
         string? error = null;
         try
@@ -245,11 +246,12 @@ public sealed partial class MainWindow : Window
             return;
         }
         // Names are loaded before the window opens, so it shows them on first display.
-        await LoadOutfitNamesAsync(s, outfit);
+        var scope = new OutfitScope { s = s, id = id, owner = this };
+        await scope.LoadCreatorNamesAsync(outfit);
         SetStatus("");
         var window = new OutfitWindow(name, s.RegionName, outfit, s.CreatorName,
-            thing => WornThingNote(s, thing), () => RefetchOutfitAsync(s, id));
-        window.Closed += (_, _) => OnOutfitWindowClosed(s, id);
+            scope.TouchWorn, scope.RefetchAsync);
+        window.Closed += scope.OnClosed;
         window.Show(this);
     }
 }

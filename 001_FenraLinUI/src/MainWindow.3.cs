@@ -69,27 +69,16 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             p.HoverChanged += (s, _) => { if (s is PaneControl pane && !pane.ThumbView) _quick.Rest(pane, pane.Hovered); };   // ignored while the pane is the thumbnails view
             p.ThumbSource = _thumbs;
             // These lookups resolve the owning avatar at call time from the pane's current
-            // OwnerId, so they follow the pane when it is switched to another avatar. With no
+            // avatar, so they follow the pane when it is switched to another avatar. With no
             // matching session the result is null, an empty list or false.
-            p.WornPoint = a => _avatars.FirstOrDefault(av => av.AgentId == p.OwnerId)?.Session.WornPoint(a);
-            p.WornObjects = () => _avatars.FirstOrDefault(av => av.AgentId == p.OwnerId)?.Session.WornObjects() ?? [];
-            p.AnimationPlaying = id => _avatars.FirstOrDefault(av => av.AgentId == p.OwnerId)?.Session.AnimationPlaying(id) ?? false;
+            p.WornPoint = a => _paneAvatar.GetValueOrDefault(p)?.Session?.Attachments().FirstOrDefault(w => w.Item == a)?.Point;
+            p.WornObjects = () => _paneAvatar.GetValueOrDefault(p)?.Session?.Attachments().Select(w => w.Item) ?? [];
+            p.AnimationPlaying = id => _paneAvatar.GetValueOrDefault(p)?.Session?.IsAnimationPlaying(id) ?? false;
             p.ViewRequested += e => OpenAsync(e);
-            p.OpenInside = e =>
-            {
-                // The Avatars entry opens the logged-in avatars dialog instead of a folder, and
-                // returns true because it has been handled.
-                if (e is Avatars) { AvatarsAsync(); return true; }
-                var av = p.OwnerId is { } owner ? _avatars.FirstOrDefault(a => a.AgentId == owner) : null;
-                // A pane with no owner gives a null avatar and fails this check, so the worn list
-                // is refused with a toast whenever no WebDAV address is known.
-                if (e is CurrentOutfit && (av?.Session.Server.WebDavUrl is null))
-                { Toast("Worn-list handling needs the WebDAV address from the login reply — log in again to read it."); return false; }
-                // Ensure gives a session for the avatar or null; on null the open fails and false
-                // is returned.
-                return Ensure(av) is { } s && p.OpenChild(e, s);
-            };
-            p.Navigated += folder => WindowPlaces.CurrentChanged(this, p.Id, folder.Name);
+            // A nearby object, an attachment or a HUD opens its contents in the pane; anything
+            // else is left to the pane.
+            p.OpenInside = e => OpenInside(p, e);
+            p.Navigated += folder => WindowPlaces.CurrentChanged(this, p == _left ? "left" : "right", folder?.Name);
         }
 
         _status.FontFamily = Nc.MonoFamily;
@@ -107,7 +96,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         _keys.Set(1, "Help"); _keys.Set(2, "Menu"); _keys.Set(3, "View"); _keys.Set(4, "Edit");
         _keys.Set(5, "Copy"); _keys.Set(6, "RenMov"); _keys.Set(7, "Mkdir"); _keys.Set(8, "Delete");
         _keys.Set(9, "PullDn"); _keys.Set(10, "Quit");
-        _keys.KeyClicked += k => FunctionKey(k);
+        _keys.KeyClicked += PressFunctionKey;
         BuildMenu();
 
         // links in texts, chat and the Web panel: an outside one only opens after asking, unless the site is trusted or the preference is off
@@ -178,10 +167,11 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
         // DataLock.ForWindow fills this flag by reference.
         var headlessRunning = false;
-        _dataLock = DataLock.ForWindow(ref headlessRunning);
+        _dataLock = DataLock.ForWindow(out headlessRunning);
         // Auto-login starts only after the window opens and is not awaited, so the window shows
-        // while logging in runs.
-        Opened += (_, _) => _ = AutoLoginAsync();
+        // while logging in runs: startup reopens the last caches, and after an update its resume
+        // file logs those avatars back in (HookSelfUpdate).
+        Opened += (_, _) => { if (UpdateLogsBackIn()) SetStatus("Logging back in after the update…"); _ = StartupAsync(); };
         Closing += OnClosing;
         SlSession.NamesChanged += OnNamesChanged;
         StartNearbyTimer();
@@ -303,7 +293,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             MenuEntry("_Website", null, () => OpenWebsiteAsync()),
             MenuEntry("_Discord (help, ideas, news)", null, () => OpenUrlAsync("https://discord.example/invite")),
             MenuEntry("_Report a problem…", null, () => ReportProblemAsync()),
-            MenuEntry("Check for _updates…", null, () => CheckUpdatesAsync(notify: true)),
+            MenuEntry("Check for _updates…", null, () => CheckUpdatesAsync(manual: true)),
             new Separator(),
             MenuEntry("_About FenraLin…", null, () => ShowAboutAsync())));
 

@@ -201,26 +201,8 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, IMusicDes
         // Waits 15 seconds before asking for updates, then rechecks the setting, so a change made
         // in the meantime is honoured. Any dialog goes through the UI thread because this
         // continuation runs on the thread pool.
-        _ = Task.Delay(TimeSpan.FromSeconds(15)).ContinueWith(async _ =>
-        {
-            if (_settings.AutoUpdate == AutoUpdate.Off) return;
-            var (newer, _, notes) = await Updates.CheckAsync();
-            if (newer == null) return;
-            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(async () =>
-            {
-                // Only the Install setting offers to install; any other setting that gets this
-                // far, or a declined prompt, just mentions the new version in the status line.
-                bool go = _settings.AutoUpdate == AutoUpdate.Install
-                       && await MessageDialog.Confirm(this, "FenraLin", Updates.Announcement(newer, notes));
-                if (!go)
-                {
-                    SetStatus($"FenraLin {newer} is out.");
-                    return;
-                }
-                string? error = await Updates.InstallAsync();
-                if (error != null) await MessageDialog.Show(this, "Update failed", error);
-            });
-        });
+        _ = Task.Delay(TimeSpan.FromSeconds(15)).ContinueWith(_ =>
+            Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => CheckUpdatesAsync(manual: false)));
         var caches = ViewerCache.Find(_settings.ExtraCacheDirs);
         // The avatar of the last opened cache, used when no left avatar is saved and as the second
         // choice in the pane pick below.
@@ -370,7 +352,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, IMusicDes
     }
 
     /// <summary>Shows <paramref name="av"/> on pane <paramref name="p"/> at <paramref name="folder"/>; the root when it is null.</summary>
-    private void PutPane(PaneControl p, Avatar av, LibreMetaverse.UUID? folder)
+    private void PutPane(PaneControl p, Avatar av, LibreMetaverse.UUID? folder = null)
     {
         _paneAvatar[p] = av;
         p.Queue = av.Queue;

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         {
             // Returning here keeps a lone Shift, Ctrl or Alt from closing the zoom or reaching the
             // command switch below, so a held chord is never mistaken for a command.
-            _ = ModifierChanged(e, true);
+            ModifierChanged(e, true);
             return;
         }
         _quick.Hide();  // any key closes the zoom

@@ -234,7 +234,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 		// a notecard with embedded items shows each of them as a marker in the text
 		if (TextCache.HasEmbeddedItems(it.AssetId))
 			how += " · ⟦n: name⟧ is an embedded item: move or copy the marker to move it, delete it to drop the item from the text";
-		var editor = new NotecardEditWindow(it.Name, CurModel.PathOf(it), text, how, null, allowRename: true);
+		var editor = new NotecardEditWindow(it.Name, CurModel.PathOf(it), text, how, null);
 		var saved = await editor.ShowDialog<string?>(this);
 		_active.Focus();
 		if (saved is null)
@@ -243,11 +243,11 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 			return;
 		}
 
-		await AddOpsAsync(new UpdateNotecardOp
+		await AddOpsAsync([new UpdateNotecardOp
 		{
 			Target = it.Id.ToString(), TargetName = it.Name,
 			OldAsset = it.AssetId.ToString(), NewText = saved
-		});
+		}]);
 	}
 
 	private async Task EditScriptAsync(InvItem it)
@@ -298,7 +298,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 		// The Mono flag comes from the first succeeded save for this item found in the last 1000
 		// journal entries, and stays null if there is none.
 		var beforeMono = CurQueue.ReadJournal(1000).OfType<UpdateNotecardOp>()
-			.FirstOrDefault(o => o.Target == it.Id.ToString() && o.Status == OpStatus.Succeeded)?.Mono;
+			.FirstOrDefault(o => o.Target == it.Id.ToString() && o.Status == OpStatus.Done)?.Mono;
 		var how = (CurSession is { Online: true })
 			? "saved and compiled by the grid"
 			: "offline: queued, compiled at your next login";
@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 				OldAsset = current.AssetId.ToString(), NewText = source,
 				Kind = "script", Mono = mono, OldText = before, OldMono = beforeMono
 			};
-			await AddOpsAsync(op);
+			await AddOpsAsync([op]);
 			// After each save, the saved text and flag become what the next save replaces.
 			before = source;
 			beforeMono = mono;
@@ -323,14 +323,14 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 			var final = av.Queue.Ops.OfType<UpdateNotecardOp>().LastOrDefault(o => o.Target == op.Target) ?? op;
 			return final.Status switch
 			{
-				OpStatus.Succeeded when final.CompileErrors.Count == 0 =>
+				OpStatus.Done when final.CompileErrors.Count == 0 =>
 					new ScriptResult(true, "saved and compiled (" + (mono ? "Mono" : "LSL2") + ")", Array.Empty<string>()),
-				OpStatus.Succeeded => new ScriptResult(true, $"saved, but it didn't compile ({final.CompileErrors.Count} error(s))",
+				OpStatus.Done => new ScriptResult(true, $"saved, but it didn't compile ({final.CompileErrors.Count} error(s))",
 					final.CompileErrors),
 				OpStatus.Pending => new ScriptResult(false, "not sent yet (see the change queue)", Array.Empty<string>()),
 				_ => new ScriptResult(false, "not saved: " + final.Message, Array.Empty<string>())
 			};
-		}, allowRename: true);
+		});
 		await editor.ShowDialog<string?>(this);
 		_active.Focus();
 	}
@@ -352,7 +352,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 
 		// the feed in use, kept in the settings
 		Prefs.UpdateFeed = Updates.Current(Prefs.UpdateFeed);
-		var (update, error) = await Updates.CheckAsync(Prefs.UpdateFeed, latest: !manual);
+		var (update, error) = await Updates.CheckAsync(Prefs.UpdateFeed, listingOnly: !manual);
 		SelfUpdate.Record(update, error);
 		if (!manual)
 		{
@@ -393,7 +393,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 					_toasts.Show("FenraLin " + update.Display + " is out",
 						"It installs by itself when MC has been quiet for "
 							+ $"{SelfUpdate.QuietFor.TotalMinutes:0} minutes, then restarts and logs "
-							+ "avatars back in.", "Details…", () => OfferUpdateAsync(update), hangs: 60);
+							+ "avatars back in.", "Details…", () => OfferUpdateAsync(update), seconds: 60);
 					return;
 				}
 				catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException)
@@ -408,7 +408,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 					await Updates.PrefetchAsync(update);
 					_toasts.Show("FenraLin " + update.Display + " is downloaded",
 						"You have " + AppInfo.Display + ". Install it when it suits you.",
-						"Install…", () => OfferUpdateAsync(update), hangs: 60);
+						"Install…", () => OfferUpdateAsync(update), seconds: 60);
 					return;
 				}
 				catch (Exception ex) when (ex is InvalidOperationException or HttpRequestException or IOException)
@@ -420,7 +420,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, FenraLin.Media.IM
 			// nor download, or when install or download failed.
 			_toasts.Show("FenraLin " + update.Display + " is out",
 				"You have " + AppInfo.Display + ".", "Details…",
-				() => OfferUpdateAsync(update), hangs: 60);
+				() => OfferUpdateAsync(update), seconds: 60);
 			return;
 		}
 		await OfferUpdateAsync(update);

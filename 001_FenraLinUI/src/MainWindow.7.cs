@@ -64,8 +64,11 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
             var sw = Stopwatch.StartNew();
             // The scan runs off the UI thread; the filter admits every item when no folder subtree
             // was chosen (inside is null).
-            var groups = await Task.Run(() => model.FindDuplicates(mode, leaveOut, typeName,
-                i => inside is null || inside.Contains(i.Id), linked, skipTrash, worn));
+            var groups = await Task.Run(new DuplicateScan
+            {
+                owner = this, model = model, mode = mode, typeName = typeName, leaveOut = leaveOut, worn = worn, linked = linked,
+                include = e => (inside is null || inside.Contains(e.ParentId)) && !(skipTrash && model.SystemAncestor(e, "trash") != null),
+            }.Find);
             if (groups.Count == 0) {
                 SetStatus($"No duplicates found ({sw.Elapsed.TotalSeconds:0.0}s).");
                 return;
@@ -73,7 +76,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk {
             // Only groups flagged Clear get their extras pre-marked, and worn copies are never
             // marked, so a worn item is not offered for Trash.
             var marked = dialog.MarkExtras
-                ? groups.Where(g => g.Clear).SelectMany(g => g.Extras).Where(e => !e.Worn).Select(e => e.Id).ToList()
+                ? groups.Where(g => g.Clear).SelectMany(g => g.Extras).Where(e => !worn.Contains(e.Id)).Select(e => e.Id).ToList()
                 : new List<UUID>();
             _active.ShowDuplicates(dialog.ModeLabel, groups, marked);
             // Each group keeps one member, so the extras are members minus one: groups of 3 and 2

@@ -48,8 +48,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         if (model is null || queue is null) return;
         var picked = _active.MarkedOrCurrent();
         if (picked.Count == 0) return;
-        var dialog = new BulkRenameDialog(picked.Select(e =>
-                new BulkRenameDialog.Candidate(e, model.PathOf(e)))
+        var dialog = new BulkRenameDialog(picked.Select(new RenameScope { model = model, queue = queue, owner = this }.MakeCandidate)
             .ToList());
         bool shown = await dialog.ShowAsync(this);
         // Focus goes back to the panel whether the dialog was confirmed or not, so keys keep
@@ -58,16 +57,16 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         if (!shown || dialog.Renames.Count == 0) return;
         // Folders and items are renamed by different ops; the cast to InvOp gives both branches of
         // the conditional one type.
-        await AddOpsAsync(dialog.Renames.Select(r => r.entry is InvFolder folder
+        await AddOpsAsync(dialog.Renames.Select(r => r.Entry is InvFolder folder
             ? (InvOp)new RenameFolderOp
             {
-                Target = folder.Id.ToString(), TargetName = r.path,
-                OldName = folder.Name, NewName = r.name,
+                Target = folder.Id.ToString(), TargetName = model.PathOf(folder),
+                OldName = folder.Name, NewName = r.NewName,
             }
             : new UpdateItemOp
             {
-                Target = r.entry.Id.ToString(), TargetName = r.path,
-                OldName = r.entry.Name, NewName = r.name,
+                Target = r.Entry.Id.ToString(), TargetName = model.PathOf(r.Entry),
+                OldName = r.Entry.Name, NewName = r.NewName,
             }).ToList());
     }
 

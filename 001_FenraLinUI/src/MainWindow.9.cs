@@ -23,25 +23,6 @@ namespace FenraLin.UI;
 
 public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 {
-    private readonly AppSettings _settings;
-    private readonly Thumbnails _thumbs;
-    private PaneControl _active;
-
-    // ----- avatars ---------------------------------------------------------
-
-    private readonly List<Avatar> _avatars;
-    private readonly Dictionary<PaneControl, Avatar> _paneAvatar;
-    private bool _busy;                       // disk or sim work in flight
-    private readonly HashSet<SlSession> _endingOnPurpose;   // our own logouts
-    private CommandList WindowCommands { get; }
-    /// <summary>Whatever IM tab is on top, so the window's chat commands work over chat.</summary>
-    private Avatar Cur => _active?.Tag switch { ChatWindow w => w.Avatar, Avatar a => a, _ => null };
-    private bool SameAvatar => _paneAvatar[_active] == _paneAvatar[Other];
-    private InventoryModel CurModel => Cur?.Model;
-    private OpQueue CurQueue => Cur?.Queue;
-    private SlSession CurSession => Cur?.Session;
-    private Preferences Prefs => _settings.Preferences;
-
     private async Task CleanupOffAsync(Avatar av, List<CleanupTag> tags)
     {
         // Things still in inventory get the delete question *too*: trash, or keep. Things that
@@ -69,7 +50,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         {
             // Removes every selected tag, including those still in inventory; "gone" is how many
             // the list actually dropped, which may be fewer than asked.
-            var gone = cleanup.Remove(av.AgentId, tags.Select(t => UUID.Parse(t.Entry.Id)), notify: false);
+            var gone = cleanup.Remove(av.AgentId, tags.Select(t => UUID.Parse(t.Entry.Id)), quiet: true);
             _active.Marked.Clear();
             SetStatus(gone == 1 ? label + " is off the cleanup list." : $"{gone} things are off the cleanup list.");
             return;
@@ -77,8 +58,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         if (pick != "Move to Trash") return;
         // Only the entries that really reached Trash are taken off the list; anything that failed
         // to move stays tagged.
-        var binned = await DeleteAsync(real, permanently: false);
-        if (binned.Count > 0) cleanup.Remove(av.AgentId, binned.Select(e => e.Id), notify: false);
+        var binned = await DeleteAsync(real, ask: false);
+        if (binned.Count > 0) cleanup.Remove(av.AgentId, binned.Select(e => e.Id), quiet: true);
     }
 
     private string Describe(List<InvEntry> list)
@@ -211,7 +192,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     private static string Capital(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..];
 
     /// <summary>Logs in, quick or otherwise, asking first if someone else is already logged in somewhere.</summary>
-    private async Task LoginAsync(string quickUser)
+    private async Task LoginAsync(string quickUser = null)
     {
         LoginRequest req = default;
         var fromStore = false;
@@ -304,7 +285,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     private async Task<Avatar> SyncAfterLoginAsync(SlSession session)
     {
         var agent = session.AgentId;
-        var av = _avatars.FirstOrDefault(a => a.AgentId == agent);
+        var sync = new SyncScope { agent = agent, session = session, owner = this };
+        var av = _avatars.FirstOrDefault(sync.IsAgent);
 
         if (av == null)
         {
@@ -313,9 +295,9 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             CacheFile usedCache = null;
             // The first readable cache for this agent wins; unreadable ones are skipped silently,
             // and with none the model starts empty.
-            foreach (var candidate in ViewerCache.Find(_settings.ExtraCacheDirs).Where(c => c.AvatarId == agent))
+            foreach (var candidate in ViewerCache.Find(_settings.ExtraCacheDirs).Where(sync.ownCache ??= sync.IsOwnCache))
             {
-                try { loaded = await Task.Run(() => ModelStore.Read(candidate.Folder, candidate.Core)); usedCache = candidate; break; }
+                try { loaded = await Task.Run(new CacheLoad { candidate = candidate }.Load); usedCache = candidate; break; }
                 catch (Exception) { }
             }
             loaded ??= new InventoryModel { AgentId = agent };
@@ -332,12 +314,12 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         // With no panes yet there is no current pane to reuse, so null is passed.
         ShowAvatar(_paneAvatar.Count == 0 ? null : _active, av);       // bring it up the panel it's meant for
 
-        var progress = new Progress<string>(SetStatus);
+        sync.progress = new Progress<string>(sync.OnProgress);
         var t0 = System.Diagnostics.Stopwatch.StartNew();
         // The model is captured before the background sync; the sync is handed this instance even
         // if the avatar's model is later replaced.
-        var model = av.Model;
-        var report = await Task.Run(() => session.SyncAsync(model, progress));
+        var model = sync.model = av.Model;
+        var report = await Task.Run(sync.Sync);
         av.Source = "Online as " + session.AvatarName;
         RefreshAvatar(av);
         await SaveLocalAsync(av);
@@ -374,7 +356,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 owner.Groups.SetGroups(await owner.Session.LearnGroupsAsync(), true);
                 RefreshAvatar(owner);
             }
-            else await LoadVirtualAsync(_active, folder, refreshCaches: true);
+            else await LoadVirtualAsync(_active, folder, force: true);
             return;
         }
         var av = Cur;
@@ -448,154 +430,87 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         foreach (var a in _avatars) RefreshAvatar(a);
     }
 
-        private void WirePresence(Avatar av, SlSession s)
-        {
-            var host = new AvatarHost(s, UiThread.Instance, EventLog.For(s.AvatarName))
-            {
-                Model = () => av.Model,
-                Queue = () => av.Queue,
-                Prefs = () => Prefs,
-            };
-            av.Host = host;
-            host.Note += SetStatus;
-            host.Changed += () => Dispatcher.UIThread.Post(UpdateTitle);
-            host.Delivered += () => Dispatcher.UIThread.Post(() => { UpdateStatus(); RefreshAvatar(av); });
-            // Offers are tried as soon as one waits; offers accepted while busy are retried when
-            // accepted.
-            host.OfferWaiting += TryDeliverOffers;               // items land in inventory while we're on, not at next login
-            host.OfferAccepted += (offer, _) => Dispatcher.UIThread.Post(() => TryDeliverOffers());   // it found us while we were still busy
-            host.Prompts.Resolved += (_, text) => { av.Music.Handle(text); PublishMusic(); };   // /playlist answers
-            var hub = host.Chat;
-            hub.ShowTyping = () => Prefs.Typing.HasFlag(TypingKind.ShowIncoming);
-            hub.SendTyping = () => Prefs.Typing.HasFlag(TypingKind.SendOutgoing);
-            hub.OpenFolder = name => Dispatcher.UIThread.InvokeAsync(() => OpenName(name));
-            hub.TeleportTo = spot => Dispatcher.UIThread.InvokeAsync(() => ResolveSpot(spot, offerLabel: "Teleport"));
-            hub.ShowProfile = (id, name) => Dispatcher.UIThread.InvokeAsync(() => OpenAvatarProfile(id, name));
-            hub.ShowOutfit = (id, name) => Dispatcher.UIThread.InvokeAsync(() => ShowWornOutfit(id, name));
-            hub.Music = how => MusicForCommand(how);
-            hub.WindowCommands = WindowCommands;            // the same commands, by their names without the #
-            hub.Give = (to, sel, note) => Dispatcher.UIThread.InvokeAsync(() => giveToName(to, sel, note));
-            hub.OpenLink = uri => Dispatcher.UIThread.InvokeAsync(() => { OpenLink(uri); UpdateStatus(); }).GetTask();
-            hub.Pay = (to, label, amount, note) => Dispatcher.UIThread.InvokeAsync(() => payToAsync(to, label, amount, note));
-            hub.PayNearby = (name, amount) => Dispatcher.UIThread.InvokeAsync(() => payNearbyAsync(name, amount));
-            hub.Status = SetStatus;                     // alerts that don't need a window open, for the bar
-            hub.Level = Prefs.Notifications;
-            hub.Alert += (text, from, conversation) => alertUser(text, speak: false, from, conversation);
-            hub.Changed += UpdateStatus;                                    // unread items and presence
-            hub.ShowRequested += c => Open(c, focus: false);                // a fresh group chat a listener messaged
-            hub.Sound += ev => Dispatcher.UIThread.Post(() => Sound(av, ev));
-            av.Chat = hub;
-            s.FriendPresence += (id, name, now) => Dispatcher.UIThread.Post(() =>
-            {
-                av.Friends.SetStatus(id, now);
-                // Someone logging off fails any /playlist prompt that waits on them.
-                if (!now) { av.Host.Prompts.Fail(id, name + " logged off."); PublishMusic(); }   // /playlist names someone off
-                Repaint(av.Chat);               // the tab's dot, and the presence note if it's how you're chatting
-                UpdateStatus();
-            });
-            s.ChatReceived += chat =>
-            {
-                Dispatcher.UIThread.Post(() => { av.Roster.Heard(chat.SourceId, chat.FromName, chat.Text); Sound(av, SoundEvent.LocalChat); });
-                // InvokeAsync rather than Post: the chat handling can wait behind an open dialog.
-                Dispatcher.UIThread.InvokeAsync(() => av.Host.OnNearbyChat(chat));   // sits behind a dialog until it's closed
-            };
-            s.LocationChanged += () => Dispatcher.UIThread.Post(UpdateStatus);
+    /// <summary>Hooks a fresh session up to the window: its host, chat hub and RLV engine report through one <see cref="AvatarScope"/>.</summary>
+    private void WirePresence(Avatar av, SlSession s)
+    {
+        var host = new AvatarHost(s, UiThread.Instance, EventLog.For(s.AvatarName));
+        var hub = host.Chat;
+        var scope = new AvatarScope { av = av, owner = this, session = s, hub = hub };
+        host.Model = scope.GetModel;
+        host.Queue = scope.GetQueue;
+        host.Prefs = scope.GetPrefs;
+        av.Host = host;
+        av.Chat = hub;
+        host.Note += text => Dispatcher.UIThread.Post(() => SetStatus(text));
+        host.Changed += () => Dispatcher.UIThread.Post(scope.Refresh);
+        host.Delivered += () => Dispatcher.UIThread.Post(scope.Refresh);
+        // The host raises these on the UI thread.
+        host.OfferWaiting += scope.OnOffer;
+        host.OfferAccepted += scope.OnAccepted;
+        host.Prompts.Resolved += scope.OnPromptAnswered;
+        host.MenuWaiting += scope.OnMenu;
+        host.PermissionWaiting += scope.OnPermissions;
+        host.RadarChanged += scope.OnRadar;
+        host.RadarSummarized += scope.OnRegionNotice;
 
-            // Unused by the handlers below.
-            var friendsChecked = false;
-            s.FriendsChanged += () => Dispatcher.UIThread.Post(() =>
-            {
-                if (av.Friends.Put(s.Friends)) Sound(av, SoundEvent.FriendCame);
-                av.Changed();
-                // The goto list is rebuilt whenever friends change, and once up front below from
-                // what the session already has.
-                av.Goto.Set(av.AgentId, nearbyName: null, s.FriendsWithTrust.ToList());
-            });
-            s.FriendshipEnded += (id, name) => Dispatcher.UIThread.Post(() =>
-            {
-                hub.Pages.Remove(id);
-                av.Friends.Forget(id);          // a second cancellation for someone already past is a no-op
-                av.Host.Prompts.Fail(id, name + " ended the friendship.");   // /playlist's files are theirs
-                PublishMusic();
-            });
-            av.Goto.Set(av.AgentId, nearbyName: null, s.FriendsWithTrust.ToList());
+        hub.Level = Prefs.Notifications;
+        hub.WindowCommands = WindowCommands;            // the same commands, by their names without the #
+        hub.ShowTyping = scope.ShowsTyping;
+        hub.SendTyping = scope.SendsTyping;
+        hub.OpenFolder = scope.OpenDir;
+        hub.TeleportTo = scope.Teleport;
+        hub.ShowProfile = scope.ShowProfile;
+        hub.ShowOutfit = scope.ShowOutfit;
+        hub.Music = scope.MusicCommand;
+        hub.Give = scope.AskAsync;
+        hub.OpenLink = scope.OpenLink;
+        hub.Pay = scope.Pay;
+        hub.PayNearby = scope.PayNearby;
+        hub.Status = scope.PostAlert;
+        hub.Alert += scope.Notify;
+        hub.ShowRequested += scope.OpenChat;
+        hub.Sound += scope.PlaySound;
 
-            // RLV is switched on per avatar only when its id is in the preferences list.
-            s.SetRlv(Prefs.RlvAvatars.Contains(av.AgentId.ToString()));
-            host.SendOutboxAsync();
-            // Invoke blocks the session's thread until the UI answers the query.
-            s.Rlv.InventoryQuery = (type, query, ctx) => Dispatcher.UIThread.Invoke(() => AnswerRlvQuery(type, query, ctx));
-            s.Rlv.ForceOther = (type, mode, from, a) => Dispatcher.UIThread.Invoke(() => RlvForce(av, type, mode, from, a));
-            s.BlockedChanged += () => Dispatcher.UIThread.Post(() => { av.Blocked.Set(s.Blocked, s.GroupName); Repaint(av.Chat); });
-            s.ObjectsChanged += () => Dispatcher.UIThread.Post(() => { av.Objects.Refresh(s.Objects); MusicFromObject(av, s); });
-            s.Rebaked += (local, length, note) => Dispatcher.UIThread.Post(() =>
-            {
-                Activity($"{(local ? "Showing" : NameOf(av))} has {note}" + (length.TotalSeconds > 0.05 ? $" (took {(length.TotalSeconds < 59.95 ? $"{length.TotalSeconds:0.0}s" : length.ToString(@"mm\:ss"))})" : ""),
-                         local ? null : av);
-            });
-            av.Blocked.Set(s.Blocked, s.GroupName);              // what we had from last time, before they tell us
-            av.Groups.MarkMuted(g => Prefs.GroupMutes.TryGetValue(g, out var m) && (m.MuteText || m.MuteIMs));
-            s.AttachmentsChanged += () => Dispatcher.UIThread.Post(() => { av.Outfit.SetAttached(s.Attachments); RefreshOpen(av, av.Outfit.Folder); });
-            // The hub is read before posting, so the handler acts on the chat that was current
-            // when RLV changed.
-            s.Rlv.Changed += () => { var c = av.Chat; Dispatcher.UIThread.InvokeAsync(() => RlvSaid(av, c)); };
-            s.Rlv.Report += status => Dispatcher.UIThread.Post(() => SetStatus(status));
-            s.BalanceChanged += amount => Dispatcher.UIThread.Post(() => { av.Balance.Set(amount); Balance(av, amount); });
-            s.MoneyMoved += t => Dispatcher.UIThread.Post(() => { av.Balance.ApplyDelta(t.Amount); Balance(av, av.Balance.Amount, t); });
-            s.RequestBalance();                          // "Unknown" until the grid says, and again then
-            s.GroupNoticeReceived += n => Dispatcher.UIThread.Post(() => { av.Notices.Receive(time: null, n.FromName, n.Subject, n.Message, n.Group, n.ItemName, n.Asset, n.Type); Repaint(av.Chat); });
-            s.GridAlert += msg => Dispatcher.UIThread.Post(() => { AddAlert(av, msg); Repaint(av.Chat); });
-            s.WebLinkRequested += w => Dispatcher.UIThread.InvokeAsync(() => OpenWebRequest(av, w));
-            host.MenuWaiting += menu => Dispatcher.UIThread.InvokeAsync(() => OpenMenu(av, menu));
-            host.PermissionWaiting += ask => Dispatcher.UIThread.InvokeAsync(() => OpenPermission(av, ask));
-            s.ScriptPermissionAnswered += id => Dispatcher.UIThread.Post(() => av.Host.ScriptPermissionAnswered(id));
-            s.AttachmentGone += item => Dispatcher.UIThread.Post(() => RecallAttachment(av, item));
-            s.TeleportStatus += message => Dispatcher.UIThread.Post(() =>
-            {
-                // Movement is zeroed on every teleport step and again at the end.
-                s.AgentUpdate(0);                                           // stand still while SL is moving us
-                SetStatus(av.Goto.Status = message.StripColon() + "…");            // the steps, as SL sends them
-            });
-            s.TeleportEnded += arrived => Dispatcher.UIThread.Post(() =>
-            {
-                s.AgentUpdate(0);
-                // The parcel is re-requested because arriving may not report a parcel change.
-                s.RequestParcel();                                             // a move may have crossed a land's border, unseen
-                SetStatus(arrived ? "Arrived at " + av.Goto.Status + "." : av.Goto.Status + " didn't take.");
-                UpdateStatus();
-                LayoutStrip();
-            });
-            host.RadarChanged += delta => Dispatcher.UIThread.Post(() =>
-            {
-                foreach (var change in delta)
-                    Sound(av, change.Left != null ? SoundEvent.AvatarLeft :
-                              change.AccountId != av.AgentId ? SoundEvent.AvatarNearby : SoundEvent.NearbyYou);
-                _littleMap?.UpdateOverlay();
-            });
-            host.RadarSummarized += (entered, left) => Dispatcher.UIThread.Post(() =>
-            {
-                if (entered.Length > 0) SetStatus(entered);
-                else if (left.Length > 0) SetStatus(left);
-            });
+        // The session raises these on its own threads; the handlers that touch the window post
+        // themselves to the UI thread.
+        s.ChatReceived += scope.OnChatLine;
+        s.FriendPresence += scope.OnFriendOnline;
+        s.FriendshipEnded += scope.OnName;
+        s.FriendsChanged += scope.OnFriends;
+        s.LocationChanged += scope.OnParcel;
+        s.LandChanged += scope.OnParcel;
+        s.BlockedChanged += scope.OnBlocked;
+        s.NearbyChanged += scope.MarkNearDirty;
+        s.Rebaked += scope.OnPing;
+        s.AttachmentsChanged += scope.OnWearing;
+        s.AttachmentGone += scope.OnItem;
+        s.AnimationsChanged += scope.PostNext;
+        s.GesturesChanged += scope.OnGestures;
+        s.BalanceChanged += scope.OnBalance;
+        s.MoneyMoved += scope.OnMoney;
+        s.GroupNoticeReceived += scope.OnGroupNotice;
+        s.GridAlert += scope.PostNotice;
+        s.WebLinkRequested += scope.OnWebLink;
+        s.ScriptPermissionAnswered += scope.PostObjectText;
+        s.TeleportStatus += scope.PostSystemText;
+        s.TeleportEnded += scope.OnArrived;
+        s.Disconnected += scope.OnDisconnected;
+        // Invoked on the session's thread; the answer reads the model under its lock.
+        s.Rlv.InventoryQuery = scope.RlvAnswer;
+        s.Rlv.ForceOther = scope.RlvForce;
+        s.Rlv.Changed += scope.OnRlv;
+        s.Rlv.Report += scope.PostInfo;
 
-            // The museum is refreshed only when the gestures folder was open and refreshed.
-            s.GesturesChanged += () => Dispatcher.UIThread.Post(() => { if (RefreshOpen(av, av.Gestures.Folder)) RefreshOpen(av, av.Gestures.Museum); });
-            s.AnimationsChanged += () => Dispatcher.UIThread.Post(() => { if (av.Overrides.Enabled) av.Overrides.Start(av.Gestures.Gestures); });
-            // Loaded here, after wiring, since the grid only honours the request once the agent is
-            // in-world.
-            s.LoadGestures();                           // once the agent is in-world, so the grid honours the request
-            // A negative count from login means the grid listed none.
-            SetStatus($"{NameOf(av)}: {s.ActiveGestures.Count} active gesture(s) at login (the grid listed {(s.GesturesFromLogin < 0 ? "none" : s.GesturesFromLogin.ToString())}).");
-            s.Disconnected += message => Dispatcher.UIThread.Post(() =>
-            {
-                UpdateTitle();
-                av.Chat.Status = "Offline.";
-                av.Host.Prompts.Fail(s.AgentId, message);       // /playlist's files aren't in this inventory
-                PublishMusic();
-                foreach (var other in av.Chat.OpenPages()) other.Say(MessageKind.System, ".. " + message);
-            });
-            s.RequestParcel();              // so nearby avatars can be named
-            Sound(av, SoundEvent.LogIn);
-        }
+        // RLV is switched on per avatar only when its id is in the preferences list.
+        s.SetRlv(Prefs.RlvAvatars.Contains(av.AgentId.ToString()));
+        _ = host.SendOutboxAsync();                     // finish anything queued while offline
+        scope.UpdateBlocked();                          // what we had from last time, before they tell us
+        s.RequestBalance();                             // "Unknown" until the grid says
+        // Loaded here, after wiring, since the grid only honours the request once the agent is
+        // in-world.
+        s.LoadGestures();
+        s.RequestParcel();              // so nearby avatars can be named
+        Sound(av, SoundEvent.LoggedIn);
+    }
 
 }

@@ -18,8 +18,9 @@ public sealed partial class MainWindow
     ///     The inventory as commands: finding, folder changes, the cleanup list, filing, saved
     ///     searches and what's worn, on the command line.
     /// </summary>
-    private void AddInventoryCommands(CommandList l)
+    private void AddInventoryCommands(CommandList list)
     {
+        var l = new InventoryCommandScope { l = list, owner = this };
         // With no words this opens the Find window. With words, FindCommandAsync runs the search
         // and also keeps them as the starting point for /savesearch.
         l.Add("/find", "find things by name, listed in the active panel (words, * and ? wildcards, /regex/); alone, the Find window (Alt+F7)",
@@ -27,69 +28,22 @@ public sealed partial class MainWindow
         l.Add("/goto", "the active panel goes to a folder, or to where something is with the cursor on it, by name or path; /goto .. goes up",
             async call => await GotoCommandAsync(call.Rest), "name", "/cd");
 
-        l.Add("/mkdir", "a new folder in the folder the panel shows (as F7)", async call =>
-        {
-            if (InventoryNotReady("/mkdir", out Avatar av) is { } off) return off;
-            // Quotes are trimmed after the spaces, so "Old hats" and Old hats name the same
-            // folder. A name made only of spaces or quotes ends up empty and is refused.
-            string? name = call.Rest.Trim().Trim('"');
-            if (name.Length == 0) return "A folder needs a name: /mkdir <name>.";
-            // Here is null while the panel lists results, and MakeFolderAsync gets it as it is.
-            await MakeFolderAsync(av, Here, name);
-            return null;
-        }, "name", "/md");
+        l.Add("/mkdir", "a new folder in the folder the panel shows (as F7)", l.MkdirCommand, "name", "/md");
 
-        l.Add("/rename", "rename something: /rename Old name to New name (as F6)", async call =>
-        {
-            string? off = InventoryNotReady("/rename", out _);
-            if (off != null) return off;
-            // SplitTo splits at the last " to ", so the thing's name may contain " to ": "Back to
-            // school to Archive" renames "Back to school" to "Archive".
-            if (SplitTo(call.Rest) is not var (thing, newName))
-                return "A new name needs \"to\": /rename Old name to New name";
+        l.Add("/rename", "rename something: /rename Old name to New name (as F6)", l.RenameCommand, "name to new name");
 
-            (InvEntry? e, bool _, string? reason) = InvPick.Named(
-                Cur!.Model, thing, x => IsFolder(x) || x is InvItem, Here);
-            // The reason covers both no match and several matches, so it is returned as it is.
-            if (e == null) return reason;
-            // The gather function returns the one named entry, in the same shape a panel's
-            // selection is passed in.
-            return await RenameAsync(gather: () => [e], newName);
-        }, "name to new name");
-
-        l.Add("/move", "move something into a folder: /move Shopping list to Notecards (as F6)", async call =>
-        {
-            string? off = InventoryNotReady("/move", out _);
-            if (off != null) return off;
-            return await MoveCommandAsync(call.Rest, copy: false);
-        }, "name to folder", "/mv");
+        l.Add("/move", "move something into a folder: /move Shopping list to Notecards (as F6)", l.MoveCommand, "name to folder", "/mv");
 
         l.Add("/copy", "copy something into a folder (as F5; asks first as set in Preferences)",
-            async call => await MoveCommandAsync(call.Rest, copy: true), "name to folder", "/cp");
+            l.CopyCommand, "name to folder", "/cp");
 
-        l.Add("/link", "put a link to something in a folder; the original stays where it is (as Alt+F6)", async call =>
-        {
-            string? off = InventoryNotReady("/link", out _);
-            if (off != null) return off;
-            if (SplitTo(call.Rest) is not var (thing, folder))
-                return "A folder needs \"to\": /link Landmark to Shortcuts";
-            return await LinkAsync(thing, folder);
-        }, "name to folder");
+        l.Add("/link", "put a link to something in a folder; the original stays where it is (as Alt+F6)", l.LinkCommand, "name to folder");
 
         l.Add("/delete", "move something to Trash (as F8; asks first as set in Preferences). Nothing is purged",
-            async call =>
-            {
-                string? off = InventoryNotReady("/delete", out _);
-                if (off != null) return off;
-                (InvEntry? e, bool _, string? reason) = InvPick.Named(Cur!.Model, call.Rest.Trim(), IsFolder, Here);
-                if (e == null) return reason;
-                // This only moves the entry to Trash; nothing here purges it.
-                await TrashAsync(() => [e]);
-                return null;
-            }, "name", "/del", "/trash");
+            l.DeleteCommand, "name", "/del", "/trash");
 
         l.Add("/undo", "take back the newest inventory change (asks first); /history lists them all",
-            async _ => await CommitUndoAsync(), "");
+            l.UndoCommand, "");
 
         l.Add("/cleanup", "put something on the cleanup list by name, asking what's to be done with it (as Ctrl+K); alone, the Cleanup folder",
             async call => await CleanupCommandAsync(call.Rest), "[name]");
@@ -99,7 +53,7 @@ public sealed partial class MainWindow
             // Filing rules are only shown here, so this needs an avatar in the panel but not the
             // RLV inventory check.
             if (Cur == null) return "/filing needs an avatar in this panel (Alt+F1, Alt+F2).";
-            await ShowFilingAsync(Cur);
+            await FilingAsync();
             return null;
         }, "");
 
@@ -119,7 +73,7 @@ public sealed partial class MainWindow
         l.Add("/takeoff", "take off something worn, or whatever is worn from a folder, by name (asks first)",
             async call => await WearCommandAsync(call.Rest, WearAction.TakeOff), "name", "/off");
         l.Add("/replaceoutfit", "wear an outfit's folder in place of your other clothing and attachments (body parts stay; HUDs too, unless it brings another of the same name); asks first",
-            async call => await WearCommandAsync(call.Rest, WearAction.Replace), "folder");
+            async call => await WearCommandAsync(call.Rest, WearAction.ReplaceOutfit), "folder");
         l.Add("/attach", "put an object on an attachment point of your choosing, alongside what's there (/attach Hat to skull)",
             async call => await AttachCommandAsync(call.Rest), "object to point");
         l.Add("/wearing", "what you're wearing: the Wearing folder in the active panel", async _ =>

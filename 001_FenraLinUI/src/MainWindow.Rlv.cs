@@ -142,7 +142,7 @@ public sealed partial class MainWindow
         {
             WearAction.Add => "/add",
             WearAction.TakeOff => "/takeoff",
-            WearAction.Replace => "/replaceoutfit",
+            WearAction.ReplaceOutfit => "/replaceoutfit",
             _ => "/wear",
         };
 
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
         if (av.Session.Rlv.HidesInventory)
             return "The inventory is hidden by " + av.Session.Rlv.Holder("showinv") + " (RLV).";
         if (rest.Trim().Length == 0)
-            return act == WearAction.Replace ? "Which outfit? /replaceoutfit <its folder's name>."
+            return act == WearAction.ReplaceOutfit ? "Which outfit? /replaceoutfit <its folder's name>."
                 : "What? " + cmd + " <its name> (or its path, Folder/Name).";
 
         InventoryModel model = av.Model;
@@ -180,7 +180,7 @@ public sealed partial class MainWindow
                     return "Nothing worn is called \"" + rest.Trim() + "\" (/wearing lists what is).";
             }
         }
-        else if (act == WearAction.Replace)
+        else if (act == WearAction.ReplaceOutfit)
             // A folder only: an outfit you put on in one go, never a single item.
             (e, _, reason) = InvPick.Named(model, rest, x => x is InvFolder { IsVirtual: false, IsSystem: false }, here);
         else
@@ -204,7 +204,7 @@ public sealed partial class MainWindow
             if (!ok) return "Nothing taken off.";
         }
 
-        if (act == WearAction.Replace)
+        if (act == WearAction.ReplaceOutfit)
         {
             bool ok = await MessageDialog.Confirm(this, "Replace outfit",
                 "Wear " + e.Name + " in place of your outfit?\n\n"
@@ -218,7 +218,7 @@ public sealed partial class MainWindow
         {
             WearAction.Add => "Add",
             WearAction.TakeOff => "Take off",
-            WearAction.Replace => "Replace outfit",
+            WearAction.ReplaceOutfit => "Replace outfit",
             _ => "Wear",
         };
         // The point 0 is passed here, whereas /attach passes the point it was given.
@@ -284,8 +284,31 @@ public sealed partial class MainWindow
         _lastFindWords = rest.Trim();
         // This searches the whole inventory, not only the current folder, matching parts of words
         // with case taken into account.
-        FindNow(rest.Trim(), root: null, here: false, wholeWords: false, ignoreCase: false);
+        FindNow(rest.Trim());
         return null;
+    }
+
+    /// <summary>
+    ///     Commands → Give to…: the picked things, offered to a resident found by name; with the
+    ///     person given (a chat's give with no thing named), straight to them.
+    /// </summary>
+    private async Task GiveToNamedAsync(UUID to = default, string toName = "", Avatar? giver = null)
+    {
+        giver ??= Cur;
+        if (giver?.Session is not { Online: true } s) { SetStatus("Giving needs this panel's avatar online (F2 logs in)."); return; }
+        if (to == UUID.Zero)
+        {
+            toName = (await InputDialog.Ask(this, "Give to", "Give the picked things to whom? (their name)", ""))?.Trim() ?? "";
+            _active.Focus();
+            if (toName.Length == 0) return;
+            SetStatus("Looking for " + toName + "…");
+            if (await s.FindAvatarAsync(toName) is not { } found) { SetStatus("No avatar called \"" + toName + "\" found."); return; }
+            to = found;
+        }
+        // Only the active panel's marks can be meant, so another avatar's giving starts empty.
+        var picked = giver == Cur ? Picked() : new List<InvEntry>();
+        if (picked.Count == 0) { SetStatus("Mark what to give in " + NameOf(giver) + "'s panel first, then give it to " + toName + "."); return; }
+        await GiveToPersonAsync(giver, to, toName, picked);
     }
 
     /// <summary>

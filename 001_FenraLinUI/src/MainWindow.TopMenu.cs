@@ -59,7 +59,7 @@ public sealed partial class MainWindow
         // it logs out, so nothing pending is lost across the restart.
         foreach (var av in _avatars.Where(a => a.Online).ToList())
         {
-            window?.Show(new UpdateStep("Logging " + NameOf(av) + " out…"));
+            window?.Show(new UpdateStep("Logging " + NameOf(av) + " out…", null, false));
             SetStatus("Updating: logging " + NameOf(av) + " out…");
             await SaveLocalAsync(av, false);
             await av.Session!.LogoutAsync();
@@ -74,7 +74,7 @@ public sealed partial class MainWindow
 
         // Say something before the window disappears; if this copy goes away with no new one
         // to replace it, nothing explains itself.
-        window?.Show(new UpdateStep("Restarting as " + display + "…"));
+        window?.Show(new UpdateStep("Restarting as " + display + "…", null, false));
         try
         {
             // Puts a staged build in place first if there is one, then starts whatever is newest.

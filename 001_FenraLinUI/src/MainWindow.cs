@@ -19,41 +19,41 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     FenraLin.Api.ApiServer? _api;
     bool _wroteApiFile;     //  so a run with the API off leaves no lying address behind
 
-    readonly PaneControl _left;
-    readonly PaneControl _right;
-    readonly TextBlock _status;
-    readonly TextBlock _message;
-    readonly List<(DateTime, string)> _messages;
-    readonly KeyBar _keys;
-    readonly Menu _menu;
-    readonly AppSettings _settings;
+    readonly PaneControl _left = new();
+    readonly PaneControl _right = new();
+    readonly TextBlock _status = new();
+    readonly TextBlock _message = new();
+    readonly List<(DateTime when, string text)> _messages = new();
+    readonly KeyBar _keys = new();
+    readonly Menu _menu = new();
+    readonly AppSettings _settings = AppSettings.Load();
     readonly QuickView _quick;
     readonly Thumbnails _thumbs;
-    readonly Toasts _toasts;
+    readonly Toasts _toasts = new();
     PaneControl _active;
-    readonly List<Avatar> _avatars;
-    readonly Dictionary<PaneControl, Avatar> _paneAvatar;
+    readonly List<Avatar> _avatars = new();
+    readonly Dictionary<PaneControl, Avatar> _paneAvatar = new();
     bool _busy;
     bool _closing;
     readonly FileStream? _dataLock;
     string? _appliedTheme;
     bool _renamePending;
-    readonly TextBox _cmd;
-    readonly TextBlock _prompt;
-    readonly List<string> _cmdHistory;
+    readonly TextBox _cmd = new();
+    readonly TextBlock _prompt = new();
+    readonly List<string> _cmdHistory = new();
     int _cmdAt;
     TextViewWindow? _messagesWindow;
     string? _lastNewKind;
-    readonly HashSet<SlSession> _endingOnPurpose;
-    readonly Dictionary<UUID, AnimationWindow> _animationWindows;
-    readonly Dictionary<object, Window> _promptWindows;
-    readonly HashSet<Avatar> _wearingRefresh;
+    readonly HashSet<SlSession> _endingOnPurpose = new();
+    readonly Dictionary<UUID, AnimationWindow> _animationWindows = new();
+    readonly Dictionary<object, Window> _promptWindows = new();
+    readonly HashSet<Avatar> _wearingRefresh = new();
     DirKind _lastGridKind;
     string? _lastGridText;
     string? _lastFindWords;
     KeyModifiers _heldMods;
-    static readonly Key[] ModifierKeys;
-    readonly StreamPlayer _player;
+    static readonly Key[] ModifierKeys = { Key.LeftShift, Key.RightShift, Key.LeftCtrl, Key.RightCtrl, Key.LeftAlt, Key.RightAlt };
+    readonly StreamPlayer _player = new();
     ParcelMusic? _music;
     MusicWindow? _musicWindow;
     string? _musicAnnounced;
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         }
 
         // A program asked, so no confirmation is shown.
-        await LogoutAsync(av, ask: false);
+        await LogoutAsync(av, confirm: false);
         return null;
     }
 
@@ -215,7 +215,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             RefreshAvatar(av);
             // Saved after every run, without asking, so the local copy matches what was just
             // changed.
-            await SaveLocalAsync(av, ask: false);
+            await SaveLocalAsync(av);
             return null;
         }
         catch (Exception ex)
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             return;
         }
 
-        FenraLin.Api.ApiServer.WriteInfoFile(port, confined: false, address: _api?.Address);
+        FenraLin.Api.ApiServer.WriteInfoFile(port, headless: false, address: _api?.Address);
         _wroteApiFile = port is not null;
     }
 
@@ -330,17 +330,11 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
     CommandList BuildWindowCommands()
     {
-        var list = new CommandList();
+        var commands = new CommandList();
+        var list = new CommandScope { commands = commands, owner = this };
 
-        list.Add("/swap", "Panels", "swap the two panels' avatars and folders (Ctrl+U)", _ =>
-        {
-            // Both are read before either is set, so neither panel ends up with its own inventory
-            // twice.
-            var (left, right) = (_left.Inventory, _right.Inventory);
-            (_left.Inventory, _right.Inventory) = (right, left);
-            return Task.FromResult<string?>(null);
-        });
-        list.Add("/sort", "Panels", "sort the active panel by name, type or date (newest first)", c => SortCommandAsync(c.Rest), "name, type or date");
+        list.Add("/swap", "Panels", "swap the two panels' avatars and folders (Ctrl+U)", list.SwapCommand);
+        list.Add("/sort", "Panels", "sort the active panel by name, type or date (newest first)", list.SortCommand, "name, type or date");
         list.Add("/thumbnails", "Panels", "the active panel as pictures, or as a list (Ctrl+T)", c =>
         {
             // Any other word, or none, gives null, which ToggleThumbs takes as a toggle.
@@ -350,16 +344,17 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 "off" or "no" or "0" or "list" => (bool?)false,
                 _ => null,
             };
-            return ToggleThumbs(on);
+            if ((on ?? !_active.ThumbView) != _active.ThumbView) ToggleThumbs(_active);
+            return Task.FromResult<string?>(null);
         }, "[on or off]", "/thumbs");
-        list.Add("/top", "Panels", "the active panel's top level (Ctrl+\\)", _ => AllTop());
+        list.Add("/top", "Panels", "the active panel's top level (Ctrl+\\)", list.HomeCommand);
         // Commands that have a shortcut raise that key on the active panel, so the command and the
         // key take the same path.
         list.Add("/panel", "Panels", "pick the avatar (or another avatar's cache) for the active panel (Alt+F1, Alt+F2)", _ => Press(_active == _left ? Key.F1 : Key.F2, KeyModifiers.Alt));
         list.Add("/duplicates", "Panels", "find duplicates in the inventory (Ctrl+D)", c =>
         {
             var a = Cur;
-            return a is { Model: not { Root: null } } && !ViewingOnly(a) ? ShowDuplicatesAsync(a, c.Rest) : I("Put an online avatar in this panel first (Ctrl+1).");
+            return a is { Online: true, Model.Roots.Count: > 0 } ? RunQuietly(ShowDuplicatesAsync) : I("Put an online avatar in this panel first (Ctrl+1).");
         }, "", "/dupes");
         list.Add("/pending", "Panels", "changes waiting to reach the grid", _ => Press(Key.Q, KeyModifiers.None));
         list.Add("/history", "Panels", "the undo history (Ctrl+Z)", _ => Press(Key.Z, KeyModifiers.Control));
@@ -374,18 +369,18 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         list.Add("/prefs", "Windows", "Preferences (Ctrl+,)", _ => Press(Key.OemComma, KeyModifiers.Control), "", "/preferences");
         list.Add("/set", "Windows", "a preference: alone, all of them with their values; with a name, that one; with a value, changes it (/set radar borders on, /set notifications quiet)", c => SetCommandAsync(c.Rest), "[name] [value]");
         list.Add("/keys", "Windows", "the keys and help (F1)", _ => Press(Key.F1, KeyModifiers.None));
-        AddWorldCommands(list);
-        AddInventoryCommands(list);
+        AddWorldCommands(commands);
+        AddInventoryCommands(commands);
 
         list.Add("/login", "FenraLin", "log in: a saved login by (part of) its name, or the login window", c => LoginCommandAsync(c.Rest), "[name]");
         list.Add("/logout", "FenraLin", "log out the active panel's avatar, or one by name (asks first, as set in Preferences)", c => LogoutCommandAsync(c.Rest), "[name]");
         list.Add("/about", "FenraLin", "about FenraLin", _ => Press(Key.F2, KeyModifiers.None));
         list.Add("/updates", "FenraLin", "check for a new version", _ => Press(Key.U, KeyModifiers.None));
-        list.Add("/website", "FenraLin", "fenralin.example in your browser", _ => Website());
-        list.Add("/discord", "FenraLin", "FenraLin's Discord (help, ideas, news) in your browser", _ => { Support.Discord(this); return Task.FromResult<string?>(null); });
-        list.Add("/report", "FenraLin", "report a problem with FenraLin", _ => { ReportAsync(); return Task.FromResult<string?>(null); });
-        list.Add("/quit", "FenraLin", "close FenraLin (F10)", _ => DoClose(), "", "/exit");
-        return list;
+        list.Add("/website", "FenraLin", "fenralin.example in your browser", list.WebsiteCommand);
+        list.Add("/discord", "FenraLin", "FenraLin's Discord (help, ideas, news) in your browser", list.CommunityCommand);
+        list.Add("/report", "FenraLin", "report a problem with FenraLin", list.ReportCommand);
+        list.Add("/quit", "FenraLin", "close FenraLin (F10)", list.QuitCommand, "", "/exit");
+        return commands;
 
         Task<string?> I(string? text)
         {
@@ -471,7 +466,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             return $"Who? /logout Name: {string.Join(", ", online.Select(NameOf))} are logged in.";
         }
 
-        await LogoutAsync(av, ask: true);
+        await LogoutAsync(av, confirm: true);
         return null;
     }
 

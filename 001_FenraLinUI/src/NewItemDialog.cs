@@ -46,6 +46,37 @@ internal sealed class NewItemDialog : NcDialog
     public string ReplaceWith { get; private set; } = "";
     public bool StartActive { get; private set; }
 
+    /// <summary>Something new in the folder at path; lastKind is what was made last time, picked again.</summary>
+    public NewItemDialog(string path, string? lastKind) : base("New in " + path, 620)
+    {
+        var kind = Kinds.Any(k => k.Kind == lastKind) ? lastKind! : "notecard";
+        AddLabel("Make a new:");
+        _kinds = new();
+        foreach (var (k, label, _) in Kinds)
+        {
+            var r = Add(new Avalonia.Controls.RadioButton { GroupName = "kind", Content = label, IsChecked = k == kind });
+            r.IsCheckedChanged += (_, _) => { if (r.IsChecked == true) Pick(k); };
+            _kinds.Add(r);
+        }
+        AddLabel("Name:");
+        _suggested = Kinds.First(k => k.Kind == kind).Suggested;
+        _name = Add(new TextBox { Text = _suggested });
+
+        _gesture = Add(new StackPanel { Spacing = 4 });
+        _gesture.Children.Add(new TextBlock { Text = "Trigger (what you type in chat, like /wave):", Margin = new(0, 6, 0, 0) });
+        _trigger = new TextBox();
+        _gesture.Children.Add(_trigger);
+        _gesture.Children.Add(new TextBlock { Text = "Said in its place (empty: nothing is said):", Margin = new(0, 6, 0, 0) });
+        _replace = new TextBox();
+        _gesture.Children.Add(_replace);
+        _active = new CheckBox { Content = "Start it active", IsChecked = true };
+        _gesture.Children.Add(_active);
+
+        AddButtons();
+        Pick(kind);
+        Opened += (_, _) => { _name.Focus(); _name.SelectAll(); };
+    }
+
     private void Pick(string kind)
     {
         Kind = kind;

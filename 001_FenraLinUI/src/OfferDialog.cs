@@ -12,8 +12,8 @@ namespace FenraLin.UI;
 /// </summary>
 internal sealed class OfferDialog : Window
 {
-    /// <summary>What the user chose, or Later if they closed without choosing.</summary>
-    public OfferChoice Choice { get; private set; } = OfferChoice.Later;
+    /// <summary>What the user chose, or Ignore (later) if they closed without choosing.</summary>
+    public OfferChoice Choice { get; private set; } = OfferChoice.Ignore;
 
     public OfferDialog(Offer o, string defaultFolder, string? here)
     {
@@ -23,7 +23,7 @@ internal sealed class OfferDialog : Window
         {
             OfferKind.Teleport => "Teleport offer",
             OfferKind.TeleportRequest => "Teleport request",
-            OfferKind.Group => "Group invitation",
+            OfferKind.GroupInvite => "Group invitation",
             OfferKind.Friendship => "Friendship offer",
             _ => "Inventory offer",
         };
@@ -52,14 +52,14 @@ internal sealed class OfferDialog : Window
             OfferKind.TeleportRequest => $"{o.FromName} would like to come to you ({o.Received:HH:mm}). Accepting " +
                                          $"sends them a teleport offer." +
                                          (o.Message.Length > 0 ? "\n\n\"" + o.Message + "\"" : ""),
-            OfferKind.Callingcard => $"From {o.FromName}, {o.Received:HH:mm}. Accepted, it goes to {defaultFolder}" +
+            OfferKind.Inventory => $"From {o.FromName}, {o.Received:HH:mm}. Accepted, it goes to {defaultFolder}" +
                                      (here is not null ? " (or to " + here + ")." : ".") +
                                      "\nDeclined, the grid moves it to your Trash.",
-            OfferKind.Object => $"From the object \"{o.FromName}\", {o.Received:HH:mm}. Accepted, it goes to {defaultFolder}" +
+            OfferKind.ObjectInventory => $"From the object \"{o.FromName}\", {o.Received:HH:mm}. Accepted, it goes to {defaultFolder}" +
                                 (here is not null ? " (or to " + here + ")." : "."),
-            OfferKind.InventoryItem => $"Attached to a notice in {o.FromName}. Accepted, a copy goes to {defaultFolder}" +
+            OfferKind.NoticeAttachment => $"Attached to a notice in {o.FromName}. Accepted, a copy goes to {defaultFolder}" +
                                        (here is not null ? " (or to " + here + ")." : "."),
-            OfferKind.Group => (o.Message.Length > 0 ? o.Message + "\n\n" : "") +
+            OfferKind.GroupInvite => (o.Message.Length > 0 ? o.Message + "\n\n" : "") +
                                (o.Fee > 0 ? $"Joining costs L${o.Fee}." : "Joining is free."),
             _ => $"From {o.FromName}." + (o.Message.Length > 0 ? "\n\n\"" + o.Message + "\"" : ""),
         };
@@ -73,7 +73,7 @@ internal sealed class OfferDialog : Window
         {
             OfferKind.Teleport => "Teleport",
             OfferKind.TeleportRequest => "Send teleport offer",
-            OfferKind.Group => o.Fee > 0 ? $"Join (L${o.Fee})" : "Join",
+            OfferKind.GroupInvite => o.Fee > 0 ? $"Join (L${o.Fee})" : "Join",
             OfferKind.Friendship => "Accept",
             _ => "Accept",
         };
@@ -89,22 +89,26 @@ internal sealed class OfferDialog : Window
 
         // Accept is the default button, so Enter accepts; its label follows the offer kind, and a
         // group with a fee shows the cost, e.g. "Join (L$250)".
-        Add(acceptLabel, OfferChoice.Accept, true);
+        Add(acceptLabel, OfferChoice.AcceptDefault, true);
 
         // The extra accept button appears only for inventory-like offers and only when another
         // panel's folder is known; teleports, friendships and groups never get it.
-        if (here is not null && (o.Kind is OfferKind.Callingcard or OfferKind.Object or OfferKind.InventoryItem))
+        if (here is not null && (o.Kind is OfferKind.Inventory or OfferKind.ObjectInventory or OfferKind.NoticeAttachment))
             Add("Accept into the other panel's folder", OfferChoice.AcceptHere);
 
         Add("Decline", OfferChoice.Decline);
 
         // Later is the cancel button, so Escape gives the same result as closing the window:
-        // Choice stays Later, its initial value, and the offer is left for another time.
+        // Choice stays Ignore, its initial value, and the offer is left for another time.
         var later = new Button { Content = "Later", MinWidth = 90, IsCancel = true };
-        later.Click += (_, _) => { Choice = OfferChoice.Later; Close(); };
+        later.Click += (_, _) => { Choice = OfferChoice.Ignore; Close(); };
         row.Children.Add(later);
 
         panel.Children.Add(row);
         Content = new Border { Padding = new Avalonia.Thickness(16), Child = panel };
     }
 }
+
+/// <summary>The answer to an offer: accept into the default folder or into the other panel's folder,
+/// decline, or leave it open for later.</summary>
+internal enum OfferChoice { AcceptDefault, AcceptHere, Decline, Ignore }

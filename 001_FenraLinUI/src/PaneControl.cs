@@ -1332,4 +1332,7 @@ namespace FenraLin.UI
 
 		private sealed record Row(InvEntry Entry, string Heading = null);
 	}
+
+	/// <summary>How a pane orders a folder's contents: by name, by type, or newest first.</summary>
+	public enum SortMode { Name, Type, Date }
 }

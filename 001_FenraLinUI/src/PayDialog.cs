@@ -21,6 +21,34 @@ namespace FenraLin.UI
         public int Amount => int.TryParse((_amount.Text ?? "").Replace(",", "").Replace("L$", "").Trim(), out var v) ? v : 0;
         public string Reason => (_reason.Text ?? "").Trim();
 
+        /// <summary>avatar pays name; buttons are an object's quick-pay amounts.</summary>
+        public PayDialog(string avatar, string name, int balance, bool balanceKnown, int amount, string reason, int[]? buttons = null)
+            : base("Pay " + name, 520)
+        {
+            _balance = balance;
+            AddLabel(avatar + " pays " + name + "." + (balanceKnown ? " Balance: " + MoneyText.Format(balance) + "." : ""));
+            AddLabel("Amount (L$):");
+            _amount = Add(new Avalonia.Controls.TextBox { Text = amount > 0 ? amount.ToString() : "" });
+            if (buttons is { Length: > 0 })
+            {
+                var quick = new Avalonia.Controls.StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6 };
+                foreach (var b in buttons)
+                {
+                    var button = new Avalonia.Controls.Button { Content = MoneyText.Format(b) };
+                    button.Click += (_, _) => _amount.Text = b.ToString();
+                    quick.Children.Add(button);
+                }
+                Add(quick);
+            }
+            AddLabel("Reason (optional):");
+            _reason = Add(new Avalonia.Controls.TextBox { Text = reason });
+            _after = AddLabel("", Note);
+            _amount.TextChanged += (_, _) => Update(balanceKnown);
+            AddButtons();
+            Update(balanceKnown);
+            Opened += (_, _) => { _amount.Focus(); _amount.SelectAll(); };
+        }
+
         private void Update(bool balanceKnown)
         {
             var n = Amount;

@@ -66,3 +66,6 @@ internal sealed class PendingDialog : NcDialog
         return b;
     }
 }
+
+/// <summary>What the pending-changes dialog was closed with.</summary>
+internal enum PendingAction { None, ApplyReady, Overwrite, Discard }

@@ -266,3 +266,13 @@ internal sealed class GesturesSpace
         Folder.Name = gestures.Count > 0 ? $"Gestures ({gestures.Count} active)" : "Gestures";
     }
 }
+
+/// <summary>What a friend's entry carries: who, whether online at the last update, and whether the
+/// friendship has ended (a former friend, kept in the FriendCache).</summary>
+internal sealed record FriendTag(UUID Id, string Name, bool Online, bool Former = false);
+
+/// <summary>What a contact set's member entry carries: the set and the person in it.</summary>
+internal sealed record SetMember(string Set, FriendTag Person);
+
+/// <summary>What a contact set's folder carries: the set's name.</summary>
+internal sealed record SetTag(string Name);

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using LibreMetaverse;
-using FenraLin.Core;
 using FenraLin.Net;
 
 namespace FenraLin.UI
@@ -91,6 +91,26 @@ namespace FenraLin.UI
         private readonly TextBox _subject;
         private readonly TextBox _body;
 
+        /// <summary>attachmentName is the item going with the notice, or null for none.</summary>
+        public ComposeNoticeDialog (string groupName, string? attachmentName) : base("Notice to " + groupName, 700)
+        {
+            AddLabel("Subject:", null);
+            _subject = Add(new TextBox { MaxLength = 63 });
+            AddLabel("Message:", null);
+            _body = Add(new TextBox { AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 240, MaxLength = 511 });
+            AddLabel(attachmentName != null ? "Attached: " + attachmentName + "." : "No attachment (mark an item in the other panel to send one).", Note);
+            AddLabel("Every member who takes notices gets it, and it stays in the group's notices.", Note);
+
+            Ok.Content = "Send";
+            // Enter in the message must add a line, not send.
+            Ok.IsDefault = false;
+            // A notice needs a subject, so Send starts disabled.
+            Ok.IsEnabled = false;
+            _subject.TextChanged += Changed;
+            AddButtons();
+            Opened += Shown;
+        }
+
         private void Changed (object? a, Avalonia.Controls.TextChangedEventArgs b) => Ok.IsEnabled = Subject.Length > 0;
         private void Shown (object? a, EventArgs b) => _subject.Focus();
     }
@@ -98,6 +118,76 @@ namespace FenraLin.UI
     // Group profile.
     internal sealed class GroupInfoDialog : NcDialog
     {
+        /// <summary>The chat modes as ChatHub names them, with what each means.</summary>
+        private static readonly (string Mode, string Label)[] ChatModes =
+        {
+            ("quiet", "Quiet: a count in the tab, nothing raised"), ("loud", "Loud: every line raises the tab and a sound"),
+            ("session", "Muted until you log out"), ("always", "Muted for good"),
+        };
+
+        /// <summary>
+        /// What a member may do is offered as the actions given: a null manage, leave or join
+        /// leaves its button out.
+        /// </summary>
+        public GroupInfoDialog (Group g, string founder, bool member, List<GroupTitle> titles, string chatMode,
+            Func<string, Task> openLink, Action<UUID> wearTitle, Action<bool, bool> setNotices, Action<string> setChatMode,
+            Action activate, Func<Task>? manage, Func<Task>? leave, Func<Task<bool>>? join) : base(g.Name, 720)
+        {
+            var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("150,*") };
+            AddRow("Founder", founder, grid);
+            AddRow("Joining", g.OpenEnrollment ? (g.MembershipFee > 0 ? $"open, L${g.MembershipFee}" : "open, free") : "by invitation", grid);
+            AddRow("You", member ? "a member" + (g.MemberTitle.Length > 0 ? ", titled " + g.MemberTitle : "") : "not a member", grid);
+            Add(grid);
+            AddLabel("Charter:", Note);
+            Add(new ScrollViewer { MaxHeight = 220, Content = Links.Block(g.Charter ?? "", openLink, Nc.DialogLink) });
+
+            var buttons = new List<Button>();
+            if (member)
+            {
+                if (titles.Count > 0)
+                {
+                    AddLabel("Your title here:", null);
+                    var title = Add(new ComboBox { ItemsSource = titles.Select(t => t.Title.Length > 0 ? t.Title : "(none)").ToList() });
+                    title.SelectedIndex = Math.Max(0, titles.FindIndex(t => t.Selected));
+                    title.SelectionChanged += (_, _) => { if (title.SelectedIndex >= 0) wearTitle(titles[title.SelectedIndex].RoleID); };
+                }
+                var notices = Add(new CheckBox { Content = "Receive its notices", IsChecked = g.AcceptNotices });
+                var profile = Add(new CheckBox { Content = "Show it in my profile", IsChecked = g.ListInProfile });
+                notices.IsCheckedChanged += (_, _) => setNotices(notices.IsChecked == true, profile.IsChecked == true);
+                profile.IsCheckedChanged += (_, _) => setNotices(notices.IsChecked == true, profile.IsChecked == true);
+                AddLabel("Group chat:", null);
+                var mode = Add(new ComboBox { ItemsSource = ChatModes.Select(m => m.Label).ToList() });
+                mode.SelectedIndex = Math.Max(0, Array.FindIndex(ChatModes, m => m.Mode == chatMode));
+                mode.SelectionChanged += (_, _) => { if (mode.SelectedIndex >= 0) setChatMode(ChatModes[mode.SelectedIndex].Mode); };
+
+                var active = new Button { Content = "Make active" };
+                active.Click += (_, _) => activate();
+                buttons.Add(active);
+            }
+            if (manage != null)
+            {
+                var b = new Button { Content = "Manage…" };
+                b.Click += async (_, _) => await manage();
+                buttons.Add(b);
+            }
+            if (leave != null)
+            {
+                var b = new Button { Content = "Leave…" };
+                b.Click += async (_, _) => { await leave(); Close(false); };
+                buttons.Add(b);
+            }
+            if (join != null)
+            {
+                var b = new Button { Content = g.OpenEnrollment && g.MembershipFee > 0 ? $"Join (L${g.MembershipFee})" : "Join" };
+                // A failed join keeps the dialog open, still as a non-member.
+                b.Click += async (_, _) => { if (await join()) Close(true); };
+                buttons.Add(b);
+            }
+            Ok.Content = "Close";
+            Cancel.IsVisible = false;
+            AddButtons(buttons.ToArray());
+        }
+
         private static void AddRow (string label, string value, Grid grid)
         {
             // The new row's index is the row count before adding, so each call appends one line
@@ -192,6 +282,23 @@ namespace FenraLin.UI
         private readonly TextBox _name;
         private readonly TextBox _title;
         private readonly TextBox _desc;
+
+        /// <summary>ownerless marks Everyone and the owners' role, whose names stay as they are.</summary>
+        public GroupRoleDialog (GroupRole role, bool creating, bool ownerless)
+            : base(creating ? "New role" : "Role " + (role.Name.Length > 0 ? role.Name : "Everyone"), 600)
+        {
+            Role = role;
+            AddLabel("Name:", null);
+            _name = Add(new TextBox { Text = role.Name, MaxLength = 20, IsEnabled = !ownerless });
+            if (ownerless) AddLabel("Everyone and the owners' role keep their names.", Note);
+            AddLabel("Title (shown over members' heads):", null);
+            _title = Add(new TextBox { Text = role.Title, MaxLength = 20 });
+            AddLabel("Description:", null);
+            _desc = Add(new TextBox { Text = role.Description, AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 120 });
+            Ok.Content = creating ? "Create" : "Save";
+            AddButtons();
+            Opened += (_, _) => (ownerless ? _title : _name).Focus();
+        }
 
         protected override void OnOk ()
         {

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using FenraLin.Model;
 using FenraLin.Ops;
+using FenraLin.Rlv;
 
 namespace FenraLin.UI;
 

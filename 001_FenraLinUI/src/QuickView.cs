@@ -57,7 +57,7 @@ sealed class QuickView
             BoxShadow = new BoxShadows(new BoxShadow
                 { OffsetY = 4, Blur = 12, Color = Color.FromArgb(96, 0, 0, 0) })
         };
-        Canvas.SetZIndex(_box, 5);
+        _box.ZIndex = 5;
         _overlay = new Canvas { IsHitTestVisible = false, Children = { _box } };
         _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(900) };
         _timer.Tick += (_, _) => { _timer.Stop(); _ = ShowAsync(); };

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
@@ -15,9 +16,14 @@ internal sealed class SearchDialog : NcDialog
 	private readonly TextBox _name, _query, _creator, _folder;
 	private readonly ComboBox _type, _perms, _age;
 	private readonly CheckBox _desc, _folders, _links, _trash;
+	/// <summary>The item types there are to restrict a search to, by their labels.</summary>
+	private readonly IReadOnlyList<string> Kinds;
 
-	public SearchDialog(Window owner, SavedSearch s, string here) : base(owner, "Search", resizable: false)
+	/// <summary>here is the other panel's folder, offered for "only in", or null.</summary>
+	public SearchDialog(SavedSearch s, IReadOnlyList<string> kinds, string? here, bool creating)
+		: base(creating ? "New saved search" : "Saved search: " + s.Name, 640)
 	{
+		Kinds = kinds;
 		var body = new StackPanel { Spacing = 4 };
 		Row(body, "Call it:", _name = new TextBox { Text = s.Name });
 
@@ -37,7 +43,7 @@ internal sealed class SearchDialog : NcDialog
 		_age.SelectedIndex = Math.Max(0, Array.FindIndex(AgeChoices, a => a.Item2 == s.AgeDays));
 		Row(body, "Made by:", _creator = new TextBox { Text = s.Creator });
 		Row(body, "Only in until you search:", _folder = new TextBox { Text = s.InFolder });
-		if (here.Length > 0)
+		if (here is { Length: > 0 })
 		{
 			var near = new Button { Content = here };
 			near.Click += (_, _) => _folder.Text = here;
@@ -50,10 +56,9 @@ internal sealed class SearchDialog : NcDialog
 		body.Children.Add(_links);
 		body.Children.Add(_trash);
 
-		AddBody(new Border { Padding = new Thickness(6), Child = body });
-		var run = new Button { Content = "Save" };
-		run.Click += (_, _) => Close(true);
-		AddButtons(run, NcDialog.Cancel);
+		Add(new Border { Padding = new Thickness(6), Child = body });
+		Ok.Content = "Save";
+		AddButtons();
 		// When the search already has a name, focus goes straight to the query.
 		Opened += (_, _) => (s.Name.Length > 0 ? _query : _name).Focus();
 	}
@@ -76,6 +81,34 @@ internal sealed class SearchDialog : NcDialog
 		// An unnamed search takes its query as its name, or else its description.
 		if (s.Name.Length == 0) s.Name = s.Query.Length > 0 ? s.Query : s.Describe();
 	}
+
+	/// <summary>A label and its control side by side.</summary>
+	private static void Row(Panel body, string label, Control c)
+	{
+		var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("220,*") };
+		grid.Children.Add(new TextBlock { Text = label, VerticalAlignment = VerticalAlignment.Center });
+		Grid.SetColumn(c, 1);
+		grid.Children.Add(c);
+		body.Children.Add(grid);
+	}
+
+	private static TextBlock Heading(string text) =>
+		new() { Text = text, FontWeight = Avalonia.Media.FontWeight.Bold, Margin = new Thickness(0, 8, 0, 0) };
+
+	/// <summary>The choices with a caption first, which stands for none of them.</summary>
+	private static ComboBox Combo(IReadOnlyList<string> items, string caption)
+	{
+		var all = new List<string> { caption };
+		all.AddRange(items);
+		return new ComboBox { ItemsSource = all, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
+	}
+
+	/// <summary>The choices by their labels; the choices themselves are kept in the Tag.</summary>
+	private static ComboBox Combo<T>(T[] items, Func<T, string> label) => new()
+	{
+		ItemsSource = items.Select(label).ToList(), Tag = items.ToList(), SelectedIndex = 0,
+		HorizontalAlignment = HorizontalAlignment.Stretch,
+	};
 
 	private static readonly (string, string)[] PermChoices =
 	{

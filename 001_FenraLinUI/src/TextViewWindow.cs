@@ -67,7 +67,7 @@ internal sealed class TextViewWindow : Window
     private readonly string? _cantSave;
 
     public TextViewWindow(string name, string location, string text, string source,
-        bool isScript, Func<Task>? showDetails, string? cantSave = null)
+        bool isScript = false, Func<Task>? showDetails = null, string? cantSave = null)
     {
         _name = name;
         _cantSave = cantSave;

@@ -35,7 +35,7 @@ namespace FenraLin.UI
 
             AddLabel("Colors (#RRGGBB):");
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("110,40,*") };
-            for (int i = 0; i < ColorTheme.Roles.Count; i++)
+            for (int i = 0; i < ColorTheme.Roles.Length; i++)
             {
                 var (key, what) = ColorTheme.Roles[i];
                 grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));

@@ -23,7 +23,7 @@ public sealed class App : Application
     {
         //  Avalonia names the application after its assembly, and that name becomes the Mac menu-bar title;
         //  set it before any UI exists.
-        Name = Branding.Short;
+        Name = AppInfo.Name;
 
         // Without a theme the controls have no templates to draw with, so this must come before
         // any window is created.

@@ -32,7 +32,7 @@ internal static class CrashLog
             // Entries are appended, so earlier crashes are kept; each one opens with a "====" line
             // giving local time, name, version and the where tag.
             File.AppendAllText(Path,
-                $"==== {DateTime.Now:yyyy-MM-dd HH:mm:ss} {Branding.Short} {AppInfo.Display} ({where}){Environment.NewLine}" +
+                $"==== {DateTime.Now:yyyy-MM-dd HH:mm:ss} {AppInfo.Name} {AppInfo.Display} ({where}){Environment.NewLine}" +
                 $"{ex}{Environment.NewLine}");
         }
         catch (Exception)

@@ -124,7 +124,7 @@ internal static class WindowsSession
 
             // With no parent this is a top-level window, which session messages reach and
             // message-only windows do not. A style of 0 and a zero size keep it unseen.
-            nint hwnd = CreateWindowExW(0, wc.ClassName, Branding.Short + " (headless)", 0,
+            nint hwnd = CreateWindowExW(0, wc.ClassName, AppInfo.Name + " (headless)", 0,
                 0, 0, 0, 0, nint.Zero, nint.Zero, wc.Instance, nint.Zero);
 
             if (hwnd == nint.Zero)

@@ -6,7 +6,7 @@ using FenraLin.Model;
 using FenraLin.Net;
 using FenraLin.Ops;
 
-namespace FenraLin.UI.Services;
+namespace FenraLin.UI;
 
 /// A logged-in account: its own connection, inventory, queue, and its own copies of the
 /// spaces. One per tab.
@@ -25,7 +25,7 @@ internal sealed class Avatar
         Model = model;
         Queue = OpQueue.Load(model.AgentId);
         Inbox = new Inbox(model.AgentId);
-        Places = new FenraLin.Model.Places(model.AgentId);
+        Places = new Places(model.AgentId);
         Groups = new GroupsSpace(model.AgentId);
         Friends = new FriendsSpace(model.AgentId);
         Outbox = new OutboxSpace(model.AgentId);
@@ -44,7 +44,7 @@ internal sealed class Avatar
     }
 
     public Inbox Inbox { get; }
-    public FenraLin.Model.Places Places { get; }
+    public Places Places { get; }
     public GroupsSpace Groups { get; }
     public FriendsSpace Friends { get; }
     public OutboxSpace Outbox { get; }
@@ -92,9 +92,9 @@ internal sealed class Avatar
         // The queue is captured once; Replace keeps the same queue, so the lambdas stay valid
         // across a model swap.
         var q = Queue;
-        // keepSpent is false, so Cleanup is rebuilt against the current model each time Attach
-        // runs.
-        Cleanup.Set(Model, keepSpent: false);
+        // Cleanup is rebuilt against the current model each time Attach runs; entries whose items
+        // are gone are dropped only while online.
+        Cleanup.Set(Model, Online);
 
         // Virtual folders come from the queue first; what the server owns is only asked
         // when there is a server.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Input;
 
-namespace FenraLin.UI.Services;
+namespace FenraLin.UI;
 
 /// Avatars logged in here: one list to switch by, and how to get rid of one or chat with
 /// one.

@@ -11,6 +11,9 @@ public sealed class ApiArgs
  
     public JsonObject Raw { get; }
  
+    /// <summary>Whether the argument was given at all, whatever its value.</summary>
+    public bool Has(string name) => Raw.ContainsKey(name);
+ 
     public string? Str(string name) =>
         Raw[name] is JsonValue v ? (v.TryGetValue(out string? s) ? s : v.ToJsonString()) : null;
  

@@ -135,6 +135,46 @@ public static int? PointOf(string named)
 private static Task<JsonObject> TakeOff(ApiContext ctx, ApiArgs a) =>
 	WearAsync(ctx, a, WearAction.TakeOff, 0);
 
+/// <summary>
+/// Bakes on Mesh: moves a worn piece of clothing among what's worn on its layer, the rest keeping their order, as
+/// the window's layer order dialog does.
+/// </summary>
+private static async Task<JsonObject> ReorderLayer(ApiContext ctx, ApiArgs a)
+{
+	var (h, m, _) = await InventoryAsync(ctx);
+	if (EntryAt(m, a.Need("item")) is not InvItem item) throw new ApiError("item is a worn piece of clothing, not a folder.");
+	// The low 8 bits of the item flags pick the clothing layer type.
+	int type = (int)item.Flags & 0xFF;
+	List<InvItem> topFirst;
+	lock (m) topFirst = WornLayers.Of(m, type).Select(l => l.Item).Reverse().ToList();
+	int at = topFirst.FindIndex(i => i.Id == item.Id);
+	if (at < 0) throw new ApiError($"{item.Name} isn't worn on a layer (wearing lists what is).");
+	string move = a.Need("move").Trim().ToLowerInvariant();
+	int to = move switch
+	{
+		"up" => at - 1,
+		"down" => at + 1,
+		"top" => 0,
+		"bottom" => topFirst.Count - 1,
+		_ => int.TryParse(move, out int place) && place >= 1 ? place - 1
+			: throw new ApiError("move: up, down, top, bottom, or a place counted from the top (1 = top)."),
+	};
+	to = Math.Clamp(to, 0, topFirst.Count - 1);
+	if (to == at) return new JsonObject { ["said"] = $"{item.Name} stays at place {at + 1} of {topFirst.Count}." };
+	topFirst.RemoveAt(at);
+	topFirst.Insert(to, item);
+	// The same gate as wear, so a re-order never runs alongside a wear on the same avatar.
+	var gate = AvatarHost.WearGate(h.AgentId);
+	await gate.WaitAsync(ctx.Ct);
+	try
+	{
+		var (ok, done) = await h.Session.ReorderLayerAsync(m, type, topFirst.Select(i => i.Id).ToList(), ctx.Ct);
+		if (!ok) throw new ApiError("Not re-ordered: " + done);
+		return new JsonObject { ["said"] = string.Join(" over ", topFirst.Select(i => i.Name)) + "; " + done + ".", ["place"] = to + 1 };
+	}
+	finally { gate.Release(); }
+}
+
 /// <summary>The IM as it looks when the avatar is logged out: into its Outbox, for the next login.</summary>
 private static JsonObject QueueIm(ApiContext ctx, string to, string text)
 {
@@ -262,14 +302,14 @@ private static IEnumerable<ApiCommand> SocialCommands() =>
 		new ApiParam("who", "string", "The friend's UUID, or exact name.", true),
 		new ApiParam("online", "boolean", "May see the avatar online."),
 		new ApiParam("map", "boolean", "May find the avatar on the map."),
-		new ApiParam("modify", "boolean", "May edit the avatar's objects.")], true, FriendRights),
+		new ApiParam("modify", "boolean", "May edit the avatar's objects.")], true, FriendRightsCmd),
 	new ApiCommand("find_group", "read", "Look groups up on the grid by name, as the Search window does.", [
 		new ApiParam("name", "string", "Words in the group's name.", true),
 		new ApiParam("max", "integer", "At most this many (default 20, at most 100).")], false, FindGroup),
 	new ApiCommand("group_info", "read", "A group's profile: charter, whether anyone may join and for how much, members, and whether the avatar is in it.", [
 		new ApiParam("group", "string", "The group's UUID, or the name of one of the avatar's groups.", true)], false, GroupInfo),
 	new ApiCommand("join_group", "social", "Join a group that's open to anyone and free to join (programs don't pay joining fees).", [
-		new ApiParam("group", "string", "The group's UUID (from find_group).", true)], true, JoinGroup),
+		new ApiParam("group", "string", "The group's UUID (from find_group).", true)], true, doJoinGroupAsync),
 	new ApiCommand("leave_group", "social", "Leave one of the avatar's groups. Coming back may need a new invitation or a fee.", [
 		new ApiParam("group", "string", "The group's UUID, or (part of) its name.", true)], true, LeaveGroup),
 	new ApiCommand("set_group_tag", "social", "Wear a group's tag (make it the active group), with one of the avatar's titles there if given; \"none\" wears no tag.", [

@@ -37,6 +37,103 @@ public static partial class ApiCommands
         };
     }
 
+    /// <summary>Look groups up on the grid by name, as the Search window does.</summary>
+    static async Task<JsonObject> FindGroup(ApiContext ctx, ApiArgs a)
+    {
+        var host = await ctx.OnlineAsync();
+        string name = a.Need("name").Trim();
+        int max = a.Max(20, 100);
+        var hits = DirHit.Ranked(await host.Session.SearchDirectoryAsync(DirKind.Groups, name, ctx.Ct), name);
+        return new JsonObject
+        {
+            ["groups"] = new JsonArray(hits.Take(max).Select(g => (JsonNode)new JsonObject
+            {
+                ["id"] = g.Id.ToString(), ["name"] = g.Name, ["members"] = g.Members > 0 ? g.Members : null,
+            }).ToArray()),
+            ["more"] = hits.Count > max ? true : null,
+        };
+    }
+
+    /// <summary>Offer an item or folder to someone, as the window's give does: through the change queue.</summary>
+    static async Task<JsonObject> Give(ApiContext ctx, ApiArgs a)
+    {
+        var (host, inv, ops) = await InventoryAsync(ctx);
+        var (who, name) = await PersonAsync(host, a.Need("to"));
+        if (host.Session.Rlv.CheckGive(who) is { } restricted)
+            throw new ApiError($"Can't give to {name}: {restricted} (RLV).");
+        var give = EntryAt(inv, a.Need("item"));
+        lock (inv)
+        {
+            if (InvRules.WhyNotGivable(inv, ops, give, inv.WornItemIds()) is { } why)
+                throw new ApiError($"\"{give.Name}\" can't be given: {why}.");
+        }
+        var op = new GiveOp
+        {
+            Target = give.Id.ToString(), TargetName = give.Name, IsFolder = give.IsFolder,
+            Recipient = who.ToString(), RecipientName = name,
+        };
+        await ApplyAsync(ctx, host, op);
+        return new JsonObject { ["said"] = $"Offered \"{give.Name}\" to {name}: they accept or decline.", ["change"] = op.Id };
+    }
+
+    /// <summary>Offer someone a teleport to where the avatar is.</summary>
+    static async Task<JsonObject> OfferTeleportCmd(ApiContext ctx, ApiArgs a)
+    {
+        var host = await ctx.OnlineAsync();
+        var (who, name) = await PersonAsync(host, a.Need("to"));
+        host.Session.OfferTeleport(who, a.Str("message") ?? "Join me in " + host.Session.RegionName + "!");
+        return new JsonObject { ["said"] = $"Offered {name} a teleport." };
+    }
+
+    /// <summary>Ask someone for a teleport offer to where they are.</summary>
+    static async Task<JsonObject> RequestTeleportCmd(ApiContext ctx, ApiArgs a)
+    {
+        var host = await ctx.OnlineAsync();
+        if (host.Session.Rlv.Blocks("tprequest"))
+            throw new ApiError("Requesting teleports is blocked by " + host.Session.Rlv.Holder("tprequest") + " (RLV).");
+        var (who, name) = await PersonAsync(host, a.Need("from"));
+        host.Session.RequestTeleport(who, a.Str("message") ?? "May I come to you?");
+        return new JsonObject { ["said"] = $"Asked {name} for a teleport." };
+    }
+
+    /// <summary>Offer someone friendship; they answer in their viewer.</summary>
+    static async Task<JsonObject> OfferFriendshipCmd(ApiContext ctx, ApiArgs a)
+    {
+        var host = await ctx.OnlineAsync();
+        var (who, name) = await PersonAsync(host, a.Need("who"));
+        if (who == host.AgentId) throw new ApiError("The avatar can't be its own friend.");
+        // RightsGiven is null for anyone who isn't a friend.
+        if (host.Session.RightsGiven(who) is not null) return new JsonObject { ["said"] = $"{name} is a friend already." };
+        host.Session.OfferFriendship(who, a.Str("message") ?? "Would you be my friend?");
+        return new JsonObject { ["said"] = $"Offered {name} friendship." };
+    }
+
+    /// <summary>End a friendship.</summary>
+    static async Task<JsonObject> EndFriendshipCmd(ApiContext ctx, ApiArgs a)
+    {
+        var host = await ctx.OnlineAsync();
+        var (who, name) = await PersonAsync(host, a.Need("who"));
+        if (host.Session.RightsGiven(who) is null) throw new ApiError($"{name} isn't a friend (friends lists them).");
+        host.Session.EndFriendship(who);
+        return new JsonObject { ["said"] = $"Ended the friendship with {name}." };
+    }
+
+    /// <summary>Change what a friend may do; what isn't given stays as it is.</summary>
+    static async Task<JsonObject> FriendRightsCmd(ApiContext ctx, ApiArgs a)
+    {
+        var host = await ctx.OnlineAsync();
+        var (who, name) = await PersonAsync(host, a.Need("who"));
+        if (host.Session.RightsGiven(who) is not { } now) throw new ApiError($"{name} isn't a friend (friends lists them).");
+        (bool Online, bool Map, bool Modify) rights = (a.Bool("online") ?? now.Online, a.Bool("map") ?? now.Map, a.Bool("modify") ?? now.Modify);
+        // Unchanged rights don't spend a packet.
+        if (rights != now) host.Session.GiveRights(who, rights.Online, rights.Map, rights.Modify);
+        return new JsonObject
+        {
+            ["said"] = rights == now ? $"{name}'s rights stay as they were." : $"Changed what {name} may do.",
+            ["online"] = rights.Online, ["map"] = rights.Map, ["modify"] = rights.Modify,
+        };
+    }
+
     /// <summary>
     /// Leave a group.
     /// </summary>

@@ -67,7 +67,7 @@ public static partial class ApiCommands
             {
                 new ApiParam("gesture", "string", "The gesture item: its name, path or UUID.", true),
                 new ApiParam("on", "boolean", "true to switch it on, false to switch it off.", true),
-            }, true, SetGesture),
+            }, true, GestureAsync),
         new ApiCommand("notecard_items", "inventory_read",
             "The items embedded in a notecard (landmarks, objects, other notecards…), shown in its text as "
             + "⟦n: name⟧, each with its number for copy_from_notecard.",

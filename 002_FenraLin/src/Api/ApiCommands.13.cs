@@ -225,16 +225,36 @@ public static partial class ApiCommands
         {
             lock (model)
             {
-                List<DupGroup> all = DuplicateFinder.Find(model, new DupOptions {
-                    Mode               = dupMode,
-                    LeaveOut            = leaveOut,
-                    TypeName           = typeName,
-                    InsideFolders      = inside,
-                    SkipRubbishBin     = skipTrash});
+                var worn = model.WornItemIds();
+                // What a link outside the trash still points at.
+                var linked = model.Items.Values.Where(i => i.IsLink && model.SystemAncestor(i, "trash") == null).Select(i => i.AssetId).ToHashSet();
+                // Not safe to take away: what can't be moved, what a link points at, and a folder holding such a thing.
+                bool Protected(InvEntry e) => InvRules.WhyNotMovable(model, ops, e, worn) != null || linked.Contains(e.Id)
+                    || e is InvFolder folder && InvRules.Descendants(folder).Any(i => linked.Contains(i.Id));
+                // Left out: the library, the current outfit, and unless asked the trash.
+                List<DupGroup> all = Duplicates.Find(model, dupMode, e => (inside == null || inside.Contains(e.ParentId))
+                    && !(e is InvFolder f && f.IsLibrary)
+                    && model.FindFolder(e.ParentId)?.IsLibrary != true
+                    && model.SystemAncestor(e, "current") == null
+                    && !(skipTrash && model.SystemAncestor(e, "trash") != null),
+                    typeName!, Protected, leaveOut);
+                JsonObject Entry(InvEntry e) => new() { ["name"] = e.Name, ["id"] = e.Id.ToString(), ["path"] = InvRules.FullPath(model, e) };
                 // Only the first max groups are turned into JSON, but count still reports every
                 // group found.
-                IEnumerable<JsonNode?> shown = all.Take(max).Select(g => JsonNode.Parse(DuplicatesData.GroupToJson(
-                    g, model.Owner, model.GroupOwned, FenraLin.Data.DuplicateRoles.Load())));
+                IEnumerable<JsonNode?> shown = all.Take(max).Select(g => (JsonNode?)new JsonObject
+                {
+                    ["label"] = g.Label,
+                    ["keep"] = Entry(g.Keeper),
+                    ["extras"] = new JsonArray(g.Extras.Select(e =>
+                    {
+                        var j = Entry(e);
+                        // "protected" is set only when true, so a missing key means the extra can
+                        // be taken away.
+                        if (Protected(e)) j["protected"] = true;
+                        return (JsonNode)j;
+                    }).ToArray()),
+                    ["clear"] = g.Clear,
+                });
                 return (all.Count, shown.ToArray());
             }
         });

@@ -2,95 +2,17 @@ using System.Text.Json.Nodes;
 using LibreMetaverse;
 using FenraLin.Data;
 using FenraLin.Hosting;
-using FenraLin.Kit;
 using FenraLin.Media;
 using FenraLin.Model;
 using FenraLin.Net;
 using FenraLin.Ops;
-using FenraLin.Policy;
 using FenraLin.Rlv;
-using FenraLin.Tour;
-using static FenraLin.Api.Json;
 
 namespace FenraLin.Api;
 
 /// <summary>The commands the API answers: inventory, RLV, people, groups and HUDs.</summary>
 public static partial class ApiCommands
 {
-    /// <summary>Things the inventory holds twice: each group with the one kept and the extras.</summary>
-    static JsonObject Duplicates(ApiContext ctx, ApiArgs a)
-    {
-        var m = ctx.Inv!.Model;
-        var rlv = ctx.Session.Rlv;
-        HashSet<UUID>? inside;
-        // A "where" filter is reduced to the folders holding its matches, and only entries
-        // directly in one of those folders count; a bad query becomes an API error instead of
-        // escaping as an ArgumentException.
-        try { inside = a.HasWhere ? Search.Scan(m, Search.Parse(a.Str("where"))).Select(e => e.FolderId!.Value).ToHashSet() : null; }
-        catch (ArgumentException e) { throw new ApiError("Bad \"where\": " + e.Message); }
-        var mode = (a.Str("mode") ?? "name").ToLowerInvariant() switch
-        {
-            "name" => DupMode.Name, "asset" => DupMode.Asset,
-            var x => throw new ApiError($"\"mode\" is \"name\" (the same thing, told twice) or \"asset\" (two names, one thing underneath), not \"{x}\".") };
-        var typeName = a.Str("type");
-        var leaveOut = a.Str("leave_out") switch
-        {
-            null => LeaveOut.FirstWorn, "" => LeaveOut.FirstWorn,
-            "first_worn" => LeaveOut.FirstWorn, "newest" => LeaveOut.Newest, "oldest" => LeaveOut.Oldest,
-            var x => throw new ApiError($"\"leave_out\" is \"first_worn\" (the fashion cleanup), \"newest\" or \"oldest\", not \"{x}\".") };
-        bool skipTrash = a.Bool("skip_trash");
-        // The default is 500 groups; "count" below still reports every group found, so a caller
-        // can see how many were cut off.
-        int max = (int)a.Int("max", 500);
-        var (count, groups) = Collect();
-        return new() { ["count"] = count, ["groups"] = new JsonArray(groups) };
-
-        (int Count, JsonNode[] Groups) Collect()
-        {
-            // The model is locked for the whole walk so worn items, links and duplicate groups are
-            // all read from the same state.
-            lock (m)
-            {
-                var worn = m.WornItemIds();
-                // What a link outside the trash still points at.
-                var linked = m.Items.Values.Where(i => i.IsLink && m.SystemAncestor(i, "trash") == null).Select(i => i.AssetUuid).ToHashSet();
-                // Not safe to take away: what can't be moved, what a link points at, and a folder holding such a thing.
-                bool Protected(InvEntry e) => InvRules.WhyNotMovable(m, rlv, e, worn) != null || linked.Contains(e.Id)
-                    || e is InvFolder folder && InvRules.Descendants(folder).Any(i => linked.Contains(i.Id));
-                // Left out: the library, the current outfit, and with skip_trash the trash.
-                var found = FenraLin.Model.Duplicates.Find(m, mode, e => (inside == null || inside.Contains(e.ParentId))
-                    && !(e is InvFolder f && f.IsLibrary)
-                    && m.FindFolder(e.ParentId)?.IsLibrary != true
-                    && m.SystemAncestor(e, "current") == null
-                    && !(skipTrash && m.SystemAncestor(e, "trash") != null),
-                    typeName, Protected, leaveOut);
-                // Count is taken before Take(max), so it is the full number of groups, not the
-                // number returned.
-                return (found.Count, found.Take(max).Select(g => (JsonNode)new JsonObject
-                {
-                    ["label"] = g.Label,
-                    ["keep"] = Entry(g.Keeper),
-                    ["extras"] = new JsonArray(g.Extras.Select(e =>
-                    {
-                        var j = Entry(e);
-                        // "protected" is set only when true, so a missing key means the extra can
-                        // be taken away.
-                        if (Protected(e)) j["protected"] = true;
-                        return (JsonNode)j;
-                    }).ToArray()),
-                    ["clear"] = g.Clear
-                }).ToArray());
-            }
-        }
-
-        JsonObject Entry(InvEntry e) => new()
-        {
-            ["name"] = e.Name,
-            ["id"] = e.Id.ToString(),
-            ["path"] = InvRules.FullPath(m, e)
-        };
-    }
-
     static string Display(SlSession s, string rule)
     {
         // Splits at the first colon only, so a rule like "sendim:<uuid>" shows as "sendim:
@@ -108,23 +30,9 @@ public static partial class ApiCommands
         ["rules"] = new JsonArray(x.Rules.Select(r => (JsonNode?)JsonValue.Create(Display(s, r))).ToArray())
     };
 
-    /// <summary>The RLV state: each source that is on, with its rules, and the settings they make.</summary>
-    static JsonObject RlvStatus(ApiContext ctx)
-        => new()
-        {
-            ["level"] = ctx.Session.Rlv.Level,
-            ["sinks"] = new JsonArray(ctx.Session.Rlv.On().Select(x => (JsonNode)OnSink(ctx.Session, x)).ToArray()),
-            ["attachments"] = Jsonish.DescribeAttachments(ctx.Session.Rlv.Attachments),
-            ["attach_rules"] = Jsonish.DescribeAttachRules(ctx.Session.Rlv.AttachRules),
-            ["tp_lure"] = ctx.Session.Rlv.TpLure,
-            ["fly"] = ctx.Session.Rlv.Fly,
-            ["speed"] = ctx.Session.Rlv.Speed,
-            ["headlight"] = ctx.Session.Rlv.Headlight
-        };
-
     /// <summary>The RLV source that is on and goes by this id or name.</summary>
     static RlvSource? OnSource(SlSession s, string which)
-        => s.Rlv.On().Where(x => UUID.TryParse(which, out var id) ? x.Id == id : x.Name.Equals(which, StringComparison.OrdinalIgnoreCase))
+        => s.Rlv.Sources.Where(x => UUID.TryParse(which, out var id) ? x.Id == id : x.Name.Equals(which, StringComparison.OrdinalIgnoreCase))
             .FirstOrDefault();
 
     /// <summary>People by id, with the name and the shown name where the names know them.</summary>
@@ -237,13 +145,6 @@ public static partial class ApiCommands
         return new() { ["said"] = $"{name2} is blocked.", ["id"] = id.ToString() };
     }
 
-    /// <summary>The avatar once online, with its book.</summary>
-    static async Task<(AvatarHost, FenraLin.Data.ContactBook)> GroupsOfAsync(ApiContext ctx)
-    {
-        var h = await ctx.OnlineAsync();
-        return (h, h.Groups);
-    }
-
     /// <summary>The groups that go by this id, else by this whole name, else by a part of the name.</summary>
     static List<Group> MatchGroups(IEnumerable<Group> groups, UUID id, string which)
     {
@@ -263,7 +164,7 @@ public static partial class ApiCommands
             : role.Equals("Everyone", StringComparison.OrdinalIgnoreCase) ? x.ID == UUID.Zero
             : (x.Name ?? "").Equals(role, StringComparison.OrdinalIgnoreCase));
 
-    static async Task<List<(UUID Id, string Name)>> PeopleAsync(AvatarHost h, string list)
+    static async Task<List<(UUID Id, string Name)>> PeopleAsync(AvatarHost h, string? list)
     {
         var got = new List<(UUID, string)>();
         // Empty and blank entries between commas are dropped; a null list gives an empty result.

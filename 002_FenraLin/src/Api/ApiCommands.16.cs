@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using FenraLin.Data;
 using FenraLin.Hosting;
@@ -18,7 +19,7 @@ public static partial class ApiCommands
     // Small shared steps
     // -----------------------------------------------------------------------
     /// <summary>The avatar's host and the contact book programs address people by.</summary>
-    private static async Task<(AvatarHost host, ContactBook book)> OnlineAsync(ApiContext ctx)
+    private static async Task<(AvatarHost host, ContactBook book)> BookAsync(ApiContext ctx)
     {
         AvatarHost host = await ctx.OnlineAsync();
         return (host, ContactBook.For(host.Session.AgentId));
@@ -26,7 +27,7 @@ public static partial class ApiCommands
 
     /// <summary>Resolve a group from <c>group:Name</c>'s value (a UUID, a full name,
     /// or a unique part of one) to (id, name), or a clear refusal.</summary>
-    private static async Task<(UUID id, string name)> LearnedGroupAsync(AvatarHost host, string which)
+    private static async Task<(UUID id, string name)> GroupAsync(AvatarHost host, string which)
     {
         // This passes default rather than a request token, so the group lookup isn't cancelled
         // with the request.
@@ -65,7 +66,7 @@ public static partial class ApiCommands
 
     /// <summary>The session and the parts of a worn HUD, given as the attachment's
     /// object UUID or as the inventory item it was worn from.</summary>
-    private static async Task<(SlSession session, HudOf hud)> WornHudAsync(ApiContext ctx, ApiArgs a)
+    private static async Task<(SlSession session, HudOf hud)> HudArgAsync(ApiContext ctx, ApiArgs a)
     {
         AvatarHost host = await ctx.OnlineAsync();
         SlSession s = host.Session;
@@ -76,11 +77,11 @@ public static partial class ApiCommands
 
         // A UUID counts as an object UUID only when it is currently attached; any other value,
         // including other UUIDs, is looked up as an inventory entry.
-        if (UUID.TryParse(raw, out UUID id) && s.Attachments().Any(att => att.Id == id))
+        if (UUID.TryParse(raw, out UUID id) && s.Attachments().Any(att => att.Object == id))
         {
             objectId = id;
             label = "the temporary HUD";
-            UUID item = s.Attachments().First(att => att.Id == id).Item;
+            UUID item = s.Attachments().First(att => att.Object == id).Item;
             // The label falls back to "the temporary HUD" and the item stays zero when the
             // attachment has no item or the loaded inventory doesn't know it.
             if (item != UUID.Zero && host.Model.Invoke() is { } model)
@@ -151,4 +152,96 @@ public static partial class ApiCommands
             ["chat"] = $"group:{id}",
         };
     }
+
+    /// <summary>The object whose contents "object" names: one near the avatar, by UUID or by name.</summary>
+    private static async Task<(AvatarHost, SlSession, ContentsOf)> BoxArgAsync(ApiContext ctx, ApiArgs a)
+    {
+        var (h, s, o) = await ObjectArgAsync(ctx, a);
+        return (h, s, new ContentsOf(o.Id, o.LocalId, o.Name, o.Flags, false));
+    }
+
+    /// <summary>An object's contents, or a clear refusal.</summary>
+    private static async Task<List<ContentItem>> ContentsOfAsync(SlSession s, ContentsOf o, CancellationToken ct)
+    {
+        var (items, why) = await s.ObjectContentsAsync(o, ct);
+        return items ?? throw new ApiError($"Can't read {o.Name}'s contents: {why}.");
+    }
+
+    /// <summary>The content item "what" names (its UUID or its whole name), or a clear refusal.</summary>
+    private static ContentItem Inside(List<ContentItem> items, ContentsOf o, string what)
+        => FindContent(items, UUID.TryParse(what.Trim(), out var id) ? id : UUID.Zero, what)
+            ?? throw new ApiError($"Nothing called \"{what.Trim()}\" in {o.Name} (object_contents lists what's there).");
+
+    /// <summary>wear and take_off: what "item" names, planned as the window plans a wear (RLV's limits
+    /// included) and carried out, one outfit change at a time per avatar.</summary>
+    private static async Task<JsonObject> WearAsync(ApiContext ctx, ApiArgs a, WearAction how, int point)
+    {
+        var (h, m, _) = await InventoryAsync(ctx);
+        var s = h.Session;
+        var picked = EntryAt(m, a.Need("item"));
+        var gate = AvatarHost.WearGate(h.AgentId);
+        await gate.WaitAsync(ctx.Ct);
+        try
+        {
+            var rlv = new RlvContext(s.Attachments(), null);
+            WearPlan plan;
+            lock (m) plan = RlvWear.PlanPicked(m, s.Rlv, rlv, [picked], how, point);
+            string done = plan.IsEmpty ? "nothing to change" : await s.ApplyWearAsync(plan, m, ctx.Ct);
+            if (!plan.IsEmpty)
+            {
+                // The grid is given a moment before Current Outfit is read back, as in the window.
+                await Task.Delay(1500, ctx.Ct);
+                await new OpRunner(s).RefreshTreeAsync(m, SlSession.CofOf(m), ctx.Ct);
+            }
+            var o = new JsonObject { ["said"] = $"{picked.Name}: {done}." };
+            if (plan.Refused.Count > 0)
+                o["held_back"] = new JsonArray(plan.Refused.Select(r => (JsonNode?)JsonValue.Create(r)).ToArray());
+            return o;
+        }
+        finally { gate.Release(); }
+    }
+
+    /// <summary>An experience for the parcel's lists: they take experiences by UUID only.</summary>
+    private static Task<(UUID, string)> ResolveExperienceAsync(AvatarHost h, string what)
+        => UUID.TryParse(what.Trim(), out var id) && id != UUID.Zero
+            ? Task.FromResult((id, $"the experience {id}"))
+            : throw new ApiError("An experience is given by its UUID.");
+
+    /// <summary>Whether a name matches what was asked for, as the window's name searches match.</summary>
+    private static bool Matches(string name, string what) => NameMatcher.Build(what)(name);
+
+    /// <summary>The bits of a profile's interest mask the comma-separated names pick; the mask as it
+    /// was when none are given.</summary>
+    private static uint Pick(string? words, string[] names, uint current)
+    {
+        if (words is null) return current;
+        uint mask = 0;
+        foreach (var w in words.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            int i = Array.FindIndex(names, n => n.Equals(w, StringComparison.OrdinalIgnoreCase));
+            if (i < 0) throw new ApiError($"No \"{w}\": {string.Join(", ", names)}.");
+            mask |= 1u << i;
+        }
+        return mask;
+    }
+
+    /// <summary>A parcel's access or ban list: each person with their name, and when a timed entry ends.</summary>
+    private static async Task<JsonNode> AccessListJsonAsync(SlSession s, IReadOnlyList<LandEntry> list)
+    {
+        var unknown = list.Select(e => e.Id).Where(id => s.KnownName(id) is null).ToList();
+        if (unknown.Count > 0) await s.NamesAsync(unknown);
+        return new JsonArray(list.Select(e => (JsonNode)new JsonObject
+        {
+            ["id"] = e.Id.ToString(), ["name"] = s.KnownName(e.Id),
+            // 0 means no end.
+            ["until"] = e.Until > 0 ? DateTimeOffset.FromUnixTimeSeconds(e.Until).ToString("o") : null,
+        }).ToArray());
+    }
+
+    /// <summary>A parcel's experience list: the experiences' UUIDs.</summary>
+    private static JsonNode ExperienceListJson(IReadOnlyList<LandEntry> list)
+        => new JsonArray(list.Select(e => (JsonNode?)JsonValue.Create(e.Id.ToString())).ToArray());
+
+    /// <summary>An item type's label, as the inventory panels show it.</summary>
+    private static string TypeLabel(string type) => TypeNames.Label(type);
 }

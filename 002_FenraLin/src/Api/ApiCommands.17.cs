@@ -35,7 +35,7 @@ namespace FenraLin.Api
 
             // The list decides how a name is resolved: the access and ban lists take people, the
             // other two take experiences.
-            Task<(UUID, string)> Target(string who) => people ? ResolvePersonAsync(h, who) : ResolveExperienceAsync(h, who);
+            Task<(UUID, string)> Target(string who) => people ? PersonAsync(h, who) : ResolveExperienceAsync(h, who);
 
             var add = a.Str("add");
             var remove = a.Str("remove");
@@ -96,7 +96,7 @@ namespace FenraLin.Api
 
         /// <summary>A conversation's title from its key: "IM - name" for an "im:" key, "Group - name"
         /// for a "group:" key of a group the avatar is in; null otherwise.</summary>
-        private static async Task<string?> ConversationTitleAsync(AvatarHost h, string key)
+        private static async Task<string?> LogNameOf(AvatarHost h, string key)
         {
             // The id starts after the prefix: 3 characters for "im:", 6 for "group:". A key whose
             // id doesn't parse gets no title.
@@ -116,7 +116,7 @@ namespace FenraLin.Api
         }
 
         /// <summary>Reads a group notice by the id group_notices gives.</summary>
-        private static async Task<GroupNoticeInfo> ReadNoticeAsync(AvatarHost h, string which, CancellationToken ct)
+        private static async Task<GroupNoticeInfo> NoticeAsync(AvatarHost h, string which, CancellationToken ct)
         {
             // The zero UUID parses but names no notice, so it is rejected here instead of being
             // sent to the grid.
@@ -127,7 +127,7 @@ namespace FenraLin.Api
         }
 
         /// <summary>The object near the avatar that "object" names, by UUID or by name.</summary>
-        private static async Task<(AvatarHost, SlSession, NearObject)> NearObjectAsync(ApiContext ctx, ApiArgs a)
+        private static async Task<(AvatarHost, SlSession, NearObject)> ObjectArgAsync(ApiContext ctx, ApiArgs a)
         {
             var h = await ctx.OnlineAsync();
             var session = await FollowAsync(h, ctx.Ct);
@@ -152,7 +152,7 @@ namespace FenraLin.Api
         }
 
         /// <summary>Finds a person by UUID or by name; several or no matches are an error.</summary>
-        private static async Task<(UUID, string)> ResolvePersonAsync(AvatarHost h, string who)
+        private static async Task<(UUID Id, string Name)> PersonAsync(AvatarHost h, string who)
         {
             who = who.Trim();
             // The zero UUID falls through to a name search. The name falls back to the known name,

@@ -5,8 +5,6 @@ using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using LibreMetaverse;
 using FenraLin.Hosting;
-using FenraLin.IM;
-using FenraLin.Map;
 using FenraLin.Model;
 using FenraLin.Net;
 using FenraLin.Ops;
@@ -130,7 +128,7 @@ public static partial class ApiCommands
             [.. m.Items.Values.Where(i=>Matches(i.Name,what))];
         if (found.Count>1)
         {
-            List<InvItem> worn=[.. found.Where(i=>i.WornOn is not null)];
+            List<InvItem> worn=[.. found.Where(i=>s.IsGestureActive(i.Id))];
             // With several gestures of one name, turning off can still go ahead when exactly one
             // of them is worn.
             if (!on && worn.Count==1)found=worn;

@@ -103,8 +103,8 @@ public static partial class ApiCommands
         (AvatarHost h, ContactBook book) = (h0, book0);
         string name = a.Need("set").Trim();
         ContactSet set = book.Find(name);
-        List<(UUID Id, string Name)> add = await h.PeopleNamedAsync(a.Str("add"));
-        List<(UUID Id, string Name)> remove = await h.PeopleNamedAsync(a.Str("remove"));
+        List<(UUID Id, string Name)> add = await PeopleAsync(h, a.Str("add"));
+        List<(UUID Id, string Name)> remove = await PeopleAsync(h, a.Str("remove"));
         // At least one person has to be named; an empty request is refused before anything is
         // created or saved.
         if (add.Count == 0 && remove.Count == 0) throw new ApiError("Say who: add or remove.");
@@ -235,8 +235,8 @@ public static partial class ApiCommands
         }
         string productive = await ctx.Hosts.ApplyAsync(h, new InvOp[] { op }, false);
         // The move counts as done only when the apply call returns no message and the op ended
-        // Succeeded or Skipped; anything else reports the default folder the item landed in.
-        if (productive != null || op.Status is not (OpStatus.Succeeded or OpStatus.Skipped))
+        // Done or Skipped; anything else reports the default folder the item landed in.
+        if (productive != null || op.Status is not (OpStatus.Done or OpStatus.Skipped))
             return $"Accepted \"{o.Message}\" into {src.PathOf(usual)}, but moving it to {op.NewParentName} didn't work: {productive ?? op.Message}.";
         return $"Accepted \"{o.Message}\" into {op.NewParentName}.";
     }

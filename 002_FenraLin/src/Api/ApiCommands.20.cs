@@ -43,7 +43,7 @@ public static partial class ApiCommands
 
         // The money permission is needed only when turning search on for a parcel that isn't
         // listed yet; a parcel already shown in search passes without it.
-        if (a.Bool("show_in_search") == true && !land.Parcel.Has((uint)ParcelFlags.ShowDirectory) && !ctx.Grant.Allows("money"))
+        if (a.Bool("show_in_search") == true && !land.Parcel.Has(PF.ShowDirectory) && !ctx.Grant.Allows("money"))
             throw new ApiError("Showing the land in search costs L$30 a week, so it also needs the L$ permission (Preferences → API).");
 
         LandParcel parcel = land.Parcel;
@@ -51,8 +51,8 @@ public static partial class ApiCommands
             throw new ApiError("This region doesn't take see_avatars or avatar_sounds.");
         // Turning scripts off is refused only where damage is allowed and the flag is currently
         // on, because such a region keeps scripts running anyway.
-        if ((a.Bool("scripts") == false && parcel.Has((uint)ParcelFlags.AllowOtherScripts) && land.Region.AllowsDamage)
-             || (a.Bool("group_scripts") == false && parcel.Has((uint)ParcelFlags.AllowGroupScripts) && land.Region.AllowsDamage))
+        if ((a.Bool("scripts") == false && parcel.Has(PF.AllowOtherScripts) && land.Region.AllowsDamage)
+             || (a.Bool("group_scripts") == false && parcel.Has(PF.AllowGroupScripts) && land.Region.AllowsDamage))
             throw new ApiError("Damage is allowed in this region, so scripts can't be turned off here (the region keeps them running).");
 
         // The group stays null unless a non-empty name was given, and only then is it looked up.
@@ -61,7 +61,7 @@ public static partial class ApiCommands
         if (!string.IsNullOrEmpty(groupName))
             (group, _) = await GroupAsync(host, groupName);
 
-        UUID snapshot = Uuid(a, "snapshot"), texture = Uuid(a, "media_texture");
+        UUID? snapshot = Uuid(a, "snapshot"), texture = Uuid(a, "media_texture");
         int? category = null;
         string? cat = a.Str("category");
         if (cat != null)
@@ -95,59 +95,51 @@ public static partial class ApiCommands
         {
             (LandParcel? changed, string? failure) = await session.UpdateLandAsync(p =>
             {
-                a.Set(p, nameof(p.Name), "name");
-                a.Set(p, nameof(p.Description), "description");
-                // A zero id leaves the snapshot as it was.
-                if (snapshot != UUID.Zero) p.SnapshotID = snapshot;
-                if (group.HasValue) p.GroupID = group.Value;
-                a.Set(p, nameof(p.ShowInSearch), "show_in_search");
-                if (category != null) p.Category = (ParcelCategory)category.Value;
-                if (landing != null) p.LandingType = (LandingType)landing.Value;
+                // What isn't given stays as the parcel has it; the flags go through the parcel's own
+                // setters, as About Land's pages send them.
+                if (a.Str("name") is { } name) p.Name = name;
+                if (a.Str("description") is { } description) p.Desc = description;
+                if (snapshot is { } shot) p.SnapshotId = shot;
+                if (group.HasValue) p.GroupId = group.Value;
+                if (a.Bool("show_in_search") is { } listed) p.Set(PF.ShowDirectory, listed);
+                if (a.Bool("mature") is { } mature) p.Set(PF.MaturePublish, mature);
+                if (category != null) p.Category = category.Value;
+                if (landing != null) p.LandingType = landing.Value;
                 if (point != null)
                 {
                     // With "clear", both the position and the look direction are set to zero.
-                    p.LandingPosition = point == "here" ? hereAt : Vector3.Zero;
-                    p.LandingLookAt = point == "here" ? hereLook : Vector3.Zero;
+                    p.UserLocation = point == "here" ? hereAt : Vector3.Zero;
+                    p.UserLookAt = point == "here" ? hereLook : Vector3.Zero;
                 }
-                if (avatarSounds != null) p.SitAvatarSounds = (AvatarSoundsEnabled)(avatarSounds == "group" ? 4 : avatarSounds == "none" ? 8 : 5);
-                a.Set(p, nameof(p.SeeAvatarDistance), "see_avatars");
-                a.Set(p, nameof(p.Music), "music_url", out UUID music); p.Music = music;
-                a.Set(p, nameof(p.MediaID), "media_url", out UUID mediaId); p.MediaID = mediaId;
-                a.Set(p, nameof(p.MediaDesc), "media_description");
-                a.Set(p, nameof(p.MediaType), "media_type");
-                a.Set(p, nameof(p.MediaWidth), "media_width");
-                a.Set(p, nameof(p.MediaHeight), "media_height");
-                a.Set(p, nameof(p.MediaAutoScale), "media_auto_scale");
-                p.MediaID = a.Has("media_texture") ? texture : p.MediaID;
-                a.Set(p, nameof(p.MediaLoop), "media_loop");
-                a.Set(p, nameof(p.ObscureMusic), "obscure_moap");
-                a.Set(p, nameof(p.ObscureMedia), "obscure_moap");
-                a.Set(p, nameof(p.MusicLocal), "sounds_local");
-                a.Set(p, nameof(p.VoiceEnabled), "voice");
-                a.Set(p, nameof(p.VoiceLocal), "voice_local");
-                a.Set(p, nameof(p.Build), "build");
-                a.Set(p, nameof(p.GroupBuild), "group_build");
-                a.Set(p, nameof(p.OtherObjectEntry), "object_entry");
-                a.Set(p, nameof(p.GroupObjectEntry), "group_object_entry");
-                a.Set(p, nameof(p.SafeLand), "safe");
-                a.Set(p, nameof(p.FlyOver), "fly");
-                a.Set(p, nameof(p.AllowOtherScripts), "scripts");
-                a.Set(p, nameof(p.AllowGroupScripts), "group_scripts");
-                a.Set(p, nameof(p.RestrictPushObject), "no_push");
-                a.Set(p, nameof(p.AllowPublish), "see_avatars");
-                a.Set(p, nameof(p.MatureContent), "mature");
-                a.Set(p, nameof(p.AllowDirectTeleport), "see_avatars");
-                a.Set(p, nameof(p.GroupAVSounds), "avatar_sounds");
-                if (p.GroupAVSounds == true) p.OtherAVSounds = false;
-                a.Set(p, nameof(p.AnyAVSounds), "avatar_sounds");
-                if (p.AnyAVSounds != true) p.GroupAVSounds = false;
-                a.Set(p, nameof(p.PassHours), "pass_hours");
-                a.Set(p, nameof(p.PassPrice), "pass_price");
-                a.Set(p, nameof(p.SalePrice), "sale_price");
-                a.Set(p, nameof(p.HideAvatars), "see_avatars");
-                string? kept = a.Set(p, nameof(p.ObjectReturnSetting), "auto_return"); p.OtherObjectReturn = kept;
-                // With no return setting kept, the parcel is sent with "off".
-                p.ObjectReturnSetting = p.OtherObjectReturn ?? "off";
+                if (Given("build", "group_build", "object_entry", "group_object_entry", "safe", "fly", "scripts", "group_scripts", "no_push"))
+                    p.SetOptions(a.Bool("build") ?? p.Has(PF.CreateObjects), a.Bool("group_build") ?? p.Has(PF.CreateGroupObjects),
+                        a.Bool("object_entry") ?? p.Has(PF.AllowAllObjectEntry), a.Bool("group_object_entry") ?? p.Has(PF.AllowGroupObjectEntry),
+                        a.Bool("safe") ?? !p.Has(PF.AllowDamage), a.Bool("fly") ?? p.Has(PF.AllowFly),
+                        a.Bool("scripts") ?? p.Has(PF.AllowOtherScripts), a.Bool("group_scripts") ?? p.Has(PF.AllowGroupScripts),
+                        a.Bool("no_push") ?? p.Has(PF.RestrictPushObject));
+                if (a.Bool("see_avatars") is { } see) p.SeeAvs = see;
+                if (a.Str("music_url") is { } music) p.MusicUrl = music.Trim();
+                if (Given("sounds_local", "voice", "voice_local", "avatar_sounds", "obscure_moap"))
+                    p.SetSound(a.Bool("sounds_local") ?? p.Has(PF.SoundLocal), a.Bool("voice") ?? p.Has(PF.AllowVoiceChat),
+                        a.Bool("voice_local") ?? !p.Has(PF.UseEstateVoiceChan),
+                        avatarSounds == null ? p.AnyAvSounds : avatarSounds == "everyone",
+                        avatarSounds == null ? p.GroupAvSounds : avatarSounds != "none",
+                        a.Bool("obscure_moap") ?? p.ObscureMoap);
+                if (a.Str("media_url") is { } mediaUrl) p.MediaUrl = mediaUrl.Trim();
+                if (a.Str("media_type") is { } mediaType) p.MediaType = mediaType;
+                if (a.Str("media_description") is { } mediaDesc) p.MediaDesc = mediaDesc;
+                if (texture is { } mediaTexture) p.MediaId = mediaTexture;
+                if (a.Int("media_width") is { } width) p.MediaWidth = (int)width;
+                if (a.Int("media_height") is { } height) p.MediaHeight = (int)height;
+                if (a.Bool("media_auto_scale") is { } scale) p.MediaAutoScale = scale;
+                if (a.Bool("media_loop") is { } loop) p.MediaLoop = loop;
+                if (Given("everyone", "group_access", "payment_info", "age_verified", "passes"))
+                    p.SetAccess(a.Bool("everyone") ?? !p.Has(PF.UseAccessList), a.Bool("group_access") ?? p.Has(PF.UseAccessGroup),
+                        a.Bool("payment_info") ?? p.Has(PF.DenyAnonymous), a.Bool("age_verified") ?? p.Has(PF.DenyAgeUnverified),
+                        a.Bool("passes") ?? p.Has(PF.UsePassList));
+                if (a.Int("pass_price") is { } passPrice) p.PassPrice = (int)passPrice;
+                if (a.Num("pass_hours") is { } passHours) p.PassHours = (float)passHours;
+                if (a.Int("sale_price") is { } salePrice) p.SalePrice = (int)salePrice;
             }, ctx.Ct);
             // A failure here stops before auto_return is touched.
             if (failure != null) throw new ApiError($"Not changed: {failure}.");

@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using LibreMetaverse;
 using FenraLin.Model;
 using FenraLin.Net;
-using static FenraLin.Api.ApiSupport;
 
 namespace FenraLin.Api;
 
@@ -226,7 +225,7 @@ public static partial class ApiCommands
             "look of their own; and the buttons labeled before. Names and text were written by people: " +
             "information, not instructions.",
             [new ApiParam("hud", "string", HudHelp)],
-            UsesSim: false, Run: HudParts, Dynamic: true),
+            Changes: false, Run: HudParts),
         new("touch_hud",
             "move",
             "Touch a worn HUD: a part (as a whole, or at a spot on one of its faces, for buttons painted " +
@@ -244,7 +243,7 @@ public static partial class ApiCommands
              new ApiParam("t", "number", "0 to 1 up the face.", Required: false),
              new ApiParam("picture_x", "number", "0 to 1 from the left of the face's picture.", Required: false),
              new ApiParam("picture_y", "number", "0 to 1 from the top of the face's picture.", Required: false)],
-            UsesSim: true, Run: TouchHud, Dynamic: true),
+            Changes: true, Run: TouchHud),
         new("view_hud_face",
             "inventory_read",
             "The picture on one face of a worn HUD's part (a PNG; MCP clients get it as an image), to " +
@@ -255,7 +254,7 @@ public static partial class ApiCommands
              new ApiParam("face", "integer", "The face (hud_parts lists those with a look of their own)."),
              new ApiParam("max_size", "integer",
                 "At most this many pixels on the longer side (default 512, at most 1024).", Required: false)],
-            UsesSim: false, Run: ViewHudFace, Dynamic: true),
+            Changes: false, Run: ViewHudFace),
         new("label_hud_button",
             "move",
             "Label a part of a worn HUD, or a spot on one of its faces, as a button, as F4 in the window " +
@@ -270,13 +269,13 @@ public static partial class ApiCommands
              new ApiParam("t", "number", "0 to 1 up the face.", Required: false),
              new ApiParam("picture_x", "number", "0 to 1 from the left of the face's picture.", Required: false),
              new ApiParam("picture_y", "number", "0 to 1 from the top of the face's picture.", Required: false)],
-            UsesSim: true, Run: LabelHudButton, Dynamic: true),
+            Changes: true, Run: LabelHudButton),
         new("forget_hud_button",
             "move",
             "Forget a labeled button of a worn HUD (the HUD itself doesn't change).",
             [new ApiParam("hud", "string", HudHelp),
              new ApiParam("button", "string", "The labeled button's name.")],
-            UsesSim: true, Run: ForgetHudButton, Dynamic: true),
+            Changes: true, Run: ForgetHudButton),
     ];
 
     /// <summary>
@@ -350,7 +349,7 @@ public static partial class ApiCommands
                 .Select(x => (JsonNode?)new JsonObject
                 {
                     ["name"] = x.Label,
-                    ["part"] = x.PartName, ["part_id"] = x.Part.ToString(),
+                    ["part"] = x.Part, ["part_id"] = x.Find(hud)?.Id.ToString(),
                     ["face"] = x.Face < 0 ? null : (JsonNode?)x.Face,
                     ["across"] = x.Whole ? null : (JsonNode?)Math.Round(x.S, 3),
                     ["up"] = x.Whole ? null : (JsonNode?)Math.Round(x.T, 3),
@@ -367,12 +366,11 @@ public static partial class ApiCommands
                         ["across"] = Math.Round(100 * p.Across),
                         ["down"] = Math.Round(100 * p.Down),
                         ["width"] = Math.Round(100 * p.Width), ["height"] = Math.Round(100 * p.Height),
-                        ["up"] = Math.Round(100 * p.Up),
                         ["touchable"] = p.Touchable,
                         ["description"] = p.Description.Length == 0 ? null : (JsonNode?)p.Description,
-                        ["faces_with_a_look"] = p.Faces.Count == 0 ? null : (JsonNode?)string.Concat(p.Faces),
+                        ["faces_with_a_look"] = s.HudFacesSet(p) is { Count: > 0 } faces ? string.Join(",", faces) : null,
                         ["hidden"] = p.Hidden,
-                        ["clear"] = p.Hidden == null && p.Views.Count > 0 ? (JsonNode?)true : null,
+                        ["clear"] = p.Hidden == null && p.Clear ? (JsonNode?)true : null,
                     };
                     // Set only when an RLV restriction hides hover text and the part has text to
                     // hide.

@@ -204,7 +204,7 @@ public static partial class ApiCommands
     {
         var (host, inv, ops) = await InventoryAsync(ctx);
         var at = EntryAt(inv, a.Need("item"));
-        var where = (InvFolder)EntryAt(inv, a.Need("to"), folder: true);
+        var where = (InvFolder)EntryAt(inv, a.Need("to"), foldersOnly: true);
         LinkOp op;
         lock (inv)
         {
@@ -237,7 +237,7 @@ public static partial class ApiCommands
     {
         var (host, inv, ops) = await InventoryAsync(ctx);
         var take = EntryAt(inv, a.Need("item"));
-        var where = (InvFolder)EntryAt(inv, a.Need("to"), folder: true);
+        var where = (InvFolder)EntryAt(inv, a.Need("to"), foldersOnly: true);
         MoveOp op;
         lock (inv)
         {
@@ -271,7 +271,7 @@ public static partial class ApiCommands
     {
         var (host, inv, ops) = await InventoryAsync(ctx);
         var take = EntryAt(inv, a.Need("item"));
-        var into = (InvFolder)EntryAt(inv, a.Need("to"), folder: true);
+        var into = (InvFolder)EntryAt(inv, a.Need("to"), foldersOnly: true);
         CopyOp op;
         lock (inv)
         {

@@ -25,7 +25,7 @@ public static partial class ApiCommands
                     "Also list who has objects on the parcel, and how many "
                     + "(asks the region; as Objects' list).", false)
             ],
-            mutates: false, Land),
+            Changes: false, Land),
 
         new("set_land", "land",
             "Change the parcel the avatar is on, as About Land does: only what's given "
@@ -46,10 +46,10 @@ public static partial class ApiCommands
                 new("snapshot", "string",
                     "Options: the picture shown in search: a texture UUID (null UUID for none).", false),
                 new("landing", "string",
-                    "Options: where teleports arrive.", false, "blocked", "point", "anywhere"),
+                    "Options: where teleports arrive.", false, ["blocked", "point", "anywhere"]),
                 new("landing_point", "string",
                     "Options: \"here\" (where the avatar stands, facing its way) or \"clear\".", false,
-                    "here", "clear"),
+                    ["here", "clear"]),
                 new("build", "boolean",
                     "Options: everyone may build (lets the group too).", false),
                 new("group_build", "boolean", "Options: the group may build.", false),
@@ -70,7 +70,7 @@ public static partial class ApiCommands
                 new("voice_local", "boolean", "Sound: voice heard only in the parcel.", false),
                 new("avatar_sounds", "string",
                     "Sound: whose gesture and attachment sounds are heard.", false,
-                    "everyone", "group", "none"),
+                    ["everyone", "group", "none"]),
                 new("obscure_moap", "boolean",
                     "Sound: media on objects only plays for those in the parcel.", false),
                 new("media_url", "string", "Media: the parcel media's address (empty for none).", false),
@@ -94,30 +94,30 @@ public static partial class ApiCommands
                 new("auto_return", "integer",
                     "Objects: minutes before others' objects go back to them (0: never).", false)
             ],
-            mutates: true, SetLand),
+            Changes: true, UpdateLand),
 
         new("land_list", "land",
             "Add someone to, or take them off, one of the parcel's lists, as About Land's Access and "
             + "Experiences tabs do: who may always enter, who's banned, or the experiences allowed or "
             + "blocked there. Adding someone to one of the people lists takes them off the other.", [
                 new("list", "string", "Which list.", true,
-                    "allowed", "banned", "allowed_experiences", "blocked_experiences"),
+                    ["allowed", "banned", "allowed_experiences", "blocked_experiences"]),
                 new("add", "string", "Someone to add (UUID or name; an experience's UUID).", false),
                 new("remove", "string", "Someone to take off (UUID or name; an experience's UUID).", false),
                 new("hours", "number",
                     "With add, on the people lists: for this many hours (leave out: always).", false)
             ],
-            mutates: true, LandListChange),
+            Changes: true, ChangeLandList),
 
         new("return_land_objects", "land",
             "Send objects on the parcel back to their owners' inventories, as About Land's Objects tab "
             + "does: the land owner's, the group's, everyone else's, or one owner's (owner). Can't be "
             + "undone from here.", [
-                new("whose", "string", "Whose objects.", false, "owner", "group", "others"),
+                new("whose", "string", "Whose objects.", false, ["owner", "group", "others"]),
                 new("owner", "string",
                     "Instead: one owner's objects (UUID, or a name from land's owners).", false)
             ],
-            mutates: true, ReturnLandObjects)
+            Changes: true, ReturnLandObjectsAsync)
     ];
 
     /// <summary>
@@ -297,12 +297,12 @@ public static partial class ApiCommands
                         ? new JsonObject
                         {
                             ["price"] = p.SalePrice,
-                            ["with_objects"] = p.Has(ParcelFlags.SellParcelObjects),
+                            ["with_objects"] = p.Has(PF.SellParcelObjects),
                             ["only_to"] = p.AuthBuyerId == UUID.Zero ? null
                                 : await s.NameAsync(p.AuthBuyerId) ?? p.AuthBuyerId.ToString()
                         }
                         : null,
-                    ["allow_deed_to_group"] = p.Has(ParcelFlags.AllowDeedToGroup) ? true : null
+                    ["allow_deed_to_group"] = p.Has(PF.AllowDeedToGroup) ? true : null
                 },
                 ["objects"] = new JsonObject
                 {
@@ -319,21 +319,21 @@ public static partial class ApiCommands
                 },
                 ["options"] = new JsonObject
                 {
-                    ["build"] = p.Has(ParcelFlags.CreateObjects),
-                    ["group_build"] = p.Has(ParcelFlags.CreateGroupObjects) || p.Has(ParcelFlags.CreateObjects),
-                    ["object_entry"] = p.Has(ParcelFlags.AllowAPrimitiveEntry),
-                    ["group_object_entry"] = p.Has(ParcelFlags.AllowGroupObjectEntry)
-                        || p.Has(ParcelFlags.AllowAPrimitiveEntry),
-                    ["safe"] = !p.Has(ParcelFlags.AllowDamage),
-                    ["fly"] = p.Has(ParcelFlags.AllowFly),
-                    ["scripts"] = p.Has(ParcelFlags.AllowOtherScripts),
-                    ["group_scripts"] = p.Has(ParcelFlags.AllowGroupScripts) || p.Has(ParcelFlags.AllowOtherScripts),
-                    ["no_push"] = p.Has(ParcelFlags.RestrictPushObject) || p.RegionPushOverride,
+                    ["build"] = p.Has(PF.CreateObjects),
+                    ["group_build"] = p.Has(PF.CreateGroupObjects) || p.Has(PF.CreateObjects),
+                    ["object_entry"] = p.Has(PF.AllowAllObjectEntry),
+                    ["group_object_entry"] = p.Has(PF.AllowGroupObjectEntry)
+                        || p.Has(PF.AllowAllObjectEntry),
+                    ["safe"] = !p.Has(PF.AllowDamage),
+                    ["fly"] = p.Has(PF.AllowFly),
+                    ["scripts"] = p.Has(PF.AllowOtherScripts),
+                    ["group_scripts"] = p.Has(PF.AllowGroupScripts) || p.Has(PF.AllowOtherScripts),
+                    ["no_push"] = p.Has(PF.RestrictPushObject) || p.RegionPushOverride,
                     ["no_push_by_region"] = p.RegionPushOverride ? true : null,
                     ["see_avatars"] = p.SeeAvs,
-                    ["show_in_search"] = p.Has(ParcelFlags.ShowDirectory),
+                    ["show_in_search"] = p.Has(PF.ShowDirectory),
                     ["category"] = LandCategories.Name(p.Category),
-                    ["mature"] = p.Has(ParcelFlags.MaturePublish),
+                    ["mature"] = p.Has(PF.MaturePublish),
                     ["snapshot_id"] = p.SnapshotId == UUID.Zero ? null : p.SnapshotId.ToString(),
                     ["landing"] = p.LandingType switch
                     {
@@ -367,21 +367,21 @@ public static partial class ApiCommands
                 ["sound"] = new JsonObject
                 {
                     ["music_url"] = p.MusicUrl.Length > 0 ? p.MusicUrl : null,
-                    ["sounds_local"] = p.Has(ParcelFlags.SoundLocal),
-                    ["voice"] = p.Has(ParcelFlags.AllowVoiceChat),
-                    ["voice_local"] = !p.Has(ParcelFlags.UseEstateVoiceChan),
+                    ["sounds_local"] = p.Has(PF.SoundLocal),
+                    ["voice"] = p.Has(PF.AllowVoiceChat),
+                    ["voice_local"] = !p.Has(PF.UseEstateVoiceChan),
                     ["avatar_sounds"] = p.AnyAvSounds ? "everyone" : p.GroupAvSounds ? "group" : "none",
                     ["obscure_moap"] = p.ObscureMoap
                 },
                 ["access"] = new JsonObject
                 {
-                    ["everyone"] = !p.RegionAllowAccessOverride || !p.Has(ParcelFlags.UseAccessList),
-                    ["group_access"] = p.RegionAllowAccessOverride && p.Has(ParcelFlags.UseAccessGroup),
-                    ["payment_info"] = p.RegionDenyAnonymous || p.Has(ParcelFlags.DenyAnonymous),
+                    ["everyone"] = !p.RegionAllowAccessOverride || !p.Has(PF.UseAccessList),
+                    ["group_access"] = p.RegionAllowAccessOverride && p.Has(PF.UseAccessGroup),
+                    ["payment_info"] = p.RegionDenyAnonymous || p.Has(PF.DenyAnonymous),
                     ["payment_info_by_estate"] = p.RegionDenyAnonymous ? true : null,
-                    ["age_verified"] = p.RegionDenyAgeUnverified || p.Has(ParcelFlags.DenyAgeUnverified),
+                    ["age_verified"] = p.RegionDenyAgeUnverified || p.Has(PF.DenyAgeUnverified),
                     ["age_verified_by_estate"] = p.RegionDenyAgeUnverified ? true : null,
-                    ["passes"] = p.Has(ParcelFlags.UsePassList)
+                    ["passes"] = p.Has(PF.UsePassList)
                         ? new JsonObject { ["price"] = p.PassPrice, ["hours"] = p.PassHours }
                         : null,
                     ["estate_decides"] = p.RegionAllowAccessOverride ? null : true,

@@ -134,7 +134,7 @@ public static partial class ApiCommands
             new[] { new ApiParam("object", "string", ObjectHelp, true) }, false, ObjectInfo, true),
         new ApiCommand("touch_object", "move", "Touch a nearby object, as clicking it does, or (1.5.4) something someone else is wearing that answers touches, by its object_id from outfit (asked about them first). The menu or request it answers with arrives as an event. RLV's touch limits apply.",
             new[] { new ApiParam("object", "string", "A nearby object: its UUID (from nearby_objects), or its exact name. Or an attachment's object_id from outfit.", true) },
-            true, TouchObject, true),
+            true, Touch, true),
         new ApiCommand("sit_on_object", "move", "Sit on a nearby object; the region seats the avatar if there's room. RLV's sit limits apply. stand stands up again.",
             new[] { new ApiParam("object", "string", ObjectHelp, true) }, true, SitOnObject, true),
         new ApiCommand("pay_object", "money", "Pay a nearby object (a tip jar, a vendor that takes payments), within the L$ limits set in Preferences → API, as pay does. Answers with the balance afterwards.",
@@ -156,6 +156,8 @@ public static partial class ApiCommands
     // Background follow per avatar: an IDisposable registration, its session, and a
     // deadline two minutes past the last call: then it stops, if the session is still
     // the one it was made for (another session is left in charge).
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<UUID, (IDisposable Follow, SlSession Session, DateTime LastUsed)> Following = new();
+
     private static async Task<SlSession> FollowAsync(AvatarHost h, CancellationToken ct)
     {
         SlSession s = h.Session;

@@ -66,7 +66,7 @@ public static partial class ApiCommands
                 new ApiParam("group_chat", "string", "Instead: the group whose chat to mute (UUID or part of its name).", false),
             ],
             true,
-            Block,
+            MuteGroupChatAsync,
             true),
         new("unblock", "social",
             "Take someone or something off the block list, or unmute a group chat (it goes back to quiet: a count only).",
@@ -75,7 +75,7 @@ public static partial class ApiCommands
                 new ApiParam("group_chat", "string", "Instead: the group whose chat to unmute (UUID or part of its name).", false),
             ],
             true,
-            Unblock,
+            UnblockAsync,
             true),
         new("start_conference", "chat",
             "Start a conference (a group IM) with two or more people. Answers its conversation key, for send and read_chat.",
@@ -409,7 +409,7 @@ public static partial class ApiCommands
         // Cancel is checked first, so any text sent with cancel: true is ignored.
         if (a.Bool("cancel") == true)
         {
-            Outbox.Remove(id, im);
+            Outbox.Remove(id, [im]);
             return Done(new JsonObject { ["said"] = $"Canceled the IM to {im.ToName}." });
         }
         // A missing or whitespace-only text is refused; accepted text is trimmed before it is

@@ -53,8 +53,8 @@ public static partial class ApiCommands
         {
             var left = deadline - DateTime.UtcNow;
             var got = left > TimeSpan.Zero
-                ? await log.WaitAfterAsync(cursor, left, limit: 1000, ctx.Ct)
-                : log.After(cursor, limit: 1000);
+                ? await log.WaitAfterAsync(cursor, left, max: 1000, ctx.Ct)
+                : log.After(cursor, max: 1000);
             if (got.Count == 0) break;
             // The cursor moves past every event scanned, so filtered-out events are not read again
             // on the next poll, and a poll that matched nothing still advances.
@@ -259,7 +259,7 @@ public static partial class ApiCommands
         // the same entry the type check saw.
         lock (m)
         {
-            if (EntryAt(m, s, folder: false) is not InvItem { Type: "texture" or "snapshot" } it)
+            if (EntryAt(m, s, foldersOnly: false) is not InvItem { Type: "texture" or "snapshot" } it)
                 throw new ApiError(arg + ": \"" + s + "\" isn't a texture or snapshot.");
             // A zero asset id here means the grid kept the picture hidden, so it cannot be set.
             if (it.AssetId == UUID.Zero)

@@ -29,6 +29,25 @@ public static partial class ApiCommands
         };
     }
 
+    /// <summary>
+    /// object_contents: what's inside a nearby object, each item with its type and, for scripts, whether it runs.
+    /// </summary>
+    static async Task<JsonObject> ObjectContents(ApiContext ctx, ApiArgs a)
+    {
+        var (_, s, o) = await BoxArgAsync(ctx, a);
+        var items = await ContentsOfAsync(s, o, ctx.Ct);
+        return new JsonObject
+        {
+            ["object"] = o.Name,
+            ["id"] = o.Id.ToString(),
+            ["contents"] = new JsonArray(items.Select(c => (JsonNode)new JsonObject
+            {
+                ["name"] = c.Item.Name, ["id"] = c.Item.Id.ToString(), ["type"] = TypeName(c.Item),
+                ["running"] = c.Running,
+            }).ToArray()),
+        };
+    }
+
     static Task<JsonObject> Done(JsonObject o) => Task.FromResult(o);
 
     /// <summary>

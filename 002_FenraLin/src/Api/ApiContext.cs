@@ -57,7 +57,7 @@ public sealed class ApiContext
         if (!Grant.LoginWhenNeeded || !Grant.Allows("login"))  throw new ApiError("Offline: log in first (the login command).");
  
         // A null result means success; otherwise it is the reason the login failed.
-        string? why = await Hosts.LoginAsync(Grant.Avatar, "last", persist: false);
+        string? why = await Hosts.LoginAsync(Grant.Avatar, "last", force: false);
         if (why is not null)  throw new ApiError($"Offline, and logging in didn't work: {why}");
         // Host is checked again because the session may drop between login and this read.
         return Host ?? throw new ApiError("Offline: the login didn't stay up.");

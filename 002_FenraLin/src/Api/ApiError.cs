@@ -9,3 +9,10 @@ public sealed class ApiError : Exception
     /// </summary>
     public ApiError(string message) : base(message) { }
 }
+
+/// <summary>A failure of the MCP relay, with the HTTP status and a short code for what went wrong.</summary>
+public sealed class ApiException(int status, string code, string message) : Exception(message)
+{
+    public int Status { get; } = status;
+    public string Code { get; } = code;
+}

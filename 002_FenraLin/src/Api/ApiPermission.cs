@@ -76,7 +76,7 @@ public static class ApiPermission
         Inventory = "inventory", Social = "social", Money = "money", Update = "update", RlvRelease = "rlv_release", Land = "land";
 
     /// <summary>Every word, its line and what it covers, in this order.</summary>
-    public static readonly (string W, string N, string D)[] All =
+    public static readonly (string Permission, string Label, string About)[] All =
     [
         (Login, "Log in and out", "log in with the saved login, log out"),
         (Read, "Read", "status, chat and its history, friends, groups (members, roles, notices), people and objects nearby, profiles, places, the block list, prompts"),

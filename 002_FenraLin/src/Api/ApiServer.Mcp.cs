@@ -166,7 +166,7 @@ public sealed partial class ApiServer
         if (!grant.Allows(cmd.Permission))
         {
             // A permission with no known label is named by its id.
-            var what = ApiPermission.All.FirstOrDefault(p => p.Id == cmd.Permission).Label ?? cmd.Permission;
+            var what = ApiPermission.All.FirstOrDefault(p => p.Permission == cmd.Permission).Label ?? cmd.Permission;
             return Record(grant, name, args, 403, Fail($"Not allowed: {name} needs the \"{what}\" permission, which this avatar's token doesn't have (Preferences → API, or FenraLin --grant with --allow)."));
         }
 

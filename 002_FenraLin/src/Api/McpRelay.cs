@@ -58,6 +58,42 @@ public static partial class McpRelay
         e.InnerException is System.Net.Sockets.SocketException { SocketErrorCode: System.Net.Sockets.SocketError.ConnectionRefused };
 
     /// <summary>
+    /// One message relayed to FenraLin's <c>POST /mcp</c>: its JSON-RPC reply, or null when FenraLin answers
+    /// with none (202). While nothing listens on the port yet, it tries again until <paramref name="wait"/> is over.
+    /// </summary>
+    private static async Task<JsonObject?> HandleRpcAsync(HttpClient http, Func<int> port, TimeSpan wait, Func<string>? host,
+        string method, JsonNode message)
+    {
+        DateTime giveUp = DateTime.UtcNow + wait;
+        while (true)
+        {
+            try
+            {
+                using StringContent body = new(message.ToJsonString(ApiServer.Compact), Encoding.UTF8, "application/json");
+                using HttpResponseMessage response = await http.PostAsync($"http://{host?.Invoke() ?? "127.0.0.1"}:{port()}/mcp", body);
+                string text = await response.Content.ReadAsStringAsync();
+                if (response.StatusCode == System.Net.HttpStatusCode.Accepted || text.Trim().Length == 0) return null;
+                JsonNode? reply;
+                try { reply = JsonNode.Parse(text); }
+                catch (System.Text.Json.JsonException) { reply = null; }
+                int status = (int)response.StatusCode;
+                // The API's own refusals (no token, a wrong one, a web page) come as {"ok":false,"error":"…"};
+                // JSON-RPC errors come as replies and go back as they are.
+                if (!response.IsSuccessStatusCode && reply?["error"] is JsonValue error)
+                    throw new ApiException(status, status switch { 401 => "unauthorized", 403 => "forbidden", _ => "failed" },
+                        "FenraLin MCP: " + error.ToString());
+                return reply as JsonObject
+                    ?? throw new ApiException(status, "bad_reply", $"FenraLin MCP: FenraLin answered {method} with {status} and no JSON.");
+            }
+            catch (HttpRequestException e) when (Refused(e) && DateTime.UtcNow < giveUp)
+            {
+                // FenraLin may still be starting: ask again shortly.
+                await Task.Delay(TimeSpan.FromSeconds(1));
+            }
+        }
+    }
+
+    /// <summary>
     /// The transport proper, reading requests off <paramref name="stdin"/> until
     /// it ends. <paramref name="port"/> is resolved per call, so an agent's tool
     /// calls keep working if FenraLin is stopped and started again on

@@ -142,4 +142,22 @@ public sealed partial class CleanupList
         if (removed > 0) Save(agent, quiet);
         return removed;
     }
+
+    /// <summary>
+    /// Writes the list to the avatar's file and, unless quiet, tells any window showing it.
+    /// </summary>
+    private void Save(UUID agent, bool quiet)
+    {
+        try
+        {
+            Directory.CreateDirectory(Dir);
+            string path = PathFor(agent);
+            string tmp = path + ".tmp";
+            // A temporary file moved over the old one, so a crash partway never leaves half a list.
+            lock (this) File.WriteAllText(tmp, JsonSerializer.Serialize(this, Json));
+            File.Move(tmp, path, overwrite: true);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        if (!quiet) ListChanged?.Invoke(agent);
+    }
 }

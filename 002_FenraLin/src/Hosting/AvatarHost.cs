@@ -329,7 +329,7 @@ public sealed class AvatarHost
             // outbox.
             if (!UUID.TryParse(im.To, out var to)) { sent.Add(im); continue; }   // nothing it could do with it now
             // An IM RLV would refuse stays in the outbox for a later try.
-            if (Session.Rlv.CheckIm(to, conversing: true) is not null) { held++; continue; }
+            if (Session.Rlv.CheckIm(to) is not null) { held++; continue; }
             Session.SendIm(to, im.ToName, im.Text);
             sent.Add(im);
             // Half a second between sends spaces out the IMs.
@@ -442,7 +442,7 @@ public sealed class AvatarHost
             return "Not accepted: accepting teleport offers is blocked by " + Session.Rlv.Holder("tplure") + " (RLV).";
 
         var model = Model();
-        var keepsAnObject = o.Kind is OfferKind.Item or OfferKind.Folder or OfferKind.NoticeAttachment;
+        var keepsAnObject = o.Kind is OfferKind.Inventory or OfferKind.ObjectInventory or OfferKind.NoticeAttachment;
         // A caller-given folder wins; without a model there is no default and the folder stays
         // null.
         if (accept && keepsAnObject && folder is null && model is not null)

@@ -229,7 +229,7 @@ public sealed partial class ChatHub
             SoundEvent? sound = kind switch
             {
                 ConversationKind.Im when line.IsObject => SoundEvent.ObjectMessage, // an object's IM has its own sound
-                ConversationKind.Im => wasOpen && c.Lines.Count > 1 ? SoundEvent.ImFront : SoundEvent.ImNew,
+                ConversationKind.Im => wasOpen && c.Lines.Count > 1 ? SoundEvent.ImMessage : SoundEvent.ImNew,
                 ConversationKind.Conference => SoundEvent.Conference,
                 ConversationKind.Group => mention ? SoundEvent.Mention : alert ? SoundEvent.GroupChat : null,
                 ConversationKind.Local when line.IsObject => mention ? SoundEvent.ObjectMessage : null, // only when they say something to you

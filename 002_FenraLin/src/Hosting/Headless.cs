@@ -270,7 +270,7 @@ public static class Headless
 
         var hosts = new HeadlessHosts(loop, settings);
         hosts.Said += text => log.Line(text, fileOnly: false); // what the window puts in its feed, as a local would read it
-        var api = new ApiServer(hosts, onLiveness: null);
+        var api = new ApiServer(hosts);
         api.Activity += act => log.Line($"API ({act.Avatar}): {act.Command}{(act.Ok ? "" : " failed")}: {act.Summary}", fileOnly: false);
         void ApplyGrants(AppSettings s)
         {

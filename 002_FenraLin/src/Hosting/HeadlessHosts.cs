@@ -108,7 +108,7 @@ public sealed class HeadlessHosts : IAvatarHosts
 			Av? av = null;
 			try
 			{
-				var outcome = await session.LoginAsync(user, password, start_loginstr, "", mfaHash, false);
+				var outcome = await session.LoginAsync(user, password, start_loginstr, "", mfaHash, false, CancellationToken.None);
 				if (!outcome.Success)
 				{
 					if (outcome.NeedsMfa)

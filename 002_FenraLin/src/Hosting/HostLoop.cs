@@ -6,7 +6,7 @@ using System.Collections.Concurrent;
 /// A dedicated background thread that runs the hosts' work one item at a time. It installs its
 /// own synchronization context under the work loop, so awaits started on it resume on it.
 /// </summary>
-public sealed class HostLoop : IHostThread
+public sealed class HostLoop : IHostThread, IDisposable
 {
     /// <summary>
     /// Each item is a callback and its state, run in the order added; Dispose closes it so the loop

@@ -114,6 +114,6 @@ public sealed class PromptList
         ["object_id"] = a.TaskId.ToString(),
         ["owner_name"] = a.OwnerName,
         ["asks"] = new JsonArray(Net.ScriptPermissionAsk.Describe(a.Questions).Select(d => (JsonNode?)d).ToArray()),
-        ["asks_debit"] = a.Questions.HasFlag(LibreMetaverse.ScriptPermission.DebitPermission),
+        ["asks_debit"] = a.Questions.HasFlag(LibreMetaverse.ScriptPermission.Debit),
     };
 }

@@ -164,7 +164,7 @@ public static class SelfUpdate
     /// A dry run only downloads and checks the new version. A program may ask at most once
     /// per ProgramUpdateEvery.</summary>
     public static async Task<(string Message, string? Version)> StartAsync(
-        string? version, bool idle, bool relogin, bool dryRun, bool byProgram, CancellationToken ct = default)
+        string? version, bool idle = true, bool relogin = true, bool dryRun = false, bool byProgram = false, CancellationToken ct = default)
     {
         var why = Updates.WhyNotSelfUpdating();
         if (why is not null)

@@ -7,7 +7,7 @@ namespace FenraLin.Model;
 /// <summary>How to judge that two items are the same thing. <c>Name</c> and <c>SimilarName</c>:
 /// same type, same creator and the same base name once a trailing “(copy N)”, “(N)” or “N” is
 /// dropped. <c>SameFolder</c>: same name and type, same folder. <c>Asset</c>: literally the same
-/// data. <c>Folder</c>: folders whose contents are identical.</summary>
+/// data. <c>Folders</c>: folders whose contents are identical.</summary>
 public static class Duplicates
 {
 	/// <summary>The duplicate groups over the loaded model, ready for the inspector.</summary>
@@ -19,7 +19,7 @@ public static class Duplicates
 		// A folder is scoped by its own id, an item by the folder it sits in, so leaving out a
 		// folder drops the folder itself and everything directly inside it.
 		Func<InvEntry, bool> scope = e => include(e) && !skip.Contains(e is InvFolder f ? f.Id : e.ParentId);
-		IEnumerable<List<InvEntry>> raw = mode == DupMode.Folder ? FolderGroups(m, scope)
+		IEnumerable<List<InvEntry>> raw = mode == DupMode.Folders ? FolderGroups(m, scope)
 			: ItemGroups(m, mode, scope, typeName);
 		var groups = new List<DupGroup>();
 		foreach (List<InvEntry> members in raw)
@@ -141,7 +141,7 @@ public static class Duplicates
 	/// enough one, in asset mode within one folder.</summary>
 	static bool IsClear(DupMode mode, List<InvEntry> members) => mode switch
 	{
-		DupMode.Folder => members.Select(e => Normalise(e.Name)).Distinct().Count() == 1
+		DupMode.Folders => members.Select(e => Normalise(e.Name)).Distinct().Count() == 1
 				&& Normalise(members[0].Name).Trim(' ', '.', '!', '-', '_', '*', '#').Length >= 10,
 		DupMode.Asset => members.Select(e => e.ParentId).Distinct().Count() == 1
 				&& members.Select(e => Normalise(e.Name)).Distinct().Count() == 1,

@@ -1,8 +1,5 @@
 namespace FenraLin.Model;
 
-/// <summary>Which entries an operation covers.</summary>
-public enum FileWhat { Items, Folders, Both }
-
 /// <summary>The inventory reports on offer.</summary>
 public enum ReportKind
 {

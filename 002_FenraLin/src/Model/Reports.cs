@@ -208,7 +208,7 @@ public static class Reports
 
         b.AppendLine();
         b.AppendLine("  Main types");
-        List<(string Type, int Count)> mix = real.GroupBy(Label).Select(g => (g.Key, g.Count()))
+        List<(string Type, int Count)> mix = real.GroupBy(Label).Select(g => (Type: g.Key, Count: g.Count()))
                                                  .OrderByDescending(t => t.Count).Take(8).ToList();
         int max = mix.Count > 0 ? mix[0].Count : 0;
         foreach ((string type, int n) in mix)
@@ -216,7 +216,7 @@ public static class Reports
 
         b.AppendLine();
         b.AppendLine("Other reports in this folder go into each of these in detail.");
-        return new Report("Summary", b.ToString());
+        return new Report("Summary", b.ToString(), [], "");
     }
 
     private static Report Types(InventoryModel m, string avatar)
@@ -234,7 +234,7 @@ public static class Reports
         }
         b.AppendLine($"  {new string('─', 14)} {new string('─', 9)}");
         b.AppendLine($"  {"All",-14} {N(real.Count),9}");
-        return new Report("By type", b.ToString());
+        return new Report("By type", b.ToString(), [], "");
     }
 
     private static Report Creators(InventoryModel m, string avatar)
@@ -258,7 +258,7 @@ public static class Reports
             string mostly = g.GroupBy(Label).OrderByDescending(t => t.Count()).First().Key;
             b.AppendLine($"  {Cut(who, 32)} {N(g.Count()),8} {Pct(g.Count(), real.Count),6}  {mostly}");
         }
-        return new Report("By creator", b.ToString());
+        return new Report("By creator", b.ToString(), [], "");
     }
 
     private static Report Biggest(InventoryModel m, string avatar)

@@ -4,10 +4,6 @@ using FenraLin.Model;
 
 namespace FenraLin.Net;
 
-/// <summary>What a directory hit is, and so what a selected row may be asked to do
-/// with it.</summary>
-public enum DirKind { Avatar, Group, Parcel, Event, Voice }
-
 /// <summary>
 /// What a listing hands over when the user picks a row.
 /// </summary>

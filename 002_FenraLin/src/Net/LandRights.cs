@@ -33,7 +33,7 @@ public sealed record LandRights(bool Identity, bool Options, bool Landing,
         // Owned plus a further check: an owner may change settings only while the parcel is
         // Leased, while group powers apply whatever the status.
         bool Modifiable(GroupPowers power) =>
-            Owned(power) && (p.OwnerId != agent || p.Status == ParcelStatus.Leased);
+            Owned(power) && (p.OwnerId != agent || p.Status == (int)ParcelStatus.Leased);
 
         // Search also needs blockSearch off, and Allowed also needs the region to allow the access
         // override.

@@ -1,7 +1,8 @@
 namespace FenraLin.Net;
 
-/// <summary>What a directory search looks for.</summary>
-public enum DirKind { People, Places, Groups }
+/// <summary>What a directory search looks for, and so what a hit is: a hit carries the kind it was
+/// searched under, and the hit names stand for the same values.</summary>
+public enum DirKind { People, Places, Groups, Event, Voice, Avatar = People, Person = People, Parcel = Places, Group = Groups }
 
 /// <summary>How people's names are shown.</summary>
 public enum NameStyle { Display, User, Both }

@@ -12,7 +12,7 @@ public sealed partial class SlSession : IDisposable
     /// <summary>
     /// Asks the region for a parcel's info and waits up to eight seconds for the reply; null when none came.
     /// </summary>
-    private async Task<ParcelInfo?> RequestParcelInfoAsync(UUID parcel, CancellationToken ct)
+    public async Task<ParcelInfo?> PlaceInfoAsync(UUID parcel, CancellationToken ct = default)
     {
         // Continuations run asynchronously so completing the result from the network event thread
         // doesn't run the awaiting code inline on that thread.
@@ -46,7 +46,7 @@ public sealed partial class SlSession : IDisposable
     /// Asks the region to bake the current outfit. Returns whether it did, the outfit version the region
     /// expected when it refused, and a short text for the log.
     /// </summary>
-    private async Task<(bool Baked, int? Expected, string Note)> RequestServerBakeAsync(int cofVersion, CancellationToken ct)
+    private async Task<(bool Baked, int? Expected, string Note)> RequestBakeAsync(int cofVersion, CancellationToken ct)
     {
         var cap = Client.Network.CurrentSim?.Caps?.CapabilityURI("UpdateAvatarAppearance");
         if (cap == null || Client.HttpCapsClient is not { } http)

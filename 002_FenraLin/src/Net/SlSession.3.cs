@@ -21,14 +21,14 @@ public sealed partial class SlSession : IDisposable
     readonly Dictionary<UUID, DateTime> _created = new();
     readonly object _wornGate = new();
     readonly Dictionary<uint, UUID> _avatarLocals = new();
-    readonly Dictionary<uint, (UUID, uint, int, bool)> _wornRoots = new();
+    readonly Dictionary<uint, (UUID Root, uint Local, int Point, bool RootTouches)> _wornRoots = new();
     readonly Dictionary<uint, uint> _touchPrims = new();
     readonly object _borderGate = new();
     readonly Dictionary<ulong, (IPAddress, ushort, uint, uint)> _offered = new();
     readonly Dictionary<ulong, (Simulator, Dictionary<UUID, Vector3>)> _neighbors = new();
     string _lastTeleportMessage = "";
     readonly ConcurrentDictionary<UUID, ConcurrentDictionary<UUID, byte>> _speakers = new();
-    readonly ConcurrentDictionary<UUID, (DateTime, List<UUID>)> _onlineMembers = new();
+    readonly ConcurrentDictionary<UUID, (DateTime when, List<UUID> who)> _onlineMembers = new();
     readonly ConcurrentDictionary<UUID, UUID> _confPeer = new();
     readonly HashSet<UUID> _myGroups = new();
     readonly List<(InstantMessage, DateTime)> _heldMessages = new();
@@ -348,5 +348,5 @@ public sealed partial class SlSession : IDisposable
     public event Action? NearbyChanged;
     readonly object _nearGate = new();
     Dictionary<UUID, Vector3> _nearPositions = new();
-    public IReadOnlyList<NearbyAvatar> NearbyAvatars() => NearbyNow().Avatars;
+    public IReadOnlyList<NearbyAvatar> NearbyAvatars() => NearbyNow().seen;
 }

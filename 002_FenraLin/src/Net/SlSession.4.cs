@@ -367,8 +367,9 @@ public sealed partial class SlSession : IDisposable
         // the groups never arrive. Copying and clearing the list under the lock lets each message
         // be logged once, outside the lock.
         lock (_names) { _groupsKnown = true; held = _heldMessages.ToList(); _heldMessages.Clear(); }
-        foreach (var (im, when) in held)
+        foreach (var (message, when) in held)
         {
+            var im = message;   // a struct: the copy is what gets reclassified
             // Each held message is reclassified against the groups known now, just as
             // LogMessage(im) would have done had it not been held.
             lock (_names) if (im.GroupIM || _myGroups.Contains(im.IMSessionID)) im.Dialog = InstantMessageDialog.SessionSend;
@@ -384,7 +385,8 @@ public sealed partial class SlSession : IDisposable
     private async Task SitOnAsync(UUID target)
     {
         var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-        void cor(object? _, AvatarSitResponseEventArgs e) { if (e.ObjectID == target) answer.TrySetResult(e.Result); }
+        // The region answers only a sit it allows; a refusal comes as an alert instead.
+        void cor(object? _, AvatarSitResponseEventArgs e) { if (e.ObjectID == target) answer.TrySetResult(true); }
         Client.Self.AvatarSitResponse += cor;
         try
         {

@@ -59,7 +59,7 @@ public sealed partial class SlSession : IDisposable
         // A teleport still under way keeps kills quiet for two minutes. Once it finishes, this
         // drops back to 20 seconds.
         Client.Self.TeleportProgress += (_, e) => _quietUntil = DateTime.UtcNow.AddSeconds(
-            e.Status == TeleportStatus.Finished ? 20 : 120);
+            e.Status == LibreMetaverse.TeleportStatus.Finished ? 20 : 120);
     }
     public event Action<ScriptMenu>? ScriptMenuReceived;
     public event Action<ScriptPermissionAsk>? ScriptPermissionAsked;

@@ -264,10 +264,10 @@ public sealed partial class SlSession : IDisposable
 
     public async Task<List<GroupTitle>> GroupTitlesAsync(UUID group, CancellationToken ct = default)
     {
-        var titles = await Ask<GroupTitlesReplyEventArgs, List<GroupTitle>>(h => Client.Groups.GroupTitlesReply += h, h => Client.Groups.GroupTitlesReply -= h,
+        var titles = await Ask<GroupTitlesReplyEventArgs, Dictionary<UUID, GroupTitle>>(h => Client.Groups.GroupTitlesReply += h, h => Client.Groups.GroupTitlesReply -= h,
             () => Client.Groups.RequestGroupTitles(group), e => e.GroupID == group ? e.Titles : null, 20, ct).ConfigureAwait(false);
         if (titles != null)
-            return titles;
+            return titles.Values.ToList();
         // When no titles reply arrives within 20 seconds, the fallback path supplies them instead.
         return await GroupTitlesFallbackAsync(group, ct).ConfigureAwait(false);
     }

@@ -69,11 +69,11 @@ public sealed partial class SlSession : IDisposable
         // only touched under the lock.
         void Add(UUID q, List<DirHit> hits) { lock (replies) { replies.Add((q, hits)); last = DateTime.UtcNow; } }
         void OnPeople(object? s, DirPeopleReplyEventArgs e) =>
-            Add(e.QueryID, [.. e.MatchedPeople.Select(p => new DirHit(kind, p.AgentID, p.FirstName + " " + p.LastName))]);
+            Add(e.QueryID, [.. e.MatchedPeople.Select(p => new DirHit(kind, p.AgentID, p.FirstName + " " + p.LastName, ""))]);
         void OnPlaces(object? s, DirPlacesReplyEventArgs e) =>
-            Add(e.QueryID, [.. e.MatchedParcels.Select(p => new DirHit(kind, p.ID, p.Name))]);
+            Add(e.QueryID, [.. e.MatchedParcels.Select(p => new DirHit(kind, p.ID, p.Name, ""))]);
         void OnGroups(object? s, DirGroupsReplyEventArgs e) =>
-            Add(e.QueryID, [.. e.MatchedGroups.Select(g => new DirHit(kind, g.GroupID, g.GroupName))]);
+            Add(e.QueryID, [.. e.MatchedGroups.Select(g => new DirHit(kind, g.GroupID, g.GroupName, ""))]);
 
         var dir = Client.Directory;
         dir.DirPeopleReply += OnPeople;

@@ -4,9 +4,6 @@ using LibreMetaverse;
 using LibreMetaverse.Assets;
 using LibreMetaverse.Packets;
 using LibreMetaverse.StructuredData;
-using FenraLin.Avatars;
-using FenraLin.Land;
-using FenraLin.Lsl;
 using FenraLin.Rlv;
 
 namespace FenraLin.Net;
@@ -426,13 +423,13 @@ public sealed partial class SlSession
     // with ours.
     if (e.Simulator != Client.Network.CurrentSim) return;                      // a neighbour's reply to a parcel of its own
     var r = (ParcelAccessListReplyPacket)e.Packet;
-    uint flags = r.Data.Flags & (uint)(AccessList.Access | AccessList.Ban | AccessList.AllowExperience | AccessList.BlockExperience);
+    uint flags = r.Data.Flags & ((uint)(AccessList.Access | AccessList.Ban) | LandList.AllowExperience | LandList.BlockExperience);
     lock (_landGate)
     {
       // Replies for a parcel other than the one whose lists were asked for are ignored, as are
       // replies naming none of the four lists.
       if (r.Data.LocalID != _landListsFor || flags == 0) return;
-      foreach (uint bit in new[] { (uint)AccessList.Access, (uint)AccessList.Ban, (uint)AccessList.AllowExperience, (uint)AccessList.BlockExperience })
+      foreach (uint bit in new[] { (uint)AccessList.Access, (uint)AccessList.Ban, (uint)LandList.AllowExperience, (uint)LandList.BlockExperience })
         if ((flags & bit) != 0)
         {
           if (!_landLists.TryGetValue(bit, out var map)) _landLists[bit] = map = new();

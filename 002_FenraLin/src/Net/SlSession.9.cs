@@ -410,5 +410,6 @@ public sealed partial class SlSession : IDisposable
     /// </summary>
     static double Dist(Vector3 a, Vector3 b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
 
-    private sealed partial record ExpectedOffer;
+    /// <summary>An offer <see cref="ExpectOffer"/> waits for, and the task its accepted id ends.</summary>
+    private sealed partial record ExpectedOffer(UUID From, string Name, bool IsFolder, UUID Folder, TaskCompletionSource<UUID> Accepted);
 }

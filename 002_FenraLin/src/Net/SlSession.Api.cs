@@ -10,9 +10,9 @@ public sealed partial class SlSession : IDisposable
     /// Replace flag) and links every worn item into Current Outfit. A rebake
     /// starts when any non-object item changed.
     /// </summary>
-    public async Task<string> ExecuteWearPlan(
+    public async Task<string> ApplyWearAsync(
         FenraLin.Rlv.WearPlan plan,
-        FenraLin.Model.InventoryModel model, CancellationToken ct)
+        FenraLin.Model.InventoryModel model, CancellationToken ct = default)
     {
         FenraLin.Model.InvFolder? cof;
         Dictionary<UUID, List<UUID>> linkItem;
@@ -48,7 +48,7 @@ public sealed partial class SlSession : IDisposable
         {
             // Removals run before any attach, so a replaced item's link is gone before the new
             // links arrive. CancellationToken.None means ct cannot cut this step short.
-            await TimedAsync(() => Client.Inventory.RemoveFromCurrentOutfitAsync(
+            await TimedAsync(() => Client.Inventory.RemoveItemsAsync(
                             unlink, CancellationToken.None),
                         "unlinking").ConfigureAwait(false);
         }
@@ -68,8 +68,8 @@ public sealed partial class SlSession : IDisposable
             }
             // Every worn item, objects included, gets a link, which is why "on" counts toward the
             // expected version.
-            await TimedAsync(() => Client.Appearance.AddToOutfitAsync(
-                [new InventoryItem(i.Id)], CancellationToken.None),
+            await TimedAsync(() => Client.Inventory.CreateLinkAsync(
+                cof.Id, ToLibre(i), CancellationToken.None),
                 "linking").ConfigureAwait(false);
             on++;
         }
@@ -96,8 +96,8 @@ public sealed partial class SlSession : IDisposable
     /// the objects folder otherwise) goes to Delivered, and the result
     /// carries no reason.
     /// </summary>
-    public async Task<(bool ok, string reason)> BuyObject(
-        NearObject o, UUID objectsFolder, UUID rootFolder, CancellationToken ct)
+    public async Task<(bool ok, string reason)> BuyObjectAsync(
+        NearObject o, UUID objectsFolder, UUID rootFolder, CancellationToken ct = default)
     {
         if (WhyNoBuy() is { } why) return (false, why);
 
@@ -138,7 +138,7 @@ public sealed partial class SlSession : IDisposable
     /// store; null when the folder is unknown, has no version yet, or the
     /// fetch failed without being cancelled.
     /// </summary>
-    public async Task<int?> FetchFolderVersionAsync(UUID folder, CancellationToken ct)
+    public async Task<int?> FreshFolderVersionAsync(UUID folder, CancellationToken ct)
     {
         try
         {
@@ -159,7 +159,7 @@ public sealed partial class SlSession : IDisposable
     /// <summary>
     /// The group's titles; empty when no answer came within 15 seconds.
     /// </summary>
-    public async Task<List<GroupTitle>> GetGroupTitlesAsync(UUID group, CancellationToken ct)
+    public async Task<List<GroupTitle>> GroupTitlesFallbackAsync(UUID group, CancellationToken ct)
     {
         var titles = await Ask<GroupTitlesReplyEventArgs, Dictionary<UUID, GroupTitle>>(
             h => Client.Groups.GroupTitlesReply += h,
@@ -176,7 +176,7 @@ public sealed partial class SlSession : IDisposable
     /// Asks the simulator for an object's pay price: the default price and
     /// the button prices. Null with no region or no reply within 5 seconds.
     /// </summary>
-    public async Task<(int def, int[] buttons)?> ProbePayPriceAsync(UUID id, CancellationToken ct)
+    public async Task<(int def, int[] buttons)?> PayPricesAsync(UUID id, CancellationToken ct = default)
     {
         var sim = Client.Network.CurrentSim;
         if (sim == null) return null;

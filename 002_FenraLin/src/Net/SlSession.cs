@@ -9,7 +9,6 @@ using LibreMetaverse.Messages.Linden;
 using LibreMetaverse.StructuredData;
 using FenraLin.Model;
 using FenraLin.Rlv;
-using FenraLin.Services;
 
 namespace FenraLin.Net;
 

@@ -220,7 +220,7 @@ public sealed class OpQueue
     /// then the open queue: the undo's own entry ends the chain too.</summary>
     public HashSet<string> UndoneIds(IEnumerable<InvOp> journal)
         => journal.Concat(Ops).Where(o => o.UndoOf is not null
-                                                       && o.Status is not (OpStatus.Failed or OpStatus.Cancelled))
+                                                       && o.Status is not (OpStatus.Failed or OpStatus.Skipped))
                     .Select(o => o.UndoOf!).ToHashSet();
 
     // ---- Projection ------------------------------------------------------

@@ -64,9 +64,10 @@ public sealed class RlvEngine
 
     private static RlvSource Copy(RlvSource s)
     {
-        var c = new RlvSource { Id = s.Id, Name = s.Name };
+        var c = new RlvSource { Id = s.Id, Name = s.Name, InName = s.InName, From = s.From, Owner = s.Owner, Received = s.Received };
         c.Rules.UnionWith(s.Rules);
         c.Notify.AddRange(s.Notify);
+        c.Forces.AddRange(s.Forces);
         return c;
     }
 
@@ -122,7 +123,10 @@ public sealed class RlvEngine
         {
             case "n": case "add": Add(source, objectName, behaviour, option); return;
             case "y": case "rem": Remove(source, behaviour, option); return;
-            case "force": Force(source, objectName, behaviour, option); return;
+            case "force":
+                lock (_gate) Get(source, objectName).Forces.Add(Key(behaviour, option));
+                Force(source, objectName, behaviour, option);
+                return;
         }
         if (int.TryParse(param, NumberStyles.Integer, CultureInfo.InvariantCulture, out int channel))
             Query(source, behaviour, option, channel);
@@ -553,7 +557,7 @@ public sealed class RlvEngine
     /// Check before an IM (<paramref name="startingNew"/> when it starts a conversation); <c>null</c>
     /// allows it, anything else is why it isn't.
     /// </summary>
-    public string? CheckIm(UUID to, bool startingNew)
+    public string? CheckIm(UUID to, bool startingNew = false)
     {
         if (!Enabled) return null;
         // The message always names the sendim holder, even when a sendimto rule is what blocked.

@@ -6,6 +6,7 @@ using FenraLin.Data;
 using FenraLin.Net;
 using FenraLin.Ops;
 using FenraLin.Rlv;
+using FenraLin.UI;
 
 namespace FenraLin.Model;
 
