@@ -386,7 +386,7 @@ public partial class AgentManager
         if (o.Touch is not { } t) return;
         var names = ownerName.Split(' ', 2);
         if (t.Say != null) ObjectChat(region, o, t.Say.Replace("{name}", Name), ChatType.Normal);
-        if (t.Dialog != null)
+        if (t.Dialog != null && t.Url is null)
         {
             var e = new ScriptDialogEventArgs(t.Dialog, o.Name, UUID.Zero, o.Id, names[0], names.Length > 1 ? names[1] : "",
                 t.Channel, t.Buttons.Count > 0 ? t.Buttons.ToList() : ["OK"], o.Owner);

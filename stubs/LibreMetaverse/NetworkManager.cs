@@ -88,8 +88,10 @@ public class NetworkManager
         Enter(region, position);
         var welcome = LoginMessage;
         World.Raise(Client, () => LoginProgress?.Invoke(this, new LoginProgressEventArgs(LoginStatus.Success, welcome, "")));
+        // What a grid sends by itself after a login: the balance, the friends, the groups.
         self.SayBalance();
         Client.Friends.Arrived();
+        Client.Groups.RequestCurrentGroups();
         return Task.FromResult<LoginResponseData?>(LoginResponseData);
     }
 

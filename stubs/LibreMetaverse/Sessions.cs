@@ -87,6 +87,8 @@ internal static class Sessions
             copy.ToAgentID = id;
             copy.IMSessionID = session;
             copy.GroupIM = name.Length > 0;
+            // A group line carries the group's name, as the grid sends it, so a newcomer can title the chat.
+            if (copy.GroupIM) copy.BinaryBucket = [.. System.Text.Encoding.UTF8.GetBytes(name), 0];
             if (world.OnlineClient(id) is { } other)
             {
                 if (!other.Self.GroupChatSessions.ContainsKey(session)) Roster(session, name, session, other, raise: false);
