@@ -78,7 +78,6 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             // A nearby object, an attachment or a HUD opens its contents in the pane; anything
             // else is left to the pane.
             p.OpenInside = e => OpenInside(p, e);
-            p.Navigated += folder => WindowPlaces.CurrentChanged(this, p == _left ? "left" : "right", folder?.Name);
         }
 
         _status.FontFamily = Nc.MonoFamily;

@@ -505,6 +505,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         s.SetRlv(Prefs.RlvAvatars.Contains(av.AgentId.ToString()));
         _ = host.SendOutboxAsync();                     // finish anything queued while offline
         scope.UpdateBlocked();                          // what we had from last time, before they tell us
+        scope.UpdateFriends();                          // the list that came with the login; changes arrive as events
         s.RequestBalance();                             // "Unknown" until the grid says
         // Loaded here, after wiring, since the grid only honours the request once the agent is
         // in-world.

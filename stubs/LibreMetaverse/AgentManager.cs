@@ -299,7 +299,7 @@ public partial class AgentManager
                         pos = new Vector3(float.Parse(w[1], System.Globalization.CultureInfo.InvariantCulture),
                             float.Parse(w[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(w[3], System.Globalization.CultureInfo.InvariantCulture));
                 }
-        return Teleport(region, pos, "that landmark's region");
+        return Teleport(region, pos, "that landmark's region", "nolandmark_tport");
     }
 
     public Task<bool> GoHomeAsync(CancellationToken cancellationToken = default)
@@ -309,23 +309,32 @@ public partial class AgentManager
     }
 
     /// <summary>Move to a region: Start, then Finished with SimChanged, or Failed for an unknown region.</summary>
-    internal Task<bool> Teleport(WRegion? region, Vector3 position, string asked = "")
+    internal Task<bool> Teleport(WRegion? region, Vector3 position, string asked = "", string failure = "no_host")
     {
         if (Client.Network.Me is null) return Task.FromResult(false);
+        // The teleport ends once its last event has been raised, as the library's does.
+        var ended = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         World.Raise(Client, () => TeleportProgress?.Invoke(this, new TeleportEventArgs("", TeleportStatus.Start)));
         if (region is null)
         {
-            TeleportMessage = "no_host";
-            var why = TeleportMessage;
+            var why = TeleportMessage = failure;
             World.Log($"teleport of {Name} to {asked} failed: no such region");
-            World.Raise(Client, () => TeleportProgress?.Invoke(this, new TeleportEventArgs(why, TeleportStatus.Failed)));
-            return Task.FromResult(false);
+            World.Raise(Client, () =>
+            {
+                try { TeleportProgress?.Invoke(this, new TeleportEventArgs(why, TeleportStatus.Failed)); }
+                finally { ended.SetResult(false); }
+            });
+            return ended.Task;
         }
         World.Raise(Client, () => TeleportProgress?.Invoke(this, new TeleportEventArgs("Arriving", TeleportStatus.Progress)));
         Client.Network.Enter(region, position);
-        TeleportMessage = "Teleport finished";
-        World.Raise(Client, () => TeleportProgress?.Invoke(this, new TeleportEventArgs(TeleportMessage, TeleportStatus.Finished)));
-        return Task.FromResult(true);
+        var done = TeleportMessage = "Teleport finished";
+        World.Raise(Client, () =>
+        {
+            try { TeleportProgress?.Invoke(this, new TeleportEventArgs(done, TeleportStatus.Finished)); }
+            finally { ended.SetResult(true); }
+        });
+        return ended.Task;
     }
 
     UUID _sitTarget;

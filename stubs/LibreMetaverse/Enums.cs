@@ -23,7 +23,8 @@ public enum DeRezDestination : byte { AgentInventoryCopy = 1, AgentInventoryTake
 
 public enum FolderType : sbyte
 {
-    None = -1, CallingCard = 2, Root = 8, LSLText = 10, Trash = 14, LostAndFound = 16, Animation = 20, Favorites = 23,
+    None = -1, Texture = 0, Sound = 1, CallingCard = 2, Landmark = 3, Clothing = 5, Object = 6, Notecard = 7, Root = 8, LSLText = 10,
+    BodyPart = 13, Trash = 14, Snapshot = 15, LostAndFound = 16, Animation = 20, Gesture = 21, Favorites = 23,
     CurrentOutfit = 46, Outfit = 47, MyOutfits = 48, Inbox = 50, Outbox = 51, MarketplaceListings = 53, MarketplaceStock = 54,
 }
 

@@ -95,7 +95,6 @@ public partial class InventoryManager
             {
                 var folder = root.Find(newParent) ?? root.Holding(item)!;
                 var copy = from.Copy();
-                copy.Id = UUID.Random();
                 copy.Name = newName.Length > 0 ? newName : from.Name;
                 folder.Items.Add(copy);
                 folder.Version++;
@@ -121,8 +120,7 @@ public partial class InventoryManager
                     .Concat(world.Regions.SelectMany(r => r.Objects).SelectMany(o => o.Contents)).FirstOrDefault(i => i.Id == itemID) is { } embedded)
             {
                 var folder = root.Find(folderID) ?? root.DefaultFor(embedded.AssetType);
-                var copy = embedded.Copy();
-                copy.Id = UUID.Random();
+                var copy = embedded.ForNextOwner();
                 folder.Items.Add(copy);
                 folder.Version++;
                 made = ToItem(copy, folder.Id, Client.Self.AgentID);
@@ -144,6 +142,7 @@ public partial class InventoryManager
                     Id = UUID.Random(), Name = baseItem.Name, Type = baseItem is InventoryFolder ? "LinkFolder" : "Link",
                     AssetId = baseItem.UUID, Creator = Client.Self.AgentID, Created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                     Desc = (baseItem as InventoryItem)?.Description ?? "",
+                    InvType = ((baseItem as InventoryItem)?.InventoryType ?? InventoryType.Category).ToString(),
                 };
                 folder.Items.Add(link);
                 folder.Version++;
@@ -257,14 +256,28 @@ public partial class InventoryManager
                 var link = new WItem
                 {
                     Id = UUID.Random(), Name = name, Desc = description, Type = assetType.ToString(), AssetId = itemID,
-                    Creator = Client.Self.AgentID, Created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                    Creator = Client.Self.AgentID, Created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), InvType = invType.ToString(),
                 };
                 folder.Items.Add(link);
                 folder.Version++;
                 made = ToItem(link, folderID, Client.Self.AgentID);
-                made.InventoryType = invType;
             }
         if (made != null && Store is { } store) store[made.UUID] = made;
         World.Raise(Client, () => callback(made != null, made));
+    }
+}
+
+public partial class InventoryManager
+{
+    /// <summary>A new folder, with the id the viewer chose, under a parent of this avatar.</summary>
+    internal void CreateFolder(UUID id, UUID parent, string name, FolderType type)
+    {
+        lock (World.Current.Gate)
+        {
+            if (Root is not { } root || root.Find(id) is not null || root.Find(parent) is not { } under) return;
+            under.Folders.Add(new WFolder { Id = id, Name = name, Type = type.ToString() });
+            under.Version++;
+        }
+        if (Store is { } store) store[id] = new InventoryFolder(id) { Name = name, ParentUUID = parent, OwnerID = Client.Self.AgentID, PreferredType = type, Version = 1 };
     }
 }

@@ -115,7 +115,8 @@ public partial class InventoryManager
     {
         if (ObjectAt(objectLocalID) is not { } o) return;
         WItem? item;
-        lock (World.Current.Gate) item = o.Contents.FirstOrDefault(i => i.Id == taskItemID)?.Copy();
+        lock (World.Current.Gate) item = o.Contents.FirstOrDefault(i => i.Id == taskItemID) is { } inside
+            ? o.Owner == Client.Self.AgentID ? inside.Copy() : inside.ForNextOwner() : null;
         if (item != null) Offers.Store(Client, item, null, inventoryFolderID);
     }
 
@@ -138,7 +139,6 @@ public partial class InventoryManager
                 Id = item.UUID, Name = item.Name, Desc = item.Description, Type = item.AssetType.ToString(), AssetId = item.AssetUUID,
                 Creator = item.CreatorID, Created = new DateTimeOffset(DateTime.SpecifyKind(item.CreationDate, DateTimeKind.Utc)).ToUnixTimeSeconds(),
             };
-            copy.Id = UUID.Random();
             o.Contents.RemoveAll(i => i.Name == copy.Name);
             o.Contents.Add(copy);
         }
@@ -254,6 +254,30 @@ public class InventoryAISClient
     private readonly GridClient Client;
     public InventoryAISClient(GridClient client) => Client = client;
 
+    /// <summary>Change an item of the avatar's inventory: its name, description and permissions masks, as the patch holds them.</summary>
     public Task<bool> UpdateItemAsync(UUID itemId, OSD query, CancellationToken cancellationToken = default)
-        => Task.FromResult(false);
+    {
+        if (query is not OSDMap patch) return Task.FromResult(false);
+        lock (World.Current.Gate)
+        {
+            if (Client.Network.Me?.Inventory is not { } root || root.AllItems().FirstOrDefault(i => i.Id == itemId) is not { } item)
+                return Task.FromResult(false);
+            if (patch.ContainsKey("name")) item.Name = patch["name"].AsString();
+            if (patch.ContainsKey("desc")) item.Desc = patch["desc"].AsString();
+            if (patch.TryGetValue("permissions", out var p) && p is OSDMap perms)
+            {
+                // Only what the owner may give away changes: the group, everyone and next owner masks, within the base.
+                item.Perms[2] = perms["group_mask"].AsUInteger() & item.Perms[0];
+                item.Perms[3] = perms["everyone_mask"].AsUInteger() & item.Perms[0];
+                item.Perms[4] = perms["next_owner_mask"].AsUInteger() & item.Perms[0];
+            }
+            if (root.Holding(itemId) is { } f) f.Version++;
+        }
+        if (Client.Inventory.Store is { } store && store.TryGetValue(itemId, out var known) && known is InventoryItem ii)
+        {
+            if (patch.ContainsKey("name")) ii.Name = patch["name"].AsString();
+            if (patch.ContainsKey("desc")) ii.Description = patch["desc"].AsString();
+        }
+        return Task.FromResult(true);
+    }
 }

@@ -87,12 +87,19 @@ public class NetworkManager
         World.Raise(Client, () => LoginProgress?.Invoke(this, new LoginProgressEventArgs(LoginStatus.ConnectingToSim, "Connecting to region...", "")));
         Enter(region, position);
         var welcome = LoginMessage;
-        World.Raise(Client, () => LoginProgress?.Invoke(this, new LoginProgressEventArgs(LoginStatus.Success, welcome, "")));
+        var answer = LoginResponseData;
+        // The login ends once Success has been raised, as the library's does.
+        var ended = new TaskCompletionSource<LoginResponseData?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        World.Raise(Client, () =>
+        {
+            try { LoginProgress?.Invoke(this, new LoginProgressEventArgs(LoginStatus.Success, welcome, "")); }
+            finally { ended.SetResult(answer); }
+        });
         // What a grid sends by itself after a login: the balance, the friends, the groups.
         self.SayBalance();
         Client.Friends.Arrived();
         Client.Groups.RequestCurrentGroups();
-        return Task.FromResult<LoginResponseData?>(LoginResponseData);
+        return ended.Task;
     }
 
     LoginResponseData Fail(string key, string message)
@@ -134,6 +141,8 @@ public class NetworkManager
         sim.Caps = new Caps(sim);
         // The region's event queue, answered in process by the client's caps handler.
         sim.Caps.Served["EventQueueGet"] = new Uri($"https://{region.Id}.regions.standin.invalid/cap/{UUID.Random()}");
+        // Parcel changes have no other way than this capability, so the stand-in serves it.
+        sim.Caps.Served["ParcelPropertiesUpdate"] = new Uri($"https://{region.Id}.regions.standin.invalid/cap/{UUID.Random()}");
         lock (_events) _events.Clear();
         Region = region;
         Client.Self.SimPosition = position;
@@ -144,6 +153,8 @@ public class NetworkManager
         if (old != null && old != region) Client.Grid.TellPositions(old);
         Client.Grid.TellPositions(region);
         Client.Objects.SendRegionObjects();
+        Client.Objects.MeetAvatars(region);
+        Client.Appearance.ShowWorn();
     }
 
     public void Logout() => End(DisconnectType.ClientInitiated, "Logged out");
@@ -278,6 +289,16 @@ public class NetworkManager
                 break;
             case RetrieveInstantMessagesPacket:
                 _ = Client.Self.RetrieveInstantMessagesAsync();
+                break;
+            case CreateInventoryFolderPacket folder:
+                Client.Inventory.CreateFolder(folder.FolderData.FolderID, folder.FolderData.ParentID,
+                    Utils.BytesToString(folder.FolderData.Name), (FolderType)folder.FolderData.Type);
+                break;
+            case ParcelAccessListUpdatePacket list:
+                Client.Parcels.UpdateAccessList(list);
+                break;
+            case ParcelSetOtherCleanTimePacket clean:
+                Client.Parcels.SetCleanTime(clean.ParcelData.LocalID, clean.ParcelData.OtherCleanTime);
                 break;
             case UserReportPacket report:
                 World.Log($"abuse report from {Client.Self.Name} about {report.ReportData.AbuserID}: {Utils.BytesToString(report.ReportData.Summary)}");

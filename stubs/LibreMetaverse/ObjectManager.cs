@@ -16,6 +16,33 @@ public partial class ObjectManager
 
     public delegate void ObjectMediaCallback(bool success, string version, MediaEntry[]? faceMedia);
 
+    /// <summary>This avatar and the others in the region see each other (AvatarUpdate both ways).</summary>
+    internal void MeetAvatars(WRegion region)
+    {
+        foreach (var other in World.Current.InRegion(region, Client))
+        {
+            if (other.Network.CurrentSim is { } theirs)
+            {
+                var me = AvatarOf(Client);
+                World.Raise(other, () => other.Objects.AvatarUpdate?.Invoke(other.Objects, new AvatarUpdateEventArgs(theirs, me, 0, true)));
+            }
+            if (Client.Network.CurrentSim is { } mine)
+            {
+                var them = AvatarOf(other);
+                World.Raise(Client, () => AvatarUpdate?.Invoke(this, new AvatarUpdateEventArgs(mine, them, 0, true)));
+            }
+        }
+    }
+
+    static Avatar AvatarOf(GridClient c) => new()
+    {
+        ID = c.Self.AgentID, LocalID = c.Self.LocalID, FirstName = c.Self.FirstName, LastName = c.Self.LastName,
+        Position = c.Self.SimPosition, PrimData = new Primitive.ConstructionData { PCode = PCode.Avatar },
+    };
+
+    internal void RaiseUpdate(PrimEventArgs e) => ObjectUpdate?.Invoke(this, e);
+    internal void RaiseKill(KillObjectEventArgs e) => KillObject?.Invoke(this, e);
+
     /// <summary>Every object of the avatar's region, as ObjectUpdate.</summary>
     internal void SendRegionObjects() => Send(_ => true);
 
@@ -113,7 +140,7 @@ public partial class ObjectManager
         if (saleType == SaleType.Contents)
         {
             var folder = new WFolder { Id = UUID.Random(), Name = o.Name };
-            lock (World.Current.Gate) folder.Items.AddRange(o.Contents.Select(i => { var c = i.Copy(); c.Id = UUID.Random(); return c; }));
+            lock (World.Current.Gate) folder.Items.AddRange(o.Contents.Select(i => i.ForNextOwner()));
             Offers.Store(Client, null, folder, categoryID);
             return;
         }

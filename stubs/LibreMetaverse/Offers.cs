@@ -9,20 +9,23 @@ namespace LibreMetaverse;
 /// </summary>
 internal static class Offers
 {
-    sealed record Pending(UUID From, UUID To, WItem? Item, WFolder? Folder, UUID Group, UUID Role);
+    /// <summary>An offer waiting: the copy the receiver would get, and for a no-copy item the original that leaves the giver.</summary>
+    sealed record Pending(UUID From, UUID To, WItem? Item, WFolder? Folder, UUID Group, UUID Role, UUID Original = default);
 
     static readonly Dictionary<UUID, Pending> Waiting = new();
 
-    /// <summary>Offer an item or a folder: a copy waits for the receiver's answer.</summary>
+    /// <summary>Offer an item or a folder: the copy the receiver would get, under the id it will have, waits for the answer.</summary>
     public static void Give(GridClient from, UUID to, WItem? item, WFolder? folder)
     {
         var session = UUID.Random();
-        var id = UUID.Random();
-        lock (World.Current.Gate) Waiting[session] = new(from.Self.AgentID, to, item, folder, UUID.Zero, UUID.Zero);
+        var copy = item?.ForNextOwner();
+        var folderCopy = folder?.Copy();
+        lock (World.Current.Gate)
+            Waiting[session] = new(from.Self.AgentID, to, copy, folderCopy, UUID.Zero, UUID.Zero, item is { CanCopy: false } ? item.Id : UUID.Zero);
         var type = item?.AssetType ?? AssetType.Folder;
         var bucket = new byte[17];
         bucket[0] = (byte)(sbyte)type;
-        (item?.Id ?? folder!.Id).ToBytes(bucket, 1);
+        (copy?.Id ?? folderCopy!.Id).ToBytes(bucket, 1);
         from.Self.InstantMessage(from.Self.Name, to, item?.Name ?? folder!.Name, session, InstantMessageDialog.InventoryOffered,
             InstantMessageOnline.Offline, from.Self.SimPosition, UUID.Zero, bucket);
     }
@@ -54,7 +57,11 @@ internal static class Offers
             {
                 if (Take(im.IMSessionID, client) is not { } p) return false;
                 if (im.Dialog == InstantMessageDialog.InventoryAccepted)
-                    Store(client, p.Item?.Copy(), p.Folder?.Copy(), Folder(im.BinaryBucket));
+                {
+                    Store(client, p.Item, p.Folder, Folder(im.BinaryBucket));
+                    // A no-copy item leaves the giver.
+                    if (p.Original != UUID.Zero) Remove(p.From, p.Original);
+                }
                 return false;   // the giver hears the answer too
             }
             case InstantMessageDialog.GroupInvitationAccept or InstantMessageDialog.GroupInvitationDecline:
@@ -67,7 +74,7 @@ internal static class Offers
             {
                 WItem? item;
                 lock (world.Gate) item = world.Groups.SelectMany(g => g.Notices).FirstOrDefault(n => n.Id == im.IMSessionID)?.Attachment;
-                if (item != null) Store(client, item.Copy(), null, Folder(im.BinaryBucket));
+                if (item != null) Store(client, item.ForNextOwner(), null, Folder(im.BinaryBucket));
                 return true;
             }
             case InstantMessageDialog.GroupNoticeInventoryDeclined or InstantMessageDialog.TaskInventoryAccepted
@@ -75,6 +82,18 @@ internal static class Offers
                 return true;
         }
         return false;
+    }
+
+    /// <summary>Take an item out of a resident's inventory.</summary>
+    static void Remove(UUID owner, UUID item)
+    {
+        var world = World.Current;
+        lock (world.Gate)
+            if (world.Resident(owner)?.Inventory?.Holding(item) is { } f)
+            {
+                f.Items.RemoveAll(i => i.Id == item);
+                f.Version++;
+            }
     }
 
     static Pending? Take(UUID session, GridClient client)
@@ -96,7 +115,7 @@ internal static class Offers
             var target = into != UUID.Zero && root.Find(into) is { } f ? f : root.DefaultFor(item?.AssetType ?? AssetType.Folder);
             if (item != null)
             {
-                item.Id = UUID.Random();
+                if (item.Id == UUID.Zero) item.Id = UUID.Random();
                 target.Items.Add(item);
             }
             if (folder != null) target.Folders.Add(folder);

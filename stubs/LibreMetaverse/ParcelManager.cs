@@ -261,3 +261,54 @@ public class ParcelDwellReplyEventArgs(UUID parcelID, int localID, float dwell) 
     public int LocalID { get; } = localID;
     public float Dwell { get; } = dwell;
 }
+
+public partial class ParcelManager
+{
+    /// <summary>Whether this avatar may change a parcel: its owner, or for a group's parcel a member with the land powers.</summary>
+    bool MayChange(WParcel p)
+    {
+        if (p.Owner == Client.Self.AgentID) return true;
+        var world = World.Current;
+        return p.Group != UUID.Zero && world.Group(p.Group) is { } g
+            && g.Roles.Where(r => r.Id == UUID.Zero || r.Members.Contains(Client.Self.AgentID))
+                .Any(r => ((GroupPowers)r.Powers).HasFlag(GroupPowers.LandOptions));
+    }
+
+    /// <summary>A ParcelPropertiesUpdate body: the parcel's name, description, flags, music and media. False when not allowed.</summary>
+    internal bool Update(StructuredData.OSDMap u)
+    {
+        var world = World.Current;
+        lock (world.Gate)
+        {
+            if (ParcelOf(u["local_id"].AsInteger()) is not { } p || !MayChange(p)) return false;
+            if (u.ContainsKey("name")) p.Name = u["name"].AsString();
+            if (u.ContainsKey("description")) p.Desc = u["description"].AsString();
+            if (u.ContainsKey("music_url")) p.Music = u["music_url"].AsString();
+            if (u.ContainsKey("media_url")) p.Media = u["media_url"].AsString();
+            if (u.ContainsKey("group_id")) p.Group = u["group_id"].AsUUID();
+            if (u.TryGetValue("parcel_flags", out var f))
+                p.Flags = f is StructuredData.OSDBinary bin && bin.AsBinary() is { Length: 4 } b
+                    ? (uint)b[0] << 24 | (uint)b[1] << 16 | (uint)b[2] << 8 | b[3] : f.AsUInteger();
+        }
+        World.Log($"parcel {u["local_id"].AsInteger()} changed by {Client.Self.Name}");
+        return true;
+    }
+
+    /// <summary>A section of a new access or ban list; the first section replaces the list.</summary>
+    internal void UpdateAccessList(Packets.ParcelAccessListUpdatePacket packet)
+    {
+        lock (World.Current.Gate)
+        {
+            if (ParcelOf(packet.Data.LocalID) is not { } p || !MayChange(p)) return;
+            var list = ((AccessList)packet.Data.Flags).HasFlag(AccessList.Ban) ? p.Ban : p.Access;
+            if (packet.Data.SequenceID <= 1) list.Clear();
+            list.AddRange(packet.List.Where(e => e.ID != UUID.Zero && !list.Contains(e.ID)).Select(e => e.ID));
+        }
+    }
+
+    internal void SetCleanTime(int localID, int minutes)
+    {
+        lock (World.Current.Gate)
+            if (ParcelOf(localID) is { } p && MayChange(p)) p.CleanTime = minutes;
+    }
+}

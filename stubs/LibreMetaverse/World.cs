@@ -238,7 +238,7 @@ internal sealed class WFolder
     public WFolder Copy() => new()
     {
         Id = UUID.Random(), Name = Name, Type = "None", Folders = Folders.Select(f => f.Copy()).ToList(),
-        Items = Items.Select(i => { var c = i.Copy(); c.Id = UUID.Random(); return c; }).ToList(),
+        Items = Items.Select(i => i.Copy()).ToList(),
     };
 }
 
@@ -261,8 +261,11 @@ internal sealed class WItem
     public string? Data { get; set; }
     public bool Running { get; set; }
 
+    /// <summary>The inventory type's name where the asset type doesn't tell it (links take their target's).</summary>
+    public string? InvType { get; set; }
+
     public AssetType AssetType => Enum.TryParse<AssetType>(Type, true, out var t) ? t : AssetType.Unknown;
-    public InventoryType InventoryType => AssetType switch
+    public InventoryType InventoryType => InvType != null && Enum.TryParse<InventoryType>(InvType, true, out var it) ? it : AssetType switch
     {
         AssetType.Notecard => InventoryType.Notecard, AssetType.LSLText => InventoryType.LSL,
         AssetType.Texture => InventoryType.Texture, AssetType.Landmark => InventoryType.Landmark,
@@ -272,7 +275,25 @@ internal sealed class WItem
         _ => InventoryType.Notecard,
     };
 
-    public WItem Copy() => (WItem)MemberwiseClone();
+    /// <summary>A copy with a new id.</summary>
+    public WItem Copy()
+    {
+        var c = (WItem)MemberwiseClone();
+        c.Id = UUID.Random();
+        c.Perms = (uint[])Perms.Clone();
+        return c;
+    }
+
+    /// <summary>The copy a new owner gets: the next-owner permissions become theirs.</summary>
+    public WItem ForNextOwner()
+    {
+        var c = Copy();
+        c.Perms = [Perms[0] & Perms[4], Perms[4], 0, Perms[3] & Perms[4], Perms[4]];
+        return c;
+    }
+
+    /// <summary>Whether the owner may copy it (or gives the original away).</summary>
+    public bool CanCopy => (Perms[1] & (uint)PermissionMask.Copy) != 0;
 }
 
 internal sealed class WGroup

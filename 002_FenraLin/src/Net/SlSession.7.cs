@@ -330,7 +330,7 @@ public sealed partial class SlSession : IDisposable
     }
 
     public async Task<LoginOutcome> LoginAsync(string username, string password, string start,
-        string mfaToken, string mfaHash, bool agreeToTos, CancellationToken ct)
+        string mfaToken, string mfaHash, bool agreeToTos, CancellationToken ct = default)
     {
         var (first, last) = SplitName(username);
         var p = Client.Network.DefaultLoginParams(first, last, password, "FenraLin", AppInfo.FullVersion);

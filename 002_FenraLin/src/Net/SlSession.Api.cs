@@ -30,6 +30,9 @@ public sealed partial class SlSession : IDisposable
         // Nothing is detached or attached when there is no Current Outfit folder.
         if (cof == null) return "no Current Outfit folder";
 
+        // Only what the region confirms of this wear is counted in the answer.
+        Interlocked.Exchange(ref _wornAcks, 0);
+        Interlocked.Exchange(ref _offAcks, 0);
         var unlink = new List<UUID>();
         var slow = new List<string>();
         bool needRebake = false;

@@ -162,13 +162,15 @@ public sealed partial class SlSession : IDisposable
         public void Dispose() { if (Interlocked.Exchange(ref _done, 1) == 0) session.Unfollow(); }
     }
 
-    /// <summary>Where our avatar is in the region. Seated, the grid gives the place on the seat,
-    /// so the seat's own place is added when we know it.</summary>
+    /// <summary>Where our avatar is in the region. Seated, the grid's own report of where we are is
+    /// used, as <see cref="NearbyNow"/> does; before one comes, the place on the seat is added to
+    /// the seat's own place when we know it.</summary>
     public Vector3 MyPosition()
     {
         var here = Client.Self.SimPosition;
         var seat = Client.Self.SittingOn;
         if (seat == 0) return here;
+        if (PositionOf(AgentId) is { } reported) return reported;
         lock (_objGate)
         {
             if (_roots.TryGetValue(seat, out var r)) return r.Position + here * r.Rotation;
@@ -176,7 +178,7 @@ public sealed partial class SlSession : IDisposable
                 && _childPose.TryGetValue(seat, out var pose))
                 return root.Position + (pose.Pos + here * pose.Rot) * root.Rotation;
         }
-        return PositionOf(AgentId) ?? here;
+        return here;
     }
 
     /// <summary>The rezzed objects within <paramref name="radius"/> metres, nearest first. Those

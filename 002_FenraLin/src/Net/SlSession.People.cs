@@ -129,7 +129,7 @@ public sealed partial class SlSession : IDisposable
     public event Action? FriendsChanged;
     /// <summary>A friend came online (true) or went offline (false), with their name as the grid gave it.</summary>
     public event Action<UUID, string, bool>? FriendPresence;
-    /// <summary>Someone ended our friendship, or we did.</summary>
+    /// <summary>Someone ended their friendship with us.</summary>
     public event Action<UUID, string>? FriendshipEnded;
 
     public IEnumerable<FriendInfo> Friends => Client.Friends.FriendList.Values.ToList();
@@ -140,7 +140,12 @@ public sealed partial class SlSession : IDisposable
 
     public void OfferFriendship(UUID who, string message) => Client.Friends.OfferFriendship(who, message);
 
-    public void EndFriendship(UUID who) => Client.Friends.TerminateFriendship(who);
+    public void EndFriendship(UUID who)
+    {
+        Client.Friends.TerminateFriendship(who);
+        // The grid tells only the other side, so our own list is said to have changed here.
+        FriendsChanged?.Invoke();
+    }
 
     /// <summary>What we let a friend do: see us online, find us on the map, edit our objects.
     /// Null for someone who isn't a friend.</summary>

@@ -28,26 +28,39 @@ public sealed class OpRunner(SlSession session)
     {
         int ready = 0, done = 0, conflicts = 0, gone = 0;
         lock (model)
-            foreach (var op in queue.Open)
+        {
+            var made = new List<InvFolder>();
+            try
             {
-                var (check, why) = op.Check(model);
-                op.Status = check == OpCheck.Conflict ? OpStatus.Conflict : OpStatus.Pending;
-                op.Message = why;
-                _ = check switch { OpCheck.Ready => ready++, OpCheck.AlreadyDone => done++, OpCheck.Conflict => conflicts++, _ => gone++ };
+                foreach (var op in queue.Open)
+                {
+                    var (check, why) = op.Check(model);
+                    op.Status = check == OpCheck.Conflict ? OpStatus.Conflict : OpStatus.Pending;
+                    op.Message = why;
+                    _ = check switch { OpCheck.Ready => ready++, OpCheck.AlreadyDone => done++, OpCheck.Conflict => conflicts++, _ => gone++ };
+                    // A folder the queue makes is there, for the changes after it, as it will be by then.
+                    if (op is CreateFolderOp c && check == OpCheck.Ready && queue.VirtualFolder(c.TargetId) is { } v)
+                    {
+                        model.Folders[v.Id] = v;
+                        made.Add(v);
+                    }
+                }
             }
+            finally { foreach (var f in made) model.Folders.Remove(f.Id); }
+        }
         queue.Save();
         return new CheckSummary(ready, done, conflicts, gone);
     }
 
     /// <summary>
-    /// Runs the pending changes (or only these), in queue order. A change that is in conflict or
-    /// whose target is gone isn't sent; one that fails doesn't stop the rest.
+    /// Runs the open changes (or only these), in queue order, each checked again first: one that is
+    /// (still) in conflict or whose target is gone isn't sent; one that fails doesn't stop the rest.
     /// </summary>
     public async Task<RunSummary> RunAsync(OpQueue queue, InventoryModel model, IProgress<string>? progress,
         IReadOnlyCollection<InvOp>? only, CancellationToken ct = default)
     {
         if (!session.Online) throw new InvalidOperationException("Not online: log in to apply changes.");
-        var run = queue.Ops.Where(o => o.Status == OpStatus.Pending && (only is null || only.Contains(o))).ToList();
+        var run = queue.Open.Where(o => only is null || only.Contains(o)).ToList();
         int done = 0, already = 0, conflicts = 0, failed = 0, skipped = 0;
         var notes = new List<string>();
         for (int i = 0; i < run.Count; i++)
@@ -285,18 +298,15 @@ public sealed class OpRunner(SlSession session)
     /// </summary>
     private async Task<string?> GiveAsync(GiveOp g, InventoryModel model, CancellationToken ct)
     {
+        InvEntry given;
+        lock (model) given = g.IsFolder ? model.Folders[g.TargetId] : model.Items[g.TargetId];
+        // The offer carries the name it has now, which an earlier change in the run may have changed.
         var peer = g.DestId != UUID.Zero ? Peers?.Invoke(g.RecipientId) : null;
-        var accepted = peer is { } p ? p.Item1.ExpectOffer(session.AgentId, g.TargetName, g.IsFolder, g.DestId, ct) : null;
-        if (g.IsFolder)
-        {
-            InvFolder f;
-            lock (model) f = model.Folders[g.TargetId];
+        var accepted = peer is { } p ? p.Item1.ExpectOffer(session.AgentId, given.Name, g.IsFolder, g.DestId, ct) : null;
+        if (given is InvFolder f)
             await session.GiveFolderAsync(f, g.RecipientId, ct).ConfigureAwait(false);
-        }
-        else
+        else if (given is InvItem it)
         {
-            InvItem it;
-            lock (model) it = model.Items[g.TargetId];
             session.GiveItem(it, g.RecipientId);
             // No copy, no keeping: what's given is gone from here.
             if (!it.CanCopy) lock (model) model.Items.Remove(it.Id);
