@@ -131,12 +131,18 @@ public partial class InventoryManager
     {
         var transaction = UUID.Random();
         if (ObjectAt(objectLocalID) is not { } o) return transaction;
+        // Only the owner drops into an object, unless it takes drops from anyone.
+        if (o.Owner != Client.Self.AgentID && ((PrimFlags)o.Flags & PrimFlags.AllowInventoryDrop) == 0)
+        {
+            Client.Self.Alert($"Can't put {item.Name} into {o.Name}: it isn't yours.");
+            return transaction;
+        }
         lock (World.Current.Gate)
         {
             var mine = Client.Network.Me?.Inventory?.AllItems().FirstOrDefault(i => i.Id == item.UUID);
             var copy = mine?.Copy() ?? new WItem
             {
-                Id = item.UUID, Name = item.Name, Desc = item.Description, Type = item.AssetType.ToString(), AssetId = item.AssetUUID,
+                Id = UUID.Random(), Name = item.Name, Desc = item.Description, Type = item.AssetType.ToString(), AssetId = item.AssetUUID,
                 Creator = item.CreatorID, Created = new DateTimeOffset(DateTime.SpecifyKind(item.CreationDate, DateTimeKind.Utc)).ToUnixTimeSeconds(),
             };
             o.Contents.RemoveAll(i => i.Name == copy.Name);
