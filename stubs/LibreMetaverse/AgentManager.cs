@@ -17,13 +17,13 @@ public partial class AgentManager
         public bool AtPos { get; set; }
         public bool AtNeg { get; set; }
 
-        /// <summary>Walking forward moves the avatar a step the way it faces.</summary>
+        /// <summary>Walking forward moves the avatar a step (half a metre) the way it faces.</summary>
         public void SendUpdate(bool reliable = false)
         {
             if (!AtPos || Self.Client.Network.Region is null) return;
             BodyRotation.GetEulerAngles(out _, out _, out var yaw);
             var p = Self.SimPosition;
-            Self.SimPosition = new Vector3(Math.Clamp(p.X + MathF.Cos(yaw), 0, 255.9f), Math.Clamp(p.Y + MathF.Sin(yaw), 0, 255.9f), p.Z);
+            Self.SimPosition = new Vector3(Math.Clamp(p.X + 0.5f * MathF.Cos(yaw), 0, 255.9f), Math.Clamp(p.Y + 0.5f * MathF.Sin(yaw), 0, 255.9f), p.Z);
             Self.Client.Grid.TellPositions(Self.Client.Network.Region);
         }
 

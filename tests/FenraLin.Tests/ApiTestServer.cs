@@ -86,6 +86,10 @@ public static class ApiTestServer
         return (JsonObject)JsonNode.Parse(await response.Content.ReadAsStringAsync())!;
     }
 
+    /// <summary>The login command, forced: another MC on this computer (a developer's own) may have the same resident online.</summary>
+    public static Task<JsonObject> LoginAsync(this HttpClient http, string start = "last") =>
+        http.OkAsync("login", $$"""{"start":"{{start}}","force":true}""");
+
     /// <summary>As <see cref="CallAsync"/>, failing the test unless the answer is ok.</summary>
     public static async Task<JsonObject> OkAsync(this HttpClient http, string name, string args = "{}")
     {
