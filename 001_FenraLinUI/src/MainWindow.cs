@@ -356,7 +356,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             var a = Cur;
             return a is { Online: true, Model.Roots.Count: > 0 } ? RunQuietly(ShowDuplicatesAsync) : I("Put an online avatar in this panel first (Ctrl+1).");
         }, "", "/dupes");
-        list.Add("/pending", "Panels", "changes waiting to reach the grid", _ => Press(Key.Q, KeyModifiers.None));
+        list.Add("/pending", "Panels", "changes waiting to reach the grid", list.PendingCommand);
         list.Add("/history", "Panels", "the undo history (Ctrl+Z)", _ => Press(Key.Z, KeyModifiers.Control));
         list.Add("/resync", "Panels", "read the inventory again from the grid (Ctrl+R)", _ => Press(Key.R, KeyModifiers.Control), "", "/refresh");
         list.Add("/chat", "Windows", "the chat window (Ctrl+O)", _ => Press(Key.O, KeyModifiers.Control));
@@ -374,8 +374,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
         list.Add("/login", "FenraLin", "log in: a saved login by (part of) its name, or the login window", c => LoginCommandAsync(c.Rest), "[name]");
         list.Add("/logout", "FenraLin", "log out the active panel's avatar, or one by name (asks first, as set in Preferences)", c => LogoutCommandAsync(c.Rest), "[name]");
-        list.Add("/about", "FenraLin", "about FenraLin", _ => Press(Key.F2, KeyModifiers.None));
-        list.Add("/updates", "FenraLin", "check for a new version", _ => Press(Key.U, KeyModifiers.None));
+        list.Add("/about", "FenraLin", "about FenraLin", list.AboutCommand);
+        list.Add("/updates", "FenraLin", "check for a new version", list.UpdatesCommand);
         list.Add("/website", "FenraLin", "fenralin.example in your browser", list.WebsiteCommand);
         list.Add("/discord", "FenraLin", "FenraLin's Discord (help, ideas, news) in your browser", list.CommunityCommand);
         list.Add("/report", "FenraLin", "report a problem with FenraLin", list.ReportCommand);

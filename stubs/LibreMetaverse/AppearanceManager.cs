@@ -17,6 +17,8 @@ public partial class AppearanceManager
         if (Client.Network.CurrentSim is not { } sim) return;
         lock (World.Current.Gate)
             if (Client.Network.Me?.Inventory?.AllItems().Any(i => i.Id == itemID) != true) return;
+        // An object without a point of its own goes on the right hand, as on the grid.
+        if (attachPoint == AttachmentPoint.Default) attachPoint = (AttachmentPoint)6;
         List<UUID> replaced;
         lock (_worn)
             replaced = replace ? _worn.Where(kv => kv.Value.PrimData.AttachmentPoint == attachPoint).Select(kv => kv.Key).ToList() : [];

@@ -71,18 +71,21 @@ public class ApiTransportTests
         using var lines = new StreamReader(await stream.Content.ReadAsStreamAsync());
 
         var text = "Hello from the API " + Guid.NewGuid().ToString("N")[..6];
-        await ada.OkAsync("say", $$"""{"text":"{{text}}"}""");
+        // Shouted, so it carries across the region wherever the two stand.
+        await ada.OkAsync("say", $$"""{"text":"{{text}}","volume":"shout"}""");
         var events = await bob.OkAsync("events", $$"""{"after":{{after}},"wait":10,"types":"chat"}""");
-        Assert.True(Has(events["events"], e => e["text"]!.ToString() == text && e["from_id"]!.ToString() == AdaId), events.ToJsonString() + (await ada.OkAsync("status")).ToJsonString() + (await bob.OkAsync("status")).ToJsonString());
+        Assert.True(Has(events["events"], e => e["text"]!.ToString() == text && e["from_id"]!.ToString() == AdaId));
         var read = await bob.OkAsync("read_chat", """{"conversation":"local","lines":200}""");
         Assert.True(Has(read["lines"], l => l["text"]!.ToString() == text));
+        string? line;
         using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-            while (await lines.ReadLineAsync(timeout.Token) is { } line)
-                if (line.StartsWith("data:") && line.Contains(text)) break;
+            while ((line = await lines.ReadLineAsync(timeout.Token)) is not null && !(line.StartsWith("data:") && line.Contains(text))) { }
+        Assert.NotNull(line);
 
         // An IM opens the conversation at Bob's; his answer goes back through send.
         await ada.OkAsync("send_im", $$"""{"to":"Bob Builder","text":"IM {{text}}"}""");
         await Until(async () => Has((await bob.OkAsync("conversations"))["conversations"], c => c["key"]!.ToString() == "im:" + AdaId), "Bob's IM");
+        await bob.OkAsync("typing", $$"""{"conversation":"im:{{AdaId}}","on":true,"seconds":1}""");
         await bob.OkAsync("send", $$"""{"conversation":"im:{{AdaId}}","text":"Back to you"}""");
 
         // To Charles, who never logs in: the grid keeps it for him.
@@ -95,7 +98,6 @@ public class ApiTransportTests
         await ada.OkAsync("send", $$"""{"conversation":"{{conf}}","text":"Conference line"}""");
         await Until(async () => Has((await bob.OkAsync("conversations"))["conversations"], c => c["key"]!.ToString() == conf), "the conference at Bob's");
         Assert.True(Has((await ada.OkAsync("chat_members", $$"""{"conversation":"{{conf}}"}"""))["in_chat"], m => m["id"]!.ToString() == BobId));
-        await ada.OkAsync("typing", $$"""{"conversation":"{{conf}}","on":true,"seconds":1}""");
         await ada.OkAsync("close_conversation", $$"""{"conversation":"{{conf}}"}""");
 
         // Logged out, an IM waits in the Outbox, can be changed there, and goes at the next login.
@@ -108,7 +110,7 @@ public class ApiTransportTests
         await ada.LoginAsync();
         await Until(async () => Has((await bob.OkAsync("read_chat", $$"""{"conversation":"im:{{AdaId}}","lines":200}"""))["lines"],
             l => l["text"]!.ToString() == "Queued " + text), "the queued IM", 20);
-        Assert.False(Has((await ada.OkAsync("outbox"))["outbox"], o => o["id"]!.ToString() == id));
+        await Until(async () => !Has((await ada.OkAsync("outbox"))["outbox"], o => o["id"]!.ToString() == id), "the Outbox to empty");
     }
 
     [Fact]
