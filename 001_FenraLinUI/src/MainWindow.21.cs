@@ -238,115 +238,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         return null;
     }
 
-    /// <summary>
-    /// Change events arrive off the UI thread, so the work is posted to it; every panel avatar with
-    /// that agent id is rebuilt.
-    /// </summary>
-    void OnPlacesChanged(UUID agent) => Dispatcher.UIThread.Post(() =>
-    {
-        foreach( var av in _avatars.Where(a => a.AgentId == agent) )
-        {
-            av.Places.Rebuild();
-            RefreshAvatar(av);
-        }
-    });
-
-    void OnOutboxChanged(UUID agent) => Dispatcher.UIThread.Post(() =>
-    {
-        foreach( var av in _avatars.Where(a => a.AgentId == agent) )
-        {
-            av.Outbox.Rebuild();
-            RefreshAvatar(av);
-        }
-    });
-
-    int PopupSeconds() => Prefs.PopupSeconds;
-
-    void RepaintPanes()
-    {
-        _left.InvalidateVisual();
-        _right.InvalidateVisual();
-    }
-
-    void Pane_Activated(object s, EventArgs a) => ActivatePane((PaneControl)s);
-
-    void Pane_CursorMoved(object s, EventArgs a)
-    {
-        UpdateStatus();
-        if( s is PaneControl p && p == _active && !p.ThumbView ) _quick.Rest(p, p.Current);
-    }
-
-    void Pane_Hovered(object s, EventArgs a)
-    {
-        if( s is PaneControl p && !p.ThumbView ) _quick.Rest(p, p.Hovered);
-    }
-
-    void OpenEntry(InvEntry e) => OpenAsync(e);
-
     void PressFunctionKey(int k) => FunctionKey(k, false, false);
-
-    bool AskBeforeLinks() => Prefs.AskBeforeLinks;
-
-    bool IsTrustedSite(string host) => Prefs.TrustedSites.Contains(host, StringComparer.OrdinalIgnoreCase);
-
-    void TrustSite(string host)
-    {
-        // Hosts compare without case, so the same site is never stored twice and the settings are
-        // saved only when one is added.
-        if( Prefs.TrustedSites.Contains(host, StringComparer.OrdinalIgnoreCase) ) return;
-        Prefs.TrustedSites.Add(host);
-        _settings.Save();
-    }
-
-    Task<string> NameLookupAsync(string kind, UUID id)
-    {
-        // Names come through the first online avatar, whichever it is; with nobody online the
-        // answer is null.
-        var s = _avatars.FirstOrDefault(a => a.Online)?.Session;
-        if( s is null ) return Task.FromResult<string>(null);
-        return s.NameAsync(id, kind == "group");
-    }
-
-    void Window_KeyUp(object a, KeyEventArgs e)
-    {
-        if( ModifierKeys.Contains(e.Key) ) ModifierChanged(e, false);
-    }
-
-    void Window_PointerWheel(object a, PointerWheelEventArgs e)
-    {
-        // Only Ctrl with vertical scrolling zooms, one step per event in the wheel's direction;
-        // other wheel use passes through unhandled.
-        if( !e.KeyModifiers.HasFlag(KeyModifiers.Control) || e.Delta.Y == 0 ) return;
-        e.Handled = true;
-        ZoomBy(Math.Sign(e.Delta.Y));
-    }
-
-    void OnContactsChanged(UUID agent, ContactBook book) => Dispatcher.UIThread.Post(() =>
-    {
-        foreach( var av in _avatars.Where(a => a.AgentId == agent) )
-        {
-            av.Friends.Refill();
-            RefreshAvatar(av);
-        }
-    });
-
-    void OnAvatarChanged(UUID agent) => Dispatcher.UIThread.Post(() =>
-    {
-        foreach( var av in _avatars.Where(a => a.AgentId == agent) )
-            RefreshAvatar(av);
-    });
-
-    void Window_Deactivated(object a, EventArgs b)
-    {
-        _quick.Hide();
-        // The key bar is only redrawn when modifiers were held, since keys released while the
-        // window lacked focus never send a KeyUp.
-        if( _heldMods != KeyModifiers.None )
-        {
-            _heldMods = KeyModifiers.None;
-            UpdateKeyBar();
-        }
-    }
 
     MenuItem MenuEntry(string header, string gesture, Action act, Func<bool> enabled = null)
     {
@@ -420,13 +312,4 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         (mask & 0x8000) != 0 ? "copy" : "no copy",
         (mask & 0x4000) != 0 ? "modify" : "no modify",
         (mask & 0x2000) != 0 ? "transfer" : "no transfer");
-
-    internal static Task<string> Answer(string said = null) => Task.FromResult(said);
-
-    internal static async Task<string> RunQuietly(Func<Task> act)
-    {
-        await act();
-        return null;
-    }
-
 }

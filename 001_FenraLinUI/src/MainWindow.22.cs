@@ -176,10 +176,10 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             // Both panels must show an avatar, otherwise the swap is refused with a message.
             if (owner._paneAvatar.GetValueOrDefault(owner._left) == null || owner._paneAvatar.GetValueOrDefault(owner._right) == null)
             {
-                return MainWindow.Answer("Swapping needs an avatar in each panel.");
+                return MainWindow.Reply("Swapping needs an avatar in each panel.");
             }
             owner.SwapPanes();
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
 
         internal Task<string> SortCommand(CommandCall x)
@@ -204,10 +204,10 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             }
             else
             {
-                return MainWindow.Answer("Sorted by " + owner._active.Sort.ToString().ToLowerInvariant() + ". /sort name, /sort type or /sort date.");
+                return MainWindow.Reply("Sorted by " + owner._active.Sort.ToString().ToLowerInvariant() + ". /sort name, /sort type or /sort date.");
             }
             owner._active.Sort = value;
-            return MainWindow.Answer("Sorted by " + value.ToString().ToLowerInvariant() + ".");
+            return MainWindow.Reply("Sorted by " + value.ToString().ToLowerInvariant() + ".");
         }
 
         internal Task<string> ThumbsCommand(CommandCall x)
@@ -226,29 +226,29 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             {
                 owner.ToggleThumbs(owner._active);
             }
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
 
         internal Task<string> HomeCommand(CommandCall a)
         {
             // Navigating to null returns the active panel to its starting folder.
             owner._active.Navigate(null);
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
 
         internal Task<string> CacheCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.OpenCache);
+            return MainWindow.RunSilently(owner.OpenCache);
         }
 
         internal Task<string> DuplicatesCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.ShowDuplicatesAsync);
+            return MainWindow.RunSilently(owner.ShowDuplicatesAsync);
         }
 
         internal Task<string> PendingCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(showPending ?? (showPending = ShowPending));
+            return MainWindow.RunSilently(showPending ?? (showPending = ShowPending));
         }
 
         internal Task ShowPending()
@@ -258,40 +258,40 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> UndoCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.UndoAsync);
+            return MainWindow.RunSilently(owner.UndoAsync);
         }
 
         internal Task<string> RefreshCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.RefreshAsync);
+            return MainWindow.RunSilently(owner.RefreshAsync);
         }
 
         internal Task<string> ChatCommand(CommandCall a)
         {
             owner.ShowChat();
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
 
         internal Task<string> MessagesCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.ShowMessagesAsync);
+            return MainWindow.RunSilently(owner.ShowMessagesAsync);
         }
 
         internal Task<string> RegionCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.ShowRegionAsync);
+            return MainWindow.RunSilently(owner.ShowRegionAsync);
         }
 
         internal Task<string> LandCommand(CommandCall a)
         {
             owner.AboutLand();
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
 
         internal Task<string> MusicCommand(CommandCall a)
         {
             owner.ShowMusicWindow();
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
 
         internal Task<string> GridCommand(CommandCall x)
@@ -302,7 +302,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             {
                 owner._lastGridText = x.Rest.Trim();
             }
-            return MainWindow.RunQuietly(gridSearch ?? (gridSearch = GridSearch));
+            return MainWindow.RunSilently(gridSearch ?? (gridSearch = GridSearch));
         }
 
         internal Task GridSearch()
@@ -312,12 +312,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> AvatarsCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.AvatarsAsync);
+            return MainWindow.RunSilently(owner.AvatarsAsync);
         }
 
         internal Task<string> PreferencesCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.PreferencesAsync);
+            return MainWindow.RunSilently(owner.PreferencesAsync);
         }
 
         internal Task<string> SetCommand(CommandCall x)
@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> HelpCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.ShowHelp);
+            return MainWindow.RunSilently(owner.ShowHelp);
         }
 
         internal Task<string> LoginCommand(CommandCall x)
@@ -342,12 +342,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> AboutCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.ShowAboutAsync);
+            return MainWindow.RunSilently(owner.ShowAboutAsync);
         }
 
         internal Task<string> UpdatesCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(checkUpdates ?? (checkUpdates = CheckUpdates));
+            return MainWindow.RunSilently(checkUpdates ?? (checkUpdates = CheckUpdates));
         }
 
         internal Task CheckUpdates()
@@ -357,12 +357,12 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> WebsiteCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.OpenWebsiteAsync);
+            return MainWindow.RunSilently(owner.OpenWebsiteAsync);
         }
 
         internal Task<string> CommunityCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(openCommunity ?? (openCommunity = OpenCommunity));
+            return MainWindow.RunSilently(openCommunity ?? (openCommunity = OpenCommunity));
         }
 
         internal Task OpenCommunity()
@@ -372,7 +372,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
 
         internal Task<string> ReportCommand(CommandCall a)
         {
-            return MainWindow.RunQuietly(owner.ReportProblemAsync);
+            return MainWindow.RunSilently(owner.ReportProblemAsync);
         }
 
         internal Task<string> QuitCommand(CommandCall a)
@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Avalonia.Controls.Window, IAvatarHosts,
             // Close is posted rather than called, so the window closes after this command has
             // returned its result.
             Dispatcher.UIThread.Post(owner.Close);
-            return MainWindow.Answer(null);
+            return MainWindow.Reply(null);
         }
     }
 

@@ -354,7 +354,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         list.Add("/duplicates", "Panels", "find duplicates in the inventory (Ctrl+D)", c =>
         {
             var a = Cur;
-            return a is { Online: true, Model.Roots.Count: > 0 } ? RunQuietly(ShowDuplicatesAsync) : I("Put an online avatar in this panel first (Ctrl+1).");
+            return a is { Online: true, Model.Roots.Count: > 0 } ? RunSilently(ShowDuplicatesAsync) : I("Put an online avatar in this panel first (Ctrl+1).");
         }, "", "/dupes");
         list.Add("/pending", "Panels", "changes waiting to reach the grid", list.PendingCommand);
         list.Add("/history", "Panels", "the undo history (Ctrl+Z)", _ => Press(Key.Z, KeyModifiers.Control));

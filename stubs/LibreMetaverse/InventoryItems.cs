@@ -73,9 +73,9 @@ public partial class InventoryManager
                 {
                     Id = UUID.Random(), Name = name, Desc = description, Type = type.ToString(), Creator = Client.Self.AgentID,
                     Created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Perms = [0x7fffffff, 0x7fffffff, 0, 0, (uint)nextOwnerMask],
-                    Text = type is AssetType.Notecard or AssetType.LSLText ? "" : null,
+                    Text = type is AssetType.Notecard or AssetType.LSLText ? "" : type == AssetType.Landmark ? LandmarkHere() : null,
                 };
-                if (item.Text != null) { item.AssetId = UUID.Random(); world.Assets[item.AssetId] = (type, []); }
+                if (item.Text != null) { item.AssetId = UUID.Random(); world.Assets[item.AssetId] = (type, System.Text.Encoding.UTF8.GetBytes(item.Text)); }
                 folder.Items.Add(item);
                 folder.Version++;
                 made = ToItem(item, folder.Id, Client.Self.AgentID);
@@ -84,6 +84,11 @@ public partial class InventoryManager
         World.Raise(Client, () => callback(made != null, made));
         if (made != null) Updated(made.UUID, made.ParentUUID);
     }
+
+    /// <summary>A new landmark's asset: where the avatar stands, as the grid writes it.</summary>
+    string? LandmarkHere() => Client.Network.Region is { } r
+        ? FormattableString.Invariant($"Landmark version 2\nregion_id {r.Id}\nlocal_pos {Client.Self.SimPosition.X} {Client.Self.SimPosition.Y} {Client.Self.SimPosition.Z}\nregion_handle {r.Handle}\n")
+        : null;
 
     /// <summary>Copy an item of this avatar's inventory into a folder, under a new name.</summary>
     public void RequestCopyItem(UUID item, UUID newParent, string newName, ItemCopiedCallback callback)

@@ -25,6 +25,9 @@ public static class ApiTestServer
     /// <summary>The running server (started on first use).</summary>
     public static ApiServer Server => Api.Value;
 
+    /// <summary>The avatar hosts it drives, with their settings (as the data folder's settings.json gives them).</summary>
+    public static HeadlessHosts Hosts { get; private set; } = null!;
+
     /// <summary>Where it listens, as http://127.0.0.1:port.</summary>
     public static string Url => $"http://127.0.0.1:{Server.Port}";
 
@@ -39,7 +42,7 @@ public static class ApiTestServer
         settings.Save();
 
         var loop = new HostLoop("MC hosts (tests)");
-        var hosts = new HeadlessHosts(loop, settings);
+        var hosts = Hosts = new HeadlessHosts(loop, settings);
         var api = new ApiServer(hosts);
         // A free port: the system picks one, and the server takes it at once.
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -51,11 +54,11 @@ public static class ApiTestServer
     }
 
     /// <summary>A new token for <paramref name="avatar"/>, allowed <paramref name="allow"/> (as --grant --allow takes it;
-    /// without it, what --grant gives), accepted from now on.</summary>
-    public static string Grant(string avatar, string? allow = null, bool loginWhenNeeded = false)
+    /// without it, what --grant gives), and the L$ limits of --pay-each and --pay-day, accepted from now on.</summary>
+    public static string Grant(string avatar, string? allow = null, bool loginWhenNeeded = false, int payEach = 0, int payDay = 0)
     {
         var api = Server;
-        var grant = new ApiGrant { Avatar = avatar, LoginWhenNeeded = loginWhenNeeded };
+        var grant = new ApiGrant { Avatar = avatar, LoginWhenNeeded = loginWhenNeeded, PayEach = payEach, PayDay = payDay };
         if (allow is not null) grant.Allow = Headless.ParsePermissions(allow);
         var token = grant.NewToken();
         lock (Grants)
@@ -67,8 +70,8 @@ public static class ApiTestServer
     }
 
     /// <summary>A client for the server that sends a new token for <paramref name="avatar"/> with every request.</summary>
-    public static HttpClient Client(string avatar, string? allow = null, bool loginWhenNeeded = false) =>
-        ClientWith(Grant(avatar, allow, loginWhenNeeded));
+    public static HttpClient Client(string avatar, string? allow = null, bool loginWhenNeeded = false, int payEach = 0, int payDay = 0) =>
+        ClientWith(Grant(avatar, allow, loginWhenNeeded, payEach, payDay));
 
     /// <summary>A client for the server that sends this token (none when null).</summary>
     public static HttpClient ClientWith(string? token)

@@ -189,7 +189,8 @@ public static partial class ApiCommands
         // refunds under the same condition, so the two stay balanced.
         if (f.SalePrice > 0) CheckSpend(ctx, s, f.SalePrice);
         var (arrived, why2) = await s.BuyObjectAsync(o with { Facts = f }, objects, root, ctx.Ct);
-        if (why2 != null)
+        // An arrival comes with an empty reason; only a refusal has one.
+        if (!arrived && why2 != null)
         {
             if (f.SalePrice > 0) PayLedger.Add(ctx.Grant.Avatar, -f.SalePrice);
             throw new ApiError("Not bought: " + why2 + ".");
