@@ -388,13 +388,16 @@ public partial class AgentManager
         lock (World.Current.Gate)
         {
             o = region.Objects.FirstOrDefault(x => x.LocalId == local);
-            ownerName = o is null ? "" : World.Current.Resident(o.Owner)?.Name ?? "";
         }
+        // A worn object (a HUD) answers as the item it was worn from.
+        o ??= World.Current.InRegion(region).Select(c => c.Appearance.WornObject(local)).FirstOrDefault(w => w != null);
+        lock (World.Current.Gate) ownerName = o is null ? "" : World.Current.Resident(o.Owner)?.Name ?? "";
         if (o is null) return;
         World.Log($"touch by {Name} of {o.Name} ({o.Id})");
         if (o.Touch is not { } t) return;
         var names = ownerName.Split(' ', 2);
         if (t.Say != null) ObjectChat(region, o, t.Say.Replace("{name}", Name), ChatType.Normal);
+        if (t.OwnerSay != null) ObjectChat(region, o, t.OwnerSay, ChatType.OwnerSay);
         if (t.Dialog != null && t.Url is null)
         {
             var e = new ScriptDialogEventArgs(t.Dialog, o.Name, UUID.Zero, o.Id, names[0], names.Length > 1 ? names[1] : "",

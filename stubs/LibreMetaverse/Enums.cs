@@ -31,7 +31,7 @@ public enum FolderType : sbyte
 [Flags]
 public enum InventorySortOrder { ByName = 0, ByDate = 1 }
 
-public enum AttachmentPoint : byte { Default = 0 }
+public enum AttachmentPoint : byte { Default = 0, RightHand = 6 }
 
 public enum ChatAudibleLevel : sbyte { Not = -1, Barely = 0, Fully = 1 }
 

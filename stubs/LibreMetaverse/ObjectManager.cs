@@ -102,6 +102,10 @@ public partial class ObjectManager
         if (Client.Network.Region is not { } region) return;
         List<Primitive.ObjectProperties> found;
         lock (World.Current.Gate) found = region.Objects.Where(o => localIDs.Contains(o.LocalId)).Select(PropertiesOf).ToList();
+        // What avatars there wear is selected the same way.
+        foreach (var c in World.Current.InRegion(region))
+            foreach (var local in localIDs)
+                if (c.Appearance.WornProperties(p => p.LocalID == local) is { } worn) found.Add(worn);
         foreach (var p in found) World.Raise(Client, () => ObjectProperties?.Invoke(this, new ObjectPropertiesEventArgs(simulator, p)));
     }
 
@@ -113,6 +117,7 @@ public partial class ObjectManager
         if (Client.Network.Region is not { } region) return;
         Primitive.ObjectProperties? p;
         lock (World.Current.Gate) p = region.Objects.FirstOrDefault(o => o.Id == objectID) is { } o ? PropertiesOf(o) : null;
+        p ??= World.Current.InRegion(region).Select(c => c.Appearance.WornProperties(w => w.ID == objectID)).FirstOrDefault(w => w != null);
         if (p != null) World.Raise(Client, () => ObjectPropertiesFamily?.Invoke(this, new ObjectPropertiesFamilyEventArgs(simulator, p)));
     }
 

@@ -33,13 +33,13 @@ public partial class ParcelManager
         if (Client.Network.Region is not { } region) return;
         Parcel parcel;
         WParcel? wp;
-        int prims;
+        List<WObject> prims;
         lock (World.Current.Gate)
         {
             wp = region.ParcelAt(new Vector3(east, north, 0));
             if (wp is null) return;
             parcel = ToParcel(wp);
-            prims = region.Objects.Count(o => region.ParcelAt(o.Position) == wp);
+            prims = region.Objects.Where(o => region.ParcelAt(o.Position) == wp).ToList();
         }
         var e = new ParcelPropertiesEventArgs(simulator, parcel, 0, sequenceID, snapSelection);
         World.Raise(Client, () => ParcelProperties?.Invoke(this, e));
@@ -53,7 +53,7 @@ public partial class ParcelManager
     };
 
     /// <summary>The ParcelProperties event as a region's event queue carries it.</summary>
-    static StructuredData.OSDMap PropertiesEvent(WParcel p, WRegion region, int sequence, int prims)
+    static StructuredData.OSDMap PropertiesEvent(WParcel p, WRegion region, int sequence, List<WObject> prims)
     {
         var flags = StructuredData.OSD.FromBinary([(byte)(p.Flags >> 24), (byte)(p.Flags >> 16), (byte)(p.Flags >> 8), (byte)p.Flags]);
         var data = new StructuredData.OSDMap
@@ -65,7 +65,11 @@ public partial class ParcelManager
             ["GroupID"] = StructuredData.OSD.FromUUID(p.Group), ["Status"] = StructuredData.OSD.FromInteger(0),
             ["ParcelFlags"] = flags, ["SalePrice"] = StructuredData.OSD.FromInteger(0),
             ["MusicURL"] = StructuredData.OSD.FromString(p.Music), ["MediaURL"] = StructuredData.OSD.FromString(p.Media),
-            ["MaxPrims"] = StructuredData.OSD.FromInteger(p.Area / 64), ["TotalPrims"] = StructuredData.OSD.FromInteger(prims),
+            ["MaxPrims"] = StructuredData.OSD.FromInteger(p.Area / 64), ["TotalPrims"] = StructuredData.OSD.FromInteger(prims.Count),
+            // Whose they are, as About Land counts them: the parcel owner's, the group's (deeded to it), everyone else's.
+            ["OwnerPrims"] = StructuredData.OSD.FromInteger(prims.Count(o => o.Owner == p.Owner)),
+            ["GroupPrims"] = StructuredData.OSD.FromInteger(prims.Count(o => o.Owner == p.Group && p.Group != UUID.Zero)),
+            ["OtherPrims"] = StructuredData.OSD.FromInteger(prims.Count(o => o.Owner != p.Owner && (o.Owner != p.Group || p.Group == UUID.Zero))),
             ["SimWideMaxPrims"] = StructuredData.OSD.FromInteger(15000), ["SimWideTotalPrims"] = StructuredData.OSD.FromInteger(region.Objects.Count),
             ["OtherCleanTime"] = StructuredData.OSD.FromInteger(p.CleanTime),
             ["SeeAVs"] = StructuredData.OSD.FromBoolean(true), ["AnyAVSounds"] = StructuredData.OSD.FromBoolean(true),

@@ -67,7 +67,8 @@ internal sealed class World
 
     void AddAsset(WItem i)
     {
-        if (i.AssetId == UUID.Zero && (i.Text != null || i.Data != null)) i.AssetId = UUID.Random();
+        // The asset's id follows from the item's, so each start of the same world gives the same ids (a viewer's cache stays good).
+        if (i.AssetId == UUID.Zero && (i.Text != null || i.Data != null)) i.AssetId = new UUID(System.Security.Cryptography.MD5.HashData(i.Id.GetBytes()), 0);
         if (i.Text != null) Assets[i.AssetId] = (i.AssetType, Encoding.UTF8.GetBytes(i.Text));
         else if (i.Data != null) Assets[i.AssetId] = (i.AssetType, Convert.FromBase64String(i.Data));
     }
@@ -260,6 +261,9 @@ internal sealed class WItem
     /// <summary>The asset as base64 (textures: JPEG2000).</summary>
     public string? Data { get; set; }
     public bool Running { get; set; }
+    /// <summary>An object item's look and answer to a touch while worn (a HUD): its faces' texture asset, and the touch.</summary>
+    public UUID Texture { get; set; }
+    public WTouch? Touch { get; set; }
 
     /// <summary>The inventory type's name where the asset type doesn't tell it (links take their target's).</summary>
     public string? InvType { get; set; }
@@ -402,6 +406,8 @@ internal sealed class WTouch
     public int Channel { get; set; } = -1;
     public int Permissions { get; set; }
     public string? Url { get; set; }
+    /// <summary>A line said to the object's owner alone (llOwnerSay), the way RLV commands come.</summary>
+    public string? OwnerSay { get; set; }
 }
 
 /// <summary>UUIDs in the world file are plain strings.</summary>

@@ -295,7 +295,7 @@ public class ApiInventoryTests
         var copyId = Str((await EntriesAsync(ada, top))[0], "id");
 
         var dups = await ada.OkAsync("find_duplicates", """{"mode":"asset","type":"notecard","max":500}""");
-        var group = dups["groups"]!.AsArray().Single(g => Str(g, "label").StartsWith("Welcome to Ada Isle"));
+        var group = dups["groups"]!.AsArray().Single(g => Str(g, "label").StartsWith("Welcome to Ada Isle"))!;
         var ids = group["extras"]!.AsArray().Select(e => Str(e, "id")).Append(Str(group["keep"], "id")).ToList();
         Assert.Contains(copyId, ids);
         Assert.Contains("a1000000-0000-4000-8000-000000000004", ids);

@@ -175,17 +175,17 @@ public static partial class ApiCommands
             // Null owners means the region gave no owner list, which differs from an empty list:
             // the first becomes a null "owners" field, the second an empty array, so callers can
             // tell "unknown" from "nobody".
-            o["objects"]!["owners"] = owners is null ? null : list;
+            o["parcel"]!["objects"]!["owners"] = owners is null ? null : list;
             if (owners is null)
             {
-                o["objects"]!["said"] = "The region didn't list who has objects here.";
+                o["parcel"]!["objects"]!["said"] = "The region didn't list who has objects here.";
             }
             else if (owners.Count == 0 && v.Parcel.TotalPrims > 0 && !v.Rights.AnyReturn)
             {
                 // An empty owner list with prims counted on the parcel and no return right is read
                 // as the region withholding the list rather than the parcel being empty; with any
                 // return right, an empty list is reported as it came.
-                o["objects"]!["said"] = "The region lists who has objects here only to those who may return them.";
+                o["parcel"]!["objects"]!["said"] = "The region lists who has objects here only to those who may return them.";
             }
         }
         return o;

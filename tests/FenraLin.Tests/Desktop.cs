@@ -1,0 +1,51 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
+using FenraLin.Data;
+using FenraLin.UI;
+
+[assembly: AvaloniaTestApplication(typeof(FenraLin.Tests.Desktop))]
+
+namespace FenraLin.Tests;
+
+/// <summary>
+/// The real App and MainWindow on Avalonia's headless platform: one UI thread for every desktop test, the stand-in
+/// residents' logins saved in the test data folder as "Remember password" keeps them.
+/// </summary>
+public static class Desktop
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
+    {
+        var settings = AppSettings.Load();
+        foreach (var user in new[] { "Ada Lovelace", "Bob Builder" })
+        {
+            CredentialStore.SaveToFile(user, ApiTestServer.Password);
+            if (!settings.SavedLogins.Contains(user)) settings.SavedLogins.Add(user);
+        }
+        settings.Save();
+        return HeadlessUnitTestSession.StartNew(typeof(Desktop));
+    });
+
+    /// <summary>Runs <paramref name="work"/> on the UI thread with a new, shown main window, and closes it after.</summary>
+    public static Task Run(Func<MainWindow, Task> work) => Session.Value.Dispatch(async () =>
+    {
+        var window = new MainWindow();
+        window.Show();
+        try { await work(window); }
+        finally { window.Close(); }
+        return true;
+    }, CancellationToken.None);
+
+    /// <summary>The window's two inventory panes, left first.</summary>
+    public static PaneControl[] Panes(MainWindow w) => w.GetVisualDescendants().OfType<PaneControl>().ToArray();
+
+    /// <summary>Waits on the UI thread (letting it run) until <paramref name="done"/> holds, or fails.</summary>
+    public static async Task Until(Func<bool> done, string what, int seconds = 15)
+    {
+        for (var t = DateTime.UtcNow.AddSeconds(seconds); !done(); await Task.Delay(50))
+            if (DateTime.UtcNow > t) throw new TimeoutException("Timed out waiting for " + what);
+    }
+}
