@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
 using FenraLin.Data;
+using FenraLin.Hosting;
 using FenraLin.UI;
 
 [assembly: AvaloniaTestApplication(typeof(FenraLin.Tests.Desktop))]
@@ -35,7 +36,14 @@ public static class Desktop
         var window = new MainWindow();
         window.Show();
         try { await work(window); }
-        finally { window.Close(); }
+        finally
+        {
+            // Whoever the test logged in leaves, so the next test (window or API) finds the residents free.
+            IAvatarHosts hosts = window;
+            foreach (var key in new[] { "Ada Lovelace", "Bob Builder" }.Select(EventLog.Key))
+                if (hosts.Find(key) is { Session.Online: true }) await hosts.LogoutAsync(key);
+            window.Close();
+        }
         return true;
     }, CancellationToken.None);
 

@@ -256,6 +256,7 @@ public static class Headless
 
         var port = args.Int("--port") ?? prefs.ApiPort;
         var address = args.Value("--address") ?? prefs.ApiAddress;
+        var logins = args.Values("--login"); // a --login without a name is said before anything starts
         using var log = new HeadlessLog(Path.Combine(AppInfo.DataDir, "headless.log"));
         var ip = ApiServer.ParseAddress(address, out var addressProblem);
         if (ip is null) { log.Line("Not started: " + addressProblem + ".", fileOnly: false); return 1; }
@@ -345,7 +346,7 @@ public static class Headless
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }, null, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(3));
 
-        foreach (var user in args.Values("--login")) loop.Post(() => hosts.KeepOnlineAsync(user));
+        foreach (var user in logins) loop.Post(() => hosts.KeepOnlineAsync(user));
 
         // The same wiring the window's MC has: what the self-update command offers, where avatars may be logged in, and how a
         // restart comes about here.
@@ -363,7 +364,7 @@ public static class Headless
             _stop("updating to " + display);
             return Task.CompletedTask;
         };
-        loop.Post(() => SelfUpdate.ResumeAsync(hosts, args.Values("--login"))); // a restart leaves a file for the new copy to carry on with
+        loop.Post(() => SelfUpdate.ResumeAsync(hosts, logins)); // a restart leaves a file for the new copy to carry on with
 
         Updates.CleanUp();
         _ = Task.Delay(TimeSpan.FromMinutes(5)).ContinueWith(_ => Updates.CleanUp());
