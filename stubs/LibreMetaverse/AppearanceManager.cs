@@ -18,8 +18,6 @@ public partial class AppearanceManager
         WItem? worn;
         lock (World.Current.Gate)
             if ((worn = Client.Network.Me?.Inventory?.AllItems().FirstOrDefault(i => i.Id == itemID)) is null) return;
-        // An object without a point of its own goes on the right hand, as on the grid.
-        if (attachPoint == AttachmentPoint.Default) attachPoint = (AttachmentPoint)6;
         List<UUID> replaced;
         lock (_worn)
             replaced = replace ? _worn.Where(kv => kv.Value.PrimData.AttachmentPoint == attachPoint).Select(kv => kv.Key).ToList() : [];

@@ -183,6 +183,13 @@ public class ApiInventoryTests
         Assert.Equal("/My Inventory/Landmarks/Ada's Garden", Str(copied["copied"]![0], "path"));
         Assert.Equal(before + 1, (await EntriesAsync(ada, "Landmarks")).Count);
         Assert.Contains(await InWorldAsync("af000000-0000-4000-8000-000000000015"), n => n.UUID.ToString() == id);
+
+        // Written back with its marker, and undone, the notecard keeps its item.
+        var written = await ada.OkAsync("write_notecard", """{"item":"Notecards/Places to visit","text":"And the bay.","append":true}""");
+        Assert.Contains("Ada's Garden", await TextInWorldAsync("af000000-0000-4000-8000-000000000013", "Places to visit"));
+        await ada.OkAsync("undo", Args(new { change = Str(written, "change") }));
+        Assert.True(Has((await ada.OkAsync("notecard_items", """{"item":"Notecards/Places to visit"}"""))["items"], i => Str(i, "name") == "Ada's Garden"));
+        Assert.DoesNotContain("And the bay.", Str(await ada.OkAsync("read_text", """{"item":"Notecards/Places to visit"}"""), "text"));
     }
 
     [Fact]

@@ -183,15 +183,16 @@ public static class Headless
     {
         var options = new Args(args);
 
-        // --data picks the data folder, as FENRALIN_DATA does.
-        var data = options.Value("--data");
-        if (data is not null) Environment.SetEnvironmentVariable("FENRALIN_DATA", data);
-
-        if (Console.IsOutputRedirected) Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
-        if (Console.IsErrorRedirected) Console.SetError(new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)) { AutoFlush = true });
+        // Redirected output is made UTF-8, unless it is already (a UTF-8 locale, or a writer the caller put in place).
+        if (Console.IsOutputRedirected && Console.Out.Encoding.CodePage != Encoding.UTF8.CodePage) Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
+        if (Console.IsErrorRedirected && Console.Error.Encoding.CodePage != Encoding.UTF8.CodePage) Console.SetError(new StreamWriter(Console.OpenStandardError(), new UTF8Encoding(false)) { AutoFlush = true });
 
         try
         {
+            // --data picks the data folder, as FENRALIN_DATA does.
+            var data = options.Value("--data");
+            if (data is not null) Environment.SetEnvironmentVariable("FENRALIN_DATA", data);
+
             switch (args[0])
             {
                 case "--headless":

@@ -174,9 +174,14 @@ public sealed class OpRunner(SlSession session)
                 }
                 else
                 {
-                    var (ok, why, extra) = await session.UploadNotecardAsync(n.TargetId, n.NewText, ct).ConfigureAwait(false);
+                    // Embedded items stay: the markers go back into the form read before the edit.
+                    var text = Data.TextCache.Raw(n.OldAssetId) is { } raw && LindenNotecard.Parse(raw) is { Items.Count: > 0 } nc
+                        ? nc.Encode(nc.FromDisplay(n.NewText)) : n.NewText;
+                    var (ok, why, extra) = await session.UploadNotecardAsync(n.TargetId, text, ct).ConfigureAwait(false);
                     if (!ok) throw new InvalidOperationException(why ?? "the grid refused it");
                     asset = extra is UUID a ? a : UUID.Zero;
+                    // Kept in that form too, so the next edit (or an undo) keeps them as well.
+                    if (text != n.NewText) Data.TextCache.Put(asset, n.NewText, text);
                 }
                 n.NewAsset = asset.ToString();
                 lock (model) if (asset != UUID.Zero && model.Items.TryGetValue(n.TargetId, out var it)) it.AssetId = asset;
