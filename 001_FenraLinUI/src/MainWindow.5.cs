@@ -39,7 +39,6 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             return;
         }
         _quick.Hide();  // any key closes the zoom
-Console.Error.WriteLine("DBGKD "+e.Key+" "+e.Source);
         // The rubber wheel (Project.md #17a), on the same two pairs of keys Second Life's mouselook
         // zoom uses; outside mouselook, and without Talledor's own chord.
         if (Nc.ZoomStep(e) is { } zoom)

@@ -726,7 +726,7 @@ namespace FenraLin.UI
 				e.Handled = true;
 				return;
 			}
-			var text = e.Text; Console.Error.WriteLine("DBGTI["+text+"] "+(CommandStarted!=null));
+			var text = e.Text;
 			// A space arrives through OnKeyDown, so it is ignored here to avoid adding it twice.
 			if (string.IsNullOrEmpty(text) || text == " " || text.Any(char.IsControl))
 				return;

@@ -17,7 +17,7 @@ namespace FenraLin.UI
     /// <summary>A stack of notes floating over the bottom of the window.</summary>
     internal sealed class Toasts
     {
-        readonly StackPanel _stack = new() { Spacing = 4 };
+        readonly StackPanel _stack = new() { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, MaxWidth = 480, Margin = new Thickness(8) };
         public Control Overlay => _stack; //	the window puts this over everything, anchored at the bottom-right
         /// <summary>
         /// Below 0 the timer is never set, so notes stay until closed or pushed out.

@@ -70,7 +70,8 @@ public class DesktopSocialTests
         await Call(w, "PutPane", Active(w), av, (UUID?)f.Id);
         Active(w).Navigate(f);
         if (on == null) return;
-        await Desktop.Until(() => Entries(f).Any(e => e.Name.Contains(on)), on + " in " + f.Name);
+        try { await Desktop.Until(() => Entries(f).Any(e => e.Name.Contains(on)), on + " in " + f.Name); }
+        catch (TimeoutException x) { throw new TimeoutException(x.Message + ": " + string.Join(", ", Entries(f).Select(e => e.Name))); }
         Active(w).Navigate(f, Entries(f).First(e => e.Name.Contains(on)).Id);
     }
 

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using FenraLin.Api;
 using FenraLin.Data;
 using FenraLin.Hosting;
+using FenraLin.Net;
 
 namespace FenraLin.Tests;
 
@@ -19,6 +20,12 @@ public sealed class HeadlessTests : IDisposable
     private readonly string _dir = Path.Combine(TestSetup.DataDir, "headless-" + Guid.NewGuid().ToString("N")[..8]);
     private readonly string? _data = Environment.GetEnvironmentVariable("FENRALIN_DATA");
     private readonly string? _runtime = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
+
+    // --headless wires the process's shared hooks to itself, as the one MC in a process does.
+    private readonly (Func<Preferences>, Action, string, Func<Preferences>?, Action<string>?, Func<IReadOnlyList<string>>?,
+        Func<IEnumerable<string>>?, Action<string>?, Func<Installed, string, Task>?) _hooks =
+        (SharedPrefs.Get, SharedPrefs.Save, SelfUpdate.Mode, SelfUpdate.Prefs, SelfUpdate.Show, SelfUpdate.OnlineAvatars,
+         SelfUpdate.GrantAvatars, SelfUpdate.SkipVersion, SelfUpdate.RestartInto);
 
     public HeadlessTests()
     {
@@ -34,6 +41,9 @@ public sealed class HeadlessTests : IDisposable
         // --data sets the process's data folder: the other tests get theirs back.
         Environment.SetEnvironmentVariable("FENRALIN_DATA", _data);
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", _runtime);
+        (SharedPrefs.Get, SharedPrefs.Save, SelfUpdate.Mode, SelfUpdate.Prefs, SelfUpdate.Show, SelfUpdate.OnlineAvatars,
+         SelfUpdate.GrantAvatars, SelfUpdate.SkipVersion, SelfUpdate.RestartInto) = _hooks;
+        LibraryLog.SendTo(null!); // the headless log is closed
     }
 
     /// <summary>One command with --data, what it printed and its exit code; <paramref name="input"/> is piped in.</summary>
