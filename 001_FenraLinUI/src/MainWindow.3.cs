@@ -170,7 +170,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         // Auto-login starts only after the window opens and is not awaited, so the window shows
         // while logging in runs: startup reopens the last caches, and after an update its resume
         // file logs those avatars back in (HookSelfUpdate).
-        Opened += (_, _) => { if (UpdateLogsBackIn()) SetStatus("Logging back in after the update…"); _ = StartupAsync(); };
+        // The active pane takes the keys from the start, so typing / or moving the cursor works before any login.
+        Opened += (_, _) => { _active.Focus(); if (UpdateLogsBackIn()) SetStatus("Logging back in after the update…"); _ = StartupAsync(); };
         Closing += OnClosing;
         SlSession.NamesChanged += OnNamesChanged;
         StartNearbyTimer();

@@ -52,11 +52,25 @@ public partial class InventoryManager
         World.Raise(Client, () => callback(ok, status, gestureID, asset));
     }
 
-    /// <summary>Save a script's text; the stand-in compiles nothing, so every save compiles.</summary>
+    /// <summary>Save a script's text; the stand-in's compiler only checks that the braces pair up.</summary>
     public void RequestUpdateScriptAgentInventory(byte[] data, UUID itemID, bool mono, ScriptUpdatedCallback callback)
     {
         var (ok, status, asset) = Upload(data, itemID);
-        World.Raise(Client, () => callback(ok, status, ok, new List<string>(), itemID, asset));
+        var errors = Compile(Encoding.UTF8.GetString(data));
+        World.Raise(Client, () => callback(ok, status, ok && errors.Count == 0, errors, itemID, asset));
+    }
+
+    /// <summary>The first brace that doesn't pair, as the grid words compile errors: "(line, column) : ERROR : what".</summary>
+    static List<string> Compile(string text)
+    {
+        int depth = 0, line = 0, col = 0;
+        foreach (var c in text)
+        {
+            if (c == '{') depth++;
+            else if (c == '}' && --depth < 0) return [$"({line}, {col}) : ERROR : Syntax error"];
+            if (c == '\n') { line++; col = 0; } else col++;
+        }
+        return depth > 0 ? [$"({line}, {col}) : ERROR : Syntax error: missing }}"] : [];
     }
 
     /// <summary>A new item in a folder of this avatar (its type's folder when the folder is unknown).</summary>

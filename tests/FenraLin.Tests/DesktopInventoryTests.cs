@@ -32,7 +32,8 @@ public class DesktopInventoryTests
         Press(w, Key.OemPipe, RawInputModifiers.Control);
         Assert.Null(left.CurrentFolder);
 
-        Go(left, "Scripts");
+        Go(left, "My Inventory", "Scripts");
+        Press(w, Key.Enter);
         Press(w, Key.Tab);
         Assert.True(right.IsActive);
         Press(w, Key.OemCloseBrackets, RawInputModifiers.Control);
@@ -54,6 +55,81 @@ public class DesktopInventoryTests
         Assert.False(right.ThumbView);
     });
 
+    // ---- viewing and editing ----
+
+    [Fact]
+    public Task F3ViewsNotecardScriptAndTextureAndCtrlF3ShowsDetails() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var p = Pane(w);
+        Go(p, "My Inventory", "Notecards", "Welcome to Ada Isle");
+        Press(w, Key.F3);
+        var view = await Dialog(w, "Welcome to Ada Isle");
+        await Desktop.Until(() => Text(view).Contains("The garden is open to friends."), "the notecard's text");
+        view.Close();
+
+        Go(p, "My Inventory", "Scripts", "Hello script");
+        Press(w, Key.F3);
+        var script = await Dialog(w, "Hello script");
+        Assert.Contains("touch_start", Text(script));
+        script.Close();
+
+        Go(p, "My Inventory", "Textures", "Gradient");
+        Press(w, Key.F3);
+        var picture = await Dialog(w, d => d.GetType().Name == "TextureViewWindow", "the texture viewer");
+        picture.KeyPressQwerty(PhysicalKey.Equal, RawInputModifiers.None);
+        picture.Close();
+
+        Press(w, Key.F3, RawInputModifiers.Control);
+        var info = await Dialog(w, d => d.GetType().Name == "InfoDialog", "the details");
+        Assert.Contains("Gradient", Text(info));
+        info.Close();
+    });
+
+    [Fact]
+    public Task F3OnANotecardWithAnEmbeddedLandmarkTakesItOut() => Desktop.Run(async w =>
+    {
+        var m = await Login(w, "Ada Lovelace");
+        int before = m.Items.Values.Count(i => i.Name == "Ada's Garden");
+        Go(Pane(w), "My Inventory", "Notecards", "Places to visit");
+        Press(w, Key.F3);
+        var view = await Dialog(w, "Places to visit");
+        await Desktop.Until(() => Text(view).Contains("embedded item"), "the embedded items note");
+        view.KeyPress(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
+        Click(await Dialog(w, d => d.GetType().Name == "EmbeddedItemsDialog", "the embedded items"), "OK");
+        await Desktop.Until(() => m.Items.Values.Count(i => i.Name == "Ada's Garden") > before, "the landmark copied out", 20);
+        view.Close();
+    });
+
+    [Fact]
+    public Task F4EditsANotecardAndAScriptWhoseCompileErrorsAreListed() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var line = "Edited " + Guid.NewGuid().ToString("N")[..6];
+        Go(Pane(w), "My Inventory", "Notecards", "Shopping list");
+        Press(w, Key.F4);
+        var editor = await Dialog(w, "Editing Shopping list");
+        await Desktop.Until(() => Text(editor).Contains("Punched cards"), "the notecard in the editor");
+        editor.GetVisualDescendants().OfType<TextBox>().First().Text = line;
+        editor.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
+        await Desktop.Until(() => !editor.IsVisible, "the editor closing on save");
+        await Desktop.Until(() => Status(w).Contains("Done") || Status(w).Contains("Saved") || Status(w).Contains("1 change"), "the save");
+
+        Go(Pane(w), "My Inventory", "Scripts", "Hello script");
+        Press(w, Key.F4);
+        var script = await Dialog(w, "Editing Hello script");
+        await Desktop.Until(() => Text(script).Contains("touch_start"), "the script in the editor");
+        script.GetVisualDescendants().OfType<TextBox>().First().Text = "default\n{\n    touch_start(integer n)\n    {\n}\n";
+        script.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
+        var errors = script.GetVisualDescendants().OfType<ListBox>().First();
+        await Desktop.Until(() => errors.IsVisible && errors.ItemCount > 0, "the compile error");
+        Assert.Contains("Syntax error", Text(script) + string.Join("", errors.Items.OfType<ListBoxItem>().Select(i => i.Content)));
+        script.Close();
+
+        var view = await ReadAsync(w, "Ada Lovelace", "Shopping list");
+        Assert.Contains(line, view);
+    });
+
     // ---- helpers: the window as a user drives it ----
 
     static async Task<InventoryModel> Login(MainWindow w, string who)
@@ -63,6 +139,7 @@ public class DesktopInventoryTests
         Assert.True(error is null, error);
         var session = hosts.Find(EventLog.Key(who))!.Session;
         await Desktop.Until(() => Pane(w).Model is { } m && m.AgentId == session.AgentId && m.Folders.Values.Any(f => f.Name == "Notecards"), who + "'s inventory");
+        Pane(w).Focus();       // as the login dialog leaves it
         return Pane(w).Model!;
     }
 
@@ -73,6 +150,15 @@ public class DesktopInventoryTests
         Assert.Null(await hosts.LogoutAsync(EventLog.Key(who)));
         var m = await Login(w, who);
         await Desktop.Until(() => stayed(Pane(w).Model!), "the change, after logging in again");
+    }
+
+    /// <summary>After logging out and in again, the notecard's text as F3 shows it, read from the grid.</summary>
+    static async Task<string> ReadAsync(MainWindow w, string who, string name)
+    {
+        await Relog(w, who, m => m.Items.Values.Any(i => i.Name == name));
+        var item = Pane(w).Model!.Items.Values.First(i => i.Name == name);
+        var s = ((IAvatarHosts)w).Find(EventLog.Key(who))!.Session;
+        return (await s.ReadTextAsync(item)).Item1 ?? "";
     }
 
     static PaneControl Pane(MainWindow w) => Desktop.Panes(w).First(p => p.IsActive);

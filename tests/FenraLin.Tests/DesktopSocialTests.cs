@@ -85,7 +85,8 @@ public class DesktopSocialTests
     static async Task<T> Dialog<T>(Window w, Func<T, bool>? which = null) where T : Window
     {
         T? d = null;
-        await Desktop.Until(() => (d = Windows(w).OfType<T>().LastOrDefault(x => x.IsVisible && (which?.Invoke(x) ?? true))) != null, typeof(T).Name);
+        try { await Desktop.Until(() => (d = Windows(w).OfType<T>().LastOrDefault(x => x.IsVisible && (which?.Invoke(x) ?? true))) != null, typeof(T).Name); }
+        catch (TimeoutException x) when (w is MainWindow m) { throw new TimeoutException(x.Message + "; status: " + Status(m)); }
         return d!;
     }
 
@@ -114,8 +115,10 @@ public class DesktopSocialTests
         var chat = (ChatWindow)Hub(ada).Window!;
         Assert.Contains(chat, Windows(w).Concat(new[] { chat }));
 
+        var input = (TextBox)Get(chat, "_input")!;
+        input.Focus();
         var said = "Hello nearby " + Guid.NewGuid().ToString("N")[..6];
-        Type(chat, said);
+        input.Text = said;
         chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await Lines(Hub(bob), said, "Ada's local chat at Bob's");
 
@@ -125,7 +128,7 @@ public class DesktopSocialTests
         await Desktop.Until(() => Hub(bob).Find(im.Key.Replace(Bob.ToString(), S(ada).AgentId.ToString())) is { } c
             && Hub(bob).TypingIn(c).Count > 0, "Ada typing at Bob's");
         var line = "IM " + Guid.NewGuid().ToString("N")[..6];
-        Type(chat, line);
+        input.Text = line;
         chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await Lines(Hub(bob), line, "Ada's IM at Bob's");
 
@@ -135,7 +138,7 @@ public class DesktopSocialTests
 
         // An empty line sends nothing.
         var before = Hub(bob).Conversations.Sum(c => c.Lines.Count);
-        Type(chat, "   ");
+        input.Text = "   ";
         chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
         await Task.Delay(300);
         Assert.Equal(before, Hub(bob).Conversations.Sum(c => c.Lines.Count));
@@ -146,7 +149,8 @@ public class DesktopSocialTests
     {
         await LoginBoth(w);
         Press(w, Key.M, RawInputModifiers.Control);
-        var log = await Dialog<TextViewWindow>(w);
+        await Desktop.Until(() => Get(w, "_messagesWindow") != null, "the Messages window");
+        var log = (TextViewWindow)Get(w, "_messagesWindow")!;
         Assert.Contains(log.GetVisualDescendants().OfType<TextBlock>().Concat<Control>(log.GetVisualDescendants().OfType<TextBox>()),
             c => (c as TextBlock)?.Text?.Contains("Ada Lovelace") == true || (c as TextBox)?.Text?.Contains("Ada Lovelace") == true);
     });

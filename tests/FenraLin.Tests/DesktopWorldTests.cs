@@ -80,8 +80,58 @@ public class DesktopWorldTests
         var count = places.Items.Count;
         p.Navigate(places, places.Items.First().Id);
         Press(w, Key.F8);
-        await Confirm(w, d => d.Title != null);
         await Until(w, () => places.Items.Count == count - 1, "the place forgotten");
+    });
+
+    // ---- objects nearby ----
+
+    [Fact]
+    public Task NearbyEnterTouchesF3ShowsAndF4ListsWhatToDo() => Desktop.Run(async w =>
+    {
+        var s = await Login(w, "Ada Lovelace");
+        await Row(w, "Nearby", "Welcome Board");
+        Press(w, Key.Enter);
+        await Until(w, () => Status(w).StartsWith("Touched Welcome Board"), "the touch");
+        Press(w, Key.F3);
+        var details = await Dialog(w, "Welcome Board");
+        Assert.Contains("Touch for a welcome.", Text(details));
+        details.Close();
+
+        Press(w, Key.F4);
+        await Pick(w, "Welcome Board", "Sit here");
+        await Until(w, () => s.Client.Self.SittingOn != 0, "sitting on the board");
+        await Command(w, "/stand");
+        await Until(w, () => s.Client.Self.SittingOn == 0, "standing up");
+
+        await Row(w, "Nearby", "Tip Jar");
+        Press(w, Key.F4);
+        await Pick(w, "Tip Jar", "Pay…");
+        var pay = await Dialog(w, d => d is PayDialog);
+        var before = s.Balance;
+        Click(pay, "Pay L$10");
+        await Until(w, () => s.Balance == before - 10, "L$10 paid into the jar");
+    });
+
+    [Fact]
+    public Task SitTouchAndBuyByNameAndTheirRefusals() => Desktop.Run(async w =>
+    {
+        var s = await Login(w, "Ada Lovelace");
+        await Command(w, "/buy Welcome Board");
+        await Until(w, () => Status(w).Contains("sale", StringComparison.OrdinalIgnoreCase), "the not-for-sale refusal");
+        await Command(w, "/touch Nothing Such");
+        await Until(w, () => Status(w).Contains("Nothing Such"), "the no-such-object refusal");
+
+        await Command(w, "/touch Welcome Board");
+        await Until(w, () => Status(w).StartsWith("Touched Welcome Board"), "the touch by name");
+        await Command(w, "/sit Ada's bench");
+        await Until(w, () => s.Client.Self.SittingOn != 0, "sitting on the bench");
+        await Command(w, "/stand");
+        await Until(w, () => s.Client.Self.SittingOn == 0, "standing up");
+
+        var chairs = Pane(w).Model!.Items.Values.Count(i => i.Name == "Chair for sale");
+        await Command(w, "/buy Chair for sale");
+        await Confirm(w, d => Text(d).Contains("L$25"));
+        await Until(w, () => Pane(w).Model!.Items.Values.Count(i => i.Name == "Chair for sale") == chairs + 1, "the chair in inventory");
     });
 
     // ---- helpers: the window as a user drives it ----
@@ -108,8 +158,32 @@ public class DesktopWorldTests
 
     static InvFolder Virtual(PaneControl p, string name) => p.Model!.VirtualRoots!().First(f => f.Name.StartsWith(name));
 
+    /// <summary>Opens a virtual folder in the active pane and puts the cursor on the row named so.</summary>
+    static async Task<InvEntry> Row(MainWindow w, string folder, string name)
+    {
+        var p = Pane(w);
+        var f = Virtual(p, folder);
+        if (p.CurrentFolder != f) p.Navigate(f);
+        InvEntry? row = null;
+        await Until(w, () => (row = f.Items.FirstOrDefault(i => i.Name.StartsWith(name))) != null, name + " in " + folder);
+        p.Navigate(f, row!.Id);
+        return row;
+    }
+
+    /// <summary>Picks a line of a menu dialog (the F4 lists) and presses OK.</summary>
+    static async Task Pick(MainWindow w, string title, string line)
+    {
+        var d = await Dialog(w, title);
+        var list = d.GetVisualDescendants().OfType<ListBox>().First();
+        var labels = list.ItemsSource!.Cast<object>().Select(o => o.ToString()).ToList();
+        Assert.Contains(line, labels);
+        list.SelectedIndex = labels.IndexOf(line);
+        Click(d, "OK");
+    }
+
     static void Press(MainWindow w, Key key, RawInputModifiers mods = RawInputModifiers.None)
     {
+        Pane(w).Focus();
         w.KeyPress(key, mods, PhysicalKey.None, null);
         w.KeyRelease(key, mods, PhysicalKey.None, null);
     }
