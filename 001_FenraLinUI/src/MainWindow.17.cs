@@ -263,6 +263,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         if (root == UUID.Zero || s.Hud(root, name) is null) { SetStatus($"{name} isn't attached in this region just now."); return true; }
         var h = av.Huds.Open(root, tag.Item?.Id ?? UUID.Zero, name, e.ParentId, e.Id);
         pane.Navigate(h.Folder);
+        _ = LoadHudAsync(pane, h);   // the pane shows the HUD's buttons as the grid tells them
         return true;
     }
 
@@ -297,6 +298,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         if (s.WhyNoContents(root) is { } why) { SetStatus($"Can't look inside {root.Name}: {why}."); return true; }
         var b = av.Contents.Open(root, e.ParentId, e.Id);
         pane.Navigate(b.Folder);
+        _ = LoadContentsAsync(pane, b);
         return true;
     }
 

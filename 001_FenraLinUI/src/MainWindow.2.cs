@@ -92,6 +92,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         if (sess.WhyNoContents(target) is { } why) { SetStatus($"Can't look inside {target.Name}: {why}."); return true; }
         var box = av.Contents.Open(target, e.ParentId, e.Id);
         pane.Navigate(box.Folder);
+        _ = LoadContentsAsync(pane, box);   // the pane shows what the land says is inside
         return true;
     }
     /// <summary>Asks the land what's inside and files the answer.</summary>

@@ -78,6 +78,9 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             // A nearby object, an attachment or a HUD opens its contents in the pane; anything
             // else is left to the pane.
             p.OpenInside = e => OpenInside(p, e);
+            // A saved search or a group's part is filled as the pane enters it (contents and HUDs
+            // load as they are opened).
+            p.Navigated += f => { if (f is { IsVirtual: true } && ContentsSpace.BoxOf(f) == null && HudSpace.OpenOf(f) == null) _ = LoadVirtualAsync(p, f); };
         }
 
         _status.FontFamily = Nc.MonoFamily;

@@ -162,6 +162,8 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, IMusicDes
         ApplyPrefs(resort: Prefs.DefaultSort != sortBefore);
         _active.Focus();
         if (dlg.Problem is { } problem) { SetStatus(problem); return; }
+        // ApplyApi has just said why the API couldn't start; "saved" must not hide that.
+        if (Prefs.ApiEnabled && _api is not { Running: true }) return;
         // Only online avatars are named, because the others will pick up the setting when they log
         // in.
         var newlyOnline = _avatars.Where(a =>

@@ -197,7 +197,8 @@ public sealed partial class MainWindow
         var uri = "mailto:" + "bugs@app-site.example" +
                   "?subject=" + Uri.EscapeDataString("FenraLin " + AppInfo.Version + ": ") +
                   "&body=" + Uri.EscapeDataString(body);
-        try { await Launcher.LaunchUriAsync(new Uri(uri)); }
+        // The launcher answers false, rather than throwing, when nothing opens the link.
+        try { if (!await Launcher.LaunchUriAsync(new Uri(uri))) throw new InvalidOperationException(); }
         catch (Exception) { await MessageDialog.Show(this, "Report a problem", "No email app opened. Please write to bugs@app-site.example."); }
     }
 
@@ -213,7 +214,7 @@ public sealed partial class MainWindow
     private async Task OpenUrlAsync(string url)
     {
         // If no browser opens, the URL is put on the status line so the user can copy it.
-        try { await Launcher.LaunchUriAsync(new Uri(url)); } catch (Exception) { SetStatus(url); }
+        try { if (!await Launcher.LaunchUriAsync(new Uri(url))) SetStatus(url); } catch (Exception) { SetStatus(url); }
     }
 
     private async Task ShowHelp()

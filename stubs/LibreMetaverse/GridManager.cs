@@ -5,9 +5,16 @@ namespace LibreMetaverse;
 public partial class GridManager
 {
     private readonly GridClient Client;
-    public GridManager(GridClient client) => Client = client;
+    public GridManager(GridClient client) { Client = client; GC.KeepAlive(Sweep); }
 
     public event EventHandler<CoarseLocationUpdateEventArgs>? CoarseLocationUpdate;
+
+    /// <summary>A region tells the positions again every few seconds, not only when someone comes or goes.</summary>
+    static readonly Timer Sweep = new(_ =>
+    {
+        foreach (var region in World.Current.Regions.ToList())
+            if (World.Current.InRegion(region).FirstOrDefault() is { } any) any.Grid.TellPositions(region);
+    }, null, 2000, 2000);
 
     /// <summary>Tell every avatar in a region where the logged-in avatars there stand.</summary>
     internal void TellPositions(WRegion region)

@@ -195,6 +195,9 @@ public partial class InventoryManager
         var delete = destType.ToString().Contains("Trash", StringComparison.OrdinalIgnoreCase)
                      || destType.ToString().Contains("Delete", StringComparison.OrdinalIgnoreCase);
         if (delete) destFolder = Root.AllFolders().FirstOrDefault(f => f.Folder.FolderType == FolderType.Trash).Folder?.Id ?? destFolder;
+        // A return goes to the owner's lost and found, one's own objects too.
+        if (destType == DeRezDestination.ReturnToOwner)
+            destFolder = Root.AllFolders().FirstOrDefault(f => f.Folder.FolderType == FolderType.LostAndFound).Folder?.Id ?? destFolder;
         if (o.Owner != Client.Self.AgentID && !copyOnly)
         {
             // A return goes to the owner's lost and found.

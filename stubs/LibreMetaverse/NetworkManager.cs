@@ -143,6 +143,10 @@ public class NetworkManager
         sim.Caps.Served["EventQueueGet"] = new Uri($"https://{region.Id}.regions.standin.invalid/cap/{UUID.Random()}");
         // Parcel changes have no other way than this capability, so the stand-in serves it.
         sim.Caps.Served["ParcelPropertiesUpdate"] = new Uri($"https://{region.Id}.regions.standin.invalid/cap/{UUID.Random()}");
+        // An abuse report names one of the grid's categories, which only this capability lists.
+        sim.Caps.Served["AbuseCategories"] = new Uri($"https://{region.Id}.regions.standin.invalid/cap/{UUID.Random()}");
+        // What is worn shows to others only once the region bakes the current outfit, asked through this.
+        sim.Caps.Served["UpdateAvatarAppearance"] = new Uri($"https://{region.Id}.regions.standin.invalid/cap/{UUID.Random()}");
         lock (_events) _events.Clear();
         Region = region;
         Client.Self.SimPosition = position;

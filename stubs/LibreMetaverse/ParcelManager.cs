@@ -295,6 +295,11 @@ public partial class ParcelManager
                     ? (uint)b[0] << 24 | (uint)b[1] << 16 | (uint)b[2] << 8 | b[3] : f.AsUInteger();
         }
         World.Log($"parcel {u["local_id"].AsInteger()} changed by {Client.Self.Name}");
+        // The others standing on the parcel hear its new properties, as the region tells them.
+        if (Client.Network.Region is { } region)
+            foreach (var c in World.Current.InRegion(region, Client))
+                if (c.Network.CurrentSim is { } sim && c.Self.SimPosition is var at && ParcelOf(u["local_id"].AsInteger()) == region.ParcelAt(at))
+                    c.Parcels.RequestParcelProperties(sim, at.Y, at.X, at.Y, at.X, 0, false);
         return true;
     }
 

@@ -21,6 +21,8 @@ internal sealed class World
     public List<WResident> Residents { get; set; } = new();
     public List<WGroup> Groups { get; set; } = new();
     public List<WRegion> Regions { get; set; } = new();
+    /// <summary>The kinds of abuse a report may name, by the grid's number for each.</summary>
+    public Dictionary<int, string> AbuseCategories { get; set; } = new();
 
     /// <summary>The logged-in clients, by avatar id.</summary>
     public readonly Dictionary<UUID, GridClient> Online = new();

@@ -69,7 +69,6 @@ public class ApiWorldTests
         var profile = await ada.OkAsync("profile", """{"who":"Bob Builder"}""");
         Assert.Equal("Can we fix it? Yes we can.", Str(profile, "about"));
         Assert.Contains("The Crane", profile["picks"]!.AsArray().Select(p => p!.ToString()));
-        bob.Dispose(); ada.Dispose();
     }
 
     [Fact]
@@ -218,7 +217,7 @@ public class ApiWorldTests
         var (ada, _) = await BothAsync();
         Assert.True(Has((await ada.OkAsync("groups"))["groups"], g => Str(g, "name") == Group));
         var found = (await ada.OkAsync("find_group", """{"name":"Analytical"}"""))["groups"]!;
-        Assert.True(Has(found, g => Str(g, "name") == Group));
+        Assert.True(Has(found, g => Str(g, "name") == Group && g["members"]!.GetValue<int>() >= 3));
         var info = await ada.OkAsync("group_info", Args(new { group = Group }));
         Assert.Equal("Ada Lovelace", Str(info, "founder"));
         Assert.True(info["open_enrollment"]!.GetValue<bool>());
@@ -309,6 +308,7 @@ public class ApiWorldTests
         var info = await ada.OkAsync("place_info", Args(new { place = Str(place, "id") }));
         Assert.Equal("Builder Bay", Str(info, "region"));
         Assert.Equal(BobId, Str(info, "owner_id"));
+        Assert.Equal(info["traffic"]!.GetValue<long>(), place["traffic"]!.GetValue<long>());
     }
 
     [Fact]
@@ -365,7 +365,7 @@ public class ApiWorldTests
     [Fact]
     public async Task AnimationsAndGesturesPlay()
     {
-        var (ada, _) = await BothAsync();
+        var (ada, bob) = await BothAsync();
         Assert.Equal("Playing dance1.", Str(await ada.OkAsync("play_animation", """{"animation":"dance1"}"""), "said"));
         Assert.Equal("Stopped dance1.", Str(await ada.OkAsync("stop_animation", """{"animation":"dance1"}"""), "said"));
 
@@ -377,6 +377,17 @@ public class ApiWorldTests
         Assert.False((await ada.CallAsync("run_gesture", Args(new { gesture = name })))["ok"]!.GetValue<bool>());
         await ada.OkAsync("set_gesture", Args(new { gesture = name, on = true }));
         Assert.Equal($"Ran {name}.", Str(await ada.OkAsync("run_gesture", Args(new { gesture = name })), "said"));
+
+        // A gesture with a chat step says its words in local chat, where Bob hears them.
+        var wasOn = Has((await ada.OkAsync("gestures"))["gestures"], g => Str(g, "name") == "Hello wave");
+        await ada.OkAsync("set_gesture", """{"gesture":"Gestures/Hello wave","on":true}""");
+        try
+        {
+            await ada.OkAsync("run_gesture", """{"gesture":"Hello wave"}""");
+            await Until(async () => Has((await bob.OkAsync("read_chat", """{"conversation":"local","lines":200}"""))["lines"],
+                l => Str(l, "from_id") == AdaId && Str(l, "text") == "Hello, everyone!"), "the gesture's words at Bob's");
+        }
+        finally { if (!wasOn) await ada.OkAsync("set_gesture", """{"gesture":"Gestures/Hello wave","on":false}"""); }
     }
 
     // ---- objects and HUDs -------------------------------------------------------------------------
@@ -441,6 +452,8 @@ public class ApiWorldTests
 
         await bob.OkAsync("return_object", """{"object":"Spare plank"}""");
         await Until(async () => !await Here("Spare plank"), "the plank gone");
+        await Until(async () => (await bob.OkAsync("find_items", """{"name":"Spare plank"}"""))["found"]!.AsArray()
+            .Any(i => Str(i, "path") == "/My Inventory/Lost And Found/Spare plank"), "the plank in Lost And Found");
     }
 
     [Fact]
@@ -503,23 +516,22 @@ public class ApiWorldTests
     [Fact]
     public async Task PaymentsStopAtTheBalanceAndTheGrantsLimits()
     {
-        var (ada, _) = await BothAsync();
-        var bob = ApiTestServer.Client("Bob Builder", Everything, payEach: 10_000_000, payDay: 10_000_000);
+        await BothAsync();
+        using var bob = ApiTestServer.Client("Bob Builder", Everything, payEach: 10_000_000, payDay: 10_000_000);
         var balance = await BalanceAsync(bob);
         var over = await bob.CallAsync("pay", Args(new { to = "Ada Lovelace", amount = balance + 1 }));
         Assert.Equal($"Not enough L$: the balance is L${balance:N0}.", Str(over, "error"));
         Assert.Equal(balance, await BalanceAsync(bob));
 
-        var each = ApiTestServer.Client("Ada Lovelace", Everything, payEach: 5, payDay: 1000);
+        using var each = ApiTestServer.Client("Ada Lovelace", Everything, payEach: 5, payDay: 1000);
         Assert.Equal("That's over the limit of L$5 a payment.", Str(await each.CallAsync("pay", """{"to":"Bob Builder","amount":6}"""), "error"));
-        var day = ApiTestServer.Client("Ada Lovelace", Everything, payEach: 50, payDay: PayLedger.Today("Ada Lovelace") + 3);
+        using var day = ApiTestServer.Client("Ada Lovelace", Everything, payEach: 50, payDay: PayLedger.Today("Ada Lovelace") + 3);
         Assert.StartsWith("That's over the day's limit", Str(await day.CallAsync("buy_object", """{"object":"Chair for sale"}"""), "error"));
-        var none = ApiTestServer.Client("Ada Lovelace", "login,read,move");
+        using var none = ApiTestServer.Client("Ada Lovelace", "login,read,move");
         Assert.StartsWith("Not allowed: pay needs", Str(await none.CallAsync("pay", """{"to":"Bob Builder","amount":1}"""), "error"));
-        var noLimits = ApiTestServer.Client("Ada Lovelace", Everything);
+        using var noLimits = ApiTestServer.Client("Ada Lovelace", Everything);
         Assert.StartsWith("Programs can't spend L$", Str(await noLimits.CallAsync("pay_object", """{"object":"Tip Jar","amount":1}"""), "error"));
         Assert.Equal(balance, await BalanceAsync(bob));
-        ada.Dispose();
     }
 
     // ---- land -------------------------------------------------------------------------------------
@@ -527,7 +539,9 @@ public class ApiWorldTests
     [Fact]
     public async Task LandIsReadChangedAndItsListsKept()
     {
-        var (ada, _) = await BothAsync();
+        var (ada, bob) = await BothAsync();
+        using (var reader = ApiTestServer.Client("Ada Lovelace", "read"))
+            Assert.StartsWith("Not allowed: set_land needs", Str(await reader.CallAsync("set_land", """{"fly":false}"""), "error"));
         var land = await ada.OkAsync("land", """{"owners":true}""");
         Assert.Equal("Ada's Garden", Str(land["parcel"]!["general"], "name"));
         Assert.True(Has(land["parcel"]!["objects"]!["owners"], o => Str(o, "id") == AdaId && o["count"]!.GetValue<int>() > 0));
@@ -539,6 +553,8 @@ public class ApiWorldTests
         {
             Assert.Equal(description, Str(set["parcel"]!["general"], "description"));
             Assert.False(set["parcel"]!["options"]!["fly"]!.GetValue<bool>());
+            // Bob, on the parcel, is told.
+            await Until(async () => Str(await bob.OkAsync("parcel"), "description") == description, "the change at Bob's");
         }
         finally { await ada.OkAsync("set_land", Args(new { description = old, fly = true })); }
 
@@ -581,6 +597,9 @@ public class ApiWorldTests
             JsonObject? rlv = null;
             await Until(async () => Has((rlv = await ada.OkAsync("rlv"))["sources"], s => Str(s, "name") == "Leash Post"), "the post's restrictions");
             Assert.Contains("fly", rlv!["sources"]![0]!["restrictions"]!.AsArray().Select(r => r!.ToString()));
+            // "all" leaves out releasing RLV: the grant has to name it.
+            using (var all = ApiTestServer.Client("Ada Lovelace", "all"))
+                Assert.StartsWith("Not allowed: release_rlv needs", Str(await all.CallAsync("release_rlv", """{"source":"all"}"""), "error"));
             Assert.Equal("Released Leash Post.", Str(await ada.OkAsync("release_rlv", """{"source":"Leash Post"}"""), "said"));
             Assert.Empty((await ada.OkAsync("rlv"))["sources"]!.AsArray());
             Assert.Equal("Nothing holds RLV restrictions on the avatar.", Str(await ada.CallAsync("release_rlv", """{"source":"all"}"""), "error"));

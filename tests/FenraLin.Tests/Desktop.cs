@@ -18,21 +18,23 @@ public static class Desktop
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() =>
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(Desktop)));
+
+    /// <summary>
+    /// Runs <paramref name="work"/> on the UI thread with a new, shown main window, and closes it after. Each window
+    /// starts as a new user's would: a data folder of its own, holding only Ada's and Bob's saved logins.
+    /// </summary>
+    public static Task Run(Func<MainWindow, Task> work) => Session.Value.Dispatch(async () =>
     {
+        var shared = Environment.GetEnvironmentVariable("FENRALIN_DATA");
+        Environment.SetEnvironmentVariable("FENRALIN_DATA", Path.Combine(TestSetup.DataDir, "window-" + Guid.NewGuid().ToString("N")[..8]));
         var settings = AppSettings.Load();
         foreach (var user in new[] { "Ada Lovelace", "Bob Builder" })
         {
             CredentialStore.SaveToFile(user, ApiTestServer.Password);
-            if (!settings.SavedLogins.Contains(user)) settings.SavedLogins.Add(user);
+            settings.SavedLogins.Add(user);
         }
         settings.Save();
-        return HeadlessUnitTestSession.StartNew(typeof(Desktop));
-    });
-
-    /// <summary>Runs <paramref name="work"/> on the UI thread with a new, shown main window, and closes it after.</summary>
-    public static Task Run(Func<MainWindow, Task> work) => Session.Value.Dispatch(async () =>
-    {
         var window = new MainWindow();
         window.Show();
         try { await work(window); }
@@ -43,6 +45,7 @@ public static class Desktop
             foreach (var key in new[] { "Ada Lovelace", "Bob Builder" }.Select(EventLog.Key))
                 if (hosts.Find(key) is { Session.Online: true }) await hosts.LogoutAsync(key);
             window.Close();
+            Environment.SetEnvironmentVariable("FENRALIN_DATA", shared);
         }
         return true;
     }, CancellationToken.None);

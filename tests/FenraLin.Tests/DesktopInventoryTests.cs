@@ -1,4 +1,5 @@
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -96,7 +97,7 @@ public class DesktopInventoryTests
         var view = await Dialog(w, "Places to visit");
         await Desktop.Until(() => Text(view).Contains("embedded item"), "the embedded items note");
         view.KeyPress(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
-        Click(await Dialog(w, d => d.GetType().Name == "EmbeddedItemsDialog", "the embedded items"), "OK");
+        Click(await Dialog(w, d => d.GetType().Name == "EmbeddedItemsDialog", "the embedded items"), "Copy to inventory");
         await Desktop.Until(() => m.Items.Values.Count(i => i.Name == "Ada's Garden") > before, "the landmark copied out", 20);
         view.Close();
     });
@@ -110,7 +111,7 @@ public class DesktopInventoryTests
         Press(w, Key.F4);
         var editor = await Dialog(w, "Editing Shopping list");
         await Desktop.Until(() => Text(editor).Contains("Punched cards"), "the notecard in the editor");
-        editor.GetVisualDescendants().OfType<TextBox>().First().Text = line;
+        Boxes(editor).First().Text = line;
         editor.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
         await Desktop.Until(() => !editor.IsVisible, "the editor closing on save");
         await Desktop.Until(() => Status(w).Contains("Done") || Status(w).Contains("Saved") || Status(w).Contains("1 change"), "the save");
@@ -119,7 +120,7 @@ public class DesktopInventoryTests
         Press(w, Key.F4);
         var script = await Dialog(w, "Editing Hello script");
         await Desktop.Until(() => Text(script).Contains("touch_start"), "the script in the editor");
-        script.GetVisualDescendants().OfType<TextBox>().First().Text = "default\n{\n    touch_start(integer n)\n    {\n}\n";
+        Boxes(script).First().Text = "default\n{\n    touch_start(integer n)\n    {\n}\n";
         script.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
         var errors = script.GetVisualDescendants().OfType<ListBox>().First();
         await Desktop.Until(() => errors.IsVisible && errors.ItemCount > 0, "the compile error");
@@ -130,15 +131,345 @@ public class DesktopInventoryTests
         Assert.Contains(line, view);
     });
 
+    [Fact]
+    public Task CtrlF4PropertiesAndShiftF4NewNotecardScriptAndGestureReachTheGrid() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        Go(Pane(w), "My Inventory", "Projects", "Engine notes", "Note G");
+        Press(w, Key.F4, RawInputModifiers.Control);
+        var props = await Dialog(w, d => d.GetType().Name == "PropertiesDialog", "the properties");
+        Boxes(props).ElementAt(1).Text = "Desc " + tag;
+        Click(props, "Save");
+        await Settled(w, "Done");
+
+        foreach (var (kind, label) in new[] { ("script", "Script"), ("gesture", "Gesture"), ("notecard", "Notecard") })
+        {
+            Press(w, Key.F4, RawInputModifiers.Shift);
+            var d = await Dialog(w, "New in");
+            d.GetVisualDescendants().OfType<RadioButton>().First(r => (r.Content as string)!.StartsWith(label)).IsChecked = true;
+            var boxes = Boxes(d).ToList();
+            boxes[0].Text = label + " " + tag;
+            if (kind == "gesture") boxes[1].Text = "/g" + tag;
+            Click(d, kind == "notecard" ? "Write…" : "Make");
+            if (kind == "notecard")
+            {
+                var editor = await Dialog(w, "Editing");
+                Boxes(editor).First().Text = "Written " + tag;
+                editor.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
+            }
+            if (kind == "script") (await Dialog(w, "Editing " + label)).Close();   // a new script opens in the editor
+            else await Settled(w, "Done");
+        }
+        await Relog(w, "Ada Lovelace", m => m.Items.Values.Any(i => i.Name == "Note G" && ((InvItem)i).Desc == "Desc " + tag)
+            && new[] { "Script", "Gesture", "Notecard" }.All(k => m.Items.Values.Any(i => i.Name == k + " " + tag)));
+    });
+
+    // ---- copy, move, link, make, delete, marks ----
+
+    [Fact]
+    public Task F7F5F6AltF6AndF8MakeCopyRenameMoveLinkAndDelete() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var (left, right) = (Desktop.Panes(w)[0], Desktop.Panes(w)[1]);
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        In(left, "My Inventory", "Projects", "Engine notes");
+        Press(w, Key.F7);
+        await Answer(w, "Make folder", "");               // an empty name makes nothing
+        Press(w, Key.F7);
+        await Answer(w, "Make folder", "Box " + tag);
+        await Settled(w, "Done");
+        var box = left.Model!.Folders.Values.First(f => f.Name == "Box " + tag);
+
+        right.Navigate(box);                               // the other pane shows the new folder
+        Go(left, "My Inventory", "Notecards", "Shopping list");
+        Press(w, Key.F5);
+        await Confirm(w, "Copy");
+        await Settled(w, "Done");
+        Assert.Contains(box.Items, i => i.Name == "Shopping list");
+
+        Go(left, "My Inventory", "Projects", "Engine notes", "Note G");
+        Press(w, Key.F6, RawInputModifiers.Alt);
+        await Settled(w, "Done");
+        Assert.Contains(box.Items, i => i.Name == "Note G" && i.IsLink);
+
+        Go(left, "My Inventory", "Projects", "Engine notes", "Box " + tag);
+        Press(w, Key.F6);                                  // into itself: the dialog says so, and renames only
+        var renmov = await Dialog(w, "Rename or move");
+        Assert.Contains("into itself", Text(renmov));
+        Boxes(renmov).First().Text = "Crate " + tag;
+        Click(renmov, "OK");
+        await Settled(w, "Done");
+
+        In(right, "My Inventory", "Projects");
+        Go(left, "My Inventory", "Projects", "Engine notes", "Crate " + tag);
+        Press(w, Key.F6);
+        Click(await Dialog(w, "Rename or move"), "OK");
+        await Settled(w, "Done");
+        Assert.Equal("Projects", left.Model!.FindFolder(box.ParentId)?.Name);
+
+        Go(left, "My Inventory", "Projects", "Crate " + tag);
+        Press(w, Key.F8);
+        await Confirm(w, "Delete");
+        await Settled(w, "Done");
+        await Relog(w, "Ada Lovelace", m => m.Folders.Values.Any(f => f.Name == "Crate " + tag && m.FindFolder(f.ParentId) == m.Trash)
+            && m.Folders.Values.First(f => f.Name == "Crate " + tag).Items.Any(i => i.Name == "Note G" && i.IsLink));
+    });
+
+    [Fact]
+    public Task F5GivesToTheOtherAvatarsPaneAndToAFriend() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var (left, right) = (Desktop.Panes(w)[0], Desktop.Panes(w)[1]);
+        await Desktop.Until(() => Virtual(right, "Friends")!.Items.Count == 2, "the friends");
+        var friends = Virtual(right, "Friends")!;     // Charles, shown by his display name
+        right.Navigate(friends, friends.Items.First(i => i.Name != "Bob Builder").Id);
+        Go(left, "My Inventory", "Notecards", "Welcome to Ada Isle");
+        Press(w, Key.F5);
+        await Confirm(w, "Give");
+        await Settled(w, "Done");
+
+        Press(w, Key.Tab);
+        await Login(w, "Bob Builder");
+        In(right, "My Inventory", "Notecards");
+        int had = right.Model!.Folders.Values.First(f => f.Name == "Notecards").Items.Count(i => i.Name == "Shopping list");
+        Press(w, Key.Tab);
+        Go(left, "My Inventory", "Notecards", "Shopping list");
+        Press(w, Key.F5);
+        await Confirm(w, "Give");
+        await Settled(w, "Done");
+        await Relog(w, "Bob Builder", m => m.Folders.Values.First(f => f.Name == "Notecards").Items.Count(i => i.Name == "Shopping list") > had);
+    });
+
+    [Fact]
+    public Task InsGreyPlusMinusAndStarMarkEntries() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var p = Pane(w);
+        Go(p, "My Inventory", "Notecards", "Shopping list");
+        Press(w, Key.Insert);
+        Assert.Single(p.Marked);
+        Press(w, Key.Multiply, text: "*");                            // invert: the other notecards
+        Assert.Equal(p.CurrentFolder!.Items.Count - 1, p.Marked.Count);
+        Press(w, Key.Subtract, text: "-");
+        await Answer(w, "Unselect", "*");
+        Assert.Empty(p.Marked);
+        Press(w, Key.Add, text: "+");
+        await Answer(w, "Select", "*list*");
+        Assert.Equal(p.CurrentFolder.Items.Where(i => i.Name.Contains("list")).Select(i => i.Id), p.Marked);
+        PaneControl.SuppressNextText = false;   // headless, the key's text went to the dialog the key opened
+    });
+
+    // ---- the bulk tools ----
+
+    [Fact]
+    public Task CtrlF6RenamesInBulkAndCtrlZUndoesIt() => Desktop.Run(async w =>
+    {
+        var m = await Login(w, "Ada Lovelace");
+        var p = Pane(w);
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        Go(p, "My Inventory", "Projects", "Engine notes", "Note G");
+        Press(w, Key.F6, RawInputModifiers.Control);
+        var bulk = await Dialog(w, "Bulk rename");
+        Boxes(bulk).ElementAt(2).Text = "[N] " + tag;
+        Click(bulk, "Rename");
+        await Settled(w, "Done");
+        Assert.Contains(m.Items.Values, i => i.Name == "Note G " + tag);
+
+        Press(w, Key.Z, RawInputModifiers.Control);
+        var undo = await Dialog(w, "Undo history");
+        var list = undo.GetVisualDescendants().OfType<ListBox>().First();
+        list.SelectedIndex = 0;
+        Click(undo, "Undo selected");
+        await Settled(w, "Done");
+        await Relog(w, "Ada Lovelace", m => m.Items.Values.Any(i => i.Name == "Note G") && !m.Items.Values.Any(i => i.Name == "Note G " + tag));
+    });
+
+    [Fact]
+    public Task AltF7FindsCtrlDFindsDuplicatesAndCtrlRResyncs() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var p = Pane(w);
+        Go(p, "My Inventory", "Notecards");
+        Press(w, Key.F7, RawInputModifiers.Alt);
+        await Answer(w, "Find in inventory", "list", "Find");
+        await Desktop.Until(() => p.InResults, "the results");
+        Press(w, Key.Down);
+        Assert.Equal("Shopping list", p.Current?.Name);
+        Press(w, Key.Escape);
+        Assert.False(p.InResults);
+
+        Press(w, Key.D, RawInputModifiers.Control);
+        Click(await Dialog(w, "Find duplicates"), "Find");
+        await Desktop.Until(() => p.InDuplicates || Status(w).StartsWith("No duplicates"), "the duplicates");
+
+        Press(w, Key.R, RawInputModifiers.Control);
+        await Settled(w, "Re-synced");
+    });
+
+    [Fact]
+    public Task CtrlShiftFFilesByARuleAfterAPreview() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var (left, right) = (Desktop.Panes(w)[0], Desktop.Panes(w)[1]);
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        In(left, "My Inventory", "Projects");
+        foreach (var name in new[] { "Filed ", "Loose " })
+        {
+            Press(w, Key.F7);
+            await Answer(w, "Make folder", name + tag);
+            await Settled(w, "Done");
+        }
+        In(left, "My Inventory", "Projects");
+        In(right, "My Inventory", "Projects", "Filed " + tag);
+
+        Press(w, Key.F, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var rules = await Dialog(w, "Filing rules");
+        Click(rules, "New…");
+        var rule = await Dialog(w, "Filing rule");
+        var boxes = Boxes(rule).ToList();
+        boxes[0].Text = "Notes " + tag;
+        boxes[1].Text = "Loose " + tag;
+        rule.GetVisualDescendants().OfType<ComboBox>().ElementAt(1).SelectedIndex = 1;    // folders
+        Click(rule, "OK");
+        await Desktop.Until(() => Text(rules).Contains("Notes " + tag), "the rule in the list");
+        Click(rules, "Preview…");
+        var preview = await Dialog(w, "Filing: what would move");
+        Assert.Contains("Loose " + tag, Text(preview) + string.Join("", preview.GetVisualDescendants().OfType<ListBox>().SelectMany(l => l.Items.OfType<string>())));
+        Click(preview, "Move them");
+        await Settled(w, "Done");
+        await Relog(w, "Ada Lovelace", m => m.Folders.Values.First(f => f.Name == "Filed " + tag).Folders.Any(f => f.Name == "Loose " + tag));
+    });
+
+    [Fact]
+    public Task CtrlKListsForCleanupAndSavedSearchesAndReportsOpen() => Desktop.Run(async w =>
+    {
+        var m = await Login(w, "Ada Lovelace");
+        var p = Pane(w);
+        Go(p, "My Inventory", "Notecards", "Shopping list");
+        Press(w, Key.K, RawInputModifiers.Control);
+        Click(await Dialog(w, "Cleanup list"), "OK");
+        await Desktop.Until(() => Status(w).StartsWith("Cleanup list:"), "the cleanup note");
+        await Desktop.Until(() => Virtual(p, "Cleanup (") != null, "the Cleanup folder");
+
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        p.Navigate(Virtual(p, "Searches"));
+        Press(w, Key.F7);
+        var search = await Dialog(w, "New saved search");
+        var boxes = Boxes(search).ToList();
+        boxes[0].Text = "Lists " + tag;
+        boxes[1].Text = "list";
+        Click(search, "Save");
+        await Desktop.Until(() => p.Current?.Name.StartsWith("Lists " + tag) == true, "the saved search");
+        Press(w, Key.Enter);
+        await Desktop.Until(() => p.InResults, "the search's results");
+        Press(w, Key.Down);
+        Assert.Equal("Shopping list", p.Current?.Name);
+
+        var reports = Virtual(p, "Reports");
+        p.Navigate(reports, reports.Items.First(i => i.Name == "Summary").Id);
+        Press(w, Key.F3);
+        (await Dialog(w, d => d.GetType().Name == "TextViewWindow", "the report")).Close();
+    });
+
+    [Fact]
+    public Task ChangesMadeOfflineWaitInPendingUntilApplied() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        IAvatarHosts hosts = w;
+        Assert.Null(await hosts.LogoutAsync(EventLog.Key("Ada Lovelace")));
+        In(Pane(w), "My Inventory", "Projects");
+        Press(w, Key.F7);
+        await Answer(w, "Make folder", "Offline " + tag);
+        await Desktop.Until(() => Status(w).StartsWith("Queued 1 change"), "the queued change");
+
+        await Login(w, "Ada Lovelace");
+        await Command(w, "/pending");
+        var pending = await Dialog(w, "Pending changes");
+        Assert.Contains("Offline " + tag, Text(pending) + string.Join("", pending.GetVisualDescendants().OfType<ListBox>().SelectMany(l => l.Items.OfType<object>()).Select(Describe)));
+        Click(pending, "Apply ready changes");
+        await Settled(w, "Done");
+        await Relog(w, "Ada Lovelace", m => m.Folders.Values.Any(f => f.Name == "Offline " + tag));
+    });
+
+    [Fact]
+    public Task ThePanelMenusAvatarAndTheHoverPreviewShowWhatIsAsked() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var left = Desktop.Panes(w)[0];
+        Go(left, "My Inventory", "Textures", "Gradient");       // the cursor resting on a picture
+        var quick = (Control)typeof(MainWindow).GetField("_quick", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!
+            .GetType().GetProperty("Overlay")!.GetValue(typeof(MainWindow).GetField("_quick", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w))!;
+        await Desktop.Until(() => quick.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains('×') == true), "the preview");
+
+        Press(w, Key.Tab);
+        var bob = await Login(w, "Bob Builder");
+        Press(w, Key.Tab);
+        Press(w, Key.F1, RawInputModifiers.Alt);                 // the Left menu's "Avatar for this panel…"
+        var caches = await Dialog(w, "Open an inventory cache");
+        var list = caches.GetVisualDescendants().OfType<ListBox>().First();
+        list.SelectedIndex = list.Items.Cast<object>().Select(Describe).ToList().FindIndex(t => t.Contains("Bob"));
+        Click(caches, "Open");
+        await Desktop.Until(() => left.Model?.AgentId == bob.AgentId, "Bob's inventory in the left pane");
+    });
+
+    // ---- the command line, the menu bar, quitting ----
+
+    [Fact]
+    public Task TheCommandLineCompletesHelpsAndSets() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        Pane(w).Focus();
+        w.KeyTextInput("/");
+        var line = w.GetVisualDescendants().OfType<TextBox>().First(t => t.IsFocused);
+        line.Text = "/pend";
+        line.CaretIndex = 5;
+        Press(w, Key.Tab);
+        Assert.Equal("/pending ", line.Text);
+        Press(w, Key.Escape);
+
+        await Command(w, "/help mkdir");
+        Assert.Contains("folder", Status(w));
+        await Command(w, "/help");
+        (await Dialog(w, d => Text(d).Contains("/mkdir"), "the command list")).Close();
+        await Command(w, "/set lynx motion on");
+        Assert.True(Pane(w).LynxMotion);
+        await Command(w, "/set lynx motion off");
+        Assert.False(Pane(w).LynxMotion);
+        await Command(w, "/nonsense");
+        Assert.NotEmpty(Status(w));
+    });
+
+    [Fact]
+    public Task F9OpensTheMenuBarAndF10AndAltXQuit() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        Press(w, Key.F9);
+        Assert.True(w.GetVisualDescendants().OfType<MenuItem>().First(m => m.Header as string == "_Left").IsSubMenuOpen);
+        Press(w, Key.Escape);
+        var (closes, keep) = (0, true);
+        w.Closing += (_, e) => { closes++; e.Cancel = keep; };   // the window stays for the test's end
+        Press(w, Key.F10);
+        await Desktop.Until(() => closes == 2, "the close that follows logging Ada out");
+        Assert.Null(((IAvatarHosts)w).Find(EventLog.Key("Ada Lovelace"))?.Session);
+        Press(w, Key.X, RawInputModifiers.Alt);
+        Assert.Equal(3, closes);
+        keep = false;
+    });
+
     // ---- helpers: the window as a user drives it ----
 
     static async Task<InventoryModel> Login(MainWindow w, string who)
     {
         IAvatarHosts hosts = w;
+        // The window opens the last cache first; the login waits its turn as a user would.
+        await Desktop.Until(() => !Busy(w), "the window at rest");
         var error = await hosts.LoginAsync(who, "last", true);
         Assert.True(error is null, error);
         var session = hosts.Find(EventLog.Key(who))!.Session;
-        await Desktop.Until(() => Pane(w).Model is { } m && m.AgentId == session.AgentId && m.Folders.Values.Any(f => f.Name == "Notecards"), who + "'s inventory");
+        await Desktop.Until(() => Pane(w).Model is { } m && m.AgentId == session.AgentId && m.Folders.Values.Any(f => f.Name == "Notecards") && !Busy(w),
+            who + "'s inventory");
         Pane(w).Focus();       // as the login dialog leaves it
         return Pane(w).Model!;
     }
@@ -173,16 +504,22 @@ public class DesktopInventoryTests
         {
             here = at == null
                 ? p.Model!.Roots.First(f => f.Name == path[i])
-                : (InvEntry?)at.Folders.FirstOrDefault(f => f.Name == path[i]) ?? at.Items.First(e => e.Name == path[i]);
+                : (InvEntry?)at.Folders.FirstOrDefault(f => f.Name == path[i]) ?? at.Items.FirstOrDefault(e => e.Name == path[i]) ?? throw new Exception(path[i] + " not in " + at.Name + ": " + string.Join(",", at.Items.Select(x => x.Name)));
             if (i < path.Length - 1) at = (InvFolder)here;
         }
         p.Navigate(at!, here.Id);
         return here;
     }
 
-    static void Press(MainWindow w, Key key, RawInputModifiers mods = RawInputModifiers.None)
+    static InvFolder? Virtual(PaneControl p, string name) => p.Model!.VirtualRoots!().FirstOrDefault(f => f.Name.StartsWith(name));
+
+    static void In(PaneControl p, params string[] path) => p.Navigate((InvFolder)Go(p, path));
+
+    /// <summary>A key, and the text a keyboard sends with it where it has one.</summary>
+    static void Press(MainWindow w, Key key, RawInputModifiers mods = RawInputModifiers.None, string? text = null)
     {
         w.KeyPress(key, mods, PhysicalKey.None, null);
+        if (text != null) w.KeyTextInput(text);
         w.KeyRelease(key, mods, PhysicalKey.None, null);
     }
 
@@ -191,11 +528,26 @@ public class DesktopInventoryTests
     {
         Pane(w).Focus();
         w.KeyTextInput("/");
-        await Desktop.Until(() => w.GetVisualDescendants().OfType<TextBox>().Any(t => t.IsFocused), "the command line");
+        await Desktop.Until(() => w.GetVisualDescendants().OfType<TextBox>().Any(t => t.IsFocused), "the command line " + PaneControl.SuppressNextText + " " + w.FocusManager?.GetFocusedElement() + " " + Pane(w).IsFocused);
         w.GetVisualDescendants().OfType<TextBox>().First(t => t.IsFocused).Text = line;
         Press(w, Key.Enter);
         await Task.Delay(100);
     }
+
+    /// <summary>Waits until the window is done with the change, and gives its status line (which starts so).</summary>
+    static async Task<string> Settled(MainWindow w, string starts)
+    {
+        try { await Desktop.Until(() => Status(w).StartsWith(starts) && !Busy(w), "the change"); }
+        catch (TimeoutException) { Assert.Fail("The status line says \"" + Status(w) + "\", not \"" + starts + "…\""); }
+        return Status(w);
+    }
+
+    static bool Busy(MainWindow w) => (bool)typeof(MainWindow).GetField("_busy", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+
+    static async Task Confirm(MainWindow w, string title) => Click(await Dialog(w, title), "Yes");
+
+    /// <summary>What a list row shows.</summary>
+    static string Describe(object row) => row is Control c ? string.Join(" ", c.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)) + (row as TextBlock)?.Text : row.ToString() ?? "";
 
     static string Status(MainWindow w) =>
         ((TextBlock)typeof(MainWindow).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!).Text ?? "";
@@ -210,6 +562,9 @@ public class DesktopInventoryTests
 
     static Task<Window> Dialog(MainWindow w, string title) => Dialog(w, d => d.Title?.StartsWith(title) == true, title);
 
+    /// <summary>The window's text boxes, in order (not those inside a combo box).</summary>
+    static IEnumerable<TextBox> Boxes(Visual d) => d.GetVisualDescendants().OfType<TextBox>().Where(t => t.FindAncestorOfType<ComboBox>() == null);
+
     /// <summary>Every text the window shows, for checks.</summary>
     static string Text(Window d) => string.Join("\n", d.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)
         .Concat(d.GetVisualDescendants().OfType<TextBox>().Select(t => t.Text)));
@@ -221,7 +576,7 @@ public class DesktopInventoryTests
     static async Task Answer(MainWindow w, string title, string text, string ok = "OK")
     {
         var d = await Dialog(w, title);
-        d.GetVisualDescendants().OfType<TextBox>().First().Text = text;
+        Boxes(d).First().Text = text;
         Click(d, ok);
     }
 }

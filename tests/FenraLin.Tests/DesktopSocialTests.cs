@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using FenraLin.Data;
 using FenraLin.Hosting;
 using FenraLin.Model;
 using FenraLin.Net;
@@ -69,6 +70,7 @@ public class DesktopSocialTests
     {
         await Call(w, "PutPane", Active(w), av, (UUID?)f.Id);
         Active(w).Navigate(f);
+        Active(w).Focus();
         if (on == null) return;
         try { await Desktop.Until(() => Entries(f).Any(e => e.Name.Contains(on)), on + " in " + f.Name); }
         catch (TimeoutException x) { throw new TimeoutException(x.Message + ": " + string.Join(", ", Entries(f).Select(e => e.Name))); }
@@ -101,6 +103,22 @@ public class DesktopSocialTests
 
     static void Type(Window d, string text, int box = 0) => d.GetVisualDescendants().OfType<TextBox>().ElementAt(box).Text = text;
 
+    /// <summary>Waits for <paramref name="done"/>; a timeout tells the window's status line.</summary>
+    static async Task Wait(MainWindow w, Func<bool> done, string what)
+    {
+        try { await Desktop.Until(done, what); }
+        catch (TimeoutException x) { throw new TimeoutException(x.Message + "; status: " + Status(w)); }
+    }
+
+    /// <summary>Types a line into the chat window's input and presses Enter.</summary>
+    static void Say(ChatWindow chat, string text)
+    {
+        var input = (TextBox)Get(chat, "_input")!;
+        input.Focus();
+        input.Text = text;
+        chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+    }
+
     static Task Lines(ChatHub hub, string text, string what) =>
         Desktop.Until(() => hub.Conversations.ToList().Any(c => c.Lines.ToList().Any(l => l.Text.Contains(text))), what);
 
@@ -115,22 +133,17 @@ public class DesktopSocialTests
         var chat = (ChatWindow)Hub(ada).Window!;
         Assert.Contains(chat, Windows(w).Concat(new[] { chat }));
 
-        var input = (TextBox)Get(chat, "_input")!;
-        input.Focus();
         var said = "Hello nearby " + Guid.NewGuid().ToString("N")[..6];
-        input.Text = said;
-        chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Say(chat, said);
         await Lines(Hub(bob), said, "Ada's local chat at Bob's");
 
-        var im = Hub(ada).OpenIm(Bob, "Bob Builder");
-        chat.Select(im);
-        Hub(ada).Typed(im, "typing…");
-        await Desktop.Until(() => Hub(bob).Find(im.Key.Replace(Bob.ToString(), S(ada).AgentId.ToString())) is { } c
-            && Hub(bob).TypingIn(c).Count > 0, "Ada typing at Bob's");
+        chat.Select(Hub(ada).OpenIm(Bob, "Bob Builder"));
         var line = "IM " + Guid.NewGuid().ToString("N")[..6];
-        input.Text = line;
-        chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Say(chat, line);
         await Lines(Hub(bob), line, "Ada's IM at Bob's");
+        Hub(ada).Typed(chat.Showing, "typing…");
+        await Desktop.Until(() => Hub(bob).Conversations.FirstOrDefault(c => c.Kind == ConversationKind.Im && c.Id == S(ada).AgentId) is { } c
+            && Hub(bob).TypingIn(c).Count > 0, "Ada typing at Bob's");
 
         // A toast and a flash tell Bob's side of the window.
         var toasts = ((Control)Get(Get(w, "_toasts")!, "Overlay")!).GetVisualDescendants().OfType<TextBlock>();
@@ -138,8 +151,7 @@ public class DesktopSocialTests
 
         // An empty line sends nothing.
         var before = Hub(bob).Conversations.Sum(c => c.Lines.Count);
-        input.Text = "   ";
-        chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+        Say(chat, "   ");
         await Task.Delay(300);
         Assert.Equal(before, Hub(bob).Conversations.Sum(c => c.Lines.Count));
     });
@@ -156,27 +168,34 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task OfflineImGoesToTheOutboxAndF4EditsF8Cancels() => Desktop.Run(async w =>
+    public Task OfflineImGoesToTheOutboxAndOutAtTheNextLogin() => Desktop.Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
-        await Show(w, ada, ada.Friends.Folder, "Charles");
+        IAvatarHosts hosts = w;
+        Assert.Null(await hosts.LogoutAsync(EventLog.Key("Ada Lovelace")));
+        await Show(w, ada, ada.Friends.Folder, "Babbage");
         Press(w, Key.Enter);
-        var ask = await Dialog<Window>(w, d => d.Title == "IM to Charles Babbage");
+        Ok(await Dialog<InputDialog>(w));                   // an empty IM queues nothing
+        var outbox = ada.Outbox.Folder;
+        Assert.Empty(ada.Outbox.Waiting);
+        Press(w, Key.Enter);
+        var ask = await Dialog<InputDialog>(w);
         Type(ask, "See you at the engine.");
         Ok(ask);
-        var outbox = ada.Outbox.Folder;
-        await Desktop.Until(() => outbox.Items.Any(i => i.Name.Contains("Charles")), "the IM in Ada's Outbox");
+        await Wait(w, () => ada.Outbox.Waiting.Count == 1, "the IM in Ada's Outbox");
 
-        await Show(w, ada, outbox, "Charles");
+        await Show(w, ada, outbox, "Babbage");
         Press(w, Key.F4);
-        var edit = await Dialog<Window>(w, d => d.GetVisualDescendants().OfType<TextBox>().Any(t => t.Text == "See you at the engine."));
+        var edit = await Dialog<InputDialog>(w);
         Type(edit, "See you at the mill.");
         Ok(edit);
-        await Desktop.Until(() => Status(w).Length > 0 && outbox.Items.Count > 0, "the edit");
-        Press(w, Key.F8);
-        var sure = await Dialog<MessageDialog>(w);
-        Ok(sure);
-        await Desktop.Until(() => outbox.Items.Count == 0, "the IM cancelled");
+        await Wait(w, () => ada.Outbox.Waiting.Single().Text == "See you at the mill.", "the edit");
+
+        Assert.Null(await hosts.LoginAsync("Ada Lovelace", "last", true));
+        await Wait(w, () => ada.Outbox.Waiting.Count == 0, "the Outbox sent");
+        var world = System.Type.GetType("LibreMetaverse.World, LibreMetaverse")!.GetProperty("Current")!.GetValue(null)!;
+        var kept = (IDictionary)Get(world, "OfflineIMs")!;
+        Assert.Contains(((IEnumerable)kept[Charles]!).Cast<InstantMessage>(), m => m.Message == "See you at the mill.");
     });
 
     [Fact]
@@ -185,11 +204,18 @@ public class DesktopSocialTests
         var (ada, bob) = await LoginBoth(w);
         var friends = ada.Friends.Folder;
         await Show(w, ada, friends, "Bob");
-        await Desktop.Until(() => friends.Items.Count(i => i.Name.Contains("Charles") || i.Name.Contains("Bob")) == 2, "two friends");
-        foreach (var f in friends.Items.Where(i => i.Name.Contains("Charles") || i.Name.Contains("Bob"))) Active(w).Marked.Add(f.Id);
+        await Desktop.Until(() => friends.Items.Count(i => i.Name.Contains("Babbage") || i.Name.Contains("Bob")) == 2, "two friends");
+        await Show(w, ada, friends, "Bob");
+        Press(w, Key.Insert);                                // Bob Builder, then Mr. Babbage under him
+        Press(w, Key.Insert);
         Press(w, Key.F7);
-        await Desktop.Until(() => Hub(bob).Conversations.Any(c => c.Kind == ConversationKind.Conference), "the conference at Bob's");
-        Assert.Contains("Conference started", Status(w));
+        await Wait(w, () => Status(w).Contains("Conference started"), "the conference");
+        // The others hear of it with its first line, said in the chat window it opened on.
+        var chat = (ChatWindow)Hub(ada).Window!;
+        Assert.Equal(ConversationKind.Conference, chat.Showing.Kind);
+        Say(chat, "Engines at noon");
+        await Wait(w, () => Hub(bob).Conversations.Any(c => c.Kind == ConversationKind.Conference
+            && c.Lines.Any(l => l.Text.Contains("Engines at noon"))), "the conference at Bob's");
     });
 
     [Fact]
@@ -235,4 +261,213 @@ public class DesktopSocialTests
         Press(w, Key.F3);
         await Dialog<ProfileWindow>(w);
     });
+
+    [Fact]
+    public Task ContactSetsNicknameAndTheirKeys() => Desktop.Run(async w =>
+    {
+        var (ada, _) = await LoginBoth(w);
+        var book = () => ContactBook.For(ada.AgentId);
+        var set = "Engineers " + Guid.NewGuid().ToString("N")[..4];
+        await Show(w, ada, ada.Friends.Folder, "Bob");
+        Press(w, Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var add = await Dialog<AddToSetDialog>(w);
+        Type(add, set);
+        Ok(add);
+        await Wait(w, () => book().Find(set)?.Members.Contains(Bob.ToString()) == true, "Bob in the new set");
+
+        Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var nick = await Dialog<InputDialog>(w);
+        Type(nick, "Bobby");
+        Ok(nick);
+        await Wait(w, () => book().Nickname(Bob) == "Bobby", "Bob's nickname");
+
+        // F7 in Contact sets makes a set; F5 from Friends into the set shown in the other pane; F8 deletes it.
+        var tea = "Tea " + Guid.NewGuid().ToString("N")[..4];
+        await Show(w, ada, ada.Friends.SetsFolder);
+        Press(w, Key.F7);
+        var made = await Dialog<ContactSetDialog>(w);
+        Type(made, tea);
+        Ok(made);
+        await Wait(w, () => book().Find(tea) != null, "the new set " + tea);
+        await Show(w, ada, ada.Friends.SetsFolder, tea);
+        Press(w, Key.Enter);
+        await Call(w, "ActivatePane", (PaneControl)Get(w, Active(w) == Get(w, "_left") ? "_right" : "_left")!);
+        await Show(w, ada, ada.Friends.Folder, "Babbage");
+        Press(w, Key.F5);
+        await Wait(w, () => book().Find(tea)?.Members.Contains(Charles.ToString()) == true, "Charles put into " + tea);
+        await Show(w, ada, ada.Friends.SetsFolder, tea);
+        Press(w, Key.F8);
+        Ok(await Dialog<MessageDialog>(w));
+        await Wait(w, () => book().Find(tea) == null, tea + " deleted");
+    });
+
+    [Fact]
+    public Task CtrlBBlocksAndTheBlockedFolderUnblocks() => Desktop.Run(async w =>
+    {
+        var (ada, _) = await LoginBoth(w);
+        await Show(w, ada, ada.Friends.SetsFolder);
+        Press(w, Key.B, RawInputModifiers.Control);          // no one under the cursor: asked for a name
+        var who = await Dialog<InputDialog>(w);
+        Type(who, "Ada Lovelace");
+        Ok(who);
+        await Wait(w, () => Status(w) == "You can't block yourself.", "the refusal");
+
+        await Show(w, ada, ada.Friends.Folder, "Bob");
+        Press(w, Key.B, RawInputModifiers.Control);
+        Ok(await Message(w, "Block Bob"));
+        await Wait(w, () => S(ada).IsBlocked(Bob), "Bob blocked");
+        await Show(w, ada, ada.Blocked.Folder, "Bob");
+        Press(w, Key.F8);
+        Ok(await Message(w, "Unblock"));
+        await Wait(w, () => !S(ada).IsBlocked(Bob), "Bob unblocked");
+    });
+
+    [Fact]
+    public Task ProfileWindowImsPaysAndAsksForATeleport() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        await Show(w, ada, ada.Friends.Folder, "Bob");
+        Press(w, Key.F3);
+        var profile = await Dialog<ProfileWindow>(w);
+
+        Click(profile, "Pay…");
+        var pay = await Dialog<PayDialog>(w);
+        Type(pay, (S(ada).Balance + 1).ToString());        // more than the balance: refused in the dialog
+        await Wait(w, () => pay.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "That's more than your balance."), "the refusal");
+        Assert.False(pay.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).IsEnabled);
+        var had = S(bob).Balance;
+        Type(pay, "7");
+        Ok(pay);
+        await Wait(w, () => S(bob).Balance == had + 7, "L$7 at Bob's");
+
+        Click(profile, "Request teleport");
+        Ok(await Dialog<InputDialog>(w));
+        await Wait(w, () => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.TeleportRequest), "the request in Bob's Inbox");
+
+        Click(profile, "IM");
+        await Wait(w, () => Hub(ada).Window is ChatWindow { Showing.Kind: ConversationKind.Im } c && c.Showing.Id == Bob, "the IM tab");
+    });
+
+    [Fact]
+    public Task F8EndsAFriendshipAndTheInboxAcceptsItOfferedAgain() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        await Show(w, ada, ada.Friends.Folder, "Bob");
+        Press(w, Key.F8);
+        Ok(await Message(w, "End your friendship with Bob"));
+        await Wait(w, () => !S(bob).IsFriend(S(ada).AgentId), "the friendship ended at Bob's");
+
+        // From Bob's profile, friendship offered again; Bob answers it in his Inbox (Enter, OfferDialog).
+        await Call(w, "ShowProfileAsync", ada, Bob, "Bob Builder", null);
+        Click(await Dialog<ProfileWindow>(w), "Offer friendship");
+        Ok(await Dialog<InputDialog>(w));
+        await Show(w, bob, bob.Inbox.Folder, "Ada");
+        Press(w, Key.Enter);
+        var offer = await Dialog<OfferDialog>(w);
+        Ok(offer);
+        await Wait(w, () => S(ada).IsFriend(Bob) && S(bob).IsFriend(S(ada).AgentId), "friends again");
+    });
+
+    [Fact]
+    public Task InboxKeysAcceptDeclineAndTeleportOffersByCommand() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        Assert.StartsWith("No teleport offers", await Command(w, ada, "/decline"));
+
+        // Bob gives Ada two notecards: F5 accepts the marked one, F8 declines the other.
+        var notes = bob.Model.Folders.Values.First(f => f.Name == "Notecards" && !f.IsLibrary);
+        foreach (var item in notes.Items.Take(2)) S(bob).GiveItem(item, S(ada).AgentId);
+        var inbox = ada.Inbox.Folder;
+        await Wait(w, () => ada.Inbox.Offers.Count(o => o.Kind == OfferKind.Inventory && !o.Answered) >= 2, "two offers in Ada's Inbox");
+        var (first, second) = (notes.Items[0].Name, notes.Items[1].Name);
+        await Show(w, ada, inbox, first);
+        Press(w, Key.Insert);
+        Press(w, Key.F5);
+        Ok(await Dialog<MessageDialog>(w));
+        await Wait(w, () => ada.Model.Items.Values.Any(i => i.Name == first), first + " in Ada's inventory");
+        await Show(w, ada, inbox, second);
+        Press(w, Key.F8);
+        await Wait(w, () => !ada.Inbox.Offers.Any(o => o.Message == second), second + " declined");
+
+        S(bob).OfferTeleport(S(ada).AgentId, "Come over");
+        await Wait(w, () => ada.Inbox.Offers.Any(o => o.Kind == OfferKind.Teleport), "the lure");
+        var accepting = Command(w, ada, "/accept Bob");
+        Ok(await Message(w, "Teleport to Bob"));
+        Assert.StartsWith("Teleporting to Bob", await accepting);
+    });
+
+    [Fact]
+    public Task GiveToAskedNameGivesTheMarkedItem() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        var notes = ada.Model.Folders.Values.First(f => f.Name == "Notecards" && !f.IsLibrary);
+        await Show(w, ada, notes, "Shopping list");
+        Active(w).Marked.Add(Active(w).Current!.Id);
+        var giving = Call(w, "GiveToNamedAsync", UUID.Zero, "", null);
+        var who = await Dialog<InputDialog>(w);
+        Type(who, "Bob Builder");
+        Ok(who);
+        await giving;
+        await Wait(w, () => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.Inventory && o.Message.Contains("Shopping list")), "the gift in Bob's Inbox");
+    });
+
+    [Fact]
+    public Task MyProfileEditsTheAboutTextAndAddsAPick() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        await Call(w, "MyProfileAsync");
+        var mine = await Dialog<ProfileWindow>(w);
+        Click(mine, "Edit profile…");
+        var edit = await Dialog<EditProfileDialog>(w);
+        var about = "Writes programs " + Guid.NewGuid().ToString("N")[..4];
+        ((TextBox)Get(edit, "_about")!).Text = about;
+        Ok(edit);
+        await Wait(w, () => Status(w) == "Profile saved.", "the profile saved");
+        Assert.Equal(about, (await S(bob).ProfileAsync(S(ada).AgentId))!.About);
+
+        Click(mine, "New pick here…");
+        var pick = await Dialog<PickDialog>(w);
+        var name = "Pick " + Guid.NewGuid().ToString("N")[..4];
+        Type(pick, name);
+        Ok(pick);
+        await Desktop.Until(() => !pick.IsVisible, "the pick saved");
+        await Desktop.Until(() => S(bob).ProfileAsync(S(ada).AgentId).Result!.Picks.Any(p => p.Name == name), name + " in Ada's profile");
+    });
+
+    [Fact]
+    public Task GridSearchFindsPeopleAndGroupsAndOpensTheHits() => Desktop.Run(async w =>
+    {
+        var (ada, _) = await LoginBoth(w);
+        await Search(w, 0, "Babbage");
+        await Wait(w, () => Active(w).Current != null && GridSearchSpace.HitOf(Active(w).Current) is { Kind: DirKind.Person }, "a person found");
+        Press(w, Key.F3);
+        await Dialog<ProfileWindow>(w);
+
+        await Search(w, 2, "Analytical");
+        await Wait(w, () => Active(w).Current != null && GridSearchSpace.HitOf(Active(w).Current) is { Kind: DirKind.Group }, "a group found");
+        Press(w, Key.Enter);
+        await Dialog<GroupInfoDialog>(w);
+
+        await Search(w, 1, "Ada");
+        await Wait(w, () => Active(w).Current != null && GridSearchSpace.HitOf(Active(w).Current) is { Kind: DirKind.Places }, "a place found");
+
+        await Search(w, 0, "ab");                           // too short: the dialog's own refusal
+    });
+
+    static async Task Search(MainWindow w, int kind, string text)
+    {
+        Press(w, Key.F, RawInputModifiers.Control);
+        var d = await Dialog<GridSearchDialog>(w);
+        d.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = kind;
+        Type(d, text);
+        Ok(d);
+    }
+
+    /// <summary>A line typed on the window's command line, as the avatar <paramref name="av"/>; the status it leaves.</summary>
+    static async Task<string> Command(MainWindow w, Avatar av, string line)
+    {
+        await Call(w, "PutPane", Active(w), av, null);
+        await Call(w, "RunCommandLineAsync", line);
+        return Status(w);
+    }
 }

@@ -70,7 +70,8 @@ public sealed class StreamPlayer : IDisposable
         lock (_gate) ready = _ready;
         if (!ready) return;
         Stop();
-        try { Bass.Free(); }
+        // Freed BASS must be set up again by the next player made (another window, a test).
+        try { Bass.Free(); _ready = false; }
         catch (Exception) { }   // nothing more to do on the way out
     }
 

@@ -71,9 +71,9 @@ public sealed partial class SlSession : IDisposable
         void OnPeople(object? s, DirPeopleReplyEventArgs e) =>
             Add(e.QueryID, [.. e.MatchedPeople.Select(p => new DirHit(kind, p.AgentID, p.FirstName + " " + p.LastName, ""))]);
         void OnPlaces(object? s, DirPlacesReplyEventArgs e) =>
-            Add(e.QueryID, [.. e.MatchedParcels.Select(p => new DirHit(kind, p.ID, p.Name, ""))]);
+            Add(e.QueryID, [.. e.MatchedParcels.Select(p => new DirHit(kind, p.ID, p.Name, "", p.Dwell, ForSale: p.ForSale))]);
         void OnGroups(object? s, DirGroupsReplyEventArgs e) =>
-            Add(e.QueryID, [.. e.MatchedGroups.Select(g => new DirHit(kind, g.GroupID, g.GroupName, ""))]);
+            Add(e.QueryID, [.. e.MatchedGroups.Select(g => new DirHit(kind, g.GroupID, g.GroupName, "", Members: g.Members))]);
 
         var dir = Client.Directory;
         dir.DirPeopleReply += OnPeople;
