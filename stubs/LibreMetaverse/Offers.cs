@@ -40,7 +40,7 @@ internal static class Offers
         role.ToBytes(bucket, 4);
         AgentManager.Deliver(new InstantMessage
         {
-            FromAgentID = group.Id, FromAgentName = from.Self.Name, ToAgentID = to, IMSessionID = session, GroupIM = true,
+            FromAgentID = group.Id, FromAgentName = group.Name, ToAgentID = to, IMSessionID = session, GroupIM = true,
             Dialog = InstantMessageDialog.GroupInvitation, Timestamp = DateTime.UtcNow, Offline = InstantMessageOnline.Online,
             Message = $"{from.Self.Name} has invited you to join {group.Name}." + (group.Fee > 0 ? $" Joining costs L${group.Fee}." : ""),
             BinaryBucket = bucket,
