@@ -138,7 +138,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 op.Text = text;
                 break;
             case "script":
-                op.Text = "default\n{\n    state_entry()\n    {\n        llSay(0, \"Hello, Avatar!\");\n    }\n\n    touch_start(integer total_number)\n    {\n        llSay(0, \"Touched.\");\n    }\n}\n";
+                op.Text = FenraLin.Api.ApiCommands.DefaultScript;
                 break;
             case "gesture":
                 if (dlg.Trigger.Length == 0)

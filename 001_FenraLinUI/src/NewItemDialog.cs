@@ -13,20 +13,6 @@ namespace FenraLin.UI;
 /// </summary>
 internal sealed class NewItemDialog : NcDialog
 {
-    public const string DefaultScript =
-        "default\n" +
-        "{\n" +
-        "    state_entry()\n" +
-        "    {\n" +
-        "        llSay(0, \"Hello, Avatar!\");\n" +
-        "    }\n" +
-        "\n" +
-        "    touch_start(integer total_number)\n" +
-        "    {\n" +
-        "        llSay(0, \"Touched.\");\n" +
-        "    }\n" +
-        "}\n";
-
     private static readonly (string Kind, string Label, string Suggested)[] Kinds =
     [
         ("notecard", "Notecard: write it now, in the editor (made when you save)", "New Note"),

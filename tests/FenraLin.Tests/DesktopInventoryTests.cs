@@ -85,6 +85,15 @@ public class DesktopInventoryTests
         var info = await Dialog(w, d => d.GetType().Name == "InfoDialog", "the details");
         Assert.Contains("Gradient", Text(info));
         info.Close();
+
+        Go(p, "My Inventory", "Animations", "Curtsey");
+        Press(w, Key.F3);
+        (await Dialog(w, "Animation: Curtsey")).Close();
+        Go(p, "My Inventory", "Gestures", "Hello wave");
+        Press(w, Key.F3);
+        var gesture = await Dialog(w, "Hello wave");
+        await Desktop.Until(() => Text(gesture).Contains("/wave"), "the gesture's trigger");
+        gesture.Close();
     });
 
     [Fact]
@@ -258,6 +267,35 @@ public class DesktopInventoryTests
         await Answer(w, "Select", "*list*");
         Assert.Equal(p.CurrentFolder.Items.Where(i => i.Name.Contains("list")).Select(i => i.Id), p.Marked);
         PaneControl.SuppressNextText = false;   // headless, the key's text went to the dialog the key opened
+    });
+
+    [Fact]
+    public Task MistakesAreRefusedWithTheReason() => Desktop.Run(async w =>
+    {
+        await Login(w, "Ada Lovelace");
+        var (left, right) = (Desktop.Panes(w)[0], Desktop.Panes(w)[1]);
+        Go(left, "My Inventory");                          // the top level
+        Press(w, Key.F7);
+        Assert.Equal("Open a folder first, then F7 makes a folder inside it.", Status(w));
+        Press(w, Key.F4, RawInputModifiers.Shift);
+        Assert.StartsWith("Open a folder first", Status(w));
+
+        right.Navigate(null!);
+        Go(left, "My Inventory", "Notecards", "Shopping list");
+        Press(w, Key.F5);
+        Assert.StartsWith("Can't copy: the other panel is at the top level", Status(w));
+        Press(w, Key.F6);                                  // no place to move to, and the name left empty
+        var renmov = await Dialog(w, "Rename or move");
+        Assert.Contains("Can't move: the other panel is at the top level", Text(renmov));
+        Boxes(renmov).First().Text = "";
+        Click(renmov, "OK");
+        await Desktop.Until(() => Status(w) == "Nothing changed.", "the refusal");
+        Assert.Equal("Shopping list", left.Current?.Name);
+
+        In(right, "My Inventory", "Trash");
+        Go(left, "My Inventory", "Trash");
+        Press(w, Key.F8);
+        Assert.StartsWith("Nothing to delete.", Status(w));
     });
 
     // ---- the bulk tools ----

@@ -27,7 +27,7 @@ public class DesktopWorldTests
         var s = await Login(w, "Ada Lovelace");
         Press(w, Key.G, RawInputModifiers.Control);
         await Answer(w, "Go to", "Nowhere Atoll");
-        await Until(w, () => Status(w).StartsWith("Teleport failed"), "the refusal");
+        await Until(w, () => Said(w, m => m.StartsWith("Teleport failed: that region isn't on the grid")), "the refusal");
         Assert.Contains("Ada Isle", s.RegionName);
 
         Press(w, Key.G, RawInputModifiers.Control);
@@ -436,7 +436,7 @@ public class DesktopWorldTests
     {
         for (var t = DateTime.UtcNow.AddSeconds(15); !done(); await Task.Delay(50))
             if (DateTime.UtcNow > t)
-                throw new TimeoutException($"Timed out waiting for {what} (the window says: {Status(w)}; open: {string.Join(", ", Windows(w).Where(x => x.IsVisible).Select(x => x.Title))})");
+                throw new TimeoutException($"Timed out waiting for {what} (the window said: {string.Join(" | ", Messages(w).TakeLast(6))}; open: {string.Join(", ", Windows(w).Where(x => x.IsVisible).Select(x => x.Title))})");
     }
 
     /// <summary>
@@ -512,9 +512,11 @@ public class DesktopWorldTests
         ((TextBlock)typeof(MainWindow).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!).Text ?? "";
 
     /// <summary>Whether the window said so since it opened: its bottom line keeps a backlog (Ctrl+M).</summary>
-    static bool Said(MainWindow w, Func<string, bool> what) =>
+    static bool Said(MainWindow w, Func<string, bool> what) => Messages(w).Any(what);
+
+    static IEnumerable<string> Messages(MainWindow w) =>
         ((List<(DateTime when, string text)>)typeof(MainWindow).GetField("_messages", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!)
-            .Any(m => what(m.text));
+            .Select(m => m.text).ToList();
 
     static IEnumerable<Window> Windows(MainWindow w) =>
         w.OwnedWindows.SelectMany(o => new[] { o }.Concat(o.OwnedWindows));

@@ -15,7 +15,7 @@ public static partial class ApiCommands
     /// <summary>A notecard's practical limit, as the notecard editor has it.</summary>
     public const int NotecardMaxBytes = 63000;
 
-    /// <summary>A new script's source when none is given, as the window's new item dialog makes it.</summary>
+    /// <summary>A new script's source when none is given, in the window and through the API.</summary>
     public const string DefaultScript =
         "default\n" +
         "{\n" +
