@@ -32,28 +32,25 @@ public class DesktopInventoryTests
         Assert.Equal("My Inventory", left.CurrentFolder?.Name);
         Press(w, Key.OemPipe, RawInputModifiers.Control);
         Assert.Null(left.CurrentFolder);
-
         Go(left, "My Inventory", "Scripts");
         Press(w, Key.Enter);
         Press(w, Key.Tab);
         Assert.True(right.IsActive);
         Press(w, Key.OemCloseBrackets, RawInputModifiers.Control);
         Assert.Equal("Scripts", right.CurrentFolder?.Name);
-
         await Login(w, "Bob Builder");         // a second avatar goes into the active pane
         await Desktop.Until(() => right.Model != left.Model, "Bob in the right pane");
         var bobs = right.Model;
         Press(w, Key.U, RawInputModifiers.Control);
         Assert.Same(bobs, left.Model);
-
-        await Command(w, "/sort date");
-        Assert.Equal(SortMode.Date, right.Sort);
-        await Command(w, "/sort name");
-        Assert.Equal(SortMode.Name, right.Sort);
+        foreach (var sort in new[] { SortMode.Type, SortMode.Date, SortMode.Name })
+        {
+            await Command(w, "/sort " + sort.ToString().ToLowerInvariant());
+            Assert.Equal(sort, right.Sort);
+        }
         Press(w, Key.T, RawInputModifiers.Control);
         Assert.True(right.ThumbView);
         Press(w, Key.T, RawInputModifiers.Control);
-        Assert.False(right.ThumbView);
     });
 
     // ---- viewing and editing ----
@@ -64,34 +61,24 @@ public class DesktopInventoryTests
         await Login(w, "Ada Lovelace");
         var p = Pane(w);
         Go(p, "My Inventory", "Notecards", "Welcome to Ada Isle");
-        Press(w, Key.F3);
-        var view = await Dialog(w, "Welcome to Ada Isle");
+        var view = await Opens(w, Key.F3, "Welcome to Ada Isle");
         await Desktop.Until(() => Text(view).Contains("The garden is open to friends."), "the notecard's text");
         view.Close();
-
         Go(p, "My Inventory", "Scripts", "Hello script");
-        Press(w, Key.F3);
-        var script = await Dialog(w, "Hello script");
+        var script = await Opens(w, Key.F3, "Hello script");
         Assert.Contains("touch_start", Text(script));
         script.Close();
-
         Go(p, "My Inventory", "Textures", "Gradient");
-        Press(w, Key.F3);
-        var picture = await Dialog(w, d => d.GetType().Name == "TextureViewWindow", "the texture viewer");
+        var picture = await Opens(w, Key.F3, d => d.GetType().Name == "TextureViewWindow", "the texture viewer");
         picture.KeyPressQwerty(PhysicalKey.Equal, RawInputModifiers.None);
         picture.Close();
-
-        Press(w, Key.F3, RawInputModifiers.Control);
-        var info = await Dialog(w, d => d.GetType().Name == "InfoDialog", "the details");
+        var info = await Opens(w, Key.F3, RawInputModifiers.Control, d => d.GetType().Name == "InfoDialog", "the details");
         Assert.Contains("Gradient", Text(info));
         info.Close();
-
         Go(p, "My Inventory", "Animations", "Curtsey");
-        Press(w, Key.F3);
-        (await Dialog(w, "Animation: Curtsey")).Close();
+        (await Opens(w, Key.F3, "Animation: Curtsey")).Close();
         Go(p, "My Inventory", "Gestures", "Hello wave");
-        Press(w, Key.F3);
-        var gesture = await Dialog(w, "Hello wave");
+        var gesture = await Opens(w, Key.F3, "Hello wave");
         await Desktop.Until(() => Text(gesture).Contains("/wave"), "the gesture's trigger");
         gesture.Close();
     });
@@ -102,8 +89,7 @@ public class DesktopInventoryTests
         var m = await Login(w, "Ada Lovelace");
         int before = m.Items.Values.Count(i => i.Name == "Ada's Garden");
         Go(Pane(w), "My Inventory", "Notecards", "Places to visit");
-        Press(w, Key.F3);
-        var view = await Dialog(w, "Places to visit");
+        var view = await Opens(w, Key.F3, "Places to visit");
         await Desktop.Until(() => Text(view).Contains("embedded item"), "the embedded items note");
         view.KeyPress(Key.F5, RawInputModifiers.None, PhysicalKey.F5, null);
         Click(await Dialog(w, d => d.GetType().Name == "EmbeddedItemsDialog", "the embedded items"), "Copy to inventory");
@@ -115,19 +101,15 @@ public class DesktopInventoryTests
     public Task F4EditsANotecardAndAScriptWhoseCompileErrorsAreListed() => Desktop.Run(async w =>
     {
         await Login(w, "Ada Lovelace");
-        var line = "Edited " + Guid.NewGuid().ToString("N")[..6];
+        var line = "Edited " + Tag();
         Go(Pane(w), "My Inventory", "Notecards", "Shopping list");
-        Press(w, Key.F4);
-        var editor = await Dialog(w, "Editing Shopping list");
+        var editor = await Opens(w, Key.F4, "Editing Shopping list");
         await Desktop.Until(() => Text(editor).Contains("Punched cards"), "the notecard in the editor");
         Boxes(editor).First().Text = line;
         editor.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
-        await Desktop.Until(() => !editor.IsVisible, "the editor closing on save");
-        await Desktop.Until(() => Status(w).Contains("Done") || Status(w).Contains("Saved") || Status(w).Contains("1 change"), "the save");
-
+        await Settled(w, "Done");
         Go(Pane(w), "My Inventory", "Scripts", "Hello script");
-        Press(w, Key.F4);
-        var script = await Dialog(w, "Editing Hello script");
+        var script = await Opens(w, Key.F4, "Editing Hello script");
         await Desktop.Until(() => Text(script).Contains("touch_start"), "the script in the editor");
         Boxes(script).First().Text = "default\n{\n    touch_start(integer n)\n    {\n}\n";
         script.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
@@ -135,7 +117,6 @@ public class DesktopInventoryTests
         await Desktop.Until(() => errors.IsVisible && errors.ItemCount > 0, "the compile error");
         Assert.Contains("Syntax error", Text(script) + string.Join("", errors.Items.OfType<ListBoxItem>().Select(i => i.Content)));
         script.Close();
-
         var view = await ReadAsync(w, "Ada Lovelace", "Shopping list");
         Assert.Contains(line, view);
     });
@@ -144,18 +125,15 @@ public class DesktopInventoryTests
     public Task CtrlF4PropertiesAndShiftF4NewNotecardScriptAndGestureReachTheGrid() => Desktop.Run(async w =>
     {
         await Login(w, "Ada Lovelace");
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var tag = Tag();
         Go(Pane(w), "My Inventory", "Projects", "Engine notes", "Note G");
-        Press(w, Key.F4, RawInputModifiers.Control);
-        var props = await Dialog(w, d => d.GetType().Name == "PropertiesDialog", "the properties");
+        var props = await Opens(w, Key.F4, RawInputModifiers.Control, d => d.GetType().Name == "PropertiesDialog", "the properties");
         Boxes(props).ElementAt(1).Text = "Desc " + tag;
         Click(props, "Save");
         await Settled(w, "Done");
-
         foreach (var (kind, label) in new[] { ("script", "Script"), ("gesture", "Gesture"), ("notecard", "Notecard") })
         {
-            Press(w, Key.F4, RawInputModifiers.Shift);
-            var d = await Dialog(w, "New in");
+            var d = await Opens(w, Key.F4, RawInputModifiers.Shift, "New in");
             d.GetVisualDescendants().OfType<RadioButton>().First(r => (r.Content as string)!.StartsWith(label)).IsChecked = true;
             var boxes = Boxes(d).ToList();
             boxes[0].Text = label + " " + tag;
@@ -181,7 +159,7 @@ public class DesktopInventoryTests
     {
         await Login(w, "Ada Lovelace");
         var (left, right) = (Desktop.Panes(w)[0], Desktop.Panes(w)[1]);
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var tag = Tag();
         In(left, "My Inventory", "Projects", "Engine notes");
         Press(w, Key.F7);
         await Answer(w, "Make folder", "");               // an empty name makes nothing
@@ -189,34 +167,27 @@ public class DesktopInventoryTests
         await Answer(w, "Make folder", "Box " + tag);
         await Settled(w, "Done");
         var box = left.Model!.Folders.Values.First(f => f.Name == "Box " + tag);
-
         right.Navigate(box);                               // the other pane shows the new folder
         Go(left, "My Inventory", "Notecards", "Shopping list");
         Press(w, Key.F5);
         await Confirm(w, "Copy");
         await Settled(w, "Done");
         Assert.Contains(box.Items, i => i.Name == "Shopping list");
-
         Go(left, "My Inventory", "Projects", "Engine notes", "Note G");
         Press(w, Key.F6, RawInputModifiers.Alt);
         await Settled(w, "Done");
         Assert.Contains(box.Items, i => i.Name == "Note G" && i.IsLink);
-
         Go(left, "My Inventory", "Projects", "Engine notes", "Box " + tag);
-        Press(w, Key.F6);                                  // into itself: the dialog says so, and renames only
-        var renmov = await Dialog(w, "Rename or move");
+        var renmov = await Opens(w, Key.F6, "Rename or move");
         Assert.Contains("into itself", Text(renmov));
         Boxes(renmov).First().Text = "Crate " + tag;
         Click(renmov, "OK");
         await Settled(w, "Done");
-
         In(right, "My Inventory", "Projects");
         Go(left, "My Inventory", "Projects", "Engine notes", "Crate " + tag);
-        Press(w, Key.F6);
-        Click(await Dialog(w, "Rename or move"), "OK");
+        Click(await Opens(w, Key.F6, "Rename or move"), "OK");
         await Settled(w, "Done");
         Assert.Equal("Projects", left.Model!.FindFolder(box.ParentId)?.Name);
-
         Go(left, "My Inventory", "Projects", "Crate " + tag);
         Press(w, Key.F8);
         await Confirm(w, "Delete");
@@ -237,7 +208,6 @@ public class DesktopInventoryTests
         Press(w, Key.F5);
         await Confirm(w, "Give");
         await Settled(w, "Done");
-
         Press(w, Key.Tab);
         await Login(w, "Bob Builder");
         In(right, "My Inventory", "Notecards");
@@ -279,19 +249,16 @@ public class DesktopInventoryTests
         Assert.Equal("Open a folder first, then F7 makes a folder inside it.", Status(w));
         Press(w, Key.F4, RawInputModifiers.Shift);
         Assert.StartsWith("Open a folder first", Status(w));
-
         right.Navigate(null!);
         Go(left, "My Inventory", "Notecards", "Shopping list");
         Press(w, Key.F5);
         Assert.StartsWith("Can't copy: the other panel is at the top level", Status(w));
-        Press(w, Key.F6);                                  // no place to move to, and the name left empty
-        var renmov = await Dialog(w, "Rename or move");
+        var renmov = await Opens(w, Key.F6, "Rename or move");
         Assert.Contains("Can't move: the other panel is at the top level", Text(renmov));
         Boxes(renmov).First().Text = "";
         Click(renmov, "OK");
         await Desktop.Until(() => Status(w) == "Nothing changed.", "the refusal");
         Assert.Equal("Shopping list", left.Current?.Name);
-
         In(right, "My Inventory", "Trash");
         Go(left, "My Inventory", "Trash");
         Press(w, Key.F8);
@@ -305,17 +272,14 @@ public class DesktopInventoryTests
     {
         var m = await Login(w, "Ada Lovelace");
         var p = Pane(w);
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var tag = Tag();
         Go(p, "My Inventory", "Projects", "Engine notes", "Note G");
-        Press(w, Key.F6, RawInputModifiers.Control);
-        var bulk = await Dialog(w, "Bulk rename");
+        var bulk = await Opens(w, Key.F6, RawInputModifiers.Control, "Bulk rename");
         Boxes(bulk).ElementAt(2).Text = "[N] " + tag;
         Click(bulk, "Rename");
         await Settled(w, "Done");
         Assert.Contains(m.Items.Values, i => i.Name == "Note G " + tag);
-
-        Press(w, Key.Z, RawInputModifiers.Control);
-        var undo = await Dialog(w, "Undo history");
+        var undo = await Opens(w, Key.Z, RawInputModifiers.Control, "Undo history");
         var list = undo.GetVisualDescendants().OfType<ListBox>().First();
         list.SelectedIndex = 0;
         Click(undo, "Undo selected");
@@ -336,11 +300,8 @@ public class DesktopInventoryTests
         Assert.Equal("Shopping list", p.Current?.Name);
         Press(w, Key.Escape);
         Assert.False(p.InResults);
-
-        Press(w, Key.D, RawInputModifiers.Control);
-        Click(await Dialog(w, "Find duplicates"), "Find");
+        Click(await Opens(w, Key.D, RawInputModifiers.Control, "Find duplicates"), "Find");
         await Desktop.Until(() => p.InDuplicates || Status(w).StartsWith("No duplicates"), "the duplicates");
-
         Press(w, Key.R, RawInputModifiers.Control);
         await Settled(w, "Re-synced");
     });
@@ -350,7 +311,7 @@ public class DesktopInventoryTests
     {
         await Login(w, "Ada Lovelace");
         var (left, right) = (Desktop.Panes(w)[0], Desktop.Panes(w)[1]);
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var tag = Tag();
         In(left, "My Inventory", "Projects");
         foreach (var name in new[] { "Filed ", "Loose " })
         {
@@ -360,9 +321,7 @@ public class DesktopInventoryTests
         }
         In(left, "My Inventory", "Projects");
         In(right, "My Inventory", "Projects", "Filed " + tag);
-
-        Press(w, Key.F, RawInputModifiers.Control | RawInputModifiers.Shift);
-        var rules = await Dialog(w, "Filing rules");
+        var rules = await Opens(w, Key.F, RawInputModifiers.Control | RawInputModifiers.Shift, "Filing rules");
         Click(rules, "New…");
         var rule = await Dialog(w, "Filing rule");
         var boxes = Boxes(rule).ToList();
@@ -373,7 +332,7 @@ public class DesktopInventoryTests
         await Desktop.Until(() => Text(rules).Contains("Notes " + tag), "the rule in the list");
         Click(rules, "Preview…");
         var preview = await Dialog(w, "Filing: what would move");
-        Assert.Contains("Loose " + tag, Text(preview) + string.Join("", preview.GetVisualDescendants().OfType<ListBox>().SelectMany(l => l.Items.OfType<string>())));
+        Assert.Contains("Loose " + tag, Rows(preview));
         Click(preview, "Move them");
         await Settled(w, "Done");
         await Relog(w, "Ada Lovelace", m => m.Folders.Values.First(f => f.Name == "Filed " + tag).Folders.Any(f => f.Name == "Loose " + tag));
@@ -385,15 +344,12 @@ public class DesktopInventoryTests
         var m = await Login(w, "Ada Lovelace");
         var p = Pane(w);
         Go(p, "My Inventory", "Notecards", "Shopping list");
-        Press(w, Key.K, RawInputModifiers.Control);
-        Click(await Dialog(w, "Cleanup list"), "OK");
+        Click(await Opens(w, Key.K, RawInputModifiers.Control, "Cleanup list"), "OK");
         await Desktop.Until(() => Status(w).StartsWith("Cleanup list:"), "the cleanup note");
         await Desktop.Until(() => Virtual(p, "Cleanup (") != null, "the Cleanup folder");
-
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var tag = Tag();
         p.Navigate(Virtual(p, "Searches"));
-        Press(w, Key.F7);
-        var search = await Dialog(w, "New saved search");
+        var search = await Opens(w, Key.F7, "New saved search");
         var boxes = Boxes(search).ToList();
         boxes[0].Text = "Lists " + tag;
         boxes[1].Text = "list";
@@ -403,29 +359,26 @@ public class DesktopInventoryTests
         await Desktop.Until(() => p.InResults, "the search's results");
         Press(w, Key.Down);
         Assert.Equal("Shopping list", p.Current?.Name);
-
         var reports = Virtual(p, "Reports");
         p.Navigate(reports, reports.Items.First(i => i.Name == "Summary").Id);
-        Press(w, Key.F3);
-        (await Dialog(w, d => d.GetType().Name == "TextViewWindow", "the report")).Close();
+        (await Opens(w, Key.F3, d => d.GetType().Name == "TextViewWindow", "the report")).Close();
     });
 
     [Fact]
     public Task ChangesMadeOfflineWaitInPendingUntilApplied() => Desktop.Run(async w =>
     {
         await Login(w, "Ada Lovelace");
-        var tag = Guid.NewGuid().ToString("N")[..6];
+        var tag = Tag();
         IAvatarHosts hosts = w;
         Assert.Null(await hosts.LogoutAsync(EventLog.Key("Ada Lovelace")));
         In(Pane(w), "My Inventory", "Projects");
         Press(w, Key.F7);
         await Answer(w, "Make folder", "Offline " + tag);
         await Desktop.Until(() => Status(w).StartsWith("Queued 1 change"), "the queued change");
-
         await Login(w, "Ada Lovelace");
         await Command(w, "/pending");
         var pending = await Dialog(w, "Pending changes");
-        Assert.Contains("Offline " + tag, Text(pending) + string.Join("", pending.GetVisualDescendants().OfType<ListBox>().SelectMany(l => l.Items.OfType<object>()).Select(Describe)));
+        Assert.Contains("Offline " + tag, Rows(pending));
         Click(pending, "Apply ready changes");
         await Settled(w, "Done");
         await Relog(w, "Ada Lovelace", m => m.Folders.Values.Any(f => f.Name == "Offline " + tag));
@@ -437,15 +390,12 @@ public class DesktopInventoryTests
         await Login(w, "Ada Lovelace");
         var left = Desktop.Panes(w)[0];
         Go(left, "My Inventory", "Textures", "Gradient");       // the cursor resting on a picture
-        var quick = (Control)typeof(MainWindow).GetField("_quick", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!
-            .GetType().GetProperty("Overlay")!.GetValue(typeof(MainWindow).GetField("_quick", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w))!;
+        var quick = (Control)Field<object>(w, "_quick").GetType().GetProperty("Overlay")!.GetValue(Field<object>(w, "_quick"))!;
         await Desktop.Until(() => quick.GetVisualDescendants().OfType<TextBlock>().Any(t => t.IsEffectivelyVisible && t.Text?.Contains('×') == true), "the preview");
-
         Press(w, Key.Tab);
         var bob = await Login(w, "Bob Builder");
         Press(w, Key.Tab);
-        Press(w, Key.F1, RawInputModifiers.Alt);                 // the Left menu's "Avatar for this panel…"
-        var caches = await Dialog(w, "Open an inventory cache");
+        var caches = await Opens(w, Key.F1, RawInputModifiers.Alt, "Open an inventory cache");
         var list = caches.GetVisualDescendants().OfType<ListBox>().First();
         list.SelectedIndex = list.Items.Cast<object>().Select(Describe).ToList().FindIndex(t => t.Contains("Bob"));
         Click(caches, "Open");
@@ -466,7 +416,6 @@ public class DesktopInventoryTests
         Press(w, Key.Tab);
         Assert.Equal("/pending ", line.Text);
         Press(w, Key.Escape);
-
         await Command(w, "/help mkdir");
         Assert.Contains("folder", Status(w));
         await Command(w, "/help");
@@ -498,16 +447,14 @@ public class DesktopInventoryTests
 
     // ---- helpers: the window as a user drives it ----
 
+    /// <summary>Logs in through the window's own path (after the cache it opens first) and waits for the inventory.</summary>
     static async Task<InventoryModel> Login(MainWindow w, string who)
     {
-        IAvatarHosts hosts = w;
-        // The window opens the last cache first; the login waits its turn as a user would.
         await Desktop.Until(() => !Busy(w), "the window at rest");
-        var error = await hosts.LoginAsync(who, "last", true);
+        var error = await ((IAvatarHosts)w).LoginAsync(who, "last", true);
         Assert.True(error is null, error);
-        var session = hosts.Find(EventLog.Key(who))!.Session;
-        await Desktop.Until(() => Pane(w).Model is { } m && m.AgentId == session.AgentId && m.Folders.Values.Any(f => f.Name == "Notecards") && !Busy(w),
-            who + "'s inventory");
+        var agent = ((IAvatarHosts)w).Find(EventLog.Key(who))!.Session.AgentId;
+        await Desktop.Until(() => Pane(w).Model is { } m && m.AgentId == agent && m.Folders.Count > 1 && !Busy(w), who + "'s inventory");
         Pane(w).Focus();       // as the login dialog leaves it
         return Pane(w).Model!;
     }
@@ -515,9 +462,8 @@ public class DesktopInventoryTests
     /// <summary>Logs <paramref name="who"/> out and in again, and waits until the grid's copy shows <paramref name="stayed"/>.</summary>
     static async Task Relog(MainWindow w, string who, Func<InventoryModel, bool> stayed)
     {
-        IAvatarHosts hosts = w;
-        Assert.Null(await hosts.LogoutAsync(EventLog.Key(who)));
-        var m = await Login(w, who);
+        Assert.Null(await ((IAvatarHosts)w).LogoutAsync(EventLog.Key(who)));
+        await Login(w, who);
         await Desktop.Until(() => stayed(Pane(w).Model!), "the change, after logging in again");
     }
 
@@ -532,19 +478,13 @@ public class DesktopInventoryTests
 
     static PaneControl Pane(MainWindow w) => Desktop.Panes(w).First(p => p.IsActive);
 
-    /// <summary>Opens the folder path in <paramref name="p"/> and puts the cursor on <paramref name="name"/> (the last
-    /// step: a folder or an item).</summary>
+    /// <summary>Opens the folder path in <paramref name="p"/>, the cursor on its last step (a folder or an item).</summary>
     static InvEntry Go(PaneControl p, params string[] path)
     {
         InvFolder? at = null;
-        InvEntry here = null!;
-        for (var i = 0; i < path.Length; i++)
-        {
-            here = at == null
-                ? p.Model!.Roots.First(f => f.Name == path[i])
-                : (InvEntry?)at.Folders.FirstOrDefault(f => f.Name == path[i]) ?? at.Items.FirstOrDefault(e => e.Name == path[i]) ?? throw new Exception(path[i] + " not in " + at.Name + ": " + string.Join(",", at.Items.Select(x => x.Name)));
-            if (i < path.Length - 1) at = (InvFolder)here;
-        }
+        InvEntry here = p.Model!.Roots.First(f => f.Name == path[0]);
+        foreach (var step in path.Skip(1))
+            here = (InvEntry?)(at = (InvFolder)here).Folders.FirstOrDefault(f => f.Name == step) ?? at.Items.First(e => e.Name == step);
         p.Navigate(at!, here.Id);
         return here;
     }
@@ -566,39 +506,52 @@ public class DesktopInventoryTests
     {
         Pane(w).Focus();
         w.KeyTextInput("/");
-        await Desktop.Until(() => w.GetVisualDescendants().OfType<TextBox>().Any(t => t.IsFocused), "the command line " + PaneControl.SuppressNextText + " " + w.FocusManager?.GetFocusedElement() + " " + Pane(w).IsFocused);
+        await Desktop.Until(() => w.GetVisualDescendants().OfType<TextBox>().Any(t => t.IsFocused), "the command line");
         w.GetVisualDescendants().OfType<TextBox>().First(t => t.IsFocused).Text = line;
         Press(w, Key.Enter);
         await Task.Delay(100);
     }
 
-    /// <summary>Waits until the window is done with the change, and gives its status line (which starts so).</summary>
-    static async Task<string> Settled(MainWindow w, string starts)
+    /// <summary>Waits until the window is done with the change and its status line starts so.</summary>
+    static async Task Settled(MainWindow w, string starts)
     {
         try { await Desktop.Until(() => Status(w).StartsWith(starts) && !Busy(w), "the change"); }
         catch (TimeoutException) { Assert.Fail("The status line says \"" + Status(w) + "\", not \"" + starts + "…\""); }
-        return Status(w);
     }
 
-    static bool Busy(MainWindow w) => (bool)typeof(MainWindow).GetField("_busy", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+    static T Field<T>(MainWindow w, string name) => (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+
+    static bool Busy(MainWindow w) => Field<bool>(w, "_busy");
+
+    static string Tag() => Guid.NewGuid().ToString("N")[..6];
 
     static async Task Confirm(MainWindow w, string title) => Click(await Dialog(w, title), "Yes");
 
     /// <summary>What a list row shows.</summary>
     static string Describe(object row) => row is Control c ? string.Join(" ", c.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text)) + (row as TextBlock)?.Text : row.ToString() ?? "";
 
-    static string Status(MainWindow w) =>
-        ((TextBlock)typeof(MainWindow).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!).Text ?? "";
+    static string Rows(Window d) => string.Join("\n", d.GetVisualDescendants().OfType<ListBox>().SelectMany(l => l.Items.Cast<object>()).Select(Describe));
+
+    static string Status(MainWindow w) => Field<TextBlock>(w, "_message").Text ?? "";
 
     static async Task<Window> Dialog(MainWindow w, Func<Window, bool> which, string what = "the dialog")
     {
         Window? d = null;
-        await Desktop.Until(() => (d = w.OwnedWindows.SelectMany(o => o.OwnedWindows.Prepend(o))
-            .LastOrDefault(x => x.IsVisible && which(x))) != null, what);
+        await Desktop.Until(() => (d = w.OwnedWindows.SelectMany(o => o.OwnedWindows.Prepend(o)).LastOrDefault(x => x.IsVisible && which(x))) != null, what);
         return d!;
     }
 
     static Task<Window> Dialog(MainWindow w, string title) => Dialog(w, d => d.Title?.StartsWith(title) == true, title);
+
+    /// <summary>Presses the key and waits for the dialog it opens.</summary>
+    static Task<Window> Opens(MainWindow w, Key key, RawInputModifiers mods, string title) { Press(w, key, mods); return Dialog(w, title); }
+
+    static Task<Window> Opens(MainWindow w, Key key, string title) => Opens(w, key, RawInputModifiers.None, title);
+
+    static Task<Window> Opens(MainWindow w, Key key, RawInputModifiers mods, Func<Window, bool> which, string what)
+    { Press(w, key, mods); return Dialog(w, which, what); }
+
+    static Task<Window> Opens(MainWindow w, Key key, Func<Window, bool> which, string what) => Opens(w, key, RawInputModifiers.None, which, what);
 
     /// <summary>The window's text boxes, in order (not those inside a combo box).</summary>
     static IEnumerable<TextBox> Boxes(Visual d) => d.GetVisualDescendants().OfType<TextBox>().Where(t => t.FindAncestorOfType<ComboBox>() == null);

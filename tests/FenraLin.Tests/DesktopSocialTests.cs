@@ -49,6 +49,7 @@ public class DesktopSocialTests
     static ChatHub Hub(Avatar av) => av.Chat!;
     static PaneControl Active(MainWindow w) => (PaneControl)Get(w, "_active")!;
     static string Status(MainWindow w) => ((TextBlock)Get(w, "_message")!).Text ?? "";
+    static string Said(MainWindow w) => string.Join(" | ", ((IEnumerable)Get(w, "_messages")!).Cast<object>().TakeLast(6));
 
     /// <summary>Ada and Bob logged into the window; Ada's is the active pane.</summary>
     static async Task<(Avatar Ada, Avatar Bob)> LoginBoth(MainWindow w)
@@ -101,13 +102,14 @@ public class DesktopSocialTests
     /// <summary>The dialog's default button (OK, Save, Send…).</summary>
     static void Ok(Window d) => d.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-    static void Type(Window d, string text, int box = 0) => d.GetVisualDescendants().OfType<TextBox>().ElementAt(box).Text = text;
+    static void Type(Window d, string text, int box = 0) =>
+        d.GetVisualDescendants().OfType<TextBox>().Where(t => t.FindAncestorOfType<ComboBox>() == null).ElementAt(box).Text = text;
 
     /// <summary>Waits for <paramref name="done"/>; a timeout tells the window's status line.</summary>
     static async Task Wait(MainWindow w, Func<bool> done, string what)
     {
         try { await Desktop.Until(done, what); }
-        catch (TimeoutException x) { throw new TimeoutException(x.Message + "; status: " + Status(w)); }
+        catch (TimeoutException x) { throw new TimeoutException(x.Message + "; said: " + Said(w)); }
     }
 
     /// <summary>Types a line into the chat window's input and presses Enter.</summary>
@@ -117,6 +119,13 @@ public class DesktopSocialTests
         input.Focus();
         input.Text = text;
         chat.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+    }
+
+    /// <summary>Asks the grid (as the other avatar) until the answer shows the change.</summary>
+    static async Task Asks(Func<Task<bool>> seen, string what)
+    {
+        for (var t = DateTime.UtcNow.AddSeconds(15); !await seen(); await Task.Delay(200))
+            if (DateTime.UtcNow > t) throw new TimeoutException("Timed out waiting for " + what);
     }
 
     static Task Lines(ChatHub hub, string text, string what) =>
@@ -154,6 +163,14 @@ public class DesktopSocialTests
         Say(chat, "   ");
         await Task.Delay(300);
         Assert.Equal(before, Hub(bob).Conversations.Sum(c => c.Lines.Count));
+
+        // Ctrl+Tab goes to the next tab, Ctrl+W closes the one on show.
+        var im = chat.Showing;
+        chat.KeyPress(Key.Tab, RawInputModifiers.Control, PhysicalKey.Tab, null);
+        Assert.NotSame(im, chat.Showing);
+        chat.Select(im);
+        chat.KeyPress(Key.W, RawInputModifiers.Control, PhysicalKey.W, null);
+        Assert.False(im.Open);
     });
 
     [Fact]
@@ -235,8 +252,32 @@ public class DesktopSocialTests
 
         await Show(w, ada, near, "Info Post");
         Press(w, Key.Enter);
-        await Desktop.Until(() => ((Control)Get(Get(w, "_toasts")!, "Overlay")!).GetVisualDescendants().OfType<TextBlock>()
-            .Any(t => t.Text?.StartsWith("Web page") == true), "the web link toast");
+        var toasts = (Control)Get(Get(w, "_toasts")!, "Overlay")!;
+        await Desktop.Until(() => toasts.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Web page") == true), "the web link toast");
+        toasts.GetVisualDescendants().OfType<Button>().Last(b => b.Content as string == "Open…").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(await Message(w, "ada-isle.standin.invalid"), "Don't open");
+    });
+
+    [Fact]
+    public Task ALinkInChatAsksAndTrustsTheSite() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        var host = "tea-" + Guid.NewGuid().ToString("N")[..4] + ".standin.invalid";
+        Press(w, Key.O, RawInputModifiers.Control);
+        await Desktop.Until(() => Hub(ada).Window is ChatWindow, "Ada's chat window");
+        var chat = (ChatWindow)Hub(ada).Window!;
+        chat.Select(Hub(ada).Local);
+        await Hub(bob).SendAsync(Hub(bob).Local, "Menu at https://" + host + "/menu");
+        TextBlock? link = null;
+        await Desktop.Until(() => (link = chat.GetVisualDescendants().OfType<TextBlock>()
+            .LastOrDefault(t => ToolTip.GetTip(t) is string tip && tip.Contains(host))) != null, "the link in Ada's chat");
+        link!.RaiseEvent(new PointerPressedEventArgs(link, new Avalonia.Input.Pointer(Avalonia.Input.Pointer.GetNextFreeId(), PointerType.Mouse, true), chat, default, 0,
+            new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed), KeyModifiers.None));
+        var ask = await Dialog<LinkDialog>(chat);
+        ask.GetVisualDescendants().OfType<CheckBox>().Single(c => c.IsVisible).IsChecked = true;
+        Ok(ask);
+        var prefs = (Preferences)Get(w, "Prefs")!;
+        await Desktop.Until(() => prefs.TrustedSites.Contains(host), host + " trusted");
     });
 
     // ----- E: friends, sets, nicknames, blocks -----
@@ -259,7 +300,10 @@ public class DesktopSocialTests
         await Desktop.Until(() => inbox.Items.Any(i => Inbox.OfferOf(i) is { Kind: OfferKind.Teleport }), "the lure in Bob's Inbox");
 
         Press(w, Key.F3);
-        await Dialog<ProfileWindow>(w);
+        (await Dialog<ProfileWindow>(w)).Close();
+        Active(w).Focus();
+        Press(w, Key.Enter);
+        await Wait(w, () => Hub(ada).Window is ChatWindow { Showing.Kind: ConversationKind.Im } c && c.Showing.Id == Bob, "the IM tab");
     });
 
     [Fact]
@@ -299,6 +343,30 @@ public class DesktopSocialTests
         Press(w, Key.F8);
         Ok(await Dialog<MessageDialog>(w));
         await Wait(w, () => book().Find(tea) == null, tea + " deleted");
+    });
+
+    [Fact]
+    public Task ImportsFirestormsContactSetsAndNicknames() => Desktop.Run(async w =>
+    {
+        var (ada, _) = await LoginBoth(w);
+        var home = Environment.GetEnvironmentVariable("HOME");
+        var fake = Directory.CreateTempSubdirectory("fenralin-home").FullName;
+        var set = "Firestorm set " + Guid.NewGuid().ToString("N")[..4];
+        Directory.CreateDirectory(Path.Combine(fake, ".firestorm_x64", "ada_lovelace"));
+        File.WriteAllText(Path.Combine(fake, ".firestorm_x64", "ada_lovelace", "settings_friends_groups.xml"),
+            $"<llsd><map><key>{set}</key><map><key>friends</key><map><key>{Charles}</key><boolean>1</boolean></map></map>"
+            + $"<key>Pseudonyms</key><map><key>{Charles}</key><string>Charlie</string></map></map></llsd>");
+        try
+        {
+            Environment.SetEnvironmentVariable("HOME", fake);
+            await Show(w, ada, ada.Friends.Folder);
+            var importing = Call(w, "ImportSetsAsync");
+            Ok(await Message(w, "Bring in Ada Lovelace's contact sets"));
+            await importing;
+        }
+        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        Assert.StartsWith("Imported from Firestorm: 1 set(s)", Status(w));
+        Assert.Contains(Charles.ToString(), ContactBook.For(ada.AgentId).Find(set)!.Members);
     });
 
     [Fact]
@@ -344,6 +412,8 @@ public class DesktopSocialTests
         Ok(await Dialog<InputDialog>(w));
         await Wait(w, () => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.TeleportRequest), "the request in Bob's Inbox");
 
+        Click(profile, "Outfit");                            // Bob wears nothing an outfit window could show
+        await Wait(w, () => Status(w).StartsWith("Nothing Bob") || Windows(w).OfType<OutfitWindow>().Any(), "the outfit");
         Click(profile, "IM");
         await Wait(w, () => Hub(ada).Window is ChatWindow { Showing.Kind: ConversationKind.Im } c && c.Showing.Id == Bob, "the IM tab");
     });
@@ -375,11 +445,12 @@ public class DesktopSocialTests
         Assert.StartsWith("No teleport offers", await Command(w, ada, "/decline"));
 
         // Bob gives Ada two notecards: F5 accepts the marked one, F8 declines the other.
-        var notes = bob.Model.Folders.Values.First(f => f.Name == "Notecards" && !f.IsLibrary);
-        foreach (var item in notes.Items.Take(2)) S(bob).GiveItem(item, S(ada).AgentId);
+        var gifts = bob.Model.Folders.Values.Where(f => !f.IsLibrary).SelectMany(f => f.Items)
+            .Where(i => !i.IsLink).Take(2).ToList();
+        foreach (var item in gifts) S(bob).GiveItem(item, S(ada).AgentId);
         var inbox = ada.Inbox.Folder;
         await Wait(w, () => ada.Inbox.Offers.Count(o => o.Kind == OfferKind.Inventory && !o.Answered) >= 2, "two offers in Ada's Inbox");
-        var (first, second) = (notes.Items[0].Name, notes.Items[1].Name);
+        var (first, second) = (gifts[0].Name, gifts[1].Name);
         await Show(w, ada, inbox, first);
         Press(w, Key.Insert);
         Press(w, Key.F5);
@@ -387,6 +458,7 @@ public class DesktopSocialTests
         await Wait(w, () => ada.Model.Items.Values.Any(i => i.Name == first), first + " in Ada's inventory");
         await Show(w, ada, inbox, second);
         Press(w, Key.F8);
+        Ok(await Message(w, "Decline 1 offer"));
         await Wait(w, () => !ada.Inbox.Offers.Any(o => o.Message == second), second + " declined");
 
         S(bob).OfferTeleport(S(ada).AgentId, "Come over");
@@ -407,6 +479,7 @@ public class DesktopSocialTests
         var who = await Dialog<InputDialog>(w);
         Type(who, "Bob Builder");
         Ok(who);
+        Ok(await Message(w, "Shopping list"));
         await giving;
         await Wait(w, () => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.Inventory && o.Message.Contains("Shopping list")), "the gift in Bob's Inbox");
     });
@@ -422,7 +495,9 @@ public class DesktopSocialTests
         var about = "Writes programs " + Guid.NewGuid().ToString("N")[..4];
         ((TextBox)Get(edit, "_about")!).Text = about;
         Ok(edit);
-        await Wait(w, () => Status(w) == "Profile saved.", "the profile saved");
+        // Saved, the profile opens again with the new text, as Bob sees it too.
+        var old = mine;
+        mine = await Dialog<ProfileWindow>(w, p => p != old);
         Assert.Equal(about, (await S(bob).ProfileAsync(S(ada).AgentId))!.About);
 
         Click(mine, "New pick here…");
@@ -431,36 +506,42 @@ public class DesktopSocialTests
         Type(pick, name);
         Ok(pick);
         await Desktop.Until(() => !pick.IsVisible, "the pick saved");
-        await Desktop.Until(() => S(bob).ProfileAsync(S(ada).AgentId).Result!.Picks.Any(p => p.Name == name), name + " in Ada's profile");
+        await Asks(async () => (await S(bob).ProfileAsync(S(ada).AgentId))!.Picks.Any(p => p.Name == name), name + " in Ada's profile");
     });
 
     [Fact]
     public Task GridSearchFindsPeopleAndGroupsAndOpensTheHits() => Desktop.Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
-        await Search(w, 0, "Babbage");
-        await Wait(w, () => Active(w).Current != null && GridSearchSpace.HitOf(Active(w).Current) is { Kind: DirKind.Person }, "a person found");
+        await Search(w, 0, "Babbage", DirKind.People);
         Press(w, Key.F3);
-        await Dialog<ProfileWindow>(w);
+        await Dialog<ProfileWindow>(w, p => p.Title?.Contains("Babbage") == true);
 
-        await Search(w, 2, "Analytical");
-        await Wait(w, () => Active(w).Current != null && GridSearchSpace.HitOf(Active(w).Current) is { Kind: DirKind.Group }, "a group found");
+        await Search(w, 2, "Analytical", DirKind.Groups);
         Press(w, Key.Enter);
         await Dialog<GroupInfoDialog>(w);
 
-        await Search(w, 1, "Ada");
-        await Wait(w, () => Active(w).Current != null && GridSearchSpace.HitOf(Active(w).Current) is { Kind: DirKind.Places }, "a place found");
+        await Search(w, 1, "Ada", DirKind.Places);
+        Press(w, Key.F3);
+        await Dialog<Window>(w, d => d.Title?.Contains("Ada") == true && d is not ProfileWindow);
 
-        await Search(w, 0, "ab");                           // too short: the dialog's own refusal
+        Press(w, Key.F, RawInputModifiers.Control);         // too short: the code's own refusal
+        var d = await Dialog<GridSearchDialog>(w);
+        Type(d, "ab");
+        Ok(d);
+        await Wait(w, () => Status(w) == "The grid wants at least 3 letters to search for.", "the refusal");
     });
 
-    static async Task Search(MainWindow w, int kind, string text)
+    /// <summary>Ctrl+F, the kind and words asked, and the cursor on the first hit of that kind.</summary>
+    static async Task Search(MainWindow w, int kind, string text, DirKind hit)
     {
         Press(w, Key.F, RawInputModifiers.Control);
         var d = await Dialog<GridSearchDialog>(w);
         d.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = kind;
         Type(d, text);
         Ok(d);
+        await Wait(w, () => Active(w).CurrentFolder?.Items.Any(i => GridSearchSpace.HitOf(i)?.Kind == hit) == true, text + " found");
+        Active(w).Navigate(Active(w).CurrentFolder!, Active(w).CurrentFolder!.Items.First(i => GridSearchSpace.HitOf(i)?.Kind == hit).Id);
     }
 
     /// <summary>A line typed on the window's command line, as the avatar <paramref name="av"/>; the status it leaves.</summary>
@@ -470,4 +551,86 @@ public class DesktopSocialTests
         await Call(w, "RunCommandLineAsync", line);
         return Status(w);
     }
+
+    [Fact]
+    public Task GroupRowsInfoManageChatTagMembersAndNotices() => Desktop.Run(async w =>
+    {
+        var (ada, bob) = await LoginBoth(w);
+        var group = await GroupFolder(w, ada);
+        await Show(w, ada, group, "Info");
+        Press(w, Key.Enter);
+        var info = await Dialog<GroupInfoDialog>(w);
+        Click(info, "Manage…");
+        Click(await Message(w, "What would you like to change"), "Charter…");
+        var charter = await Dialog<GroupCharterDialog>(w);
+        var text = "For friends of engines " + Guid.NewGuid().ToString("N")[..4];
+        Type(charter, text);
+        Click(charter, "Save");
+        Click(await Message(w, "What would you like to change"), "Roles…");
+        var roles = await Dialog<GroupRolesDialog>(w);
+        Click(roles, "New…");
+        var role = await Dialog<GroupRoleDialog>(w);
+        var name = "Tea " + Guid.NewGuid().ToString("N")[..4];
+        Type(role, name);
+        Ok(role);
+        await Asks(async () => (await S(bob).GroupRolesAsync(Society))?.Values.Any(r => r.Name == name) == true, "the new role");
+        Ok(roles);
+        Click(await Message(w, "What would you like to change"), "Invite…");
+        var invite = await Dialog<GroupInviteDialog>(w);
+        Type(invite, "Charles Babbage");
+        Ok(invite);
+        Click(await Message(w, "What would you like to change"), "Close");
+        Ok(info);
+        Assert.Equal(text, (await S(bob).GroupProfileAsync(Society))!.Value.Charter);
+
+        await Show(w, ada, group, "Chat");
+        Press(w, Key.Enter);
+        await Wait(w, () => Hub(ada).Window is ChatWindow { Showing.Kind: ConversationKind.Group }, "the group chat");
+        await Show(w, ada, group, "tag");
+        Press(w, Key.Enter);
+        await Wait(w, () => Status(w).StartsWith("Now wearing"), "the tag worn");
+
+        await Show(w, ada, group, "Members");
+        Press(w, Key.Enter);
+        await Wait(w, () => Active(w).CurrentFolder!.Items.Any(i => i.Name.Contains("Bob")), "Bob among the members");
+        await Show(w, ada, group, "Notices");
+        Press(w, Key.Enter);
+        var notices = Active(w).CurrentFolder!;
+        await Show(w, ada, notices, "Welcome");
+        Press(w, Key.Enter);
+        Ok(await Dialog<NoticeDialog>(w));
+        Press(w, Key.F7);
+        var compose = await Dialog<ComposeNoticeDialog>(w);
+        var subject = "Meeting " + Guid.NewGuid().ToString("N")[..4];
+        Type(compose, subject);
+        Type(compose, "Sunday at the engine.", 1);
+        await Desktop.Until(() => compose.GetVisualDescendants().OfType<Button>().Any(b => b.Content as string == "Send" && b.IsEnabled), "Send");
+        Click(compose, "Send");
+        await Asks(async () => (await S(bob).GroupNoticesAsync(Society))?.Any(n => n.Subject == subject) == true, "the notice listed at Bob's");
+    });
+
+    [Fact]
+    public Task F8LeavesAGroupAndItsInfoJoinsIt() => Desktop.Run(async w =>
+    {
+        var (_, bob) = await LoginBoth(w);
+        var group = await GroupFolder(w, bob);
+        await Show(w, bob, bob.Groups.Folder, group.Name);
+        Press(w, Key.F8);
+        Ok(await Message(w, "Leave Analytical Society"));
+        await Wait(w, () => !bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob out of the group");
+
+        await Search(w, 2, "Analytical", DirKind.Groups);
+        Press(w, Key.Enter);
+        Click(await Dialog<GroupInfoDialog>(w), "Join");
+        Ok(await Message(w, "Join Analytical Society"));
+        await Wait(w, () => bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob in the group again");
+    });
+
+    static async Task<InvFolder> GroupFolder(MainWindow w, Avatar av)
+    {
+        await Wait(w, () => av.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), NameOf(av) + "'s group");
+        return av.Groups.Folder.Folders.First(f => f.Name.Contains("Analytical"));
+    }
+
+    static string NameOf(Avatar av) => av.Session?.AvatarName ?? "";
 }

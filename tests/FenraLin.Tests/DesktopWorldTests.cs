@@ -27,13 +27,13 @@ public class DesktopWorldTests
         var s = await Login(w, "Ada Lovelace");
         Press(w, Key.G, RawInputModifiers.Control);
         await Answer(w, "Go to", "Nowhere Atoll");
-        await Until(w, () => Said(w, m => m.StartsWith("Teleport failed: that region isn't on the grid")), "the refusal");
+        await Until(w, () => Said(w, m => m.StartsWith("Teleport failed: Nowhere Atoll isn't on the grid")), "the refusal");
         Assert.Contains("Ada Isle", s.RegionName);
 
         Press(w, Key.G, RawInputModifiers.Control);
         await Answer(w, "Go to", "Builder Bay 128 128 25");
         await Until(w, () => s.RegionName == "Builder Bay", "the teleport");
-        await Until(w, () => Status(w).Contains("is in Builder Bay"), "the status");
+        await Until(w, () => Said(w, m => m.EndsWith("in Builder Bay.")), "the arrival said");
 
         Press(w, Key.H, RawInputModifiers.Control);
         await Confirm(w, "Teleport");
@@ -248,7 +248,8 @@ public class DesktopWorldTests
         await Until(w, () => s.Attachments().Any(a => a.Item == box.Id && a.Point == 2) && Status(w).StartsWith("Attach to Skull"), "the music box on the skull");
         await Command(w, "/takeoff Music box");
         await Confirm(w, d => d.Title is "Take off" or "Wear", "the take-off question");
-        await Until(w, () => s.Attachments().All(a => a.Item != box.Id), "the music box off again");
+        // Its report (the second take-off's) ends the wear, before the test logs Ada out.
+        await Until(w, () => s.Attachments().All(a => a.Item != box.Id) && Messages(w).Count(m => m.StartsWith("Take off: Music box: 0 on, 1 off")) == 2, "the music box off again");
     });
 
     [Fact]
@@ -261,11 +262,11 @@ public class DesktopWorldTests
         await Command(w, "/wear Nothing Such");
         await Until(w, () => Status(w).Contains("Nothing Such"), "the refusal of a name that isn't there");
 
-        await Command(w, "/wear Blue shirt");
+        await Command(w, "/wear Clothing/Blue shirt");
         await Until(w, () => Worn("Blue shirt"), "the blue shirt worn");
-        await Command(w, "/add Lace shirt");
+        await Command(w, "/add Clothing/Lace shirt");
         await Until(w, () => Worn("Lace shirt") && Worn("Blue shirt"), "both shirts worn");
-        await Command(w, "/attach Wooden chair to left hand");
+        await Command(w, "/attach Objects/Wooden chair to left hand");
         await Until(w, () => s.Attachments().Any(a => model.Items.TryGetValue(a.Item, out var i) && i.Name == "Wooden chair"), "the chair in the left hand");
 
         await Row(w, "Wearing", "Lace shirt");
@@ -274,6 +275,7 @@ public class DesktopWorldTests
         Click(layers, "Down");
         Click(layers, "Re-order");
         await Until(w, () => WornLayers.Of(model, 4).Last().Item2.Name == "Blue shirt", "the blue shirt over the lace one");
+
 
         await Row(w, "Wearing", "Lace shirt");
         Press(w, Key.F8);
@@ -284,13 +286,15 @@ public class DesktopWorldTests
         await Confirm(w, "Replace outfit");
         await Until(w, () => Worn("Linen shirt") && !Worn("Blue shirt"), "the Sunday best outfit in place of the blue shirt");
         await Until(w, () => s.Attachments().All(a => !model.Items.TryGetValue(a.Item, out var i) || i.Name != "Wooden chair"), "the chair gone with the new outfit");
+        // A wear ends with its report; the test ends after it, so no wear is cut short by the logout.
+        await Until(w, () => Said(w, m => m.StartsWith("Replace outfit: Sunday best:")), "the outfit's report");
     });
 
     [Fact]
     public Task HudButtonsTouchShowLabelAndForget() => Desktop.Run(async w =>
     {
         var s = await Login(w, "Ada Lovelace");
-        await Command(w, "/attach Colour HUD to top left");
+        await Command(w, "/attach Objects/Colour HUD to top left");
         await Until(w, () => s.Attachments().Any(a => a.Point == 34) && Status(w).StartsWith("Attach to"), "the HUD worn");
         await Row(w, "Wearing", "Colour HUD");
         Press(w, Key.PageDown, RawInputModifiers.Control);
@@ -362,11 +366,11 @@ public class DesktopWorldTests
         await bob.TeleportAsync(new Slurl(s.RegionName, 101, 100, 25));
         await Until(w, () => Desktop.Panes(w).Any(p => p.Model?.AgentId == bob.AgentId), "Bob in a pane");
         ActivatePaneOf(w, bob);
-        await Command(w, "/attach Toolbox to chest");
+        await Command(w, "/attach Objects/Toolbox to chest");
         await Until(w, () => bob.Attachments().Count > 0 && Status(w).StartsWith("Attach to"), "Bob wearing his toolbox");
         ActivatePaneOf(w, s);
         await Command(w, "/outfit Bob Builder");
-        var outfit = await Dialog(w, "Wearing: Bob Builder");
+        var outfit = await Dialog(w, d => d is OutfitWindow, "Bob's outfit");
         await Until(w, () => Text(outfit).Contains("Toolbox"), "the toolbox in Bob's outfit");
         outfit.Close();
     });
@@ -491,6 +495,7 @@ public class DesktopWorldTests
 
     static void Press(MainWindow w, Key key, RawInputModifiers mods = RawInputModifiers.None)
     {
+        w.Activate();
         Pane(w).Focus();
         w.KeyPress(key, mods, PhysicalKey.None, null);
         w.KeyRelease(key, mods, PhysicalKey.None, null);
@@ -500,6 +505,7 @@ public class DesktopWorldTests
     static async Task Command(MainWindow w, string line)
     {
         var box = (TextBox)typeof(MainWindow).GetField("_cmd", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+        w.Activate();
         Pane(w).Focus();
         w.KeyTextInput("/");
         await Until(w, () => box.IsFocused, "the command line");
