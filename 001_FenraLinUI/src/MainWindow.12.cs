@@ -333,7 +333,6 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         SetStatus(muted ? name + "'s chat is unmuted." : name + "'s chat is muted (see the Blocked folder).");
     }
 
-    /// <summary>Saves the resident blocks (UUID, name) to a text file.</summary>
     /// <summary>Blocks everyone in a file of the export's form: "UUID, name" lines, "#" lines being notes.</summary>
     private async Task ImportBlockListAsync()
     {
@@ -353,6 +352,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         SetStatus($"Blocked {added} avatar(s) from {path}.");
     }
 
+    /// <summary>Saves the resident blocks (UUID, name) to a text file.</summary>
     private async Task ExportBlockListAsync()
     {
         if (Cur is not { Session: { Online: true } s }) { SetStatus("Log in to export the block list (it's kept on the grid)."); return; }

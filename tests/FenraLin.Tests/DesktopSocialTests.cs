@@ -24,8 +24,6 @@ public class DesktopSocialTests
     static readonly UUID Bob = new("b0000000-0000-4000-8000-000000000002"), Charles = new("c0000000-0000-4000-8000-000000000003");
     static readonly UUID Society = new("60000000-0000-4000-8000-000000000001");
 
-    // ----- reaching into the window: its avatars, panes and dialogs -----
-
     static object? Get(object o, string name)
     {
         for (var t = o.GetType(); t != null; t = t.BaseType)
@@ -45,11 +43,12 @@ public class DesktopSocialTests
         return m.Invoke(o, args) as Task ?? Task.CompletedTask;
     }
 
+    // ----- reaching into the window: its avatars, panes and dialogs -----
+
     static SlSession S(Avatar av) => av.Session!;
     static ChatHub Hub(Avatar av) => av.Chat!;
     static PaneControl Active(MainWindow w) => (PaneControl)Get(w, "_active")!;
     static string Status(MainWindow w) => ((TextBlock)Get(w, "_message")!).Text ?? "";
-    static string Said(MainWindow w) => string.Join(" | ", ((IEnumerable)Get(w, "_messages")!).Cast<object>().TakeLast(6));
 
     /// <summary>Ada and Bob logged into the window; Ada's is the active pane.</summary>
     static async Task<(Avatar Ada, Avatar Bob)> LoginBoth(MainWindow w)
@@ -73,9 +72,15 @@ public class DesktopSocialTests
         Active(w).Navigate(f);
         Active(w).Focus();
         if (on == null) return;
-        try { await Desktop.Until(() => Entries(f).Any(e => e.Name.Contains(on)), on + " in " + f.Name); }
-        catch (TimeoutException x) { throw new TimeoutException(x.Message + ": " + string.Join(", ", Entries(f).Select(e => e.Name))); }
+        await Wait(w, () => Entries(f).Any(e => e.Name.Contains(on)), on + " in " + f.Name);
         Active(w).Navigate(f, Entries(f).First(e => e.Name.Contains(on)).Id);
+    }
+
+    /// <summary>The key pressed on the entry named in <paramref name="f"/>, shown in the active pane.</summary>
+    static async Task Press(MainWindow w, Avatar av, InvFolder f, string? on, Key k, RawInputModifiers m = RawInputModifiers.None)
+    {
+        await Show(w, av, f, on);
+        Press(w, k, m);
     }
 
     static IEnumerable<InvEntry> Entries(InvFolder f) => f.Folders.Cast<InvEntry>().Concat(f.Items);
@@ -88,8 +93,7 @@ public class DesktopSocialTests
     static async Task<T> Dialog<T>(Window w, Func<T, bool>? which = null) where T : Window
     {
         T? d = null;
-        try { await Desktop.Until(() => (d = Windows(w).OfType<T>().LastOrDefault(x => x.IsVisible && (which?.Invoke(x) ?? true))) != null, typeof(T).Name); }
-        catch (TimeoutException x) when (w is MainWindow m) { throw new TimeoutException(x.Message + "; status: " + Status(m)); }
+        await Desktop.Until(() => (d = Windows(w).OfType<T>().LastOrDefault(x => x.IsVisible && (which?.Invoke(x) ?? true))) != null, typeof(T).Name);
         return d!;
     }
 
@@ -102,14 +106,16 @@ public class DesktopSocialTests
     /// <summary>The dialog's default button (OK, Save, Send…).</summary>
     static void Ok(Window d) => d.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    static void Answer(Window d, string text) { Type(d, text); Ok(d); }
+
     static void Type(Window d, string text, int box = 0) =>
         d.GetVisualDescendants().OfType<TextBox>().Where(t => t.FindAncestorOfType<ComboBox>() == null).ElementAt(box).Text = text;
 
-    /// <summary>Waits for <paramref name="done"/>; a timeout tells the window's status line.</summary>
+    /// <summary>Waits for <paramref name="done"/>; a timeout tells the window's last status lines.</summary>
     static async Task Wait(MainWindow w, Func<bool> done, string what)
     {
         try { await Desktop.Until(done, what); }
-        catch (TimeoutException x) { throw new TimeoutException(x.Message + "; said: " + Said(w)); }
+        catch (TimeoutException x) { throw new TimeoutException(x.Message + "; said: " + string.Join(" | ", ((IEnumerable)Get(w, "_messages")!).Cast<object>().TakeLast(6))); }
     }
 
     /// <summary>Types a line into the chat window's input and presses Enter.</summary>
@@ -128,6 +134,8 @@ public class DesktopSocialTests
             if (DateTime.UtcNow > t) throw new TimeoutException("Timed out waiting for " + what);
     }
 
+    static Control Toasts(MainWindow w) => (Control)Get(Get(w, "_toasts")!, "Overlay")!;
+
     static Task Lines(ChatHub hub, string text, string what) =>
         Desktop.Until(() => hub.Conversations.ToList().Any(c => c.Lines.ToList().Any(l => l.Text.Contains(text))), what);
 
@@ -137,15 +145,14 @@ public class DesktopSocialTests
     public Task ChatWindowSendsAnImAndLocalChatAndShowsTyping() => Desktop.Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
+        await Hub(bob).SendAsync(Hub(bob).Local, "Ada, tea at four?");  // a mention: a toast at Ada's
+        await Desktop.Until(() => Toasts(w).GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Local chat: Bob") == true), "the mention's toast");
         Press(w, Key.O, RawInputModifiers.Control);
         await Desktop.Until(() => Hub(ada).Window is ChatWindow, "Ada's chat window");
         var chat = (ChatWindow)Hub(ada).Window!;
-        Assert.Contains(chat, Windows(w).Concat(new[] { chat }));
-
         var said = "Hello nearby " + Guid.NewGuid().ToString("N")[..6];
         Say(chat, said);
         await Lines(Hub(bob), said, "Ada's local chat at Bob's");
-
         chat.Select(Hub(ada).OpenIm(Bob, "Bob Builder"));
         var line = "IM " + Guid.NewGuid().ToString("N")[..6];
         Say(chat, line);
@@ -153,17 +160,13 @@ public class DesktopSocialTests
         Hub(ada).Typed(chat.Showing, "typing…");
         await Desktop.Until(() => Hub(bob).Conversations.FirstOrDefault(c => c.Kind == ConversationKind.Im && c.Id == S(ada).AgentId) is { } c
             && Hub(bob).TypingIn(c).Count > 0, "Ada typing at Bob's");
-
         // A toast and a flash tell Bob's side of the window.
-        var toasts = ((Control)Get(Get(w, "_toasts")!, "Overlay")!).GetVisualDescendants().OfType<TextBlock>();
-        Assert.Contains(toasts, t => t.Text?.Contains("Ada") == true || t.Text?.Contains("Countess") == true);
-
+        Assert.Contains(Toasts(w).GetVisualDescendants().OfType<TextBlock>(), t => t.Text?.Contains("Countess Ada") == true);
         // An empty line sends nothing.
         var before = Hub(bob).Conversations.Sum(c => c.Lines.Count);
         Say(chat, "   ");
         await Task.Delay(300);
         Assert.Equal(before, Hub(bob).Conversations.Sum(c => c.Lines.Count));
-
         // Ctrl+Tab goes to the next tab, Ctrl+W closes the one on show.
         var im = chat.Showing;
         chat.KeyPress(Key.Tab, RawInputModifiers.Control, PhysicalKey.Tab, null);
@@ -180,8 +183,7 @@ public class DesktopSocialTests
         Press(w, Key.M, RawInputModifiers.Control);
         await Desktop.Until(() => Get(w, "_messagesWindow") != null, "the Messages window");
         var log = (TextViewWindow)Get(w, "_messagesWindow")!;
-        Assert.Contains(log.GetVisualDescendants().OfType<TextBlock>().Concat<Control>(log.GetVisualDescendants().OfType<TextBox>()),
-            c => (c as TextBlock)?.Text?.Contains("Ada Lovelace") == true || (c as TextBox)?.Text?.Contains("Ada Lovelace") == true);
+        Assert.Contains(log.GetVisualDescendants().OfType<TextBox>(), t => t.Text?.Contains("Synced Ada Lovelace") == true);
     });
 
     [Fact]
@@ -190,24 +192,25 @@ public class DesktopSocialTests
         var (ada, _) = await LoginBoth(w);
         IAvatarHosts hosts = w;
         Assert.Null(await hosts.LogoutAsync(EventLog.Key("Ada Lovelace")));
-        await Show(w, ada, ada.Friends.Folder, "Babbage");
-        Press(w, Key.Enter);
-        Ok(await Dialog<InputDialog>(w));                   // an empty IM queues nothing
+        await Press(w, ada, ada.Friends.Folder, "Babbage", Key.Enter);
+        Ok(await Dialog<InputDialog>(w));  // an empty IM queues nothing
         var outbox = ada.Outbox.Folder;
         Assert.Empty(ada.Outbox.Waiting);
-        Press(w, Key.Enter);
-        var ask = await Dialog<InputDialog>(w);
-        Type(ask, "See you at the engine.");
-        Ok(ask);
-        await Wait(w, () => ada.Outbox.Waiting.Count == 1, "the IM in Ada's Outbox");
-
-        await Show(w, ada, outbox, "Babbage");
-        Press(w, Key.F4);
+        foreach (var text in new[] { "Never mind.", "See you at the engine." })
+        {
+            await Press(w, ada, ada.Friends.Folder, "Babbage", Key.Enter);
+            Answer(await Dialog<InputDialog>(w), text);
+            await Wait(w, () => ada.Outbox.Waiting.Any(m => m.Text == text), "the IM in Ada's Outbox");
+        }
+        // F3 reads, F8 cancels, F4 edits.
+        await Press(w, ada, outbox, "Babbage", Key.F3);
+        Ok(await Message(w, "Never mind."));
+        Press(w, Key.F8);
+        await Wait(w, () => ada.Outbox.Waiting.Count == 1, "one cancelled");
+        await Press(w, ada, outbox, "Babbage", Key.F4);
         var edit = await Dialog<InputDialog>(w);
-        Type(edit, "See you at the mill.");
-        Ok(edit);
+        Answer(edit, "See you at the mill.");
         await Wait(w, () => ada.Outbox.Waiting.Single().Text == "See you at the mill.", "the edit");
-
         Assert.Null(await hosts.LoginAsync("Ada Lovelace", "last", true));
         await Wait(w, () => ada.Outbox.Waiting.Count == 0, "the Outbox sent");
         var world = System.Type.GetType("LibreMetaverse.World, LibreMetaverse")!.GetProperty("Current")!.GetValue(null)!;
@@ -220,10 +223,8 @@ public class DesktopSocialTests
     {
         var (ada, bob) = await LoginBoth(w);
         var friends = ada.Friends.Folder;
-        await Show(w, ada, friends, "Bob");
-        await Desktop.Until(() => friends.Items.Count(i => i.Name.Contains("Babbage") || i.Name.Contains("Bob")) == 2, "two friends");
-        await Show(w, ada, friends, "Bob");
-        Press(w, Key.Insert);                                // Bob Builder, then Mr. Babbage under him
+        await Show(w, ada, friends, "Babbage");
+        await Press(w, ada, friends, "Bob", Key.Insert);  // Bob Builder, then Mr. Babbage under him
         Press(w, Key.Insert);
         Press(w, Key.F7);
         await Wait(w, () => Status(w).Contains("Conference started"), "the conference");
@@ -240,19 +241,14 @@ public class DesktopSocialTests
     {
         var (ada, _) = await LoginBoth(w);
         var near = ada.Nearby.Folder;
-        await Show(w, ada, near, "Menu Kiosk");
-        Press(w, Key.Enter);
+        await Press(w, ada, near, "Menu Kiosk", Key.Enter);
         var menu = await Dialog<ScriptMenuWindow>(w);
         Click(menu, "Green");
-
-        await Show(w, ada, near, "Dance Ball");
-        Press(w, Key.Enter);
+        await Press(w, ada, near, "Dance Ball", Key.Enter);
         var perm = await Dialog<ScriptPermissionWindow>(w);
         Click(perm, perm.GetVisualDescendants().OfType<Button>().First().Content!.ToString()!);
-
-        await Show(w, ada, near, "Info Post");
-        Press(w, Key.Enter);
-        var toasts = (Control)Get(Get(w, "_toasts")!, "Overlay")!;
+        await Press(w, ada, near, "Info Post", Key.Enter);
+        var toasts = Toasts(w);
         await Desktop.Until(() => toasts.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text?.StartsWith("Web page") == true), "the web link toast");
         toasts.GetVisualDescendants().OfType<Button>().Last(b => b.Content as string == "Open…").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         Click(await Message(w, "ada-isle.standin.invalid"), "Don't open");
@@ -286,19 +282,15 @@ public class DesktopSocialTests
     public Task FriendsFolderKeysRightsTeleportOfferAndEndFriendship() => Desktop.Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
-        await Show(w, ada, ada.Friends.Folder, "Bob");
-        Press(w, Key.F4);
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.F4);
         var rights = await Dialog<FriendRightsDialog>(w);
         foreach (var c in rights.GetVisualDescendants().OfType<CheckBox>()) c.IsChecked = true;
         Ok(rights);
         await Desktop.Until(() => S(bob).Client.Friends.FriendList.TryGetValue(S(ada).AgentId, out var fa) && fa.CanModifyTheirObjects, "Bob given modify rights by Ada");
-
         Press(w, Key.F5);
-        var msg = await Dialog<Window>(w, d => d.Title?.Contains("eleport") == true);
-        Ok(msg);
+        Ok(await Dialog<Window>(w, d => d.Title?.Contains("eleport") == true));
         var inbox = bob.Inbox.Folder;
         await Desktop.Until(() => inbox.Items.Any(i => Inbox.OfferOf(i) is { Kind: OfferKind.Teleport }), "the lure in Bob's Inbox");
-
         Press(w, Key.F3);
         (await Dialog<ProfileWindow>(w)).Close();
         Active(w).Focus();
@@ -312,35 +304,24 @@ public class DesktopSocialTests
         var (ada, _) = await LoginBoth(w);
         var book = () => ContactBook.For(ada.AgentId);
         var set = "Engineers " + Guid.NewGuid().ToString("N")[..4];
-        await Show(w, ada, ada.Friends.Folder, "Bob");
-        Press(w, Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
-        var add = await Dialog<AddToSetDialog>(w);
-        Type(add, set);
-        Ok(add);
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Answer(await Dialog<AddToSetDialog>(w), set);
         await Wait(w, () => book().Find(set)?.Members.Contains(Bob.ToString()) == true, "Bob in the new set");
-
         Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
-        var nick = await Dialog<InputDialog>(w);
-        Type(nick, "Bobby");
-        Ok(nick);
+        Answer(await Dialog<InputDialog>(w), "Bobby");
         await Wait(w, () => book().Nickname(Bob) == "Bobby", "Bob's nickname");
-
         // F7 in Contact sets makes a set; F5 from Friends into the set shown in the other pane; F8 deletes it.
         var tea = "Tea " + Guid.NewGuid().ToString("N")[..4];
-        await Show(w, ada, ada.Friends.SetsFolder);
-        Press(w, Key.F7);
-        var made = await Dialog<ContactSetDialog>(w);
-        Type(made, tea);
-        Ok(made);
+        await Press(w, ada, ada.Friends.SetsFolder, null, Key.F7);
+        Answer(await Dialog<ContactSetDialog>(w), tea);
         await Wait(w, () => book().Find(tea) != null, "the new set " + tea);
-        await Show(w, ada, ada.Friends.SetsFolder, tea);
-        Press(w, Key.Enter);
+        await Press(w, ada, ada.Friends.SetsFolder, tea, Key.Enter);
         await Call(w, "ActivatePane", (PaneControl)Get(w, Active(w) == Get(w, "_left") ? "_right" : "_left")!);
-        await Show(w, ada, ada.Friends.Folder, "Babbage");
-        Press(w, Key.F5);
+        await Press(w, ada, ada.Friends.Folder, "Babbage", Key.F5);
         await Wait(w, () => book().Find(tea)?.Members.Contains(Charles.ToString()) == true, "Charles put into " + tea);
-        await Show(w, ada, ada.Friends.SetsFolder, tea);
-        Press(w, Key.F8);
+        await Press(w, ada, ada.Friends.SetsFolder.Folders.First(f => f.Name.StartsWith(tea)), null, Key.F7);  // a conference with the set: only Charles, and he's away
+        await Wait(w, () => Status(w).StartsWith("Fewer than two of " + tea), "the refusal");
+        await Press(w, ada, ada.Friends.SetsFolder, tea, Key.F8);
         Ok(await Dialog<MessageDialog>(w));
         await Wait(w, () => book().Find(tea) == null, tea + " deleted");
     });
@@ -373,19 +354,13 @@ public class DesktopSocialTests
     public Task CtrlBBlocksAndTheBlockedFolderUnblocks() => Desktop.Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
-        await Show(w, ada, ada.Friends.SetsFolder);
-        Press(w, Key.B, RawInputModifiers.Control);          // no one under the cursor: asked for a name
-        var who = await Dialog<InputDialog>(w);
-        Type(who, "Ada Lovelace");
-        Ok(who);
+        await Press(w, ada, ada.Friends.SetsFolder, null, Key.B, RawInputModifiers.Control);  // no one under the cursor: asked for a name
+        Answer(await Dialog<InputDialog>(w), "Ada Lovelace");
         await Wait(w, () => Status(w) == "You can't block yourself.", "the refusal");
-
-        await Show(w, ada, ada.Friends.Folder, "Bob");
-        Press(w, Key.B, RawInputModifiers.Control);
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.B, RawInputModifiers.Control);
         Ok(await Message(w, "Block Bob"));
         await Wait(w, () => S(ada).IsBlocked(Bob), "Bob blocked");
-        await Show(w, ada, ada.Blocked.Folder, "Bob");
-        Press(w, Key.F8);
+        await Press(w, ada, ada.Blocked.Folder, "Bob", Key.F8);
         Ok(await Message(w, "Unblock"));
         await Wait(w, () => !S(ada).IsBlocked(Bob), "Bob unblocked");
     });
@@ -394,25 +369,20 @@ public class DesktopSocialTests
     public Task ProfileWindowImsPaysAndAsksForATeleport() => Desktop.Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
-        await Show(w, ada, ada.Friends.Folder, "Bob");
-        Press(w, Key.F3);
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.F3);
         var profile = await Dialog<ProfileWindow>(w);
-
         Click(profile, "Pay…");
         var pay = await Dialog<PayDialog>(w);
-        Type(pay, (S(ada).Balance + 1).ToString());        // more than the balance: refused in the dialog
+        Type(pay, (S(ada).Balance + 1).ToString());  // more than the balance: refused in the dialog
         await Wait(w, () => pay.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "That's more than your balance."), "the refusal");
         Assert.False(pay.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).IsEnabled);
         var had = S(bob).Balance;
-        Type(pay, "7");
-        Ok(pay);
+        Answer(pay, "7");
         await Wait(w, () => S(bob).Balance == had + 7, "L$7 at Bob's");
-
         Click(profile, "Request teleport");
         Ok(await Dialog<InputDialog>(w));
         await Wait(w, () => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.TeleportRequest), "the request in Bob's Inbox");
-
-        Click(profile, "Outfit");                            // Bob wears nothing an outfit window could show
+        Click(profile, "Outfit");  // Bob wears nothing an outfit window could show
         await Wait(w, () => Status(w).StartsWith("Nothing Bob") || Windows(w).OfType<OutfitWindow>().Any(), "the outfit");
         Click(profile, "IM");
         await Wait(w, () => Hub(ada).Window is ChatWindow { Showing.Kind: ConversationKind.Im } c && c.Showing.Id == Bob, "the IM tab");
@@ -422,19 +392,15 @@ public class DesktopSocialTests
     public Task F8EndsAFriendshipAndTheInboxAcceptsItOfferedAgain() => Desktop.Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
-        await Show(w, ada, ada.Friends.Folder, "Bob");
-        Press(w, Key.F8);
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.F8);
         Ok(await Message(w, "End your friendship with Bob"));
         await Wait(w, () => !S(bob).IsFriend(S(ada).AgentId), "the friendship ended at Bob's");
-
         // From Bob's profile, friendship offered again; Bob answers it in his Inbox (Enter, OfferDialog).
         await Call(w, "ShowProfileAsync", ada, Bob, "Bob Builder", null);
         Click(await Dialog<ProfileWindow>(w), "Offer friendship");
         Ok(await Dialog<InputDialog>(w));
-        await Show(w, bob, bob.Inbox.Folder, "Ada");
-        Press(w, Key.Enter);
-        var offer = await Dialog<OfferDialog>(w);
-        Ok(offer);
+        await Press(w, bob, bob.Inbox.Folder, "Ada", Key.Enter);
+        Ok(await Dialog<OfferDialog>(w));
         await Wait(w, () => S(ada).IsFriend(Bob) && S(bob).IsFriend(S(ada).AgentId), "friends again");
     });
 
@@ -443,7 +409,6 @@ public class DesktopSocialTests
     {
         var (ada, bob) = await LoginBoth(w);
         Assert.StartsWith("No teleport offers", await Command(w, ada, "/decline"));
-
         // Bob gives Ada two notecards: F5 accepts the marked one, F8 declines the other.
         var gifts = bob.Model.Folders.Values.Where(f => !f.IsLibrary).SelectMany(f => f.Items)
             .Where(i => !i.IsLink).Take(2).ToList();
@@ -451,16 +416,13 @@ public class DesktopSocialTests
         var inbox = ada.Inbox.Folder;
         await Wait(w, () => ada.Inbox.Offers.Count(o => o.Kind == OfferKind.Inventory && !o.Answered) >= 2, "two offers in Ada's Inbox");
         var (first, second) = (gifts[0].Name, gifts[1].Name);
-        await Show(w, ada, inbox, first);
-        Press(w, Key.Insert);
+        await Press(w, ada, inbox, first, Key.Insert);
         Press(w, Key.F5);
         Ok(await Dialog<MessageDialog>(w));
         await Wait(w, () => ada.Model.Items.Values.Any(i => i.Name == first), first + " in Ada's inventory");
-        await Show(w, ada, inbox, second);
-        Press(w, Key.F8);
+        await Press(w, ada, inbox, second, Key.F8);
         Ok(await Message(w, "Decline 1 offer"));
         await Wait(w, () => !ada.Inbox.Offers.Any(o => o.Message == second), second + " declined");
-
         S(bob).OfferTeleport(S(ada).AgentId, "Come over");
         await Wait(w, () => ada.Inbox.Offers.Any(o => o.Kind == OfferKind.Teleport), "the lure");
         var accepting = Command(w, ada, "/accept Bob");
@@ -476,9 +438,7 @@ public class DesktopSocialTests
         await Show(w, ada, notes, "Shopping list");
         Active(w).Marked.Add(Active(w).Current!.Id);
         var giving = Call(w, "GiveToNamedAsync", UUID.Zero, "", null);
-        var who = await Dialog<InputDialog>(w);
-        Type(who, "Bob Builder");
-        Ok(who);
+        Answer(await Dialog<InputDialog>(w), "Bob Builder");
         Ok(await Message(w, "Shopping list"));
         await giving;
         await Wait(w, () => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.Inventory && o.Message.Contains("Shopping list")), "the gift in Bob's Inbox");
@@ -499,12 +459,10 @@ public class DesktopSocialTests
         var old = mine;
         mine = await Dialog<ProfileWindow>(w, p => p != old);
         Assert.Equal(about, (await S(bob).ProfileAsync(S(ada).AgentId))!.About);
-
         Click(mine, "New pick here…");
         var pick = await Dialog<PickDialog>(w);
         var name = "Pick " + Guid.NewGuid().ToString("N")[..4];
-        Type(pick, name);
-        Ok(pick);
+        Answer(pick, name);
         await Desktop.Until(() => !pick.IsVisible, "the pick saved");
         await Asks(async () => (await S(bob).ProfileAsync(S(ada).AgentId))!.Picks.Any(p => p.Name == name), name + " in Ada's profile");
     });
@@ -516,19 +474,15 @@ public class DesktopSocialTests
         await Search(w, 0, "Babbage", DirKind.People);
         Press(w, Key.F3);
         await Dialog<ProfileWindow>(w, p => p.Title?.Contains("Babbage") == true);
-
         await Search(w, 2, "Analytical", DirKind.Groups);
         Press(w, Key.Enter);
         await Dialog<GroupInfoDialog>(w);
-
         await Search(w, 1, "Ada", DirKind.Places);
         Press(w, Key.F3);
         await Dialog<Window>(w, d => d.Title?.Contains("Ada") == true && d is not ProfileWindow);
-
-        Press(w, Key.F, RawInputModifiers.Control);         // too short: the code's own refusal
+        Press(w, Key.F, RawInputModifiers.Control);  // too short: the code's own refusal
         var d = await Dialog<GridSearchDialog>(w);
-        Type(d, "ab");
-        Ok(d);
+        Answer(d, "ab");
         await Wait(w, () => Status(w) == "The grid wants at least 3 letters to search for.", "the refusal");
     });
 
@@ -538,8 +492,7 @@ public class DesktopSocialTests
         Press(w, Key.F, RawInputModifiers.Control);
         var d = await Dialog<GridSearchDialog>(w);
         d.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = kind;
-        Type(d, text);
-        Ok(d);
+        Answer(d, text);
         await Wait(w, () => Active(w).CurrentFolder?.Items.Any(i => GridSearchSpace.HitOf(i)?.Kind == hit) == true, text + " found");
         Active(w).Navigate(Active(w).CurrentFolder!, Active(w).CurrentFolder!.Items.First(i => GridSearchSpace.HitOf(i)?.Kind == hit).Id);
     }
@@ -557,8 +510,7 @@ public class DesktopSocialTests
     {
         var (ada, bob) = await LoginBoth(w);
         var group = await GroupFolder(w, ada);
-        await Show(w, ada, group, "Info");
-        Press(w, Key.Enter);
+        await Press(w, ada, group, "Info", Key.Enter);
         var info = await Dialog<GroupInfoDialog>(w);
         Click(info, "Manage…");
         Click(await Message(w, "What would you like to change"), "Charter…");
@@ -571,33 +523,23 @@ public class DesktopSocialTests
         Click(roles, "New…");
         var role = await Dialog<GroupRoleDialog>(w);
         var name = "Tea " + Guid.NewGuid().ToString("N")[..4];
-        Type(role, name);
-        Ok(role);
+        Answer(role, name);
         await Asks(async () => (await S(bob).GroupRolesAsync(Society))?.Values.Any(r => r.Name == name) == true, "the new role");
         Ok(roles);
         Click(await Message(w, "What would you like to change"), "Invite…");
-        var invite = await Dialog<GroupInviteDialog>(w);
-        Type(invite, "Charles Babbage");
-        Ok(invite);
+        Answer(await Dialog<GroupInviteDialog>(w), "Charles Babbage");
         Click(await Message(w, "What would you like to change"), "Close");
         Ok(info);
         Assert.Equal(text, (await S(bob).GroupProfileAsync(Society))!.Value.Charter);
-
-        await Show(w, ada, group, "Chat");
-        Press(w, Key.Enter);
+        await Press(w, ada, group, "Chat", Key.Enter);
         await Wait(w, () => Hub(ada).Window is ChatWindow { Showing.Kind: ConversationKind.Group }, "the group chat");
-        await Show(w, ada, group, "tag");
-        Press(w, Key.Enter);
+        await Press(w, ada, group, "tag", Key.Enter);
         await Wait(w, () => Status(w).StartsWith("Now wearing"), "the tag worn");
-
-        await Show(w, ada, group, "Members");
-        Press(w, Key.Enter);
+        await Press(w, ada, group, "Members", Key.Enter);
         await Wait(w, () => Active(w).CurrentFolder!.Items.Any(i => i.Name.Contains("Bob")), "Bob among the members");
-        await Show(w, ada, group, "Notices");
-        Press(w, Key.Enter);
+        await Press(w, ada, group, "Notices", Key.Enter);
         var notices = Active(w).CurrentFolder!;
-        await Show(w, ada, notices, "Welcome");
-        Press(w, Key.Enter);
+        await Press(w, ada, notices, "Welcome", Key.Enter);
         Ok(await Dialog<NoticeDialog>(w));
         Press(w, Key.F7);
         var compose = await Dialog<ComposeNoticeDialog>(w);
@@ -614,11 +556,9 @@ public class DesktopSocialTests
     {
         var (_, bob) = await LoginBoth(w);
         var group = await GroupFolder(w, bob);
-        await Show(w, bob, bob.Groups.Folder, group.Name);
-        Press(w, Key.F8);
+        await Press(w, bob, bob.Groups.Folder, group.Name, Key.F8);
         Ok(await Message(w, "Leave Analytical Society"));
         await Wait(w, () => !bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob out of the group");
-
         await Search(w, 2, "Analytical", DirKind.Groups);
         Press(w, Key.Enter);
         Click(await Dialog<GroupInfoDialog>(w), "Join");
@@ -628,9 +568,7 @@ public class DesktopSocialTests
 
     static async Task<InvFolder> GroupFolder(MainWindow w, Avatar av)
     {
-        await Wait(w, () => av.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), NameOf(av) + "'s group");
+        await Wait(w, () => av.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "the group");
         return av.Groups.Folder.Folders.First(f => f.Name.Contains("Analytical"));
     }
-
-    static string NameOf(Avatar av) => av.Session?.AvatarName ?? "";
 }

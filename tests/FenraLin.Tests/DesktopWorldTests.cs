@@ -41,7 +41,7 @@ public class DesktopWorldTests
 
         await Command(w, "/sethome");
         await Confirm(w, "Set home");
-        await Until(w, () => Status(w).StartsWith("Asked to make"), "set home");
+        await Until(w, () => Said(w, m => m.StartsWith("Asked to make")), "set home");
     });
 
     [Fact]
@@ -93,7 +93,7 @@ public class DesktopWorldTests
         var s = await Login(w, "Ada Lovelace");
         await Row(w, "Nearby", "Welcome Board");
         Press(w, Key.Enter);
-        await Until(w, () => Status(w).StartsWith("Touched Welcome Board"), "the touch");
+        await Until(w, () => Said(w, m => m.StartsWith("Touched Welcome Board")), "the touch");
         Press(w, Key.F3);
         var details = await Dialog(w, "Welcome Board");
         Assert.Contains("Touch for a welcome.", Text(details));
@@ -119,12 +119,12 @@ public class DesktopWorldTests
     {
         var s = await Login(w, "Ada Lovelace");
         await Command(w, "/buy Welcome Board");
-        await Until(w, () => Status(w).Contains("sale", StringComparison.OrdinalIgnoreCase), "the not-for-sale refusal");
+        await Until(w, () => Said(w, m => m == "Welcome Board isn't for sale."), "the not-for-sale refusal");
         await Command(w, "/touch Nothing Such");
-        await Until(w, () => Status(w).Contains("Nothing Such"), "the no-such-object refusal");
+        await Until(w, () => Said(w, m => m.Contains("Nothing Such")), "the no-such-object refusal");
 
         await Command(w, "/touch Welcome Board");
-        await Until(w, () => Status(w).StartsWith("Touched Welcome Board"), "the touch by name");
+        await Until(w, () => Said(w, m => m.StartsWith("Touched Welcome Board")), "the touch by name");
         await Command(w, "/sit Ada's bench");
         await Until(w, () => s.Client.Self.SittingOn != 0, "sitting on the bench");
         await Command(w, "/stand");
@@ -163,7 +163,7 @@ public class DesktopWorldTests
         // Not Ada's: F6 takes nothing and says why.
         await Row(w, "Nearby", "Noisy parrot");
         Press(w, Key.F6);
-        await Until(w, () => Status(w).StartsWith("Nothing there you may take"), "the refusal to take Bob's parrot");
+        await Until(w, () => Said(w, m => m.StartsWith("Nothing there you may take")), "the refusal to take Bob's parrot");
         Press(w, Key.F4);
         await Pick(w, "Noisy parrot", "Report abuse…");
         var report = await Dialog(w, d => d is ReportAbuseDialog);
@@ -171,7 +171,7 @@ public class DesktopWorldTests
         var boxes = report.GetVisualDescendants().OfType<TextBox>().ToList();
         boxes[^2].Text = "It squawks"; boxes[^1].Text = "All day long.";
         Click(report, "Send");
-        await Until(w, () => Status(w) == "Report about Noisy parrot sent to Linden Lab.", "the report sent");
+        await Until(w, () => Said(w, m => m == "Report about Noisy parrot sent to Linden Lab."), "the report sent");
         Press(w, Key.F4);
         await Pick(w, "Noisy parrot", "Block…");
         await Confirm(w, "Block");
@@ -245,7 +245,7 @@ public class DesktopWorldTests
         var list = points.GetVisualDescendants().OfType<ListBox>().First();
         list.SelectedIndex = list.ItemsSource!.Cast<string>().ToList().IndexOf("Skull");
         Click(points, "Attach");
-        await Until(w, () => s.Attachments().Any(a => a.Item == box.Id && a.Point == 2) && Status(w).StartsWith("Attach to Skull"), "the music box on the skull");
+        await Until(w, () => s.Attachments().Any(a => a.Item == box.Id && a.Point == 2) && Said(w, m => m.StartsWith("Attach to Skull")), "the music box on the skull");
         await Command(w, "/takeoff Music box");
         await Confirm(w, d => d.Title is "Take off" or "Wear", "the take-off question");
         // Its report (the second take-off's) ends the wear, before the test logs Ada out.
@@ -260,7 +260,7 @@ public class DesktopWorldTests
         bool Worn(string name) => model.WornItemIds().Any(id => model.Items.TryGetValue(id, out var i) && i.Name == name);
         Settled(s);
         await Command(w, "/wear Nothing Such");
-        await Until(w, () => Status(w).Contains("Nothing Such"), "the refusal of a name that isn't there");
+        await Until(w, () => Said(w, m => m.Contains("Nothing Such")), "the refusal of a name that isn't there");
 
         await Command(w, "/wear Clothing/Blue shirt");
         await Until(w, () => Worn("Blue shirt"), "the blue shirt worn");
@@ -295,7 +295,7 @@ public class DesktopWorldTests
     {
         var s = await Login(w, "Ada Lovelace");
         await Command(w, "/attach Objects/Colour HUD to top left");
-        await Until(w, () => s.Attachments().Any(a => a.Point == 34) && Status(w).StartsWith("Attach to"), "the HUD worn");
+        await Until(w, () => s.Attachments().Any(a => a.Point == 34) && Said(w, m => m.StartsWith("Attach to")), "the HUD worn");
         await Row(w, "Wearing", "Colour HUD");
         Press(w, Key.PageDown, RawInputModifiers.Control);
         InvFolder? hud = null;
@@ -320,7 +320,7 @@ public class DesktopWorldTests
         Pane(w).Navigate(hud, hud.Items.First(i => i.Name.Contains("Pick a colour")).Id);
         Press(w, Key.F8);
         await Confirm(w, "Forget");
-        await Until(w, () => Status(w) == "Forgot \"Pick a colour\".", "the label forgotten");
+        await Until(w, () => Said(w, m => m == "Forgot \"Pick a colour\"."), "the label forgotten");
         await Until(w, () => !hud.Items.Any(i => i.Name.Contains("Pick a colour")), "the label gone from the HUD");
     });
 
@@ -367,7 +367,7 @@ public class DesktopWorldTests
         await Until(w, () => Desktop.Panes(w).Any(p => p.Model?.AgentId == bob.AgentId), "Bob in a pane");
         ActivatePaneOf(w, bob);
         await Command(w, "/attach Objects/Toolbox to chest");
-        await Until(w, () => bob.Attachments().Count > 0 && Status(w).StartsWith("Attach to"), "Bob wearing his toolbox");
+        await Until(w, () => bob.Attachments().Count > 0 && Said(w, m => m.StartsWith("Attach to")), "Bob wearing his toolbox");
         ActivatePaneOf(w, s);
         await Command(w, "/outfit Bob Builder");
         var outfit = await Dialog(w, d => d is OutfitWindow, "Bob's outfit");
@@ -416,7 +416,7 @@ public class DesktopWorldTests
             await Row(w, "RLV", "Leash Post");
             Press(w, Key.F8);
             await Confirm(w, "Release RLV");
-            await Until(w, () => !s.Rlv.Has("fly") && Status(w) == "Released Leash Post.", "the restriction released");
+            await Until(w, () => !s.Rlv.Has("fly") && Said(w, m => m == "Released Leash Post."), "the restriction released");
         }
         finally { await SetRlvAsync(w, false); }
         await Until(w, () => !s.Rlv.Enabled, "RLV off for Ada");
@@ -514,9 +514,6 @@ public class DesktopWorldTests
         await Until(w, () => box.Text?.Length is null or 0 || !box.IsFocused, "the command taken");
     }
 
-    static string Status(MainWindow w) =>
-        ((TextBlock)typeof(MainWindow).GetField("_message", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!).Text ?? "";
-
     /// <summary>Whether the window said so since it opened: its bottom line keeps a backlog (Ctrl+M).</summary>
     static bool Said(MainWindow w, Func<string, bool> what) => Messages(w).Any(what);
 
@@ -551,7 +548,7 @@ public class DesktopWorldTests
         Click(d, "OK");
     }
 
-    static async Task Confirm(MainWindow w, string title) => Click(await Dialog(w, title), "Yes");
+    static Task Confirm(MainWindow w, string title) => Confirm(w, d => d.Title == title, title);
 
     static async Task Confirm(MainWindow w, Func<Window, bool> which, string what = "the question") => Click(await Dialog(w, which, what), "Yes");
 }
