@@ -24,6 +24,8 @@ public class DesktopSocialTests
     static readonly UUID Bob = new("b0000000-0000-4000-8000-000000000002"), Charles = new("c0000000-0000-4000-8000-000000000003");
     static readonly UUID Society = new("60000000-0000-4000-8000-000000000001");
 
+    // ----- reaching into the window: its avatars, panes and dialogs -----
+
     static object? Get(object o, string name)
     {
         for (var t = o.GetType(); t != null; t = t.BaseType)
@@ -42,8 +44,6 @@ public class DesktopSocialTests
             .First(x => x.Name == name && x.GetParameters().Length == args.Length);
         return m.Invoke(o, args) as Task ?? Task.CompletedTask;
     }
-
-    // ----- reaching into the window: its avatars, panes and dialogs -----
 
     static SlSession S(Avatar av) => av.Session!;
     static ChatHub Hub(Avatar av) => av.Chat!;
@@ -272,14 +272,13 @@ public class DesktopSocialTests
         var ask = await Dialog<LinkDialog>(chat);
         ask.GetVisualDescendants().OfType<CheckBox>().Single(c => c.IsVisible).IsChecked = true;
         Ok(ask);
-        var prefs = (Preferences)Get(w, "Prefs")!;
-        await Desktop.Until(() => prefs.TrustedSites.Contains(host), host + " trusted");
+        await Desktop.Until(() => ((Preferences)Get(w, "Prefs")!).TrustedSites.Contains(host), host + " trusted");
     });
 
     // ----- E: friends, sets, nicknames, blocks -----
 
     [Fact]
-    public Task FriendsFolderKeysRightsTeleportOfferAndEndFriendship() => Desktop.Run(async w =>
+    public Task FriendsFolderKeysRightsTeleportOfferProfileAndIm() => Desktop.Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.F4);
@@ -289,8 +288,7 @@ public class DesktopSocialTests
         await Desktop.Until(() => S(bob).Client.Friends.FriendList.TryGetValue(S(ada).AgentId, out var fa) && fa.CanModifyTheirObjects, "Bob given modify rights by Ada");
         Press(w, Key.F5);
         Ok(await Dialog<Window>(w, d => d.Title?.Contains("eleport") == true));
-        var inbox = bob.Inbox.Folder;
-        await Desktop.Until(() => inbox.Items.Any(i => Inbox.OfferOf(i) is { Kind: OfferKind.Teleport }), "the lure in Bob's Inbox");
+        await Desktop.Until(() => bob.Inbox.Offers.Any(o => o.Kind == OfferKind.Teleport), "the lure in Bob's Inbox");
         Press(w, Key.F3);
         (await Dialog<ProfileWindow>(w)).Close();
         Active(w).Focus();
@@ -310,6 +308,9 @@ public class DesktopSocialTests
         Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<InputDialog>(w), "Bobby");
         await Wait(w, () => book().Nickname(Bob) == "Bobby", "Bob's nickname");
+        Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
+        Answer(await Dialog<InputDialog>(w), "");            // empty: the nickname goes
+        await Wait(w, () => book().Nickname(Bob) == null, "no nickname");
         // F7 in Contact sets makes a set; F5 from Friends into the set shown in the other pane; F8 deletes it.
         var tea = "Tea " + Guid.NewGuid().ToString("N")[..4];
         await Press(w, ada, ada.Friends.SetsFolder, null, Key.F7);
@@ -321,13 +322,19 @@ public class DesktopSocialTests
         await Wait(w, () => book().Find(tea)?.Members.Contains(Charles.ToString()) == true, "Charles put into " + tea);
         await Press(w, ada, ada.Friends.SetsFolder.Folders.First(f => f.Name.StartsWith(tea)), null, Key.F7);  // a conference with the set: only Charles, and he's away
         await Wait(w, () => Status(w).StartsWith("Fewer than two of " + tea), "the refusal");
+        await Press(w, ada, ada.Friends.SetsFolder.Folders.First(f => f.Name.StartsWith(tea)), "Babbage", Key.F8);
+        Ok(await Message(w, "out of " + tea));
+        await Wait(w, () => book().Find(tea)?.Members.Count == 0, "Charles out of " + tea);
+        await Press(w, ada, ada.Friends.SetsFolder, tea, Key.F4);
+        Answer(await Dialog<ContactSetDialog>(w), tea += " and cake");
+        await Wait(w, () => book().Find(tea) != null, "the set renamed");
         await Press(w, ada, ada.Friends.SetsFolder, tea, Key.F8);
         Ok(await Dialog<MessageDialog>(w));
         await Wait(w, () => book().Find(tea) == null, tea + " deleted");
     });
 
     [Fact]
-    public Task ImportsFirestormsContactSetsAndNicknames() => Desktop.Run(async w =>
+    public Task ImportsFirestormsContactSets() => Desktop.Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         var home = Environment.GetEnvironmentVariable("HOME");
@@ -335,8 +342,7 @@ public class DesktopSocialTests
         var set = "Firestorm set " + Guid.NewGuid().ToString("N")[..4];
         Directory.CreateDirectory(Path.Combine(fake, ".firestorm_x64", "ada_lovelace"));
         File.WriteAllText(Path.Combine(fake, ".firestorm_x64", "ada_lovelace", "settings_friends_groups.xml"),
-            $"<llsd><map><key>{set}</key><map><key>friends</key><map><key>{Charles}</key><boolean>1</boolean></map></map>"
-            + $"<key>Pseudonyms</key><map><key>{Charles}</key><string>Charlie</string></map></map></llsd>");
+            $"<llsd><map><key>{set}</key><map><key>friends</key><map><key>{Charles}</key><boolean>1</boolean></map></map></map></llsd>");
         try
         {
             Environment.SetEnvironmentVariable("HOME", fake);

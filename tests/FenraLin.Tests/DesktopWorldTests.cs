@@ -308,6 +308,8 @@ public class DesktopWorldTests
         menu.Close();
 
         Pane(w).Navigate(hud, button.Id);
+        Press(w, Key.F8);
+        await Until(w, () => Said(w, m => m == "Only labels can be forgotten here; a HUD's parts are its own."), "the refusal to forget a part");
         Press(w, Key.F3);
         var details = await Dialog(w, d => Text(d).Contains("touches it"), "the button's details");
         details.Close();
