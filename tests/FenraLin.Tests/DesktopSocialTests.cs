@@ -28,13 +28,8 @@ public class DesktopSocialTests
 
     static object? Get(object o, string name)
     {
-        for (var t = o.GetType(); t != null; t = t.BaseType)
-        {
-            const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            if (t.GetField(name, all) is { } f) return f.GetValue(o);
-            if (t.GetProperty(name, all) is { } p) return p.GetValue(o);
-        }
-        throw new MissingMemberException(o.GetType().Name, name);
+        const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        return o.GetType().GetField(name, all)?.GetValue(o) ?? o.GetType().GetProperty(name, all)?.GetValue(o);
     }
 
     /// <summary>Calls the window's own method (the one a key calls) by name and argument count.</summary>
@@ -49,6 +44,13 @@ public class DesktopSocialTests
     static ChatHub Hub(Avatar av) => av.Chat!;
     static PaneControl Active(MainWindow w) => (PaneControl)Get(w, "_active")!;
     static string Status(MainWindow w) => ((TextBlock)Get(w, "_message")!).Text ?? "";
+
+    /// <summary>Desktop.Run, closing the chat and Messages windows the test opened (they have no owner).</summary>
+    static Task Run(Func<MainWindow, Task> work) => Desktop.Run(async w =>
+    {
+        try { await work(w); }
+        finally { foreach (var c in ((IEnumerable)Get(w, "_avatars")!).Cast<Avatar>().Select(a => a.Chat?.Window).Append(Get(w, "_messagesWindow"))) (c as Window)?.Close(); }
+    });
 
     /// <summary>Ada and Bob logged into the window; Ada's is the active pane.</summary>
     static async Task<(Avatar Ada, Avatar Bob)> LoginBoth(MainWindow w)
@@ -142,7 +144,7 @@ public class DesktopSocialTests
     // ----- D: chat and IMs -----
 
     [Fact]
-    public Task ChatWindowSendsAnImAndLocalChatAndShowsTyping() => Desktop.Run(async w =>
+    public Task ChatWindowSendsAnImAndLocalChatAndShowsTyping() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         await Hub(bob).SendAsync(Hub(bob).Local, "Ada, tea at four?");  // a mention: a toast at Ada's
@@ -177,7 +179,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task MessagesLogKeepsTheStatusLines() => Desktop.Run(async w =>
+    public Task MessagesLogKeepsTheStatusLines() => Run(async w =>
     {
         await LoginBoth(w);
         Press(w, Key.M, RawInputModifiers.Control);
@@ -187,7 +189,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task OfflineImGoesToTheOutboxAndOutAtTheNextLogin() => Desktop.Run(async w =>
+    public Task OfflineImGoesToTheOutboxAndOutAtTheNextLogin() => Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         IAvatarHosts hosts = w;
@@ -214,12 +216,11 @@ public class DesktopSocialTests
         Assert.Null(await hosts.LoginAsync("Ada Lovelace", "last", true));
         await Wait(w, () => ada.Outbox.Waiting.Count == 0, "the Outbox sent");
         var world = System.Type.GetType("LibreMetaverse.World, LibreMetaverse")!.GetProperty("Current")!.GetValue(null)!;
-        var kept = (IDictionary)Get(world, "OfflineIMs")!;
-        Assert.Contains(((IEnumerable)kept[Charles]!).Cast<InstantMessage>(), m => m.Message == "See you at the mill.");
+        Assert.Contains(((IEnumerable)((IDictionary)Get(world, "OfflineIMs")!)[Charles]!).Cast<InstantMessage>(), m => m.Message == "See you at the mill.");
     });
 
     [Fact]
-    public Task F7OnTwoMarkedFriendsStartsAConference() => Desktop.Run(async w =>
+    public Task F7OnTwoMarkedFriendsStartsAConference() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         var friends = ada.Friends.Folder;
@@ -237,7 +238,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task ScriptDialogPermissionAndWebLinkAskAndAnswer() => Desktop.Run(async w =>
+    public Task ScriptDialogPermissionAndWebLinkAskAndAnswer() => Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         var near = ada.Nearby.Folder;
@@ -255,7 +256,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task ALinkInChatAsksAndTrustsTheSite() => Desktop.Run(async w =>
+    public Task ALinkInChatAsksAndTrustsTheSite() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         var host = "tea-" + Guid.NewGuid().ToString("N")[..4] + ".standin.invalid";
@@ -278,7 +279,7 @@ public class DesktopSocialTests
     // ----- E: friends, sets, nicknames, blocks -----
 
     [Fact]
-    public Task FriendsFolderKeysRightsTeleportOfferProfileAndIm() => Desktop.Run(async w =>
+    public Task FriendsFolderKeysRightsTeleportOfferProfileAndIm() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.F4);
@@ -297,7 +298,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task ContactSetsNicknameAndTheirKeys() => Desktop.Run(async w =>
+    public Task ContactSetsNicknameAndTheirKeys() => Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         var book = () => ContactBook.For(ada.AgentId);
@@ -334,7 +335,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task ImportsFirestormsContactSets() => Desktop.Run(async w =>
+    public Task ImportsFirestormsContactSets() => Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         var home = Environment.GetEnvironmentVariable("HOME");
@@ -351,13 +352,13 @@ public class DesktopSocialTests
             Ok(await Message(w, "Bring in Ada Lovelace's contact sets"));
             await importing;
         }
-        finally { Environment.SetEnvironmentVariable("HOME", home); }
+        finally { Environment.SetEnvironmentVariable("HOME", home); Directory.Delete(fake, true); }
         Assert.StartsWith("Imported from Firestorm: 1 set(s)", Status(w));
         Assert.Contains(Charles.ToString(), ContactBook.For(ada.AgentId).Find(set)!.Members);
     });
 
     [Fact]
-    public Task CtrlBBlocksAndTheBlockedFolderUnblocks() => Desktop.Run(async w =>
+    public Task CtrlBBlocksAndTheBlockedFolderUnblocks() => Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         await Press(w, ada, ada.Friends.SetsFolder, null, Key.B, RawInputModifiers.Control);  // no one under the cursor: asked for a name
@@ -372,7 +373,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task ProfileWindowImsPaysAndAsksForATeleport() => Desktop.Run(async w =>
+    public Task ProfileWindowImsPaysAndAsksForATeleport() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.F3);
@@ -395,7 +396,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task F8EndsAFriendshipAndTheInboxAcceptsItOfferedAgain() => Desktop.Run(async w =>
+    public Task F8EndsAFriendshipAndTheInboxAcceptsItOfferedAgain() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.F8);
@@ -411,13 +412,13 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task InboxKeysAcceptDeclineAndTeleportOffersByCommand() => Desktop.Run(async w =>
+    public Task InboxKeysAcceptDeclineAndTeleportOffersByCommand() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         Assert.StartsWith("No teleport offers", await Command(w, ada, "/decline"));
-        // Bob gives Ada two notecards: F5 accepts the marked one, F8 declines the other.
+        // Bob gives Ada two things: F5 accepts the marked one, F8 declines the other.
         var gifts = bob.Model.Folders.Values.Where(f => !f.IsLibrary).SelectMany(f => f.Items)
-            .Where(i => !i.IsLink).Take(2).ToList();
+            .Where(i => !i.IsLink && i.CreatorId == Bob).Take(2).ToList();  // Bob's own, so Ada's names stay unique
         foreach (var item in gifts) S(bob).GiveItem(item, S(ada).AgentId);
         var inbox = ada.Inbox.Folder;
         await Wait(w, () => ada.Inbox.Offers.Count(o => o.Kind == OfferKind.Inventory && !o.Answered) >= 2, "two offers in Ada's Inbox");
@@ -437,7 +438,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task GiveToAskedNameGivesTheMarkedItem() => Desktop.Run(async w =>
+    public Task GiveToAskedNameGivesTheMarkedItem() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         var notes = ada.Model.Folders.Values.First(f => f.Name == "Notecards" && !f.IsLibrary);
@@ -451,7 +452,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task MyProfileEditsTheAboutTextAndAddsAPick() => Desktop.Run(async w =>
+    public Task MyProfileEditsTheAboutTextAndAddsAPick() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         await Call(w, "MyProfileAsync");
@@ -474,7 +475,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task GridSearchFindsPeopleAndGroupsAndOpensTheHits() => Desktop.Run(async w =>
+    public Task GridSearchFindsPeopleAndGroupsAndOpensTheHits() => Run(async w =>
     {
         var (ada, _) = await LoginBoth(w);
         await Search(w, 0, "Babbage", DirKind.People);
@@ -512,7 +513,7 @@ public class DesktopSocialTests
     }
 
     [Fact]
-    public Task GroupRowsInfoManageChatTagMembersAndNotices() => Desktop.Run(async w =>
+    public Task GroupRowsInfoManageChatTagMembersAndNotices() => Run(async w =>
     {
         var (ada, bob) = await LoginBoth(w);
         var group = await GroupFolder(w, ada);
@@ -558,7 +559,7 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task F8LeavesAGroupAndItsInfoJoinsIt() => Desktop.Run(async w =>
+    public Task F8LeavesAGroupAndItsInfoJoinsIt() => Run(async w =>
     {
         var (_, bob) = await LoginBoth(w);
         var group = await GroupFolder(w, bob);
