@@ -31,7 +31,8 @@ public static class ApiTestServer
     /// <summary>Where it listens, as http://127.0.0.1:port.</summary>
     public static string Url => $"http://127.0.0.1:{Server.Port}";
 
-    private static ApiServer Start()
+    /// <summary>Saves the residents' logins in the data folder, which the server reads at each login.</summary>
+    private static AppSettings SaveLogins()
     {
         var settings = AppSettings.Load();
         foreach (var user in new[] { "Ada Lovelace", "Bob Builder" })
@@ -40,7 +41,12 @@ public static class ApiTestServer
             if (!settings.SavedLogins.Contains(user)) settings.SavedLogins.Add(user);
         }
         settings.Save();
+        return settings;
+    }
 
+    private static ApiServer Start()
+    {
+        var settings = SaveLogins();
         var loop = new HostLoop("MC hosts (tests)");
         var hosts = Hosts = new HeadlessHosts(loop, settings);
         var api = new ApiServer(hosts);
@@ -58,6 +64,8 @@ public static class ApiTestServer
     public static string Grant(string avatar, string? allow = null, bool loginWhenNeeded = false, int payEach = 0, int payDay = 0)
     {
         var api = Server;
+        // Again for each token: a desktop test's window (its data folder another) may still save its own settings late.
+        SaveLogins();
         var grant = new ApiGrant { Avatar = avatar, LoginWhenNeeded = loginWhenNeeded, PayEach = payEach, PayDay = payDay };
         if (allow is not null) grant.Allow = Headless.ParsePermissions(allow);
         var token = grant.NewToken();

@@ -139,7 +139,7 @@ public class ApiTransportTests
 
         // A group notice's attachment.
         var notice = (await bob.OkAsync("group_notices", """{"group":"Analytical Society"}"""))["notices"]!.AsArray()
-            .First(n => n!["attachment"]!.GetValue<bool>())!;
+            .First(n => n?["attachment"]?.GetValue<bool>() == true)!;   // a notice without one lists none
         Assert.StartsWith("Took", (await bob.OkAsync("take_notice_attachment", $$"""{"notice":"{{notice["id"]}}"}"""))["said"]!.ToString());
     }
 

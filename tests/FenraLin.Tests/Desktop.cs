@@ -18,7 +18,10 @@ public static class Desktop
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
-    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(Desktop)));
+    // One App and UI thread for all: remade per test, a grid event still arriving from the last test's window could
+    // take the new UI thread's place while it is made ("a different thread owns it").
+    private static readonly Lazy<HeadlessUnitTestSession> Session =
+        new(() => HeadlessUnitTestSession.StartNew(typeof(Desktop), AvaloniaTestIsolationLevel.PerAssembly));
 
     /// <summary>
     /// Runs <paramref name="work"/> on the UI thread with a new, shown main window, and closes it after. Each window

@@ -102,10 +102,10 @@ public class DesktopInventoryTests
     {
         await Login(w, "Ada Lovelace");
         var line = "Edited " + Tag();
-        Go(Pane(w), "My Inventory", "Notecards", "Shopping list");
+        var note = Go(Pane(w), "My Inventory", "Notecards", "Shopping list");
         var editor = await Opens(w, Key.F4, "Editing Shopping list");
         await Desktop.Until(() => Text(editor).Contains("Punched cards"), "the notecard in the editor");
-        Boxes(editor).First().Text = line;
+        Boxes(editor).First().Text += "\n" + line;     // added to, so the list keeps what other tests read
         editor.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, null);
         await Settled(w, "Done");
         Go(Pane(w), "My Inventory", "Scripts", "Hello script");
@@ -117,7 +117,7 @@ public class DesktopInventoryTests
         await Desktop.Until(() => errors.IsVisible && errors.ItemCount > 0, "the compile error");
         Assert.Contains("Syntax error", Text(script) + string.Join("", errors.Items.OfType<ListBoxItem>().Select(i => i.Content)));
         script.Close();
-        var view = await ReadAsync(w, "Ada Lovelace", "Shopping list");
+        var view = await ReadAsync(w, "Ada Lovelace", note.Id);
         Assert.Contains(line, view);
     });
 
@@ -235,7 +235,7 @@ public class DesktopInventoryTests
         Assert.Empty(p.Marked);
         Press(w, Key.Add, text: "+");
         await Answer(w, "Select", "*list*");
-        Assert.Equal(p.CurrentFolder.Items.Where(i => i.Name.Contains("list")).Select(i => i.Id), p.Marked);
+        Assert.True(p.Marked.SetEquals(p.CurrentFolder.Items.Where(i => i.Name.Contains("list")).Select(i => i.Id)), "the marks of *list*");
         PaneControl.SuppressNextText = false;   // headless, the key's text went to the dialog the key opened
     });
 
@@ -294,7 +294,7 @@ public class DesktopInventoryTests
         var p = Pane(w);
         Go(p, "My Inventory", "Notecards");
         Press(w, Key.F7, RawInputModifiers.Alt);
-        await Answer(w, "Find in inventory", "list", "Find");
+        await Answer(w, "Find in inventory", "Shopping list", "Find");   // not "list": other tests make folders named Lists
         await Desktop.Until(() => p.InResults, "the results");
         Press(w, Key.Down);
         Assert.Equal("Shopping list", p.Current?.Name);
@@ -352,7 +352,7 @@ public class DesktopInventoryTests
         var search = await Opens(w, Key.F7, "New saved search");
         var boxes = Boxes(search).ToList();
         boxes[0].Text = "Lists " + tag;
-        boxes[1].Text = "list";
+        boxes[1].Text = "Shopping list";
         Click(search, "Save");
         await Desktop.Until(() => p.Current?.Name.StartsWith("Lists " + tag) == true, "the saved search");
         Press(w, Key.Enter);
@@ -455,6 +455,7 @@ public class DesktopInventoryTests
         Assert.True(error is null, error);
         var agent = ((IAvatarHosts)w).Find(EventLog.Key(who))!.Session.AgentId;
         await Desktop.Until(() => Pane(w).Model is { } m && m.AgentId == agent && m.Folders.Count > 1 && !Busy(w), who + "'s inventory");
+        w.Activate();
         Pane(w).Focus();       // as the login dialog leaves it
         return Pane(w).Model!;
     }
@@ -468,10 +469,10 @@ public class DesktopInventoryTests
     }
 
     /// <summary>After logging out and in again, the notecard's text as F3 shows it, read from the grid.</summary>
-    static async Task<string> ReadAsync(MainWindow w, string who, string name)
+    static async Task<string> ReadAsync(MainWindow w, string who, LibreMetaverse.UUID id)
     {
-        await Relog(w, who, m => m.Items.Values.Any(i => i.Name == name));
-        var item = Pane(w).Model!.Items.Values.First(i => i.Name == name);
+        await Relog(w, who, m => m.Items.ContainsKey(id));
+        var item = Pane(w).Model!.Items[id];
         var s = ((IAvatarHosts)w).Find(EventLog.Key(who))!.Session;
         return (await s.ReadTextAsync(item)).Item1 ?? "";
     }
@@ -496,6 +497,7 @@ public class DesktopInventoryTests
     /// <summary>A key, and the text a keyboard sends with it where it has one.</summary>
     static void Press(MainWindow w, Key key, RawInputModifiers mods = RawInputModifiers.None, string? text = null)
     {
+        w.Activate();          // after a dialog closes, the keys would go to it
         w.KeyPress(key, mods, PhysicalKey.None, null);
         if (text != null) w.KeyTextInput(text);
         w.KeyRelease(key, mods, PhysicalKey.None, null);
@@ -504,6 +506,7 @@ public class DesktopInventoryTests
     /// <summary>Types a /command into the active pane's command line and runs it.</summary>
     static async Task Command(MainWindow w, string line)
     {
+        w.Activate();          // the keyboard's focus may still be in a dialog that closed
         Pane(w).Focus();
         w.KeyTextInput("/");
         await Desktop.Until(() => w.GetVisualDescendants().OfType<TextBox>().Any(t => t.IsFocused), "the command line");
