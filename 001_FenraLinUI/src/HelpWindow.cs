@@ -1,10 +1,8 @@
-using Avalonia.Controls;
-
 namespace FenraLin.UI;
 
 /// <summary>F1: the keys, as a cheat sheet. Typing / in a panel starts the command line, where /help
 /// lists the commands.</summary>
-internal sealed class HelpWindow : NcDialog
+internal sealed class HelpWindow : LinesDialog
 {
     static readonly (string Key, string What)[] Keys =
     {
@@ -24,26 +22,8 @@ internal sealed class HelpWindow : NcDialog
         ("Ctrl+L", "landmark here"), ("Ctrl+I", "where am I"), ("Ctrl+Shift+L", "about land"),
         ("Ctrl+P", "parcel music on or off"), ("Ctrl+Shift+P", "music window"), ("Ctrl+,", "preferences"),
         ("/", "command line (/help lists the commands)"),
+        ("Key bar", "what F1 to F10 do where the cursor is"),
     };
 
-    public HelpWindow() : base("Keys", 720)
-    {
-        var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("180,*") };
-        for (var i = 0; i < Keys.Length; i++)
-        {
-            grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            var key = new TextBlock { Text = Keys[i].Key, Foreground = Note, Margin = new Avalonia.Thickness(0, 1) };
-            var what = new TextBlock { Text = Keys[i].What, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Margin = new Avalonia.Thickness(0, 1) };
-            Grid.SetRow(key, i);
-            Grid.SetRow(what, i);
-            Grid.SetColumn(what, 1);
-            grid.Children.Add(key);
-            grid.Children.Add(what);
-        }
-        Add(grid);
-        AddLabel("The key bar at the bottom shows what F1 to F10 do where the cursor is.", Note);
-        Ok.Content = "Close";
-        Cancel.IsVisible = false;
-        AddButtons();
-    }
+    public HelpWindow() : base("Keys", Keys) => Ok.Content = "Close";
 }

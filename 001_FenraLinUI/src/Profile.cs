@@ -9,7 +9,7 @@ using FenraLin.Net;
 namespace FenraLin.UI
 {
     // A read-only, two-column list inside a dialog, with the values selectable.
-    internal sealed class LinesDialog : NcDialog
+    internal class LinesDialog : NcDialog
     {
         public LinesDialog (string title, IReadOnlyList<(string Key, string Value)> lines) : base(title, 680)
         {
