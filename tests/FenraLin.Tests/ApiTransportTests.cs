@@ -100,9 +100,9 @@ public class ApiTransportTests
         Assert.True(Has((await ada.OkAsync("chat_members", $$"""{"conversation":"{{conf}}"}"""))["in_chat"], m => m["id"]!.ToString() == BobId));
         await ada.OkAsync("close_conversation", $$"""{"conversation":"{{conf}}"}""");
 
-        // Logged out, an IM waits in the Outbox, can be changed there, and goes at the next login.
+        // Logged out, an IM to a friend by name waits in the Outbox, can be changed there, and goes at the next login.
         await ada.OkAsync("logout");
-        var queued = await ada.OkAsync("send_im", $$"""{"to":"{{BobId}}","text":"Queued"}""");
+        var queued = await ada.OkAsync("send_im", """{"to":"Bob Builder","text":"Queued"}""");
         Assert.True(queued["queued"]!.GetValue<bool>());
         var id = queued["outbox_id"]!.ToString();
         Assert.True(Has((await ada.OkAsync("outbox"))["outbox"], o => o["id"]!.ToString() == id));
@@ -135,12 +135,14 @@ public class ApiTransportTests
         JsonNode? offer = null;
         await Until(async () => (offer = (await ada.OkAsync("pending"))["prompts"]!.AsArray()
             .LastOrDefault(p => p!["kind"]!.ToString() == "offer" && p["from_id"]!.ToString() == BobId)) is not null, "the offer");
-        Assert.StartsWith("Accepted", (await ada.OkAsync("answer", $$"""{"prompt":{{offer!["id"]}},"accept":true}"""))["said"]!.ToString());
+        Assert.Equal("Accepted \"Building tips\" into /My Inventory/Notecards.",
+            (await ada.OkAsync("answer", $$"""{"prompt":{{offer!["id"]}},"accept":true,"folder":"Notecards"}"""))["said"]!.ToString());
 
         // A group notice's attachment.
         var notice = (await bob.OkAsync("group_notices", """{"group":"Analytical Society"}"""))["notices"]!.AsArray()
             .First(n => n?["attachment"]?.GetValue<bool>() == true)!;   // a notice without one lists none
-        Assert.StartsWith("Took", (await bob.OkAsync("take_notice_attachment", $$"""{"notice":"{{notice["id"]}}"}"""))["said"]!.ToString());
+        Assert.EndsWith("into /My Inventory/Textures.",
+            (await bob.OkAsync("take_notice_attachment", $$"""{"notice":"{{notice["id"]}}","folder":"Textures"}"""))["said"]!.ToString());
     }
 
     [Fact]

@@ -264,7 +264,7 @@ public static partial class ApiCommands
             if (a.Str("folder") is { Length: > 0 } into)
             {
                 if (!accept) throw new ApiError("A folder is only for accepting.");
-                to = FolderAt(h, into);
+                to = FolderArg(h.Model() ?? throw new ApiError("The inventory isn't loaded."), into);
             }
             string said = h.AnswerOffer(o, accept, to);
             // AnswerOffer reports failure as text starting with "Not ", so such text is raised as

@@ -21,7 +21,7 @@ public static partial class ApiCommands
         var f = a.Str("folder");
         InvFolder dest;
         if (f is { Length: > 0 })
-            dest = FolderAt(h, f);
+            dest = FolderArg(model, f);
         else
         {
             InvFolder? found;

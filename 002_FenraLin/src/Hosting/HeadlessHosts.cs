@@ -373,7 +373,28 @@ public sealed class HeadlessHosts : IAvatarHosts
 			ChatLog.Write(s.AvatarName, line);
 			hub.Post(line);
 		});
-		s.FriendshipEnded += (_, name) => Show($"{s.AvatarName}: {(name.Length > 0 ? name : "someone")} ended your friendship.");
+		s.FriendshipEnded += (id, name) => _loop.Post(() =>
+		{
+			var cache = FriendCache.Load(s.AgentId);
+			name = cache.EndedNow(id, name.Length > 0 ? name : s.KnownName(id) ?? "").Name;
+			cache.Save(s.AgentId);
+			Show($"{s.AvatarName}: {(name.Length > 0 ? name : "someone")} ended your friendship.");
+		});
+		// The friend list is kept as the window keeps it, so the Outbox finds friends by name while
+		// logged out. Only the first non-empty list counts as the login's snapshot.
+		bool snapshot = false;
+		void KeepFriends() => _loop.Post(() =>
+		{
+			if (av.Session != s) return;
+			var friends = s.Friends.ToList();
+			var cache = FriendCache.Load(s.AgentId);
+			cache.Update(friends.Select(f => (f.UUID, f.Name.Length > 0 ? f.Name : s.KnownName(f.UUID) ?? "", f.IsOnline,
+				f.CanSeeMeOnline, f.CanSeeMeOnMap, f.CanModifyMyObjects)).ToList(), !snapshot && friends.Count > 0);
+			snapshot |= friends.Count > 0;
+			cache.Save(s.AgentId);
+		});
+		s.FriendsChanged += KeepFriends;
+		KeepFriends();
 
 		s.SetRlv(Prefs.RlvAvatars.Contains(av.Model.AgentId.ToString()));
 		host.SendOutboxAsync(); // finish anything a local command queued while offline
