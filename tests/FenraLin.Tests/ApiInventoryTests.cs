@@ -68,6 +68,9 @@ public class ApiInventoryTests
 
         var found = await ada.OkAsync("find_items", """{"name":"Welcome to Ada Isle","type":"notecard"}""");
         Assert.True(Has(found["found"], e => Str(e, "path") == "/My Inventory/Notecards/Welcome to Ada Isle"));
+        // Wildcards match the whole name.
+        Assert.Empty((await ada.OkAsync("find_items", """{"name":"Isle*"}"""))["found"]!.AsArray());
+        Assert.True(Has((await ada.OkAsync("find_items", """{"name":"*Ada Isle"}"""))["found"], e => Str(e, "name") == "Welcome to Ada Isle"));
 
         var note = await ada.OkAsync("read_text", """{"item":"Notecards/Welcome to Ada Isle"}""");
         Assert.Equal("Welcome to Ada Isle!\nThe garden is open to friends.\n", Str(note, "text"));

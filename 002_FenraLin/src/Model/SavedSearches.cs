@@ -169,7 +169,7 @@ public static class NameMatcher
         if (text.Length > 2 && text.StartsWith('/') && text.EndsWith('/'))
             return Guarded(new Regex(text[1..^1], RegexOptions.IgnoreCase, Timeout));
         if (text.Contains('*') || text.Contains('?'))
-            return Guarded(new Regex(Regex.Escape(text).Replace("\\*", ".*").Replace("\\?", "."),
+            return Guarded(new Regex("^" + Regex.Escape(text).Replace("\\*", ".*").Replace("\\?", ".") + "$",
                 RegexOptions.IgnoreCase, Timeout));
         // Each word must appear somewhere in the name, in any order, case ignored.
         var words = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
