@@ -201,9 +201,10 @@ public static class SelfUpdate
             return ($"Already up to date ({AppInfo.Version}).", null);
         }
         // A requested version is accepted with or without a leading "v" and surrounding spaces,
-        // e.g. " v2.4.1" matches "2.4.1". Only the latest version can be installed, never an older
-        // one.
-        if (version is { Length: > 0 } wanted && found.Version != wanted.Trim().TrimStart('v', 'V'))
+        // e.g. " v2.4.1" matches "2.4.1", and with or without its build, as "2.4.1.596". Only the
+        // latest version can be installed, never an older one.
+        if (version is { Length: > 0 } wanted && wanted.Trim().TrimStart('v', 'V') is var w
+            && w != found.Version && w != $"{found.Version}.{found.Build}")
         {
             throw new InvalidOperationException(
                 $"{wanted.Trim()} isn't the latest version: {found.Version} is (nothing was changed).");

@@ -34,8 +34,8 @@ public sealed partial class SlSession : IDisposable
     }
 
     /// <summary>A transaction the grid reports: told to <see cref="MoneyMoved"/>, and the answer to
-    /// a payment being waited for.</summary>
-    private void OnMoney(object? sender, MoneyBalanceReplyEventArgs e)
+    /// a payment being waited for, once the other party's name is known.</summary>
+    private async void OnMoney(object? sender, MoneyBalanceReplyEventArgs e)
     {
         var info = e.TransactionInfo;
         // A plain balance answer carries no transaction.
@@ -49,7 +49,7 @@ public sealed partial class SlSession : IDisposable
         var other = outgoing ? info.DestID : info.SourceID;
         var otherGroup = outgoing ? info.IsDestGroup : info.IsSourceGroup;
         var t = new MoneyTransaction(DateTime.Now, outgoing ? -info.Amount : info.Amount, other, otherGroup,
-            (otherGroup ? GroupName(other) : KnownName(other)) ?? "", MoneyText.Kind(info.TransactionType),
+            await NameAsync(other, otherGroup) ?? "", MoneyText.Kind(info.TransactionType),
             info.ItemDescription ?? "", e.Description ?? "", e.Balance, e.Success);
         // An object payment names the object's owner, so it is matched by its type and amount.
         if (outgoing && _payment is { } waiting

@@ -257,10 +257,11 @@ public sealed partial class SlSession : IDisposable
         };
     }
 
-    /// <summary>Write our own profile; null once sent.</summary>
-    public Task<string?> UpdateProfileAsync(ProfileEdit edit, CancellationToken ct = default)
+    /// <summary>Write our own profile and read it back; null when it reads back as sent, else what
+    /// differs.</summary>
+    public async Task<string?> UpdateProfileAsync(ProfileEdit edit, CancellationToken ct = default)
     {
-        if (!Online) return Task.FromResult<string?>("log in first");
+        if (!Online) return "log in first";
         Client.Self.UpdateProfile(new Avatar.AvatarProperties
         {
             AboutText = edit.About, FirstLifeText = edit.FirstLife,
@@ -272,7 +273,14 @@ public sealed partial class SlSession : IDisposable
             WantToMask = i.WantTo, WantToText = i.WantToText, SkillsMask = i.Skills,
             SkillsText = i.SkillsText, LanguagesText = i.Languages,
         });
-        return Task.FromResult<string?>(null);
+        if (await ProfileAsync(AgentId, ct).ConfigureAwait(false) is not { } back) return "sent, but the grid didn't send it back";
+        var differs = new (bool Same, string What)[]
+        {
+            (back.About == edit.About, "about"), (back.FirstLife == edit.FirstLife, "first life"),
+            (back.Image == edit.Image, "picture"), (back.FirstLifeImage == edit.FirstLifeImage, "first life picture"),
+            (back.InSearch == edit.InSearch, "in search"), (back.Interests == edit.Interests, "interests"),
+        }.Where(f => !f.Same).Select(f => f.What).ToList();
+        return differs.Count == 0 ? null : "sent, but it reads back with a different " + string.Join(", ", differs);
     }
 
     /// <summary>One of someone's picks, in full; null when the grid didn't send it within ten seconds.</summary>
