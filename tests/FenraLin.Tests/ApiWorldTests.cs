@@ -597,6 +597,7 @@ public class ApiWorldTests
             JsonObject? rlv = null;
             await Until(async () => Has((rlv = await ada.OkAsync("rlv"))["sources"], s => Str(s, "name") == "Leash Post"), "the post's restrictions");
             Assert.Contains("fly", rlv!["sources"]![0]!["restrictions"]!.AsArray().Select(r => r!.ToString()));
+            Assert.Equal("Ada Lovelace", Str(rlv["sources"]![0]!, "owner_name"));
             // "all" leaves out releasing RLV: the grant has to name it.
             using (var all = ApiTestServer.Client("Ada Lovelace", "all"))
                 Assert.StartsWith("Not allowed: release_rlv needs", Str(await all.CallAsync("release_rlv", """{"source":"all"}"""), "error"));

@@ -289,12 +289,12 @@ public static partial class ApiCommands
     {
         var s = (await ctx.OnlineAsync()).Session;
         var sources = s.Rlv.Sources.ToList();
-        // A restriction of the form "name=uuid" names somebody; those ids, without Zero and
-        // without repeats, are looked up once so KnownName can give names below.
+        // A restriction of the form "name=uuid" names somebody, as a source's owner does; those ids,
+        // without Zero and without repeats, are looked up once so KnownName can give names below.
         var people = sources.SelectMany(x => x.Restrictions).Select(r => r.Split('=', 2))
             .Where(r => r.Length > 1 && UUID.TryParse(r[1], out _)).Select(r => UUID.Parse(r[1]))
-            .Where(id => id != UUID.Zero).Distinct().ToList();
-        if (people.Count > 0) await s.NamesAsync(people, ctx.Ct);            // so "by whom" is a name
+            .Concat(sources.Select(x => x.Owner)).Where(id => id != UUID.Zero).Distinct().ToList();
+        if (people.Count > 0) await s.NamesAsync(people, ctx.Ct);            // so "by whom" and owners are names
         return new JsonObject
         {
             ["enabled"] = s.Rlv.Enabled,

@@ -87,7 +87,7 @@ public sealed partial class SlSession : IDisposable
         if (e.AudibleLevel == ChatAudibleLevel.Not || e.Message.Length == 0) return;
         // RLV commands are handled before anything else, so an owner's command is never treated as
         // ordinary chat or as a bridge handshake.
-        if (e.Type == ChatType.OwnerSay && Rlv.Handle(e.SourceID, e.FromName, e.Message)) { RlvLine(ObjectName(e.FromName), e.Message, quiet: true, source: e.SourceID); return; }
+        if (e.Type == ChatType.OwnerSay && Rlv.Handle(e.SourceID, e.FromName, e.Message, e.OwnerID)) { RlvLine(ObjectName(e.FromName), e.Message, quiet: true, source: e.SourceID); return; }
         if (e.Type == ChatType.OwnerSay && IsViewerBridgeHandshake(e.Message)) { TakeOffBridge(e.SourceID, e.FromName); return; }  /// another viewer's bridge: take it off, it stays in the inventory
         if (e.Type is ChatType.Debug) return;
         var own = e.SourceID == AgentId;

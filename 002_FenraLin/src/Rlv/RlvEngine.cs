@@ -81,11 +81,12 @@ public sealed class RlvEngine
     /// A message on the RLV channel. Returns whether it was one. A message is several commands, split on
     /// commas.
     /// </summary>
-    public bool Handle(UUID source, string objectName, string text)
+    public bool Handle(UUID source, string objectName, string text, UUID owner)
     {
         if (!Enabled || text.Length < 2 || text[0] != '@') return false;
-        // The sender is remembered even when none of its commands take effect.
-        lock (_gate) _commanders.Add(source);
+        // The sender is remembered even when none of its commands take effect, with the owner its
+        // line names, before any of its rules can be seen.
+        lock (_gate) { _commanders.Add(source); if (owner != UUID.Zero) Get(source, objectName).Owner = owner; }
         foreach (var piece in text[1..].Split(','))
         {
             string command = piece.Trim();
