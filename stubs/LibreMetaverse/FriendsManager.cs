@@ -152,7 +152,10 @@ public partial class FriendsManager
         {
             if (me.Friends.FirstOrDefault(f => f.Id == friendID) is not { } f || world.Resident(friendID) is not { } them) return;
             f.Gives = (int)rights;
+            // What the granter sees of the friend doesn't change with what it gives.
+            var online = FriendList.TryGetValue(friendID, out var was) && was.IsOnline;
             FriendList[friendID] = Info(me, them);
+            FriendList[friendID].IsOnline = online;
         }
         var mine = FriendList[friendID];
         World.Raise(Client, () => FriendRightsUpdate?.Invoke(this, new FriendInfoEventArgs(mine)));
@@ -160,7 +163,8 @@ public partial class FriendsManager
         {
             FriendInfo theirs;
             lock (world.Gate) theirs = other.Friends.FriendList[me.Id] = Info(world.Resident(friendID)!, me);
-            theirs.IsOnline = true;
+            // The granter is online, but the friend sees that only while allowed to.
+            theirs.IsOnline = theirs.CanSeeThemOnline;
             World.Raise(other, () => other.Friends.FriendRightsUpdate?.Invoke(other.Friends, new FriendInfoEventArgs(theirs)));
         }
     }

@@ -62,6 +62,8 @@ internal static class Offers
                     // A no-copy item leaves the giver.
                     if (p.Original != UUID.Zero) Remove(p.From, p.Original);
                 }
+                // A declined no-copy item stays the giver's: its viewer, which let it go, is told where it is.
+                else if (p.Original != UUID.Zero) Returned(p.From, p.Original);
                 return false;   // the giver hears the answer too
             }
             case InstantMessageDialog.GroupInvitationAccept or InstantMessageDialog.GroupInvitationDecline:
@@ -94,6 +96,18 @@ internal static class Offers
                 f.Items.RemoveAll(i => i.Id == item);
                 f.Version++;
             }
+    }
+
+    /// <summary>Tell the giver's viewer, when it's online, which folder holds an item it gave and got back.</summary>
+    static void Returned(UUID owner, UUID item)
+    {
+        var world = World.Current;
+        WFolder? holder;
+        lock (world.Gate) holder = world.Resident(owner)?.Inventory?.Holding(item);
+        if (holder != null) world.OnlineClient(owner)?.Network.Deliver(new BulkUpdateInventoryPacket
+        {
+            FolderData = [], ItemData = [new BulkUpdateInventoryPacket.ItemDataBlock { ItemID = item, FolderID = holder.Id }],
+        });
     }
 
     static Pending? Take(UUID session, GridClient client)

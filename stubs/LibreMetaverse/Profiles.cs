@@ -85,13 +85,19 @@ public partial class AgentManager
     public Vector3d GlobalPosition => Client.Network.Region is { } r
         ? new Vector3d(r.X * 256.0 + SimPosition.X, r.Y * 256.0 + SimPosition.Y, SimPosition.Z) : new Vector3d(SimPosition.X, SimPosition.Y, SimPosition.Z);
 
-    /// <summary>Make where the avatar stands its home.</summary>
+    /// <summary>Make where the avatar stands its home: on its own parcel, or one whose flags allow it.</summary>
     public void SetHome()
     {
         if (Client.Network.Me is not { } me || Client.Network.Region is not { } r) return;
         var p = SimPosition;
-        lock (World.Current.Gate) me.Home = new WLocation { Region = r.Name, Pos = [p.X, p.Y, p.Z] };
-        var e = new AlertMessageEventArgs("Home position set.", "HomePositionSet", null);
+        bool allowed;
+        lock (World.Current.Gate)
+        {
+            allowed = r.ParcelAt(p) is not { } parcel || parcel.Owner == me.Id || ((ParcelFlags)parcel.Flags & ParcelFlags.AllowLandmark) != 0;
+            if (allowed) me.Home = new WLocation { Region = r.Name, Pos = [p.X, p.Y, p.Z] };
+        }
+        var e = allowed ? new AlertMessageEventArgs("Home position set.", "HomePositionSet", null)
+            : new AlertMessageEventArgs("You can only set your home on your own land, or where the land allows it.", "CouldNotSetHome", null);
         World.Raise(Client, () => AlertMessage?.Invoke(this, e));
     }
 

@@ -8,6 +8,8 @@ internal static class Sessions
     static readonly Dictionary<UUID, HashSet<UUID>> Members = new();
     /// <summary>Group sessions' members who left, so a later message no longer reaches them.</summary>
     static readonly Dictionary<UUID, HashSet<UUID>> Left = new();
+    /// <summary>Conferences' names: the starter's name, as a grid names them.</summary>
+    static readonly Dictionary<UUID, string> Conferences = new();
 
     /// <summary>Join a group's chat: members only; the others in it hear of the newcomer.</summary>
     public static void JoinGroup(GridClient client, UUID group)
@@ -52,7 +54,10 @@ internal static class Sessions
     {
         var session = UUID.Random();
         lock (World.Current.Gate)
+        {
             foreach (var who in participants.Append(client.Self.AgentID)) Add(session, who);
+            Conferences[session] = client.Self.Name;
+        }
         Roster(session, "", tmpSession, client);
     }
 
@@ -67,18 +72,21 @@ internal static class Sessions
         var me = client.Self.AgentID;
         List<UUID> to;
         string name = "";
+        bool group = false;
         lock (world.Gate)
         {
             if (world.Group(session) is { } g)
             {
                 if (client.Network.Me?.Groups.Any(m => m.Id == session) != true) return true;
                 name = g.Name;
+                group = true;
                 Left.TryGetValue(session, out var gone);
                 foreach (var r in world.Residents.Where(r => r.Groups.Any(m => m.Id == session)))
                     if (world.Online.ContainsKey(r.Id) && gone?.Contains(r.Id) != true) Add(session, r.Id);
                 Add(session, me);
             }
             else if (!Members.TryGetValue(session, out var known) || !known.Contains(me)) return false;
+            else name = Conferences.GetValueOrDefault(session, "");
             to = Members[session].Where(id => id != me).ToList();
         }
         foreach (var id in to)
@@ -86,15 +94,16 @@ internal static class Sessions
             var copy = im;
             copy.ToAgentID = id;
             copy.IMSessionID = session;
-            copy.GroupIM = name.Length > 0;
-            // A group line carries the group's name, as the grid sends it, so a newcomer can title the chat.
-            if (copy.GroupIM) copy.BinaryBucket = [.. System.Text.Encoding.UTF8.GetBytes(name), 0];
+            copy.GroupIM = group;
+            // A line carries the group's or the conference's name, as the grid sends it, so a newcomer can title
+            // the chat and one session stays one chat whoever speaks.
+            copy.BinaryBucket = [.. System.Text.Encoding.UTF8.GetBytes(name), 0];
             if (world.OnlineClient(id) is { } other)
             {
                 if (!other.Self.GroupChatSessions.ContainsKey(session)) Roster(session, name, session, other, raise: false);
                 other.Self.Receive(copy);
             }
-            else if (name.Length == 0) AgentManager.Deliver(copy);   // a conference line is kept for one who is away
+            else if (!group) AgentManager.Deliver(copy);   // a conference line is kept for one who is away
         }
         return true;
     }
