@@ -25,9 +25,10 @@ public static class Desktop
 
     /// <summary>
     /// Runs <paramref name="work"/> on the UI thread with a new, shown main window, and closes it after. Each window
-    /// starts as a new user's would: a data folder of its own, holding only Ada's and Bob's saved logins.
+    /// starts as a new user's would: a data folder of its own, holding only Ada's and Bob's saved logins, and the
+    /// settings <paramref name="setup"/> makes.
     /// </summary>
-    public static Task Run(Func<MainWindow, Task> work) => Session.Value.Dispatch(async () =>
+    public static Task Run(Func<MainWindow, Task> work, Action<AppSettings>? setup = null) => Session.Value.Dispatch(async () =>
     {
         var shared = Environment.GetEnvironmentVariable("FENRALIN_DATA");
         Environment.SetEnvironmentVariable("FENRALIN_DATA", Path.Combine(TestSetup.DataDir, "window-" + Guid.NewGuid().ToString("N")[..8]));
@@ -37,6 +38,7 @@ public static class Desktop
             CredentialStore.SaveToFile(user, ApiTestServer.Password);
             settings.SavedLogins.Add(user);
         }
+        setup?.Invoke(settings);
         settings.Save();
         var window = new MainWindow();
         window.Show();
