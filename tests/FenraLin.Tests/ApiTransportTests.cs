@@ -98,6 +98,10 @@ public class ApiTransportTests
         await ada.OkAsync("send", $$"""{"conversation":"{{conf}}","text":"Conference line"}""");
         await Until(async () => Has((await bob.OkAsync("conversations"))["conversations"], c => c["key"]!.ToString() == conf), "the conference at Bob's");
         Assert.True(Has((await ada.OkAsync("chat_members", $$"""{"conversation":"{{conf}}"}"""))["in_chat"], m => m["id"]!.ToString() == BobId));
+        // One conference is one log, whoever speaks in it.
+        await bob.OkAsync("send", $$"""{"conversation":"{{conf}}","text":"Conference reply"}""");
+        await TestSetup.Until(() => FenraLin.Data.ChatLog.Tail("Ada Lovelace", "Conference - Bob, Charles").Any(l => l.EndsWith("Bob Builder: Conference reply")),
+            "Bob's line in Ada's conference log");
         await ada.OkAsync("close_conversation", $$"""{"conversation":"{{conf}}"}""");
 
         // Logged out, an IM to a friend by name waits in the Outbox, can be changed there, and goes at the next login.

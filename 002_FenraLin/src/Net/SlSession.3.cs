@@ -30,6 +30,8 @@ public sealed partial class SlSession : IDisposable
     readonly ConcurrentDictionary<UUID, ConcurrentDictionary<UUID, byte>> _speakers = new();
     readonly ConcurrentDictionary<UUID, (DateTime when, List<UUID> who)> _onlineMembers = new();
     readonly ConcurrentDictionary<UUID, UUID> _confPeer = new();
+    // The title our own lines in a conference go under, so the others' lines go under it too.
+    readonly ConcurrentDictionary<UUID, string> _confTitle = new();
     readonly HashSet<UUID> _myGroups = new();
     readonly List<(InstantMessage, DateTime)> _heldMessages = new();
     readonly HashSet<UUID> _toldHidden = new();

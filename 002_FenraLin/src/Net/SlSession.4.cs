@@ -204,7 +204,8 @@ public sealed partial class SlSession : IDisposable
                 // TryAdd keeps the first peer known for a conference; it gives SendConference an
                 // addressee for the session.
                 if (!yes) _confPeer.TryAdd(im.IMSessionID, im.FromAgentID);
-                var grp = yes ? "Group - " + (name.Length > 0 ? name : im.IMSessionID.ToString()) : "Conference - " + (name.Length > 0 ? name : im.FromAgentName);
+                var grp = yes ? "Group - " + (name.Length > 0 ? name : im.IMSessionID.ToString())
+                    : "Conference - " + (_confTitle.TryGetValue(im.IMSessionID, out var own) ? own : name.Length > 0 ? name : im.FromAgentName);
                 // Conference and group hiding is keyed by the session's UUID, not by the sender.
                 if (Rlv.HidesImFrom(im.IMSessionID) && im.FromAgentID != AgentId) im.Message = "(hidden by RLV)";
                 Spoke(im.IMSessionID, im.FromAgentID);
@@ -328,6 +329,7 @@ public sealed partial class SlSession : IDisposable
     {
         // With no known peer, the session ID itself is used as the addressee.
         var peer = _confPeer.TryGetValue(session, out var p) ? p : session;
+        _confTitle[session] = title;
         // The one-byte bucket is a single zero byte, which the sim reads as an empty conference
         // name.
         Client.Self.InstantMessage(Client.Self.Name, peer, text, session, InstantMessageDialog.SessionSend, InstantMessageOnline.Online, Client.Self.SimPosition, UUID.Zero, new byte[1]);
