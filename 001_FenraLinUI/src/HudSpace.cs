@@ -333,7 +333,7 @@ internal sealed class LayerOrderDialog : NcDialog {
         _order = Enumerable.Range(0, names.Count).ToList();
         AddLabel("Move " + names[Math.Max(0, current)] + " with Ctrl+Up and Ctrl+Down, or the buttons:");
         _list = Add(new ListBox { MaxHeight = 300 });
-        // Ahead of the list, which would take Ctrl+Up and Ctrl+Down as its own moves.
+        // Ahead of the list, which would take Ctrl+Up and Ctrl+Down as its own moves, and Enter.
         _list.AddHandler(KeyDownEvent, Keys, RoutingStrategies.Tunnel);
         var up = new Button { Content = "Up" };
         var down = new Button { Content = "Down" };
@@ -353,6 +353,8 @@ internal sealed class LayerOrderDialog : NcDialog {
                           (i == 0 ? "  (top)" : i == _order.Count - 1 ? "  (against the skin)" : "")
             });
         _list.SelectedIndex = select;
+        // The new lines have no containers to focus until a layout makes them.
+        _list.UpdateLayout();
         (_list.ContainerFromIndex(select) as ListBoxItem)?.Focus();
     }
 
@@ -374,12 +376,13 @@ internal sealed class LayerOrderDialog : NcDialog {
     private void Up(object? a, RoutedEventArgs b) => Move(-1);
     private void Down(object? a, RoutedEventArgs b) => Move(1);
     private void Keys(object? a, KeyEventArgs e) {
+        if (e.Key == Key.Enter) { OnOk(); Close(true); e.Handled = true; return; }
         // Without Ctrl, the arrow keys are left to the list's own selection.
         if (!e.KeyModifiers.HasFlag(KeyModifiers.Control)) return;
         if (e.Key == Key.Up) { Move(-1); e.Handled = true; }
         else if (e.Key == Key.Down) { Move(1); e.Handled = true; }
     }
-    private void FocusList(object? a, EventArgs b) => _list.Focus();
+    private void FocusList(object? a, EventArgs b) => _list.ContainerFromIndex(_list.SelectedIndex)?.Focus();
 }
 
 /// <summary>

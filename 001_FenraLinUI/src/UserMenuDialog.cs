@@ -20,12 +20,12 @@ internal sealed class UserMenuDialog : NcDialog
         _actions = actions;
         _list = Add(new ListBox { ItemsSource = actions.Select(a => a.label).ToList(), SelectedIndex = 0, MaxHeight = 460 });
         _list.DoubleTapped += (_, _) => { OnOk(); Close(true); };
-        _list.KeyDown += (_, e) =>
+        _list.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter) { OnOk(); Close(true); e.Handled = true; }
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         AddButtons();
-        Opened += (_, _) => _list.Focus();
+        Opened += (_, _) => _list.ContainerFromIndex(0)?.Focus();
     }
 
     protected override void OnOk() =>

@@ -272,8 +272,8 @@ public class DesktopWorldTests
         await Row(w, "Wearing", "Lace shirt");
         Press(w, Key.F6);
         var layers = await Dialog(w, d => d is LayerOrderDialog, "the layer order");
-        Click(layers, "Down");
-        Click(layers, "Re-order");
+        layers.KeyPress(Key.Down, RawInputModifiers.Control, PhysicalKey.None, null);
+        layers.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.None, null);
         await Until(w, () => WornLayers.Of(model, 4).Last().Item2.Name == "Blue shirt", "the blue shirt over the lace one");
 
 
@@ -484,15 +484,16 @@ public class DesktopWorldTests
         return row;
     }
 
-    /// <summary>Picks a line of a menu dialog (the F4 lists) and presses OK.</summary>
+    /// <summary>Goes down to a line of a menu dialog (the F4 lists) and takes it with Enter.</summary>
     static async Task Pick(MainWindow w, string title, string line)
     {
         var d = await Dialog(w, title);
         var list = d.GetVisualDescendants().OfType<ListBox>().First();
         var labels = list.ItemsSource!.Cast<object>().Select(o => o.ToString()).ToList();
         Assert.Contains(line, labels);
-        list.SelectedIndex = labels.IndexOf(line);
-        Click(d, "OK");
+        for (var i = 0; i < labels.IndexOf(line); i++) d.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.None, null);
+        Assert.Equal(line, list.SelectedItem);
+        d.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.None, null);
     }
 
     static void Press(MainWindow w, Key key, RawInputModifiers mods = RawInputModifiers.None)
