@@ -221,6 +221,8 @@ internal sealed class TextureViewWindow : Window
 
     private void AfterZoomChange()
     {
+        // The scroller measures the frame anew but won't arrange it again unless it is marked.
+        _frame.InvalidateMeasure();
         // Posted at Background priority so it runs after layout. EffectiveZoom in fit mode needs
         // the new viewport bounds.
         Dispatcher.UIThread.Post(() =>

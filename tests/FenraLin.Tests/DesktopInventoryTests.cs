@@ -71,6 +71,11 @@ public class DesktopInventoryTests
         Go(p, "My Inventory", "Textures", "Gradient");
         var picture = await Opens(w, Key.F3, d => d.GetType().Name == "TextureViewWindow", "the texture viewer");
         picture.KeyPressQwerty(PhysicalKey.Equal, RawInputModifiers.None);
+        picture.KeyPress(Key.F2, RawInputModifiers.None, PhysicalKey.F2, null);     // fit: as large as the status line says
+        var image = picture.GetVisualDescendants().OfType<Image>().Single();
+        string fit = "";
+        await Desktop.Until(() => (fit = System.Text.RegularExpressions.Regex.Match(Text(picture), @"fit \((\d+)%\)").Groups[1].Value) != "", "the fit");
+        await Desktop.Until(() => Math.Abs(image.Bounds.Width - image.Source!.Size.Width * int.Parse(fit) / 100) < 2, "the picture at " + fit + "%");
         picture.Close();
         var info = await Opens(w, Key.F3, RawInputModifiers.Control, d => d.GetType().Name == "InfoDialog", "the details");
         Assert.Contains("Gradient", Text(info));
