@@ -187,12 +187,13 @@ internal sealed class FriendsSpace
         var friends = Cache.Friends.ToDictionary(f => f.Id, f => f);
         SetsFolder.Folders.Clear();
         SetsFolder.Items.Clear();
+        // Set folders count from 1: (agent, 92, 0) is the Searches folder.
         int setIdx = 0;
         foreach (var set in book.Sets.OrderBy(s => s.Name, StringComparer.OrdinalIgnoreCase))
         {
             var folder = new InvFolder
             {
-                Id = GroupsSpace.Mix(_agent, 92, setIdx++), ParentId = SetsFolder.Id, PreferredType = "virtual",
+                Id = GroupsSpace.Mix(_agent, 92, ++setIdx), ParentId = SetsFolder.Id, PreferredType = "virtual",
                 IsVirtual = true, Tag = new SetTag(set.Name),
             };
             int idx = 0, onlineCount = 0;

@@ -306,6 +306,7 @@ public class DesktopSocialTests
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<AddToSetDialog>(w), set);
         await Wait(w, () => book().Find(set)?.Members.Contains(Bob.ToString()) == true, "Bob in the new set");
+        await Wait(w, () => ada.Friends.SetsFolder.Folders.Any(f => f.Name.StartsWith(set) && f.Id != ada.Searches.Folder.Id), "the set's own folder");
         Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<InputDialog>(w), "Bobby");
         await Wait(w, () => book().Nickname(Bob) == "Bobby", "Bob's nickname");
