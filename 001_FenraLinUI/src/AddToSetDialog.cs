@@ -32,8 +32,6 @@ internal sealed class AddToSetDialog : NcDialog
         // Typed text wins over the list selection, so a new set can be named even when one is
         // selected.
         SetName = typed.Length > 0 ? typed : (_sets.SelectedItem as ListBoxItem)?.Content as string ?? "";
-        // With no name the dialog stays open; base.OnOk is skipped.
-        if (SetName.Length == 0) return;
         base.OnOk();
     }
 }

@@ -380,7 +380,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             ? $"{people.Count} people"
             : av.Session?.Shown(people[0].Item1, people[0].Item2) ?? people[0].Item2;
         var dialog = new AddToSetDialog(who, book.Sets.Select(s => s.Name).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList());
-        if (!await dialog.ShowAsync(this))
+        // OK closes the dialog even with no name given; then nothing is added.
+        if (!await dialog.ShowAsync(this) || dialog.SetName.Length == 0)
         {
             _active.Focus();
             return;

@@ -303,9 +303,15 @@ public class DesktopSocialTests
         var (ada, _) = await LoginBoth(w);
         var book = () => ContactBook.For(ada.AgentId);
         var set = "Engineers " + Guid.NewGuid().ToString("N")[..4];
+        var sets = book().Sets.Count;
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var adding = await Dialog<AddToSetDialog>(w);
+        foreach (var list in adding.GetVisualDescendants().OfType<ListBox>()) list.SelectedIndex = -1;
+        Answer(adding, "");                                  // no name: nothing is added
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<AddToSetDialog>(w), set);
         await Wait(w, () => book().Find(set)?.Members.Contains(Bob.ToString()) == true, "Bob in the new set");
+        Assert.Equal(sets + 1, book().Sets.Count);
         await Wait(w, () => ada.Friends.SetsFolder.Folders.Any(f => f.Name.StartsWith(set) && f.Id != ada.Searches.Folder.Id), "the set's own folder");
         Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<InputDialog>(w), "Bobby");
