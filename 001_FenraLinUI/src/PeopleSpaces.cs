@@ -84,6 +84,7 @@ internal sealed class FriendsSpace
     {
         var ended = Cache.EndedNow(id, name);
         Cache.Save(_agent);
+        Fill(_online);
         return ended;
     }
 

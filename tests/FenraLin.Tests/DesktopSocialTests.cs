@@ -409,6 +409,8 @@ public class DesktopSocialTests
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.F8);
         Ok(await Message(w, "End your friendship with Bob"));
         await Wait(w, () => !S(bob).IsFriend(S(ada).AgentId), "the friendship ended at Bob's");
+        await Wait(w, () => !bob.Friends.Folder.Items.Any(i => i.Name.Contains("Ada")) && bob.Friends.FormerFolder.Items.Any(i => i.Name.Contains("Ada")),
+            "Ada among Bob's former friends");
         // From Bob's profile, friendship offered again; Bob answers it in his Inbox (Enter, OfferDialog).
         await Call(w, "ShowProfileAsync", ada, Bob, "Bob Builder", null);
         Click(await Dialog<ProfileWindow>(w), "Offer friendship");
