@@ -85,6 +85,9 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
                 _ => accept ? $"Accepted \"{o.Message}\" into {(target is not null ? model.PathOf(target) : "your inventory")}." : "Declined.",
             }));
 
+        // An accepted invitation is a new membership: the groups are read again to show it.
+        if (accept && o.Kind == OfferKind.GroupInvite) { av.Groups.SetGroups(await s.LearnGroupsAsync(), true); RefreshAvatar(av); }
+
         // Read back the folder an accepted item landed in.
         if (accept && target is not null && o.Kind is OfferKind.Inventory or OfferKind.ObjectInventory or OfferKind.NoticeAttachment)
             await ReadBackAcceptedAsync(av, s, target.Id);

@@ -568,13 +568,20 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task F8LeavesAGroupAndItsInfoJoinsIt() => Run(async w =>
+    public Task F8LeavesAGroupAndAnInvitationOrItsInfoJoinsIt() => Run(async w =>
     {
-        var (_, bob) = await LoginBoth(w);
+        var (ada, bob) = await LoginBoth(w);
         var group = await GroupFolder(w, bob);
         await Press(w, bob, bob.Groups.Folder, group.Name, Key.F8);
         Ok(await Message(w, "Leave Analytical Society"));
         await Wait(w, () => !bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob out of the group");
+        S(ada).InviteToGroup(Society, Bob, UUID.Zero);       // Ada invites him back; he accepts in his Inbox
+        await Press(w, bob, bob.Inbox.Folder, "Analytical", Key.Enter);
+        Ok(await Dialog<OfferDialog>(w));
+        await Wait(w, () => bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob in the group by the invitation");
+        await Press(w, bob, bob.Groups.Folder, group.Name, Key.F8);
+        Ok(await Message(w, "Leave Analytical Society"));
+        await Wait(w, () => !bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob out of the group again");
         await Search(w, 2, "Analytical", DirKind.Groups);
         Press(w, Key.Enter);
         Click(await Dialog<GroupInfoDialog>(w), "Join");
