@@ -303,9 +303,16 @@ public class DesktopSocialTests
         var (ada, _) = await LoginBoth(w);
         var book = () => ContactBook.For(ada.AgentId);
         var set = "Engineers " + Guid.NewGuid().ToString("N")[..4];
+        var sets = book().Sets.Count;
+        await Press(w, ada, ada.Friends.Folder, "Bob", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var adding = await Dialog<AddToSetDialog>(w);
+        foreach (var list in adding.GetVisualDescendants().OfType<ListBox>()) list.SelectedIndex = -1;
+        Answer(adding, "");                                  // no name: nothing is added
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<AddToSetDialog>(w), set);
         await Wait(w, () => book().Find(set)?.Members.Contains(Bob.ToString()) == true, "Bob in the new set");
+        Assert.Equal(sets + 1, book().Sets.Count);
+        await Wait(w, () => ada.Friends.SetsFolder.Folders.Any(f => f.Name.StartsWith(set) && f.Id != ada.Searches.Folder.Id), "the set's own folder");
         Press(w, Key.N, RawInputModifiers.Control | RawInputModifiers.Shift);
         Answer(await Dialog<InputDialog>(w), "Bobby");
         await Wait(w, () => book().Nickname(Bob) == "Bobby", "Bob's nickname");
@@ -402,6 +409,8 @@ public class DesktopSocialTests
         await Press(w, ada, ada.Friends.Folder, "Bob", Key.F8);
         Ok(await Message(w, "End your friendship with Bob"));
         await Wait(w, () => !S(bob).IsFriend(S(ada).AgentId), "the friendship ended at Bob's");
+        await Wait(w, () => !bob.Friends.Folder.Items.Any(i => i.Name.Contains("Ada")) && bob.Friends.FormerFolder.Items.Any(i => i.Name.Contains("Ada")),
+            "Ada among Bob's former friends");
         // From Bob's profile, friendship offered again; Bob answers it in his Inbox (Enter, OfferDialog).
         await Call(w, "ShowProfileAsync", ada, Bob, "Bob Builder", null);
         Click(await Dialog<ProfileWindow>(w), "Offer friendship");
@@ -559,13 +568,20 @@ public class DesktopSocialTests
     });
 
     [Fact]
-    public Task F8LeavesAGroupAndItsInfoJoinsIt() => Run(async w =>
+    public Task F8LeavesAGroupAndAnInvitationOrItsInfoJoinsIt() => Run(async w =>
     {
-        var (_, bob) = await LoginBoth(w);
+        var (ada, bob) = await LoginBoth(w);
         var group = await GroupFolder(w, bob);
         await Press(w, bob, bob.Groups.Folder, group.Name, Key.F8);
         Ok(await Message(w, "Leave Analytical Society"));
         await Wait(w, () => !bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob out of the group");
+        S(ada).InviteToGroup(Society, Bob, UUID.Zero);       // Ada invites him back; he accepts in his Inbox
+        await Press(w, bob, bob.Inbox.Folder, "Analytical", Key.Enter);
+        Ok(await Dialog<OfferDialog>(w));
+        await Wait(w, () => bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob in the group by the invitation");
+        await Press(w, bob, bob.Groups.Folder, group.Name, Key.F8);
+        Ok(await Message(w, "Leave Analytical Society"));
+        await Wait(w, () => !bob.Groups.Folder.Folders.Any(f => f.Name.Contains("Analytical")), "Bob out of the group again");
         await Search(w, 2, "Analytical", DirKind.Groups);
         Press(w, Key.Enter);
         Click(await Dialog<GroupInfoDialog>(w), "Join");
