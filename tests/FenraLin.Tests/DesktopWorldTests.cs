@@ -79,6 +79,8 @@ public class DesktopWorldTests
         await Confirm(w, "Teleport");
         await Until(w, () => s.RegionName == "Builder Bay", "the teleport from Places");
 
+        // The parcel is asked for again two seconds after an arrival, and would book the place anew.
+        await Task.Delay(2500);
         var count = places.Items.Count;
         p.Navigate(places, places.Items.First().Id);
         Press(w, Key.F8);
