@@ -23,7 +23,12 @@ internal sealed class AddToSetDialog : NcDialog
         Add(_new);
         Ok.Content = "Add";
         AddButtons();
-        Opened += (_, _) => { if (setNames.Count > 0) _sets.Focus(); else _new.Focus(); };
+        // Enter on a set's line adds to it; the line itself would take Enter otherwise.
+        _sets.AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key == Avalonia.Input.Key.Enter) { OnOk(); Close(true); e.Handled = true; }
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        Opened += (_, _) => { if (setNames.Count > 0) _sets.ContainerFromIndex(0)?.Focus(); else _new.Focus(); };
     }
 
     protected override void OnOk()

@@ -47,15 +47,15 @@ internal sealed class AttachPointDialog : NcDialog
         });
         // OnOk runs before Close so Point and Replace are set when the caller reads the result.
         _list.DoubleTapped += (_, _) => { OnOk(); Close(true); };
-        _list.KeyDown += (_, e) =>
+        _list.AddHandler(KeyDownEvent, (_, e) =>
         {
             if (e.Key == Key.Enter) { OnOk(); Close(true); e.Handled = true; }
-        };
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         Add(_replace);
         AddLabel("Typing a point's first letters jumps to it. What RLV locks on a point stays.", Note);
         Ok.Content = "Attach";
         AddButtons();
-        Opened += (_, _) => _list.Focus();
+        Opened += (_, _) => _list.ContainerFromIndex(0)?.Focus();
     }
 
     protected override void OnOk()

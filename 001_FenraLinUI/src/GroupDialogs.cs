@@ -109,7 +109,12 @@ internal sealed class GroupRolesDialog : NcDialog
         }
 
         AddButtons();
-        Opened += (_, _) => _list.Focus();
+        // Tunnelled, so Return presses OK even when a line has the focus and would keep it.
+        _list.AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Key == Avalonia.Input.Key.Enter) { OnOk(); Close(true); e.Handled = true; }
+        }, RoutingStrategies.Tunnel);
+        Opened += (_, _) => _list.ContainerFromIndex(_list.SelectedIndex)?.Focus();
         Fill(roles.ToList());
     }
 

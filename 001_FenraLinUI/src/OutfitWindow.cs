@@ -46,7 +46,8 @@ internal sealed class OutfitWindow : Window
         Content = body;
         Fill(who, region, o, creator);
         _list.DoubleTapped += (_, _) => TouchSelected();
-        KeyDown += async (_, e) =>
+        // Tunnelled, so Enter reaches it before the focused line takes it.
+        AddHandler(KeyDownEvent, async (_, e) =>
         {
             switch (e.Key)
             {
@@ -59,12 +60,15 @@ internal sealed class OutfitWindow : Window
                     // grid answers.
                     var (outfit, names) = await _again();
                     Fill(who, region, outfit, names);
+                    // The new lines have no containers to focus until a layout makes them.
+                    _list.UpdateLayout();
+                    _list.ContainerFromIndex(_list.SelectedIndex)?.Focus();
                     _status.Text = "";
                     break;
             }
-        };
-        // Focus the list on open so arrow keys move the selection right away.
-        Opened += (_, _) => _list.Focus();
+        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        // Focus the selected line on open so arrow keys move the selection right away.
+        Opened += (_, _) => _list.ContainerFromIndex(_list.SelectedIndex)?.Focus();
     }
 
     private void Fill(string who, string region, OutfitOf o, Func<UUID, string> creator)

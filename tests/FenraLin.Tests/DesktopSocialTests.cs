@@ -333,6 +333,14 @@ public class DesktopSocialTests
         await Press(w, ada, ada.Friends.SetsFolder.Folders.First(f => f.Name.StartsWith(tea)), "Babbage", Key.F8);
         Ok(await Message(w, "out of " + tea));
         await Wait(w, () => book().Find(tea)?.Members.Count == 0, "Charles out of " + tea);
+        // Ctrl+Shift+S on Charles: the arrows go through the sets, and Enter adds him to the one they stop on, not the first.
+        await Press(w, ada, ada.Friends.Folder, "Babbage", Key.S, RawInputModifiers.Control | RawInputModifiers.Shift);
+        var picking = await Dialog<AddToSetDialog>(w);
+        var names = picking.GetVisualDescendants().OfType<ListBox>().Single().Items.Cast<ListBoxItem>().Select(i => (string)i.Content!).ToList();
+        for (var i = 0; i < names.Count; i++) picking.KeyPress(Key.Down, RawInputModifiers.None, PhysicalKey.None, null);
+        for (var i = names.IndexOf(tea); i < names.Count - 1; i++) picking.KeyPress(Key.Up, RawInputModifiers.None, PhysicalKey.None, null);
+        picking.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.None, null);
+        await Wait(w, () => book().Find(tea)?.Members.Contains(Charles.ToString()) == true, "Charles in " + tea);
         await Press(w, ada, ada.Friends.SetsFolder, tea, Key.F4);
         Answer(await Dialog<ContactSetDialog>(w), tea += " and cake");
         await Wait(w, () => book().Find(tea) != null, "the set renamed");

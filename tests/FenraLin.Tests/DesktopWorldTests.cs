@@ -243,10 +243,7 @@ public class DesktopWorldTests
 
         Press(w, Key.W, RawInputModifiers.Control);
         Click(await Dialog(w, "Wear"), "Attach to…");
-        var points = await Dialog(w, "Attach to");
-        var list = points.GetVisualDescendants().OfType<ListBox>().First();
-        list.SelectedIndex = list.ItemsSource!.Cast<string>().ToList().IndexOf("Skull");
-        Click(points, "Attach");
+        await Pick(w, "Attach to", "Skull");
         await Until(w, () => s.Attachments().Any(a => a.Item == box.Id && a.Point == 2) && Said(w, m => m.StartsWith("Attach to Skull")), "the music box on the skull");
         await Command(w, "/takeoff Music box");
         await Confirm(w, d => d.Title is "Take off" or "Wear", "the take-off question");
@@ -376,6 +373,8 @@ public class DesktopWorldTests
         await Command(w, "/outfit Bob Builder");
         var outfit = await Dialog(w, d => d is OutfitWindow, "Bob's outfit");
         await Until(w, () => Text(outfit).Contains("Toolbox"), "the toolbox in Bob's outfit");
+        outfit.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.None, null);   // the selected line: touched, or why not
+        await Until(w, () => Text(outfit).Contains("Touched Toolbox.") || Text(outfit).Contains("Not touched: "), "the touch's answer");
         outfit.Close();
     });
 
