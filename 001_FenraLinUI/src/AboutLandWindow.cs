@@ -928,6 +928,7 @@ internal sealed class AboutLandWindow : Window
                 // leaves 0, which means always.
                 until = (int)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + (long)(hr * 3600));
             }
+            LandView? before = _v;
             await ChangeList(which, new[] { new LandEntry(id, until, 0) }, [],
                              $"Added {await NameOf(id)} to {label}.");
             // After adding, the person is taken off the opposite list, but only if the user may
@@ -935,7 +936,7 @@ internal sealed class AboutLandWindow : Window
             uint other = (uint)(which == 1 ? 2 : 1);
             // The view here is the one rebuilt by the first change, so the check sees the lists
             // after the add.
-            if (_v != null && (other == 1 ? _v.Rights.Allowed : _v.Rights.Banned)
+            if (_v != null && _v != before && (other == 1 ? _v.Rights.Allowed : _v.Rights.Banned)
                 && (other == 1 ? _v.Allowed : _v.Banned)?.Any(e => e.Id == id) == true)
                 await ChangeList(other, [], new[] { id },
                     $"Added {await NameOf(id)} to {label}, and took them off the other list.");
