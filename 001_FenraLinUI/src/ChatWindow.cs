@@ -67,6 +67,8 @@ public sealed class ChatWindow : Window, Hosting.IChatView
     /// <summary>The People list for screenshots: when set, the list shows it instead of the radar, names and all.</summary>
     internal static List<(NearbyAvatar A, string Name)>? NearbyForShots;
     bool _namesPending;
+    /// <summary>Set while a name change re-renders the tab on show: it is not a visit, so nothing is marked read.</summary>
+    bool _rerendering;
 
     /// <summary>The session's start, cut to the whole second the log stamps use.</summary>
     DateTime _since => _hub.Started.AddTicks(-(_hub.Started.Ticks % TimeSpan.TicksPerSecond));
@@ -738,7 +740,10 @@ public sealed class ChatWindow : Window, Hosting.IChatView
         Showing = c;
         ShowTyping();
         c.Open = true;
-        _hub.MarkRead(c);
+        if (!_rerendering)
+        {
+            _hub.MarkRead(c);
+        }
         // Setting the check box, the group box and the input here must not read as user changes.
         // With the flag set, those handlers do not send anything to the hub.
         _updating = true;
@@ -801,7 +806,11 @@ public sealed class ChatWindow : Window, Hosting.IChatView
 
         RefreshList();
         ShowMembers();
-        ScrollToEnd();
+        if (!_rerendering)
+        {
+            ScrollToEnd();
+        }
+
         _input.Focus();
     }
 
@@ -1150,7 +1159,21 @@ public sealed class ChatWindow : Window, Hosting.IChatView
             // Re-render the open conversation's rows, and repaint the side list last.
             if (Showing is { } c)
             {
-                Select(c);
+                var atBottom = _scroll.Offset.Y >= _scroll.Extent.Height - _scroll.Viewport.Height - 30;
+                _rerendering = true;
+                try
+                {
+                    Select(c);
+                }
+                finally
+                {
+                    _rerendering = false;
+                }
+
+                if (atBottom)
+                {
+                    ScrollToEnd();
+                }
             }
         });
     }
