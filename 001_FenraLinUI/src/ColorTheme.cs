@@ -192,7 +192,7 @@ public sealed class ColorTheme
             ("NoCopy", "#FF7474"), ("Pending", "#FF78FF"), ("Screen", "#541203"),
             ("StatusText", "#FFFFAA"),
             ("DialogBack", "#85A918"), ("DialogText", "#000000"), ("DialogNote", "#283307"),
-            ("DialogWarning", "#FF10E10E"), ("DialogLink", "#10E106FF"),
+            ("DialogWarning", "#FF6E6E"), ("DialogLink", "#6EBEFF"),
             ("KeyNumber", "#FFFFAA"), ("KeyDisabled", "#5E1302")),
         Make("MC Spring", false,
             ("Back", "#F3FFE7"), ("Text", "#000000"), ("Folder", "#000000"),
