@@ -395,6 +395,7 @@ public sealed partial class MainWindow : Window, Hosting.IAvatarHosts, Media.IMu
         // while it was open.
         var s = av.Session; if (s is not { Online: true }) return;   // logged out while we waited
         if (RlvBlocksTeleport(s, "tploc", "Teleporting to a location")) return;
+        if (string.Equals(to.Region, s.RegionName, StringComparison.OrdinalIgnoreCase) && RlvBlocksTeleport(s, "tplocal", "Teleporting within the region")) return;
         SetStatus($"Teleporting to {to.Region}…");
         var (ok, reason) = await s.TeleportAsync(to);
         SetStatus(ok ? $"{s.AvatarName} is in {s.RegionName}." : $"Teleport failed: {reason}.");
