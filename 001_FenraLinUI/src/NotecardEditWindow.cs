@@ -29,6 +29,7 @@ internal sealed class NotecardEditWindow : Window
     private string _original;
     private string _search = "";
     private string _result = "";
+    private string _resultFor = "";
     private bool _closingAllowed;
     private bool _mono;
     private bool _saving;
@@ -165,7 +166,7 @@ internal sealed class NotecardEditWindow : Window
         var compiled = _saveScript != null ? "  ·  " + (_mono ? "Mono" : "LSL2") + " (F5)" : "";
         // A server message is shown only until the text is edited again, since it describes the
         // saved text, not the current one.
-        var shown = _result.Length > 0 && !Changed ? "  ·  " + _result : "";
+        var shown = _result.Length > 0 && Current == _resultFor ? "  ·  " + _result : "";
         _status.Text = $"{(Changed ? "● modified" : "unchanged")}  ·  {size}{compiled}  ·  F2 save{shown}  ·  {_note}";
     }
 
@@ -250,6 +251,7 @@ internal sealed class NotecardEditWindow : Window
         // changed so Quit still asks.
         if (r.Saved) _original = savedText;     // it stays open
         _result = r.Message;
+        _resultFor = savedText;
         _errors.Items.Clear();
         foreach (var e in r.Errors)
         {
