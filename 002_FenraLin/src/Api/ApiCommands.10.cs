@@ -228,9 +228,9 @@ private static JsonArray Earlier(AvatarHost h, string? logName, IEnumerable<Chat
 	// kept here; later ones are already cut by the time check below.
 	HashSet<string> current = thisSession.Where(l => l.Time < since).Select(l => $"[{l.Time:yyyy-MM-dd HH:mm:ss}] {ChatLog.Format(l)}").ToHashSet();
 	List<JsonNode> result = [];
-	// Reads past n by the number of lines that will be skipped plus MaxWait spare. With n = 20, 3
-	// matching session lines and MaxWait extra, the skips still leave up to 20 earlier lines.
-	foreach (string raw in ChatLog.Tail(h.Name, logName, n + current.Count + MaxWait))
+	// Reads past n by the number of this session's lines, which will be skipped, plus MaxWait spare.
+	// With n = 20, 3 session lines and MaxWait extra, the skips still leave up to 20 earlier lines.
+	foreach (string raw in ChatLog.Tail(h.Name, logName, n + thisSession.Count() + MaxWait))
 	{
 		// "[yyyy-MM-dd HH:mm:ss] from: text", local time; a timestamped line that can't be parsed, or that's the
 		// current session's own part, is skipped.
