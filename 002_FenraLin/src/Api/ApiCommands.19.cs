@@ -125,7 +125,7 @@ public static partial class ApiCommands
         List<InvItem> found;
         // A path or UUID skips the name search and goes to ItemAt instead.
         lock(m)found=what.Contains('/') || UUID.TryParse(what,out _) ? [] :
-            [.. m.Items.Values.Where(i=>Matches(i.Name,what))];
+            [.. m.Items.Values.Where(i=>i.Type=="gesture" && Matches(i.Name,what))];
         if (found.Count>1)
         {
             List<InvItem> worn=[.. found.Where(i=>s.IsGestureActive(i.Id))];
