@@ -29,6 +29,8 @@ public sealed class ContactBook
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = true, DefaultIgnoreCondition = JsonIgnoreCondition.Never };
     private static readonly JsonSerializerOptions Compact = new() { WriteIndented = false };
     private static readonly ConcurrentDictionary<UUID, ContactBook> Loaded = new();
+    // Set on an empty book handed out because its file exists but couldn't be read.
+    private bool unread;
 
     /// <summary>When the book last changed — stamped by <see cref="Save"/>; a loaded one
     /// keeps the stamp its file carried.</summary>
@@ -52,20 +54,25 @@ public sealed class ContactBook
 
     /// <summary>The avatar's book, loaded once per program run — files are rare and the
     /// sets are read on every line.</summary>
-    public static ContactBook For(UUID agent) => Loaded.GetOrAdd(agent, a =>
+    public static ContactBook For(UUID agent)
     {
+        if (Loaded.TryGetValue(agent, out var known)) return known;
         try
         {
-            if (File.Exists(PathFor(a)))
+            if (File.Exists(PathFor(agent)))
             {
-                var book = JsonSerializer.Deserialize<ContactBook>(File.ReadAllText(PathFor(a)));
-                if (book is not null) return book.Tidy();
+                var book = JsonSerializer.Deserialize<ContactBook>(File.ReadAllText(PathFor(agent)));
+                if (book is not null) return Loaded.GetOrAdd(agent, book.Tidy());
             }
         }
-        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
-        // A missing or unreadable file gives an empty book that already carries the avatar's key.
-        return new ContactBook { Avatar = a.ToString() };
-    });
+        catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException)
+        {
+            // An unreadable file gives an empty book that is neither cached nor written over it.
+            return new ContactBook { Avatar = agent.ToString(), unread = true };
+        }
+        // A missing file gives an empty book that already carries the avatar's key.
+        return Loaded.GetOrAdd(agent, new ContactBook { Avatar = agent.ToString() });
+    }
 
     /// <summary>A nickname from any of the loaded books, or null when none has one.</summary>
     public static string? NicknameAnywhere(UUID id)
@@ -119,6 +126,7 @@ public sealed class ContactBook
         Changed = changed ?? DateTime.UtcNow;
         Avatar = agent.ToString();
         Tidy();
+        if (!unread || !File.Exists(PathFor(agent)))
         try
         {
             Directory.CreateDirectory(Dir);
@@ -130,9 +138,9 @@ public sealed class ContactBook
             File.Move(tmp, path, overwrite: true);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
-        // Caches the book even when the write failed, so this run keeps the edit that did not
-        // reach disk.
-        Loaded[agent] = this;
+        // Caches a book that was read even when the write failed, so this run keeps the edit
+        // that did not reach disk.
+        if (!unread) Loaded[agent] = this;
         BookChanged?.Invoke(agent, this);
         // Nicknames live in this book, so the names shown elsewhere are told to refresh as well.
         Net.SlSession.RaiseNamesChanged();   // the picker's column follows nickname edits too
