@@ -40,12 +40,14 @@ public sealed class HostLoop : IHostThread, IDisposable
 
     public event Action<Exception>? Failed;
 
-    private void Queue(SendOrPostCallback run, object? state)
+    private void Queue(SendOrPostCallback run, object? state) => TryQueue(run, state);
+
+    private bool TryQueue(SendOrPostCallback run, object? state)
     {
-        try { _work.Add((run, state)); }
+        try { _work.Add((run, state)); return true; }
         // The collection is closed: the loop has been disposed. Work still arriving is
-        // racing shutdown, so it is dropped rather than reported.
-        catch (InvalidOperationException) { }
+        // racing shutdown; callers that wait on it decide what to do instead.
+        catch (InvalidOperationException) { return false; }
     }
 
     public void Post(Action action) => Queue(_ => action(), null);
@@ -57,11 +59,12 @@ public sealed class HostLoop : IHostThread, IDisposable
         var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The action starts on the host; its await continuations come back through the host's
         // context, and the task completes only when the whole async body does.
-        Post(async () =>
+        if (!TryQueue(async _ =>
         {
             try { done.SetResult(await action()); }
             catch (Exception ex) { done.SetException(ex); }
-        });
+        }, null))
+            done.TrySetException(new ObjectDisposedException(nameof(HostLoop)));
         return done.Task;
     }
 
@@ -82,7 +85,11 @@ public sealed class HostLoop : IHostThread, IDisposable
 
         public Context(HostLoop loop) => _loop = loop;
 
-        public override void Post(SendOrPostCallback d, object? state) => _loop.Queue(d, state);
+        // Once the loop is closed, a continuation runs on the pool so its async body can finish.
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            if (!_loop.TryQueue(d, state)) base.Post(d, state);
+        }
 
         public override void Send(SendOrPostCallback d, object? state)
         {
@@ -91,10 +98,11 @@ public sealed class HostLoop : IHostThread, IDisposable
             // on itself.
             using var done = new ManualResetEventSlim();
             Exception? failed = null;
-            _loop.Queue(_ =>
+            if (!_loop.TryQueue(_ =>
             {
                 try { d(state); } catch (Exception ex) { failed = ex; } finally { done.Set(); }
-            }, null);
+            }, null))
+                throw new ObjectDisposedException(nameof(HostLoop));
             done.Wait();
             // The item's exception is rethrown on the sending thread.
             if (failed is not null) throw failed;
