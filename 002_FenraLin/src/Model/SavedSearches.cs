@@ -140,7 +140,7 @@ public static class SavedSearches
             File.WriteAllText(File_ + ".tmp", JsonSerializer.Serialize(list, Json));
             File.Move(File_ + ".tmp", File_, overwrite: true);
         }
-        catch (IOException) { } // disk full or not writable: the next try in-session still has them
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { } // disk full or not writable: the next try in-session still has them
     }
 
     // Offered when no file of saved searches exists yet.
