@@ -145,7 +145,7 @@ public sealed partial class SlSession : IDisposable
                     // The same inventory item may be listed under a different root prim ID. Every
                     // such root is dropped, with its child and local-ID entries, so each item maps
                     // to one attachment.
-                    foreach (var stale in _attached.Where(kv => kv.Value.Item == item).Select(kv => kv.Key).ToList())
+                    foreach (var stale in _attached.Where(kv => kv.Value.Item == item && kv.Key != prim.ID).Select(kv => kv.Key).ToList())
                     {
                         _attached.Remove(stale);
                         foreach (var child in _primRoot.Where(kv => kv.Value == stale).Select(kv => kv.Key).ToList())
