@@ -371,7 +371,8 @@ public sealed partial class SlSession : IDisposable
                 // asked for again next time.
                 if (name is not { Length: > 0 })
                     continue;
-                result[id] = name;
+                if (want.Contains(id))
+                    result[id] = name;
                 lock (_names)
                     _names[id] = name;
             }
