@@ -26,10 +26,6 @@ public static class Utils
             ? Encoding.UTF8.GetString(bytes, 0, bytes.Length - 1)
             : Encoding.UTF8.GetString(bytes);
 
-    /// <summary>the first four bytes, little-endian; 0 when there are fewer</summary>
-    public static uint BytesToUInt(byte[] bytes)
-        => bytes.Length < 4 ? 0 : (uint)(bytes[0] | bytes[1] << 8 | bytes[2] << 16 | bytes[3] << 24);
-
     /// <summary>two 32-bit halves as one 64-bit value, the first the high half (a region handle from its corner)</summary>
     public static ulong UIntsToLong(uint a, uint b) => ((ulong)a << 32) | b;
 

@@ -467,7 +467,7 @@ public sealed partial class SlSession : IDisposable
         item.CreatedAt = r["created_at"].AsInteger();
         // Flags may arrive as raw bytes or as an integer, and both give the same uint.
         item.Flags = r["flags"].Type == OSDType.Binary
-            ? Utils.BytesToUInt(r["flags"].AsBinary())
+            ? System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(r["flags"].AsBinary())
             : r["flags"].AsUInteger();
         // Running state is only known when the region sends it. Otherwise it stays null rather
         // than false.
