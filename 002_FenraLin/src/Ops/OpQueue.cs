@@ -76,12 +76,15 @@ public sealed class OpQueue
         if (_deferSave) return;
         string json;
         // Serializing and rebuilding the projection under one lock means both see the same list.
-        lock (_gate) { json = JsonSerializer.Serialize(Ops, Json); RebuildVirtual(); }
-        // The text goes to a temporary file first and then replaces the queue file, so a crash
-        // mid-write leaves the previous queue intact.
-        var tmp = QueuePath + ".tmp";
-        File.WriteAllText(tmp, json);
-        File.Move(tmp, QueuePath, true);
+        lock (_gate)
+        {
+            json = JsonSerializer.Serialize(Ops, Json); RebuildVirtual();
+            // The text goes to a temporary file first and then replaces the queue file, so a crash
+            // mid-write leaves the previous queue intact.
+            var tmp = QueuePath + ".tmp";
+            File.WriteAllText(tmp, json);
+            File.Move(tmp, QueuePath, true);
+        }
         // Raised outside the lock, so handlers can call back into the queue without holding _gate.
         Changed?.Invoke();
     }
@@ -251,7 +254,7 @@ public sealed class OpQueue
         // Copies of the model's lists, so the projection never changes the model.
         var folders = folder.Folders.ToList();
         var items = folder.Items.ToList();
-        foreach (var op in Ops)
+        lock (_gate) foreach (var op in Ops)
         {
             if (!op.IsOpen) continue;
             switch (op)
