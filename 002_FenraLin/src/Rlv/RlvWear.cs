@@ -25,7 +25,7 @@ public static class RlvWear{
         readonly InvFolder? _root;
         readonly WearPlan _plan=new();
 
-        readonly HashSet<string> _attachThis=new(),_attachAll=new(),_detachThis=new(),_detachAll=new(),_except=new();
+        readonly HashSet<string> _attachThis=new(),_attachAll=new(),_detachThis=new(),_detachAll=new(),_except=new(),_exceptDetach=new();
 
         public Planner(InventoryModel m,RlvEngine rlv,RlvContext ctx){
             _m=m;_rlv=rlv;_ctx=ctx;
@@ -44,7 +44,7 @@ public static class RlvWear{
             // Except paths are trimmed of slashes so "/a/b/" matches the form PathOf produces,
             // "a/b".
             foreach(var k in new[]{"attachthis_except","attachallthis_except","detachthis_except","detachallthis_except"})
-                foreach(var o in rlv.OptionsOf(k))_except.Add(o.Trim('/'));
+                foreach(var o in rlv.OptionsOf(k))(k.StartsWith("attach",StringComparison.Ordinal)?_except:_exceptDetach).Add(o.Trim('/'));
         }
 
         public WearPlan Run(string behaviour,string option){
@@ -311,7 +311,7 @@ public static class RlvWear{
             var path=PathOf(f);
             // An exception for the exact folder lifts both the this and all locks on it, but not
             // locks reached through its parents.
-            if(_except.Contains(path))return null;
+            if((attach?_except:_exceptDetach).Contains(path))return null;
             var (this_,all)=attach?(_attachThis,_attachAll):(_detachThis,_detachAll);
             if(this_.Contains(path))return $"the folder {(path.Length>0?path:"#RLV")} is locked";
             // An "all" lock on any ancestor up to and including #RLV also locks this folder.
