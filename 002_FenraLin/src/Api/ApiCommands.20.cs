@@ -181,6 +181,9 @@ public static partial class ApiCommands
             // the region handle used for the teleport.
             ParcelInfo? info = await session.PlaceInfoAsync(place, ctx.Ct)
                 ?? throw new ApiError("The grid didn't say where that place is (is it a place's id from find_place?).");
+            if (string.Equals(SlSession.SlurlOf(info.Value).Region, session.RegionName, StringComparison.OrdinalIgnoreCase)
+                && RlvBlocks(session, "tplocal", "Teleporting within the region") is { } local)
+                throw new ApiError(local);
             (moved, failure) = await session.TeleportAsync(SlSession.SlurlOf(info.Value), SlSession.RegionHandleOf(info.Value));
         }
         else
