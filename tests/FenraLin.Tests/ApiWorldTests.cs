@@ -371,6 +371,7 @@ public class ApiWorldTests
 
         var name = Unique("Wave");
         await ada.OkAsync("make_item", Args(new { type = "gesture", name, trigger = "/" + name.ToLowerInvariant() }));
+        await ada.OkAsync("make_item", Args(new { type = "notecard", name }));   // a notecard of that name is no second gesture
         Assert.True(Has((await ada.OkAsync("gestures"))["gestures"], g => Str(g, "name") == name));
         await ada.OkAsync("set_gesture", Args(new { gesture = name, on = false }));
         Assert.False(Has((await ada.OkAsync("gestures"))["gestures"], g => Str(g, "name") == name));

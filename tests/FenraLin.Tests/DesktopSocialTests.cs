@@ -347,6 +347,12 @@ public class DesktopSocialTests
         await Press(w, ada, ada.Friends.SetsFolder, tea, Key.F8);
         Ok(await Dialog<MessageDialog>(w));
         await Wait(w, () => book().Find(tea) == null, tea + " deleted");
+        // A book whose file doesn't read is never saved over that file.
+        var stranger = UUID.Random();
+        var file = Path.Combine(ContactBook.Dir, stranger + ".json");
+        File.WriteAllText(file, "{ hand-edited");
+        ContactBook.For(stranger).Save(stranger);
+        Assert.Equal("{ hand-edited", File.ReadAllText(file));
     });
 
     [Fact]

@@ -416,6 +416,13 @@ public class DesktopWorldTests
             await Until(w, () => s.Rlv.Enabled, "RLV on for Ada");
             await Command(w, "/touch Leash Post");
             await Until(w, () => s.Rlv.Has("fly"), "the leash post's restriction");
+            // An object's @tplocal holds Ctrl+G to a spot in this region.
+            var fence = LibreMetaverse.UUID.Random();
+            s.Rlv.Handle(fence, "Fence", "@tplocal=n", s.AgentId);
+            Press(w, Key.G, RawInputModifiers.Control);
+            await Answer(w, "Go to", s.RegionName + " 60 60 25");
+            await Until(w, () => Said(w, m => m.EndsWith("Teleporting within the region is blocked by Fence (RLV).")), "tplocal holding");
+            s.Rlv.Release(fence);
             await Row(w, "RLV", "Leash Post");
             Press(w, Key.F8);
             await Confirm(w, "Release RLV");
