@@ -4,7 +4,7 @@ using FenraLin.Model;
 namespace FenraLin.Rlv;
 
 // Layer order of clothing within a type: the Current Outfit links carry "@" order tags in their
-// descriptions, built from the type number times 100 plus the place (place 0 being the top).
+// descriptions, built from the type number times 100 plus the place (place 0 being the bottom, next to the body).
 public static class WornLayers
 {
     public static string OrderString(int type, int place) => "@" + (type * 100 + place).ToString();
