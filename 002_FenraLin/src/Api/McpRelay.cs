@@ -50,7 +50,7 @@ public static partial class McpRelay
         return 0;
     }
 
-    /// <summary>How long a tool call waits for FenraLin to start before giving up — an agent's first question may be asked before the user's app is up (C14).</summary>
+    /// <summary>How long a tool call waits for FenraLin to start before giving up — an agent's first question may be asked before the user's app is up.</summary>
     public static readonly TimeSpan WaitForMc = TimeSpan.FromSeconds(45);
 
     /// <summary>True while FenraLin itself is still coming up: nothing is listening on the port.</summary>

@@ -6,7 +6,7 @@ namespace FenraLin.Data;
 /// <summary>
 /// FenraLin's sound cues (Preferences → Sync → Sounds), tiered per
 /// event rather than forced into a master on/off: a missed message or an
-/// abandoned teleport costs the user real time (N6, N26), a render blip or a
+/// abandoned teleport costs the user real time, a render blip or a
 /// friend's sign-in costs nothing and is customarily silent in a viewer, so
 /// each cue is individually switchable in Preferences → Account.
 /// </summary>
@@ -16,7 +16,7 @@ public enum SoundEvent
     ImNew,
     /// <summary>An instant message on an established line.</summary>
     ImMessage,
-    /// <summary>A conference (ad-hoc multi-party) invitation or reply — audible but never modal (N25).</summary>
+    /// <summary>A conference (ad-hoc multi-party) invitation or reply — audible but never modal.</summary>
     Conference,
     /// <summary>Our own name said in local chat.</summary>
     Mention,
@@ -48,9 +48,9 @@ public enum SoundEvent
     GroupInvite,
     /// <summary>A group notice arrived; off by default (rare on flaky grids but not news).</summary>
     GroupNotice,
-    /// <summary>An object offered us a dialog (llDialog) — also raises the script-menu dialog (N12).</summary>
+    /// <summary>An object offered us a dialog (llDialog) — also raises the script-menu dialog.</summary>
     ScriptMenu,
-    /// <summary>An object asked us for permissions (PERMISSION_ATTACH, PERMISSION_TAKE_CONTROLS) — also raises the grant dialog (N12).</summary>
+    /// <summary>An object asked us for permissions (PERMISSION_ATTACH, PERMISSION_TAKE_CONTROLS) — also raises the grant dialog.</summary>
     ScriptPermission,
     /// <summary>Something offered a web page to open — audible only (never an auto-open, N18).</summary>
     WebLink,
@@ -60,7 +60,7 @@ public enum SoundEvent
     MoneyOut,
     /// <summary>A grid message arrived (the notices window already records it).</summary>
     GridAlert,
-    /// <summary>The session ended — Second Life's disconnect cue (N26).</summary>
+    /// <summary>The session ended — Second Life's disconnect cue.</summary>
     Disconnected,
     /// <summary>The session came up and the roster opened (sl1 observation, never confirmation, C14).</summary>
     LoggedIn,

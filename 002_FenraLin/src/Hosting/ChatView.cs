@@ -9,14 +9,14 @@ public enum ConversationKind { Local, Im, Group, Conference, Objects, Rlv }
 /// <summary>
 /// What the shell draws and what its bridges drive, so the same session model
 /// runs under both. Calls arrive on the main thread, or via one marshalled
-/// closure — never from a streaming tab (C37).
+/// closure — never from a streaming tab.
 /// </summary>
 public interface IChatView
 {
-    /// <summary>Whether a chat tab is up — gates tab switching (N23).</summary>
+    /// <summary>Whether a chat tab is up — gates tab switching.</summary>
     bool IsActive { get; }
 
-    /// <summary>The conversation on screen — what a new reply flashes toward (N25).</summary>
+    /// <summary>The conversation on screen — what a new reply flashes toward.</summary>
     Conversation? Showing { get; }
 
     /// <summary>

@@ -2,7 +2,7 @@ namespace FenraLin.Hosting;
 
 /// <summary>
 /// The invoke seam — the main thread posts work and awaits; Post, never Invoke
-/// with a reply callback, so no shutdown race hangs the awaiter (G6-1). Every
+/// with a reply callback, so no shutdown race hangs the awaiter. Every
 /// bridge holds one, which is why the resolver above them never branches on who
 /// it is talking to.
 /// </summary>
@@ -13,6 +13,6 @@ public interface IHostThread
     /// </summary>
     void Post(Action action);
 
-    /// <summary>Await on the main thread — posts return answers to a reader thread (P8).</summary>
+    /// <summary>Await on the main thread — posts return answers to a reader thread.</summary>
     Task<T> InvokeAsync<T>(Func<Task<T>> action);
 }

@@ -1,4 +1,4 @@
 namespace FenraLin.Hosting;
 
-/// <summary>One avatar's permission prompt — the three kinds the negotiation protocol ends at a local decision (N14).</summary>
+/// <summary>One avatar's permission prompt — the three kinds the negotiation protocol ends at a local decision.</summary>
 public enum PromptKind { Offer, Menu, Permission }

@@ -24,7 +24,7 @@ public interface IMusicDesk
     /// </summary>
     Preferences Prefs { get; }
 
-    /// <summary>Set the volume (N1) and re-apply it to whichever stream is open.</summary>
+    /// <summary>Set the volume and re-apply it to whichever stream is open.</summary>
     void SetVolume(int percent);
 
     /// <summary>
@@ -36,7 +36,7 @@ public interface IMusicDesk
 }
 
 /// <summary>
-/// Where the stream's sound goes — the one place FenraLin reaches the sound device (C25).
+/// Where the stream's sound goes — the one place FenraLin reaches the sound device.
 /// Failure surfaces as <see cref="Failed"/> — never an exception (A6).
 /// </summary>
 public interface IMusicOutput

@@ -9,7 +9,7 @@ public enum StreamState
     Connecting,
     /// <summary>A stream's sound is flowing.</summary>
     Playing,
-    /// <summary>FenraLin's own sound has the device for now; the stream pauses (N44, N49).</summary>
+    /// <summary>FenraLin's own sound has the device for now; the stream pauses.</summary>
     Buffering,
     /// <summary>Nothing came through (renderer:own-failed, N43) — the worst case.</summary>
     Failed

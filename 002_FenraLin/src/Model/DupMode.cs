@@ -9,7 +9,7 @@ namespace FenraLin.Model;
 /// </summary>
 public enum DupMode
 {
-    /// <summary>Same folder, names recurring with " 0a"‥"9z" suffixes (N6), oldest first on a tie; restorable per item from the Backups folder.</summary>
+    /// <summary>Same folder, names recurring with " 0a"‥"9z" suffixes, oldest first on a tie; restorable per item from the Backups folder.</summary>
     Folders,
     /// <summary>Items sharing an asset id are copies on purpose — this one is a report, not an editor.</summary>
     Asset,

@@ -1,6 +1,6 @@
 namespace FenraLin.Net;
 
-/// <summary>Parcel flags (N24).</summary>
+/// <summary>Parcel flags.</summary>
 public static class PF
 {
     /// <summary>
@@ -43,7 +43,7 @@ public static class PF
     public const uint DenyAgeUnverified = 0x80000000u;
 }
 
-/// <summary>How widely an object derez acts (N44); Take returns a copy when copyable.</summary>
+/// <summary>How widely an object derez acts; Take returns a copy when copyable.</summary>
 public enum Derez : byte
 {
     /// <summary>A new item in the named folder; attachments (always copy-derived); sends PID.</summary>

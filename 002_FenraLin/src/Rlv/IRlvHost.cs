@@ -1,7 +1,7 @@
 namespace FenraLin.Rlv;
 
 /// <summary>
-/// What kind of directive this was, for what comes back on a reply (N1). A force
+/// What kind of directive this was, for what comes back on a reply. A force
 /// turns the direction on the user — NOT a yield to a trusted source, but a
 /// yield to the restraint itself, which is why it rides one predicate with
 /// exceptions (RLVa 3.9): RLVa clears droppability while the sender holds an
@@ -17,7 +17,7 @@ public enum RlvKind { Restriction = 1, Exception = 2, Force = 4, Query = 8 }
 /// changes. Wearing is the viewer's real attachments as we find them — its
 /// worn-folder scan — with no unsynthesised inventory attach behind it; Enforced
 /// and Noted are what the resolver says. A link lives in one tier and reports
-/// its own support (N1), so "our inventory says we hold @detach=n" and "our
+/// its own support, so "our inventory says we hold @detach=n" and "our
 /// body says we do" stay different sentences.
 /// </summary>
 public enum RlvSupport
@@ -30,5 +30,5 @@ public enum RlvSupport
     Wearing,
 }
 
-/// <summary>The shell tells the resolver one of these as it finishes us (N2).</summary>
+/// <summary>The shell tells the resolver one of these as it finishes us.</summary>
 public enum WearAction { Wear, Add, TakeOff, ReplaceOutfit }
