@@ -13,7 +13,7 @@ namespace FenraLin.UI;
 
 public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 {
-    /// ---- F2: the logged-in avatars, all shown at once (21.1) ----
+    /// ---- F2: the logged-in avatars, all shown at once ----
 
     /// <summary>Lists the logged-in avatars; the chosen one's chat is shown, it is put into the active pane, or it is logged out.</summary>
     public async Task AvatarsAsync()

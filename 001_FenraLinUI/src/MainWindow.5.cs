@@ -16,7 +16,7 @@ namespace FenraLin.UI;
 /// The Mind: the two panes, the bottom line (hotkey labels plus a status line under it), the keys,
 /// and the talk between them. The Body is each Pane.
 ///
-/// Several avatars can be logged in at once (Project.md #20). Each keeps its own session, model,
+/// Several avatars can be logged in at once. Each keeps its own session, model,
 /// operations queue and chat hub; <see cref="_active"/> decides which one the keys act on, and each
 /// pane remembers who it was showing, so switching the front face moves the other pane to another
 /// avatar rather than to the same folder twice.
@@ -28,8 +28,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
-        // Modifier keys arriving on their own — the release that ends a LookAt or Sit hold
-        // (Project.md #17b). The LookAt/Sit agent data offers no metadata, so the release is detected
+        // Modifier keys arriving on their own — the release that ends a LookAt or Sit hold.
+        // The LookAt/Sit agent data offers no metadata, so the release is detected
         // this way rather than offered by the viewer.
         if (ModifierKeys.Contains(e.Key))
         {
@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             return;
         }
         _quick.Hide();  // any key closes the zoom
-        // The rubber wheel (Project.md #17a), on the same two pairs of keys Second Life's mouselook
+        // The rubber wheel, on the same two pairs of keys Second Life's mouselook
         // zoom uses; outside mouselook, and without Talledor's own chord.
         if (Nc.ZoomStep(e) is { } zoom)
         {
@@ -52,7 +52,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         }
 
         // A panel in the middle of something — the LSL editor, a notecard window being typed in, the
-        // chat history's search box, and so on (Project.md #24) — keeps every key: the letters type,
+        // chat history's search box, and so on — keeps every key: the letters type,
         // the navigation keys move within it.
         // Nothing else, though: the pane commands don't fire from inside somebody else's editor.
         if (e.Source is TextBox)
@@ -73,10 +73,10 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             // Ctrl+Shift cases sit above the plain Ctrl case for the same letter, because a switch
             // takes the first matching guard; reversing them would make the Shift chord
             // unreachable.
-            case Key.A when ctrl && shift: _ = AvatarsAsync(); break;          // Ctrl+Shift+A (Project.md #20)
-            case Key.S when ctrl && shift: _ = AddToSetAsync(); break;         // Ctrl+Shift+S (Project.md #25)
-            case Key.N when ctrl && shift: _ = NicknameAsync(); break;         // Ctrl+Shift+N (Project.md #25)
-            case Key.F when ctrl && shift: if (!_busy) _ = FilingAsync(); break;  // Ctrl+Shift+F (Project.md #35)
+            case Key.A when ctrl && shift: _ = AvatarsAsync(); break;          // Ctrl+Shift+A
+            case Key.S when ctrl && shift: _ = AddToSetAsync(); break;         // Ctrl+Shift+S
+            case Key.N when ctrl && shift: _ = NicknameAsync(); break;         // Ctrl+Shift+N
+            case Key.F when ctrl && shift: if (!_busy) _ = FilingAsync(); break;  // Ctrl+Shift+F
             case Key.F when ctrl: _ = GridSearchAsync(); break;
             case Key.T when ctrl: ToggleThumbs(_active); break;
             case Key.K when ctrl: CleanupAddAsync(); break;
@@ -137,8 +137,8 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
     /// <summary>The bottom function keys. TWIN's map (Keyboard+Menus.md): F2 Users, F3 View, F4 Edit,
     /// F5 Copy, F6 Ren&amp;Mov, F7 Make Dir, F8 Delete, F9 Menu bar, F10 Exit, Alt+F7 Find,
-    /// Alt+F6 Make Link, Shift+F4 New Item. Talledor's own: F4 on a picture is "Edit in viewer"
-    /// (Project.md #17), F1 is the cheat sheet, Alt+F1 and Alt+F2 the cache in the left or right pane.
+    /// Alt+F6 Make Link, Shift+F4 New Item. Talledor's own: F4 on a picture is "Edit in viewer",
+    /// F1 is the cheat sheet, Alt+F1 and Alt+F2 the cache in the left or right pane.
     /// Manual: Configuration.html.</summary>
     private void FunctionKey(int key, bool alt, bool shift = false)
     {
@@ -231,7 +231,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
 
     /// <summary>Updates the bottom line — what happened, in plain English. Every
     /// message is also kept, with when it was said: the little window above the key bar is only that
-    /// picture, and Ctrl+M Messages is the rest of the story (Project.md #36).</summary>
+    /// picture, and Ctrl+M Messages is the rest of the story.</summary>
     private void SetStatus(string text)
     {
         // An empty message is shown as a single space so the line keeps its height; it is never
@@ -271,7 +271,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         : string.Join("\n", _messages.Select(m => $"{m.when:HH:mm:ss}  {m.text}"));
 
     /// <summary>Ctrl+M Messages — the bottom line's backlog, in its own window until it is closed;
-    /// the same one again comes to the front (Project.md #36).</summary>
+    /// the same one again comes to the front.</summary>
     private Task ShowMessagesAsync()
     {
         // Only one Messages window exists at a time; asking again brings the existing one forward.
@@ -303,7 +303,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
     {
         UpdateKeyBar();
         _prompt.Text = Cur is { } name ? NameOf(name) + ">" : "MC>";
-        if (_music is { } desk)   // the speakers follow the active pane's avatar (Project.md #30)
+        if (_music is { } desk)   // the speakers follow the active pane's avatar
             desk.Active = Cur is { Online: true } a ? a.AgentId : UUID.Zero;
         if (Cur is not { } a0)
         {
@@ -312,7 +312,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
             return;
         }
         var place = a0.Session?.CurrentParcel?.Name is { Length: > 0 } pn ? " · " + pn : "";
-        var balance = a0.Session is { BalanceKnown: true } gb ? " · " + MoneyText.Format(gb.Balance) : "";   // Project.md #17e
+        var balance = a0.Session is { BalanceKnown: true } gb ? " · " + MoneyText.Format(gb.Balance) : "";
         // RLV @showloc=n / @showworldmap=n: the grid's answer is there, Talledor doesn't show it.
         var hidden = a0.Session?.Rlv.HidesLocation == true;
         var core = a0.Online
@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window, IAvatarHosts, IMusicDesk
         var others = _avatars.Where(a => !ReferenceEquals(a, a0) && a.Online).Select(NameOf).ToList();
         var also = others.Count > 0 ? " · also online: " + string.Join(", ", others) : "";
         var t = $"{(AppInfo.BetaGrid ? "BETA GRID · " : "")}{core}  │  {a0.Model.ItemCount:N0} items · {a0.Model.FolderCount:N0} folders{pend}{also}";
-        _status.Text = t;            // +/− title separators dropped (Project.md #26)
+        _status.Text = t;            // +/− title separators dropped
     }
 
     // --- Info panel (F3) for what's selected ---
