@@ -146,7 +146,7 @@ internal sealed class GroupsSpace
         // What the server said is what the next session is drawn with.
         if (remember)
         {
-            _cache.Groups = groups.Select(g => new GroupCache.G
+            _cache.Groups = groups.Select(g => new GroupCache.Group
             {
                 Id = g.ID.ToString(), Name = g.Name,
                 Title = g.MemberTitle, Notices = g.AcceptNotices, InProfile = g.ListInProfile
@@ -259,7 +259,7 @@ internal sealed class GroupsSpace
         if (remember)
         {
             _cache.Members[part.GroupId.ToString()] = members.Values
-                .Select(m => new GroupCache.M
+                .Select(m => new GroupCache.Member
                 {
                     Id = m.ID.ToString(), Name = names.GetValueOrDefault(m.ID, ""),
                     Title = m.Title, Online = m.OnlineStatus, Owner = m.IsOwner
@@ -303,7 +303,7 @@ internal sealed class GroupsSpace
         if (remember)
         {
             _cache.Roles[part.GroupId.ToString()] = roles.Values
-                .Select(r => new GroupCache.R
+                .Select(r => new GroupCache.Role
                 {
                     Id = r.ID.ToString(), Name = r.Name, Title = r.Title,
                     Description = r.Description, Members = r.Members, Powers = (ulong)r.Powers
@@ -333,7 +333,7 @@ internal sealed class GroupsSpace
         if (remember)
         {
             _cache.Notices[part.GroupId.ToString()] = notices
-                .Select(n => new GroupCache.N
+                .Select(n => new GroupCache.Notice
                 {
                     Id = n.NoticeID.ToString(), Time = n.Timestamp, From = n.FromName,
                     Subject = n.Subject, Attachment = n.HasAttachment

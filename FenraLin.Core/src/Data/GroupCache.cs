@@ -11,18 +11,18 @@ public sealed class GroupCache
 {
 	/// <summary>Local time, so the values themselves say when they were true.</summary>
 	public DateTime Saved { get; set; }
-	public List<G> Groups { get; set; } = new();
+	public List<Group> Groups { get; set; } = new();
 	/// <summary>
-	/// Keyed by group Id as a string, matching G.Id.
+	/// Keyed by group Id as a string, matching Group.Id.
 	/// </summary>
-	public Dictionary<string, List<M>> Members { get; set; } = new();
-	public Dictionary<string, List<R>> Roles { get; set; } = new();
-	public Dictionary<string, List<N>> Notices { get; set; } = new();
+	public Dictionary<string, List<Member>> Members { get; set; } = new();
+	public Dictionary<string, List<Role>> Roles { get; set; } = new();
+	public Dictionary<string, List<Notice>> Notices { get; set; } = new();
 	/// <summary>
 	/// Keyed by notice Id, so a body opened once needn't be fetched again.
 	/// </summary>
 	public Dictionary<string, Body> NoticeBodies { get; set; } = new();
-	public sealed class G
+	public sealed class Group
 	{
 		public string Id { get; set; } = "";
 		public string Name { get; set; } = "";
@@ -30,7 +30,7 @@ public sealed class GroupCache
 		public bool Notices { get; set; }
 		public bool InProfile { get; set; }
 	}
-	public sealed class M
+	public sealed class Member
 	{
 		public string Id { get; set; } = "";
 		public string Name { get; set; } = "";
@@ -38,7 +38,7 @@ public sealed class GroupCache
 		public string Online { get; set; } = "";
 		public bool Owner { get; set; }
 	}
-	public sealed class R
+	public sealed class Role
 	{
 		public string Id { get; set; } = "";
 		public string Name { get; set; } = "";
@@ -47,7 +47,7 @@ public sealed class GroupCache
 		public uint Members { get; set; }
 		public ulong Powers { get; set; }
 	}
-	public sealed class N
+	public sealed class Notice
 	{
 		public string Id { get; set; } = "";
 		public uint Time { get; set; }
