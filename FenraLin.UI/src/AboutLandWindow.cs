@@ -868,9 +868,9 @@ internal sealed class AboutLandWindow : Window
         page.Children.Add(Section($"Always allowed ({v.Allowed?.Count ?? 0} of {ListLimit})"));
         // List numbers 1 and 2 name the allowed and banned lists in the list change; the
         // other-list removal below relies on that pairing.
-        page.Children.Add(await PeopleList(v.Allowed, 1, r.Allowed, "always allowed", false));
+        page.Children.Add(await PeopleList(v.Allowed, LandList.Access, r.Allowed, "always allowed", false));
         page.Children.Add(Section($"Banned ({v.Banned?.Count ?? 0} of {ListLimit})"));
-        page.Children.Add(await PeopleList(v.Banned, 2, r.Banned, "banned", true));
+        page.Children.Add(await PeopleList(v.Banned, LandList.Ban, r.Banned, "banned", true));
         return page;
     }
 
@@ -933,11 +933,11 @@ internal sealed class AboutLandWindow : Window
                              $"Added {await NameOf(id)} to {label}.");
             // After adding, the person is taken off the opposite list, but only if the user may
             // change it and the view shows them on it.
-            uint other = (uint)(which == 1 ? 2 : 1);
+            uint other = which == LandList.Access ? LandList.Ban : LandList.Access;
             // The view here is the one rebuilt by the first change, so the check sees the lists
             // after the add.
-            if (_v != null && _v != before && (other == 1 ? _v.Rights.Allowed : _v.Rights.Banned)
-                && (other == 1 ? _v.Allowed : _v.Banned)?.Any(e => e.Id == id) == true)
+            if (_v != null && _v != before && (other == LandList.Access ? _v.Rights.Allowed : _v.Rights.Banned)
+                && (other == LandList.Access ? _v.Allowed : _v.Banned)?.Any(e => e.Id == id) == true)
                 await ChangeList(other, [], new[] { id },
                     $"Added {await NameOf(id)} to {label}, and took them off the other list.");
         };
