@@ -23,15 +23,15 @@ namespace FenraLin.Api
             // share a single right, Options.
             var (list, other, may, what) = a.Need("list") switch
             {
-                "allowed" => (1u, 2u, view.Rights.Allowed, "the access list"),
-                "banned" => (2u, 1u, view.Rights.Banned, "the ban list"),
-                "allowed_experiences" => (8u, 16u, view.Rights.Options, "the allowed experiences"),
-                "blocked_experiences" => (16u, 8u, view.Rights.Options, "the blocked experiences"),
+                "allowed" => (LandList.Access, LandList.Ban, view.Rights.Allowed, "the access list"),
+                "banned" => (LandList.Ban, LandList.Access, view.Rights.Banned, "the ban list"),
+                "allowed_experiences" => (LandList.AllowExperience, LandList.BlockExperience, view.Rights.Options, "the allowed experiences"),
+                "blocked_experiences" => (LandList.BlockExperience, LandList.AllowExperience, view.Rights.Options, "the blocked experiences"),
                 _ => throw new ApiError("list is allowed, banned, allowed_experiences or blocked_experiences.")
             };
             if (!may)
-                throw new ApiError("The avatar may not change " + what + " on this parcel" + (list == 1u && !view.Parcel.RegionAllowAccessOverride ? " (the estate decides who may enter here)." : "."));
-            bool people = list is 1u or 2u;
+                throw new ApiError("The avatar may not change " + what + " on this parcel" + (list == LandList.Access && !view.Parcel.RegionAllowAccessOverride ? " (the estate decides who may enter here)." : "."));
+            bool people = list is LandList.Access or LandList.Ban;
 
             // The list decides how a name is resolved: the access and ban lists take people, the
             // other two take experiences.
@@ -60,16 +60,16 @@ namespace FenraLin.Api
                     throw new ApiError("Not changed: " + error + ".");
                 IReadOnlyList<LandEntry>? otherList = other switch
                 {
-                    1u => changed?.Allowed,
-                    2u => changed?.Banned,
-                    8u => changed?.AllowedExperiences,
+                    LandList.Access => changed?.Allowed,
+                    LandList.Ban => changed?.Banned,
+                    LandList.AllowExperience => changed?.AllowedExperiences,
                     _ => changed?.BlockedExperiences
                 };
                 bool tookOff = false;
                 // Only tries the other list when it came back holding this entry and the avatar
                 // may change that list; the access and ban lists each need their own right.
                 if (otherList != null && otherList.Any(e => e.Id == id)
-                    && !(other == 1u && !view.Rights.Allowed) && !(other == 2u && !view.Rights.Banned))
+                    && !(other == LandList.Access && !view.Rights.Allowed) && !(other == LandList.Ban && !view.Rights.Banned))
                 {
                     (changed, error) = await session.ChangeLandListAsync(other, Array.Empty<LandEntry>(), new[] { id }, ctx.Ct);
                     // A failed removal from the other list is not an error: the addition already
