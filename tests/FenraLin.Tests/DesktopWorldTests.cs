@@ -387,17 +387,21 @@ public class DesktopWorldTests
         try
         {
             IAvatarHosts hosts = w;
-            var local = hosts.Find(EventLog.Key("Ada Lovelace"))!.Chat.Conversations.First(c => c.Kind == ConversationKind.Local);
-            // Ada's radar first learns who is around her (the region's next sweep), then Bob comes.
-            var swept = false;
-            s.NearbyChanged += () => swept = true;
-            await Until(w, () => swept, "the region's sweep");
-            Assert.Null(await hosts.LoginAsync("Bob Builder", "last", true));
+            var ada = hosts.Find(EventLog.Key("Ada Lovelace"))!;
+            var local = ada.Chat.Conversations.First(c => c.Kind == ConversationKind.Local);
+            // Bob starts at home, out of her sight: an API test may have left him standing beside her, and a login
+            // where he stood is no arrival. Ada's radar first takes in a region sweep without him, then he comes.
+            Assert.Null(await hosts.LoginAsync("Bob Builder", "home", true));
             var bob = hosts.Find(EventLog.Key("Bob Builder"))!.Session;
+            var swept = false;
+            s.NearbyChanged += () => ada.Thread.Post(() => swept = true);   // after the radar's own turn with it
+            await Until(w, () => swept, "the region's sweep");
+            var seen = local.Lines.Count;
             await bob.TeleportAsync(new Slurl(s.RegionName, 101, 100, 25));
-            await Until(w, () => local.Lines.Any(l => (l.FromName + l.Text).Contains("Bob") && l.Text.Contains("into chat range")), "Bob's arrival in Ada's chat" + " || " + string.Join(" | ", local.Lines.Select(l => l.FromName + ": " + l.Text)));
+            await Until(w, () => local.Lines.Skip(seen).Any(l => (l.FromName + l.Text).Contains("Bob") && l.Text.Contains("into chat range")), "Bob's arrival in Ada's chat" + " || " + string.Join(" | ", local.Lines.Select(l => l.FromName + ": " + l.Text)));
+            seen = local.Lines.Count;
             await bob.TeleportAsync(new Slurl("Builder Bay", 128, 128, 25));
-            await Until(w, () => local.Lines.Any(l => (l.FromName + l.Text).Contains("Bob") && l.Text.Contains("left chat range")), "Bob's departure in Ada's chat");
+            await Until(w, () => local.Lines.Skip(seen).Any(l => (l.FromName + l.Text).Contains("Bob") && l.Text.Contains("left chat range")), "Bob's departure in Ada's chat");
         }
         finally
         {
